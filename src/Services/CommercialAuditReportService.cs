@@ -309,7 +309,7 @@ namespace alreTia.Services
         /// 0x60 (Saturday and Sunday) get preset labels. Any other mix is listed day by day, and a
         /// mask of 0 gives an empty string.
         /// </summary>
-        private static string FormatDaysMask(int mask)
+        internal static string FormatDaysMask(int mask)
         {
             if (mask == 0x7F) return "L-M-X-J-V-S-D (Todos)";
             if (mask == 0x1F) return "L-M-X-J-V (Laborables)";
