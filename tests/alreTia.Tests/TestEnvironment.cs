@@ -1,0 +1,27 @@
+using System.Runtime.CompilerServices;
+
+namespace alreTia.Tests;
+
+/// <summary>
+/// Points the program's data root (LocalApplicationData, which follows XDG_DATA_HOME on Linux) at a
+/// fresh temporary folder before any test runs, and gives tests their own scratch folders.
+/// </summary>
+public static class TestEnvironment
+{
+    public static string DataHome { get; private set; } = "";
+
+    [ModuleInitializer]
+    public static void Init()
+    {
+        DataHome = Path.Combine(Path.GetTempPath(), "alreTia-tests-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(DataHome);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
+    }
+
+    public static string NewTempDir()
+    {
+        string dir = Path.Combine(DataHome, "scratch", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+}
