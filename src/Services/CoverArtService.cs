@@ -5,7 +5,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
-using TagLib;
 using alreTia.Models;
 
 namespace alreTia.Services
