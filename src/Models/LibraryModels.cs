@@ -54,6 +54,27 @@ namespace alreTia.Models
     }
 
     /// <summary>
+    /// Cue points of a track in milliseconds, as found by the automatic cue analysis.
+    /// </summary>
+    public class CuePoints
+    {
+        public double CueInMs { get; set; }
+        public double IntroMs { get; set; }
+        public double NextMs { get; set; }
+        public double CueOutMs { get; set; }
+    }
+
+    /// <summary>
+    /// Library size and play history totals of the music audit.
+    /// </summary>
+    public class MusicAuditTotals
+    {
+        public int Tracks { get; set; }
+        public int Plays { get; set; }
+        public double Hours { get; set; }
+    }
+
+    /// <summary>
     /// One streaming server endpoint of the multi-encoder.
     /// </summary>
     public class StreamingEncoderItem
