@@ -188,9 +188,25 @@ CREATE TABLE IF NOT EXISTS Settings (Key PRIMARY KEY, Json);";
             var spots = Query<CommercialSpot>(Cmd(c, "SELECT * FROM CommercialSpots WHERE Id IN (SELECT SpotId FROM BlockAssignments WHERE BlockId = $b)", ("$b", blockId)))
                 .ToDictionary(s => s.Id);
             foreach (var a in list)
-                a.Spot = spots.GetValueOrDefault(a.SpotId);
+                a.Spot = spots.GetValueOrDefault(a.SpotId) ?? SystemSpot(a);
             return list;
         });
+
+        /// <summary>
+        /// Time announcements and jingles placed in a block have no spot row: they get the sentinel
+        /// spot the traffic service plays them by, valid every day.
+        /// </summary>
+        private static CommercialSpot? SystemSpot(CommercialBlockAssignment a)
+        {
+            string? path = a.ItemType == "TimeAnnouncement" ? "[TIME_ANNOUNCEMENT]" : a.ItemType == "Jingle" ? "[JINGLE_SWEEPER]" : null;
+            return path == null ? null : new CommercialSpot
+            {
+                FilePath = path,
+                CampaignTitle = a.CustomTitle,
+                StartDateUtc = DateTime.MinValue,
+                EndDateUtc = DateTime.MaxValue
+            };
+        }
 
         /// <summary>
         /// Replaces the block's whole assignment list.
