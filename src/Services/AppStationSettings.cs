@@ -36,6 +36,7 @@ namespace alreTia.Services
             public string? CueOutputDevice { get; set; }
             public string? WebRtcInputDevice { get; set; }
             public string? UiLanguage { get; set; }
+            public AppThemeMode UiTheme { get; set; } = AppThemeMode.Dark;
             public bool DspMasterEnabled { get; set; }
             public string DspMasterPreset { get; set; } = "FM Comercial / Top 40 (Curva en V con mucha pegada)";
             public float DspMasterAgcDriveDb { get; set; } = 3f;
@@ -146,6 +147,10 @@ namespace alreTia.Services
         // Language
         public static string? GetUiLanguage() => Read(d => d.UiLanguage);
         public static void SetUiLanguage(string code) => Write(d => d.UiLanguage = code);
+
+        // Theme
+        public static AppThemeMode GetUiTheme() => Read(d => d.UiTheme);
+        public static void SetUiTheme(AppThemeMode mode) => Write(d => d.UiTheme = mode);
 
         // DSP master
         public static bool GetDspMasterEnabled() => Read(d => d.DspMasterEnabled);
