@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
 using System.Text.Json;
 using alreTia.Models;
 
@@ -49,6 +51,13 @@ namespace alreTia.Services
             public MetadataPautaRule StreamingMetadataPautaRule { get; set; } = MetadataPautaRule.FreezeLastSong;
             public string StreamingMetadataStaticText { get; set; } = "Publicidad - Volvemos enseguida";
             public bool ChainAutoConnectImmediate { get; set; }
+            public string ChainEntryJinglePath { get; set; } = string.Empty;
+            public string ChainExitJinglePath { get; set; } = string.Empty;
+            public string? StationLinkId { get; set; }
+            public string? StationLinkPin { get; set; }
+            public List<AlliedStationItem> AlliedStations { get; set; } = new List<AlliedStationItem>();
+            public string InterconnectRelayUrl { get; set; } = "ws://127.0.0.1:5390/interconnect";
+            public string TitanBridgeUrl { get; set; } = "http://127.0.0.1:5391/titan/sync";
         }
 
         public static string GetSettingsDirectory()
@@ -178,8 +187,47 @@ namespace alreTia.Services
         public static string GetStreamingMetadataStaticText() => Read(d => d.StreamingMetadataStaticText);
         public static void SetStreamingMetadataStaticText(string text) => Write(d => d.StreamingMetadataStaticText = text);
 
+        // TITAN
+        public static string GetTitanBridgeUrl() => Read(d => d.TitanBridgeUrl);
+        public static void SetTitanBridgeUrl(string url) => Write(d => d.TitanBridgeUrl = url);
+
         // Interconnect
         public static bool GetChainAutoConnectImmediate() => Read(d => d.ChainAutoConnectImmediate);
         public static void SetChainAutoConnectImmediate(bool value) => Write(d => d.ChainAutoConnectImmediate = value);
+        public static string GetChainEntryJinglePath() => Read(d => d.ChainEntryJinglePath);
+        public static void SetChainEntryJinglePath(string path) => Write(d => d.ChainEntryJinglePath = path);
+        public static string GetChainExitJinglePath() => Read(d => d.ChainExitJinglePath);
+        public static void SetChainExitJinglePath(string path) => Write(d => d.ChainExitJinglePath = path);
+        public static List<AlliedStationItem> GetAlliedStations() => Read(d => d.AlliedStations.ToList());
+        public static void SetAlliedStations(IEnumerable<AlliedStationItem> stations) => Write(d => d.AlliedStations = stations.ToList());
+        public static string GetInterconnectRelayUrl() => Read(d => d.InterconnectRelayUrl);
+        public static void SetInterconnectRelayUrl(string url) => Write(d => d.InterconnectRelayUrl = url);
+
+        /// <summary>
+        /// The station's own link "ID:PIN" that allied stations paste; both parts are made on first use.
+        /// </summary>
+        public static string GetStationLinkId()
+        {
+            string? id = Read(d => d.StationLinkId);
+            if (string.IsNullOrEmpty(id))
+            {
+                id = $"EBOSS-{RandomNumberGenerator.GetInt32(1000, 9999)}";
+                Write(d => d.StationLinkId = id);
+            }
+            return id;
+        }
+
+        public static string GetStationLinkPin()
+        {
+            string? pin = Read(d => d.StationLinkPin);
+            if (string.IsNullOrEmpty(pin))
+            {
+                pin = RandomNumberGenerator.GetInt32(1000, 9999).ToString();
+                SetStationLinkPin(pin);
+            }
+            return pin;
+        }
+
+        public static void SetStationLinkPin(string pin) => Write(d => d.StationLinkPin = pin);
     }
 }
