@@ -84,5 +84,14 @@ namespace alreTia.Models
         public EncoderState State { get; set; } = EncoderState.Disconnected;
         public string ServerHost { get; set; } = string.Empty;
         public string Password { get; set; } = string.Empty;
+        public string Name { get; set; } = string.Empty;
+        public int ServerPort { get; set; } = 8000;
+        public string MountPoint { get; set; } = "/live.ogg";
+        public string Username { get; set; } = "source";
+        // Ogg Vorbis quality, -0.1 to 1.0 (0.4 ≈ 128 kbps)
+        public float Quality { get; set; } = 0.4f;
+        public string Genre { get; set; } = string.Empty;
+        public string Description { get; set; } = string.Empty;
+        public bool IsPublic { get; set; }
     }
 }
