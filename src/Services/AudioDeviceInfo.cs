@@ -5,7 +5,6 @@ using alreTia;
 using alreTia.Models;
 using System.Text.Json;
 using System.Security.Cryptography;
-using alreTia.Utils;
 using alreTia.Services;
 
 namespace alreTia.Services
