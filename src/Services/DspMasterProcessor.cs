@@ -552,6 +552,152 @@ namespace alreTia.Services
             }
         }
 
+        // Paso banda que aíslan cada banda del compresor multibanda (se crean en el primer proceso)
+        private DspBiquadFilter[]? _bandSplitL, _bandSplitR;
+        private int _framesSinceReductionEvent;
+
+        /// <summary>
+        /// Cadena maestra sobre estéreo entrelazado, en el mismo buffer: supersónico 25 Hz, EQ de 7
+        /// bandas, compresión de 7 bandas, AGC con compuerta, ancho estéreo, excitador de bajos y
+        /// limitador al techo, mezclada con la señal seca según el fundido de encendido/apagado.
+        /// Offset y count cuentan floats (L y R alternos).
+        /// </summary>
+        public void ProcessInterleavedStereo(float[] samples, int offset, int count)
+        {
+            if (samples == null || count <= 0) return;
+
+            bool gateChanged = false, gateFrozen = false;
+            float[]? bandReductions = null;
+            float masterReduction = 0f;
+
+            lock (_processLock)
+            {
+                // Same bypass rule as the streaming limiter: disabled and faded out leaves the audio untouched.
+                if (!_isEnabled && _wetBlend <= 0.001f)
+                    return;
+
+                if (_bandSplitL == null || _bandSplitR == null)
+                {
+                    _bandSplitL = new DspBiquadFilter[7];
+                    _bandSplitR = new DspBiquadFilter[7];
+                    for (int b = 0; b < 7; b++)
+                    {
+                        _bandSplitL[b] = new DspBiquadFilter();
+                        _bandSplitR[b] = new DspBiquadFilter();
+                        _bandSplitL[b].SetBandPass(BandCenterFrequencies[b], _sampleRate, 1.0f);
+                        _bandSplitR[b].SetBandPass(BandCenterFrequencies[b], _sampleRate, 1.0f);
+                    }
+                }
+
+                // One-pole coefficient for a time constant in ms.
+                float sr = _sampleRate;
+                float Coef(float ms) => 1f - MathF.Exp(-1000f / (ms * sr));
+                var bandAttack = new float[7];
+                var bandRelease = new float[7];
+                for (int b = 0; b < 7; b++)
+                {
+                    bandAttack[b] = Coef(_bandAttackMs[b]);
+                    bandRelease[b] = Coef(_bandReleaseMs[b]);
+                }
+                float agcAttack = Coef(_agcAttackMs), agcRelease = Coef(_agcReleaseMs);
+                float agcDetector = Coef(50f), limiterRelease = Coef(60f);
+                float blendStep = 1f / (0.05f * sr);
+                // The AGC rides the 50 ms level of the compressed signal to -15 dBFS plus the drive, within ±12 dB.
+                float agcTarget = MathF.Pow(10f, (_agcDriveDb - 15f) / 20f);
+                float ceiling = MathF.Pow(10f, Math.Clamp(_ceilingDb, -2.5f, -0.05f) / 20f);
+                float sideGain = 1f + _stereoWidth / 100f;
+                float minLimiterGain = 1f;
+
+                for (int i = offset; i + 1 < offset + count; i += 2)
+                {
+                    float dryL = samples[i], dryR = samples[i + 1];
+
+                    // 1-2. Supersónico y EQ
+                    float l = _subsonicHpL.Process(dryL), r = _subsonicHpR.Process(dryR);
+                    for (int b = 0; b < 7; b++)
+                    {
+                        l = _filtersL[b].Process(l);
+                        r = _filtersR[b].Process(r);
+                    }
+
+                    // 3. Multibanda: each band's gain reduction is applied to its band-passed part.
+                    float outL = l, outR = r, punchBass = 0f;
+                    for (int b = 0; b < 7; b++)
+                    {
+                        float bl = _bandSplitL[b].Process(l), br = _bandSplitR[b].Process(r);
+                        float level = MathF.Max(MathF.Abs(bl), MathF.Abs(br));
+                        _bandEnvs[b] += (level - _bandEnvs[b]) * (level > _bandEnvs[b] ? bandAttack[b] : bandRelease[b]);
+                        float overDb = 20f * MathF.Log10(_bandEnvs[b] + 1e-9f) - _bandThresholdsDb[b];
+                        _bandGainReductions[b] = overDb > 0f ? overDb * (1f - 1f / _bandRatios[b]) : 0f;
+                        float g = MathF.Pow(10f, -_bandGainReductions[b] / 20f);
+                        outL += (g - 1f) * bl;
+                        outR += (g - 1f) * br;
+                        if (b == 1) punchBass = 0.5f * (bl + br) * g;
+                    }
+                    l = outL;
+                    r = outR;
+
+                    // 4. AGC: the gain holds while the level is under the gate (-35 dBFS).
+                    _agcEnv += (MathF.Max(MathF.Abs(l), MathF.Abs(r)) - _agcEnv) * agcDetector;
+                    bool frozen = _agcEnv < AGC_GATE_THRESHOLD_LINEAR;
+                    if (frozen != _isAgcGateFrozen)
+                    {
+                        _isAgcGateFrozen = frozen;
+                        gateChanged = true;
+                    }
+                    if (!frozen)
+                    {
+                        float desired = Math.Clamp(agcTarget / _agcEnv, 0.25f, 4f);
+                        _agcGain += (desired - _agcGain) * (desired < _agcGain ? agcAttack : agcRelease);
+                    }
+                    l *= _agcGain;
+                    r *= _agcGain;
+
+                    // 5-6. Ancho estéreo (M/S) y armónicos de bajos
+                    float mid = 0.5f * (l + r), side = 0.5f * (l - r) * sideGain;
+                    float bass = punchBass * _agcGain;
+                    mid += _bassExciterDrive * (MathF.Tanh(3f * bass) / 3f - bass);
+                    l = mid + side;
+                    r = mid - side;
+
+                    // 7. Limitador: instant attack, 60 ms release, never above the ceiling.
+                    float limiterGain = 1f - _limiterEnv;
+                    limiterGain += (1f - limiterGain) * limiterRelease;
+                    float peak = MathF.Max(MathF.Abs(l), MathF.Abs(r));
+                    if (peak * limiterGain > ceiling) limiterGain = ceiling / peak;
+                    _limiterEnv = 1f - limiterGain;
+                    minLimiterGain = MathF.Min(minLimiterGain, limiterGain);
+                    l = Math.Clamp(l * limiterGain, -ceiling, ceiling);
+                    r = Math.Clamp(r * limiterGain, -ceiling, ceiling);
+
+                    // 8. Mezcla seco/procesado
+                    if (_wetBlend < _targetWetBlend) _wetBlend = MathF.Min(_targetWetBlend, _wetBlend + blendStep);
+                    else if (_wetBlend > _targetWetBlend) _wetBlend = MathF.Max(_targetWetBlend, _wetBlend - blendStep);
+                    samples[i] = dryL + (l - dryL) * _wetBlend;
+                    samples[i + 1] = dryR + (r - dryR) * _wetBlend;
+                }
+
+                _masterGainReductionDb = 20f * MathF.Log10(1f / minLimiterGain);
+                gateFrozen = _isAgcGateFrozen;
+
+                // The meters are fed about every 50 ms of audio.
+                _framesSinceReductionEvent += count / 2;
+                if (_framesSinceReductionEvent >= (int)(sr / 20f))
+                {
+                    _framesSinceReductionEvent = 0;
+                    bandReductions = (float[])_bandGainReductions.Clone();
+                    masterReduction = _masterGainReductionDb;
+                }
+            }
+
+            if (gateChanged) OnAgcGateStateChanged?.Invoke(gateFrozen);
+            if (bandReductions != null)
+            {
+                OnGainReductionsUpdated?.Invoke(masterReduction, bandReductions);
+                OnGainReductionUpdated?.Invoke(masterReduction);
+            }
+        }
+
         public void Dispose()
         {
             // The timer is stopped before disposal so that no further Elapsed ticks decrement the

@@ -1,0 +1,173 @@
+using System.Diagnostics;
+using alreTia.Services;
+
+namespace alreTia.Tests;
+
+public class WaveformPeakServiceTests
+{
+    static WaveformPeakServiceTests()
+    {
+        // The audio engine (joined with the playout issue) initialises BASS when the program starts;
+        // the peak service relies on that, so the tests initialise it the same way.
+        ManagedBass.Bass.Init(-1, 44100, ManagedBass.DeviceInitFlags.Default, IntPtr.Zero);
+    }
+
+    /// <summary>1 s of silence, 2 s of a 440 Hz tone at half scale, then silence.</summary>
+    private static string WriteTone(string name, double tailSeconds)
+    {
+        string wav = TestAudio.WriteWav(Path.Combine(TestEnvironment.NewTempDir(), name + ".wav"), 2.0, amplitude: 0.5,
+            leadSilenceSeconds: 1.0, tailSilenceSeconds: tailSeconds);
+        return wav;
+    }
+
+    private static string ToMp3(string wav)
+    {
+        string mp3 = Path.ChangeExtension(wav, ".mp3");
+        var ffmpeg = Process.Start(new ProcessStartInfo("ffmpeg", $"-v error -y -i \"{wav}\" -c:a libmp3lame -b:a 128k \"{mp3}\"") { UseShellExecute = false })!;
+        ffmpeg.WaitForExit();
+        Assert.Equal(0, ffmpeg.ExitCode);
+        return mp3;
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task PeaksFollowTheSilenceAndTheTone(bool mp3)
+    {
+        string file = WriteTone("peaks", 1.0);
+        if (mp3) file = ToMp3(file);
+
+        byte[] peaks = await WaveformPeakService.Instance.GetOrCreatePeaksAsync(file);
+
+        // 1500 points over 4 s: the tone covers points 375..1125 and peaks at 0.5 × 255.
+        Assert.Equal(1500, peaks.Length);
+        Assert.All(peaks[..360], p => Assert.True(p <= 2, $"lead {p}"));
+        Assert.All(peaks[390..1110], p => Assert.InRange(p, 120, 135));
+        Assert.All(peaks[1140..], p => Assert.True(p <= 2, $"tail {p}"));
+    }
+
+    [Theory]
+    [InlineData(false, 1)]
+    [InlineData(true, 30)]
+    public void SilenceThresholdsAreFoundWhereTheFileHasThem(bool mp3, double toleranceMs)
+    {
+        string file = WriteTone("trim", 1.5);
+        if (mp3) file = ToMp3(file);
+
+        var (inMs, outMs, durationMs) = WaveformPeakService.Instance.AutoDetectSilenceThresholds(file);
+
+        // The out point is the last sound plus 120 ms of tail.
+        Assert.InRange(inMs, 1000 - toleranceMs, 1000 + toleranceMs);
+        Assert.InRange(outMs, 3120 - toleranceMs, 3120 + toleranceMs);
+        Assert.InRange(durationMs, 4500 - toleranceMs, 4500 + toleranceMs);
+    }
+}
+
+public class DspMasterProcessorTests
+{
+    private const int Rate = 44100;
+
+    /// <summary>Interleaved stereo: the sum of the given tones (Hz, amplitude) on both channels.</summary>
+    private static float[] Tones(double seconds, params (double Hz, double Amp)[] tones)
+    {
+        var s = new float[(int)(seconds * Rate) * 2];
+        for (int i = 0; i < s.Length / 2; i++)
+        {
+            double v = tones.Sum(t => t.Amp * Math.Sin(2 * Math.PI * t.Hz * i / Rate));
+            s[2 * i] = s[2 * i + 1] = (float)v;
+        }
+        return s;
+    }
+
+    /// <summary>Processes in 10 ms blocks, as the engine's DSP tap hands them over.</summary>
+    private static float[] Process(float[] input)
+    {
+        var output = (float[])input.Clone();
+        for (int i = 0; i < output.Length; i += 882)
+            DspMasterProcessor.Instance.ProcessInterleavedStereo(output, i, Math.Min(882, output.Length - i));
+        return output;
+    }
+
+    /// <summary>Level (dB) of one frequency in the left channel of the last half second (Goertzel).</summary>
+    private static double LevelDb(float[] s, double hz)
+    {
+        int frames = Rate / 2, start = s.Length / 2 - frames;
+        double coeff = 2 * Math.Cos(2 * Math.PI * hz / Rate), q1 = 0, q2 = 0;
+        for (int i = 0; i < frames; i++)
+        {
+            double q0 = coeff * q1 - q2 + s[2 * (start + i)];
+            q2 = q1;
+            q1 = q0;
+        }
+        return 10 * Math.Log10(q1 * q1 + q2 * q2 - coeff * q1 * q2);
+    }
+
+    [Fact]
+    public void ChainRunsInTheTrialAndABandGainChangesThatBandOnly()
+    {
+        var dsp = DspMasterProcessor.Instance;
+        AppStationSettings.SetDspTrialRemainingSeconds((int)TimeSpan.FromDays(3).TotalSeconds);
+        dsp.SetEnabled(true);
+        Assert.True(dsp.IsEnabled);
+        Assert.True(dsp.IsTrialRunning);
+
+        // Two quiet tones (-40 dBFS), under the compressor thresholds. The AGC moves both alike, so
+        // the 2200 Hz tone is measured against the 280 Hz one.
+        var input = Tones(2.0, (280, 0.01), (2200, 0.01));
+        dsp.SetBandGain(4, 0f);
+        var flat = Process(input);
+        dsp.SetBandGain(4, 12f);
+        var boosted = Process(input);
+
+        double flatBalance = LevelDb(flat, 2200) - LevelDb(flat, 280);
+        double boostedBalance = LevelDb(boosted, 2200) - LevelDb(boosted, 280);
+        Assert.InRange(boostedBalance - flatBalance, 10, 13);
+    }
+
+    [Fact]
+    public void LimiterHoldsTheCeilingAndReportsItsGainReduction()
+    {
+        var dsp = DspMasterProcessor.Instance;
+        AppStationSettings.SetDspTrialRemainingSeconds((int)TimeSpan.FromDays(3).TotalSeconds);
+        dsp.SetEnabled(true);
+        float reported = 0;
+        Action<float> onReduction = db => reported = MathF.Max(reported, db);
+        dsp.OnGainReductionUpdated += onReduction;
+
+        var output = Process(Tones(1.0, (100, 0.7), (3000, 0.6)));
+        dsp.OnGainReductionUpdated -= onReduction;
+
+        // Switching on fades the processing in over 50 ms; from then on nothing passes the ceiling.
+        float ceiling = MathF.Pow(10f, dsp.CeilingDb / 20f);
+        Assert.All(output[(Rate / 10 * 2)..], v => Assert.True(MathF.Abs(v) <= ceiling + 1e-6f, $"{v} over {ceiling}"));
+        Assert.True(reported > 1f, $"reported {reported} dB");
+    }
+
+    [Fact]
+    public void DisabledOrExpiredTrialLeavesTheAudioUnchanged()
+    {
+        var dsp = DspMasterProcessor.Instance;
+        var input = Tones(0.5, (440, 0.9));
+        bool expired = false;
+        Action onExpired = () => expired = true;
+        dsp.OnTrialExpired += onExpired;
+        try
+        {
+            // Switching off stops the trial countdown, which would otherwise write its own balance.
+            dsp.SetEnabled(false);
+            AppStationSettings.SetDspTrialRemainingSeconds(0);
+            dsp.SetEnabled(true);
+            Assert.False(dsp.IsEnabled);
+            Assert.True(expired);
+
+            // The first buffer after switching off fades the processing out; the audio after it is untouched.
+            Process(Tones(0.1, (440, 0.9)));
+            Assert.Equal(input, Process(input));
+        }
+        finally
+        {
+            dsp.OnTrialExpired -= onExpired;
+            AppStationSettings.SetDspTrialRemainingSeconds((int)TimeSpan.FromDays(3).TotalSeconds);
+        }
+    }
+}
