@@ -21,7 +21,8 @@ namespace alreTia.Services
         public static DatabaseService Instance { get; } = new DatabaseService();
 
         private const string TrackCols = "FilePath, FileName, FileHash, Artist, Title, Album, Genre, Year, DurationMs, Bitrate, SampleRate, Channels, DateAddedUtc, CoverArtUrl";
-        private const string CueCols = "CueInMs, IntroMs, NextMs, CueOutMs";
+        // Cue points and the leveller's playback gain.
+        private const string CueCols = "CueInMs, IntroMs, NextMs, CueOutMs, GainDb";
         private const string HistoryCols = "TrackId, PlayedAtUtc, Category, Artist, Title, FilePath, DurationMs, CoverPath";
         private const string SpotCols = "ClientName, CampaignTitle, CategoryRubro, FilePath, DurationMs, StartDateUtc, EndDateUtc, DaysMask, Priority, IsActive";
         private const string BlockCols = "Name, MinuteOffset, TriggerTime, DaysMask, IsActive, BlockType, Behavior, FadeOutMs, MaxDurationSeconds, TargetPlaylistPath, ReplaceCurrentPlaylist, MusicalClockDefinitionJson";
@@ -137,6 +138,15 @@ CREATE TABLE IF NOT EXISTS Settings (Key PRIMARY KEY, Json);";
         public Task UpdateTrackCuePointsAsync(long trackId, string filePath, CuePoints cues, byte[]? peaks) => RunAsync(c =>
             Exec(c, "UPDATE Tracks SET CueInMs = $in, IntroMs = $intro, NextMs = $next, CueOutMs = $out, WaveformPeaks = $peaks WHERE Id = $id OR FilePath = $p",
                 ("$in", cues.CueInMs), ("$intro", cues.IntroMs), ("$next", cues.NextMs), ("$out", cues.CueOutMs), ("$peaks", peaks), ("$id", trackId), ("$p", filePath)));
+
+        /// <summary>
+        /// Stores the playback gain of the library row with the id or path; false when there is none.
+        /// </summary>
+        public Task<bool> UpdateTrackGainAsync(long trackId, string filePath, double gainDb) => RunAsync(c =>
+        {
+            using var cmd = Cmd(c, "UPDATE Tracks SET GainDb = $gain WHERE Id = $id OR FilePath = $p", ("$gain", gainDb), ("$id", trackId), ("$p", filePath));
+            return cmd.ExecuteNonQuery() > 0;
+        });
 
         public Task<byte[]?> GetWaveformPeaksAsync(long trackId, string filePath) => RunAsync(c =>
         {
@@ -319,6 +329,9 @@ CREATE TABLE IF NOT EXISTS Settings (Key PRIMARY KEY, Json);";
                     var conn = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = Path.Combine(dir, "alreTia.db") }.ToString());
                     conn.Open();
                     Exec(conn, "PRAGMA journal_mode = WAL;" + Schema);
+                    // Databases made before the leveller stored its gain lack the column.
+                    using (var hasGain = Cmd(conn, "SELECT count(*) FROM pragma_table_info('Tracks') WHERE name = 'GainDb'"))
+                        if ((long)hasGain.ExecuteScalar()! == 0) Exec(conn, "ALTER TABLE Tracks ADD COLUMN GainDb");
                     _connection = conn;
                 }
                 return work(_connection);
