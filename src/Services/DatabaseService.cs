@@ -271,6 +271,8 @@ CREATE TABLE IF NOT EXISTS Settings (Key PRIMARY KEY, Json);";
 
         public Task RemoveWatchedFolderAsync(string folderPath) => RunAsync(c => Exec(c, "DELETE FROM WatchedFolders WHERE FolderPath = $p", ("$p", folderPath)));
 
+        public RotationRules? GetRotationRules() => Run(c => GetSetting<RotationRules>(c, "RotationRules"));
+
         public Task SaveRotationRulesAsync(RotationRules rules) => RunAsync(c => SaveSetting(c, "RotationRules", rules));
 
         // ---------------------------------------------------------------- streaming encoders
