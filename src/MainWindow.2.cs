@@ -202,7 +202,7 @@ namespace alreTia
             // Both events can be raised off the UI thread, since the refill above runs inside
             // Task.Run. BeginInvoke posts the UI update without blocking the code that raised the
             // event.
-            _playlistManager.QueueUpdated += () => Dispatcher.BeginInvoke(new Action(UpdateDeleteOnPlayAvailability));
+            _playlistManager.OnQueueModified += () => Dispatcher.BeginInvoke(new Action(UpdateDeleteOnPlayAvailability));
 
             _playout.StationIdentityChanged += name => Dispatcher.BeginInvoke(() => TxtActivePlaylistName.Text = name);
         }

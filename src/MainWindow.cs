@@ -743,7 +743,7 @@ namespace alreTia
             var track = await _playlistManager.GetTrackFromPlaylistItemAsync(item);
             if (track != null && PlaylistManagerService.IsTrackPlayable(track))
             {
-                await _playout.PlayDirectTrackAsync(track);
+                await _playout.PlayTrackDirectAsync(track);
             }
             else
             {
@@ -752,7 +752,7 @@ namespace alreTia
                 var fallbackNext = await _playlistManager.ResolveNextTrackAsync();
                 if (fallbackNext != null && PlaylistManagerService.IsTrackPlayable(fallbackNext))
                 {
-                    await _playout.PlayDirectTrackAsync(fallbackNext);
+                    await _playout.PlayTrackDirectAsync(fallbackNext);
                 }
             }
             // The next-track preview and the scroll position are refreshed on every path,

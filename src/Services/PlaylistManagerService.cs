@@ -141,12 +141,13 @@ namespace alreTia.Services
         }
 
         /// <summary>
-        /// Saves the queue as a JSON list of PlaylistItem; items are written as scheduled copies.
+        /// Saves the queue as a JSON list of PlaylistItem, without the display-only (read-only)
+        /// properties; play states are reset on load.
         /// </summary>
         public void SavePlaylist(string path)
         {
-            var saveList = Snapshot().Select(i => i.Clone()).ToList();
-            File.WriteAllText(path, JsonSerializer.Serialize(saveList, new JsonSerializerOptions { WriteIndented = true }), Encoding.UTF8);
+            var options = new JsonSerializerOptions { WriteIndented = true, IgnoreReadOnlyProperties = true };
+            File.WriteAllText(path, JsonSerializer.Serialize(Snapshot(), options), Encoding.UTF8);
         }
 
         /// <summary>
