@@ -169,10 +169,11 @@ namespace alreTia.Services
             CurrentTrackRemainingMs = Math.Max(0, endMs - posMs);
 
             // AutoMix starts the next item at the track's Next cue, or a crossfade before its end
-            // (Smart DJ quick mix: after the set seconds). Jingles may be protected from mixing.
+            // (Auto DJ tracks with Smart DJ quick mix: after the set seconds). Jingles may be
+            // protected from mixing.
             if (endMs <= 0 || !Rules.AutoMixEnabled || (Rules.ProtectJingles && track.IsJingle)) return;
             int crossfadeMs = Rules.CrossfadeEnabled ? Rules.DefaultCrossfadeMs : 0;
-            double quickMs = SmartMix && Rules.AutoDjQuickMixEnabled ? Rules.AutoDjQuickMixDurationSec * 1000.0 : 0;
+            double quickMs = SmartMix && Rules.AutoDjQuickMixEnabled && _currentItem?.IsAutoDjGenerated == true ? Rules.AutoDjQuickMixDurationSec * 1000.0 : 0;
             bool quick = quickMs > 0 && quickMs < endMs - crossfadeMs;
             double mixMs = quick ? quickMs : track.NextMs > 0 ? track.NextMs : crossfadeMs > 0 ? endMs - crossfadeMs : 0;
             if (mixMs <= 0 || posMs < mixMs || LoopCurrentTrack || AutoStopAfterCurrent || _nextItem?.ItemType == PlaylistItemType.StopMarker) return;
