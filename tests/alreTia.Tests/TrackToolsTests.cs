@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
+using alreTia.Models;
 using alreTia.Services;
 
 namespace alreTia.Tests;
@@ -78,20 +79,103 @@ public class TrackMatchTests
     /// </summary>
     private static string WriteMelody(string path, int seed, double leadSeconds = 0, double level = 1)
     {
-        const int rate = 22050;
         var rng = new Random(seed);
-        var samples = new List<short>(new short[(int)(leadSeconds * rate)]);
-        for (int n = 0; n < 32; n++)
+        var notes = Enumerable.Range(0, 32).Select(_ => 220 * Math.Pow(2, rng.Next(25) / 12.0)).ToArray();
+        return TrackSignals.Write(path, leadSeconds + 8, t =>
         {
-            double f = 220 * Math.Pow(2, rng.Next(25) / 12.0);
-            for (int i = 0; i < rate / 4; i++)
-                samples.Add((short)(level * (0.4 * Math.Sin(2 * Math.PI * f * i / rate) + 0.2 * Math.Sin(4 * Math.PI * f * i / rate)) * short.MaxValue));
-        }
+            if (t < leadSeconds) return 0;
+            double f = notes[Math.Min(31, (int)((t - leadSeconds) * 4))], u = (t - leadSeconds) % 0.25;
+            return level * (0.4 * Math.Sin(2 * Math.PI * f * u) + 0.2 * Math.Sin(4 * Math.PI * f * u));
+        });
+    }
+}
+
+public class AutoCueTests
+{
+    [Fact]
+    public async Task Auto_cue_finds_the_silence_edges_the_voice_entry_and_the_next_point()
+    {
+        // 0.5-1.5 s hum at -52 dB, 1.5-4.5 s bass tone, 4.5-8.5 s a 1 kHz tone swelling five times a
+        // second like syllables, then silence.
+        string path = TrackSignals.Write(Path.Combine(TestEnvironment.NewTempDir(), "tema.wav"), 9.5, t =>
+            t < 0.5 ? 0
+            : t < 1.5 ? 0.0025 * Math.Sin(2 * Math.PI * 50 * t)
+            : t < 4.5 ? 0.5 * Math.Sin(2 * Math.PI * 110 * (t - 1.5))
+            : t < 8.5 ? 0.5 * (0.55 + 0.45 * Math.Sin(2 * Math.PI * 5 * (t - 4.5))) * Math.Sin(2 * Math.PI * 1000 * (t - 4.5))
+            : 0);
+
+        var strict = await AutoCueService.Instance.AnalyzeTrackAsync(path, -45.0, 800, true, CancellationToken.None);
+
+        Assert.NotNull(strict);
+        Assert.InRange(strict.CuePoints.CueInMs, 1490, 1510);
+        Assert.True(strict.VocalDetected);
+        Assert.InRange(strict.CuePoints.IntroMs, 4490, 4510);
+        Assert.InRange(strict.CuePoints.CueOutMs, 8490, 8510);
+        Assert.InRange(strict.CuePoints.NextMs, 7690, 7710);
+        Assert.InRange(strict.DurationMs, 9499, 9501);
+        Assert.Equal(1500, strict.WaveformPeaks.Length);
+
+        // The lenient -60 dB threshold keeps the hum; without voice detection there is no intro.
+        var lenient = await AutoCueService.Instance.AnalyzeTrackAsync(path, -60.0, 800, false, CancellationToken.None);
+        Assert.InRange(lenient!.CuePoints.CueInMs, 490, 510);
+        Assert.False(lenient.VocalDetected);
+        Assert.Equal(0, lenient.CuePoints.IntroMs);
+    }
+}
+
+public class AudioNormalizerTests
+{
+    [Fact]
+    public async Task Loudness_analysis_suggests_the_window_rule_gain_and_virtual_gain_reaches_the_library()
+    {
+        string dir = TestEnvironment.NewTempDir();
+        string quiet = TestAudio.WriteWav(Path.Combine(dir, "baja.wav"), 3, amplitude: 0.1);
+        string faint = TestAudio.WriteWav(Path.Combine(dir, "muy baja.wav"), 3, amplitude: 0.01);
+        var track = new TrackItem { FilePath = quiet, FileName = "baja.wav", Title = "Baja" };
+        await DatabaseService.Instance.UpsertTrackAsync(track);
+
+        var a = await AudioNormalizerService.Instance.AnalyzeTrackAsync(quiet, -14.0, track.Id, CancellationToken.None);
+        var b = await AudioNormalizerService.Instance.AnalyzeTrackAsync(faint, -14.0, 0, CancellationToken.None);
+
+        // -23.0 dB RMS (peak -20) needs +9.0 dB; -43.0 dB would need +29 and is held at +12.
+        Assert.InRange(a!.CurrentRmsDb, -23.1, -22.9);
+        Assert.InRange(a.CurrentPeakDb, -20.1, -19.9);
+        Assert.Equal(9.0, a.SuggestedGainDb);
+        Assert.Equal(12.0, b!.SuggestedGainDb);
+
+        Assert.True(await AudioNormalizerService.Instance.ApplyVirtualGainAsync(a));
+        Assert.Equal(9.0, (await DatabaseService.Instance.GetTrackByPathAsync(quiet))!.GainDb);
+        Assert.False(await AudioNormalizerService.Instance.ApplyVirtualGainAsync(b));
+    }
+
+    [Fact]
+    public async Task Physical_levelling_rewrites_the_file_at_the_target_and_keeps_a_backup()
+    {
+        string path = TestAudio.WriteWav(Path.Combine(TestEnvironment.NewTempDir(), "baja.wav"), 3, amplitude: 0.1);
+        var item = await AudioNormalizerService.Instance.AnalyzeTrackAsync(path, -16.0, 0, CancellationToken.None);
+
+        Assert.True(await AudioNormalizerService.Instance.ApplyPhysicalGainOnDiskAsync(item!, true, CancellationToken.None), item!.Status);
+
+        var after = await AudioNormalizerService.Instance.AnalyzeTrackAsync(path, -16.0, 0, CancellationToken.None);
+        Assert.InRange(after!.CurrentRmsDb, -16.2, -15.8);
+        Assert.Equal(0.0, after.SuggestedGainDb);
+        Assert.InRange((await AudioNormalizerService.Instance.AnalyzeTrackAsync(path + ".bak", -16.0, 0, CancellationToken.None))!.CurrentRmsDb, -23.1, -22.9);
+    }
+}
+
+/// <summary>
+/// Writes a mono 16-bit WAV of the given length from a signal of time in seconds.
+/// </summary>
+internal static class TrackSignals
+{
+    public static string Write(string path, double seconds, Func<double, double> signal, int rate = 22050)
+    {
+        int n = (int)Math.Round(seconds * rate);
         using var w = new BinaryWriter(File.Create(path));
-        w.Write("RIFF"u8); w.Write(36 + samples.Count * 2); w.Write("WAVE"u8);
+        w.Write("RIFF"u8); w.Write(36 + n * 2); w.Write("WAVE"u8);
         w.Write("fmt "u8); w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(rate); w.Write(rate * 2); w.Write((short)2); w.Write((short)16);
-        w.Write("data"u8); w.Write(samples.Count * 2);
-        foreach (short s in samples) w.Write(s);
+        w.Write("data"u8); w.Write(n * 2);
+        for (int i = 0; i < n; i++) w.Write((short)(signal((double)i / rate) * short.MaxValue));
         return path;
     }
 }
