@@ -4,7 +4,8 @@ namespace alreTia.Tests;
 
 /// <summary>
 /// Points the program's data root (LocalApplicationData, which follows XDG_DATA_HOME on Linux) at a
-/// fresh temporary folder before any test runs, and gives tests their own scratch folders.
+/// fresh temporary folder before any test runs, initialises the audio output, and gives tests
+/// their own scratch folders.
 /// </summary>
 public static class TestEnvironment
 {
@@ -16,6 +17,9 @@ public static class TestEnvironment
         DataHome = Path.Combine(Path.GetTempPath(), "alreTia-tests-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(DataHome);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
+        // The audio engine initialises BASS when the program starts; the decoding services rely on
+        // that, so the tests initialise it the same way before any of them runs.
+        ManagedBass.Bass.Init(-1, 44100, ManagedBass.DeviceInitFlags.Default, IntPtr.Zero);
     }
 
     public static string NewTempDir()
