@@ -44,12 +44,6 @@ namespace alreTia
             }
         }
 
-        private void OnTreeViewItemRequestBringIntoView(object sender, RequestBringIntoViewEventArgs e)
-        {
-            // Evita que el árbol se desplace al seleccionar un elemento.
-            e.Handled = true;
-        }
-
         /// <summary>
         /// Builds the node's context menu and action buttons, and replaces the node header with
         /// them. When HideAddButton is set, the node gets neither a menu nor buttons.

@@ -8,10 +8,7 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using alreTia.Audio;
 using alreTia.Models;
-using alreTia.Playout;
-using alreTia.Rotation;
 using alreTia.Services;
 
 namespace alreTia

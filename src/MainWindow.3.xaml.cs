@@ -327,6 +327,7 @@ namespace alreTia
                     await _playlistManager.EnsureFolderPreparedAsync(cfgItem);
                     await _playout.RefreshNextTrackAsync();
                 });
+                if (_rotationEngine.Rules.AutoDjEnabled) ScheduleAutoDjRefillAfterFolder();
             }
         }
         

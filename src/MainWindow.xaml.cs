@@ -14,7 +14,6 @@ using alreTia.Services;
 using alreTia.Models;
 using alreTia.Controls;
 using System.Windows.Shell;
-using alreTia.AI;
 using System.Text.Json;
 
 namespace alreTia
@@ -73,7 +72,7 @@ namespace alreTia
         private string _lastTriggeredEventName = string.Empty;
         private bool _updatesWarningShown = false;
         private string _currentMusicRootFolder = string.Empty;
-        private RadioAudioCategory _activeAudioCategory = RadioAudioCategory.Musica;
+        private RadioAudioCategory _activeAudioCategory = RadioAudioCategory.Music;
         private CommercialTrafficWindow? _activeTrafficWindow;
         private DspRackWindow? _dspRackWindow;
         #endregion
@@ -102,6 +101,7 @@ namespace alreTia
             SetupClock();
             SetupBrandingAndLicense();
             SetupAudioEngineEvents();
+            HookAutoDjUiEvents();
             SetupTitanBridgeEvents();
             InitFolderTree();
             LoadCartwallSlots(_currentCartwallCategory);
@@ -109,7 +109,7 @@ namespace alreTia
             
             // ActualWidth and ActualHeight are measured by the time Loaded fires, so the first
             // layout pass uses real sizes rather than 0.
-            ApplyResponsiveLayout(ActualWidth, ActualHeight, forceRefresh: true);
+            ApplyResponsiveLayout(ActualWidth, ActualHeight, force: true);
             UpdateLocalizedPlayoutHeaderTexts();
             UpdateAllMarquees();
             UpdateOnAirBadgeState();
@@ -276,7 +276,7 @@ namespace alreTia
             _playlistManager.OnQueueModified += () => {
                 Dispatcher.BeginInvoke(() => {
                     UpdateDeleteOnPlayAvailability();
-                    UpdateNextTrackCards();
+                    UpdateNextTrackUi(_playout.NextTrack);
                 });
             };
             
