@@ -26,6 +26,7 @@ namespace alreTia.Services
             public string? StartupSpecificPlaylist { get; set; }
             public int StartupDelaySeconds { get; set; }
             public Dictionary<RadioAudioCategory, string> CategoryFolders { get; set; } = new Dictionary<RadioAudioCategory, string>();
+            public List<string> CommercialCategories { get; set; } = new List<string>();
             public int TrackMatchDemoProcessedCount { get; set; }
             public bool MiniShazamWriteTags { get; set; } = true;
             public bool MiniShazamAutoRenameDisk { get; set; }
@@ -116,6 +117,10 @@ namespace alreTia.Services
         public static void SetCategoryFolder(RadioAudioCategory category, string folder) => Write(d => d.CategoryFolders[category] = folder);
         public static bool HasConfiguredFolder(RadioAudioCategory category) => Directory.Exists(GetCategoryFolder(category));
         public static string GetMusicRootFolder() => GetCategoryFolder(RadioAudioCategory.Music);
+
+        // Commercial categories ("rubros") offered for spots
+        public static List<string> GetCommercialCategories() => Read(d => new List<string>(d.CommercialCategories));
+        public static void AddCommercialCategory(string name) => Write(d => { if (!d.CommercialCategories.Contains(name)) d.CommercialCategories.Add(name); });
 
         // TrackMatch
         public static bool CanUseTrackMatch() => Read(d => d.TrackMatchDemoProcessedCount < TrackMatchDemoLimit);

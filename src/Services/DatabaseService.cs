@@ -27,6 +27,7 @@ namespace alreTia.Services
         private const string BlockCols = "Name, MinuteOffset, TriggerTime, DaysMask, IsActive, BlockType, Behavior, FadeOutMs, MaxDurationSeconds, TargetPlaylistPath, ReplaceCurrentPlaylist, MusicalClockDefinitionJson";
         private const string AssignmentCols = "BlockId, SpotId, OrderIndex, FixedPosition, ItemType, CustomTitle";
         private const string ProofCols = "SpotId, ClientName, CampaignTitle, CategoryRubro, FilePath, PlayedDate, PlayedTime, DurationMsExpected, DurationMsPlayed, Status, BlockName, OperatorUser";
+        private const string FolderRuleCols = "FolderPath, IncludeSubfolders, Priority, PlaybackMode, OverrideGlobalRules, TrackSeparationMinutes, ArtistSeparationMinutes";
 
         private const string Schema = $@"
 CREATE TABLE IF NOT EXISTS Tracks (Id INTEGER PRIMARY KEY, {TrackCols}, {CueCols}, WaveformPeaks, UNIQUE (FilePath));
@@ -40,6 +41,7 @@ CREATE TABLE IF NOT EXISTS CommercialBlocks (Id INTEGER PRIMARY KEY, {BlockCols}
 CREATE TABLE IF NOT EXISTS BlockAssignments (Id INTEGER PRIMARY KEY, {AssignmentCols});
 CREATE TABLE IF NOT EXISTS ProofOfPlay (Id INTEGER PRIMARY KEY, {ProofCols});
 CREATE TABLE IF NOT EXISTS WatchedFolders (FolderPath PRIMARY KEY, Mode, Priority);
+CREATE TABLE IF NOT EXISTS FolderSeparationRules (Id INTEGER PRIMARY KEY, {FolderRuleCols});
 CREATE TABLE IF NOT EXISTS StreamingEncoders (Id PRIMARY KEY, Json);
 CREATE TABLE IF NOT EXISTS Settings (Key PRIMARY KEY, Json);";
 
@@ -170,6 +172,12 @@ CREATE TABLE IF NOT EXISTS Settings (Key PRIMARY KEY, Json);";
             return block;
         });
 
+        /// <summary>
+        /// Deletes the block and its assignments.
+        /// </summary>
+        public Task DeleteCommercialBlockAsync(long id) => RunAsync(c =>
+            Exec(c, "DELETE FROM BlockAssignments WHERE BlockId = $id; DELETE FROM CommercialBlocks WHERE Id = $id", ("$id", id)));
+
         public Task<List<CommercialSpot>> GetAllCommercialSpotsAsync() => RunAsync(c => Query<CommercialSpot>(Cmd(c, "SELECT * FROM CommercialSpots ORDER BY Id")));
 
         public Task<CommercialSpot> UpsertCommercialSpotAsync(CommercialSpot spot) => RunAsync(c =>
@@ -177,6 +185,12 @@ CREATE TABLE IF NOT EXISTS Settings (Key PRIMARY KEY, Json);";
             spot.Id = Insert(c, "CommercialSpots", SpotCols, spot.Id, spot);
             return spot;
         });
+
+        /// <summary>
+        /// Deletes the spot and takes it out of every block.
+        /// </summary>
+        public Task DeleteCommercialSpotAsync(long id) => RunAsync(c =>
+            Exec(c, "DELETE FROM BlockAssignments WHERE SpotId = $id AND ItemType = 'Spot'; DELETE FROM CommercialSpots WHERE Id = $id", ("$id", id)));
 
         /// <summary>
         /// The block's assignments in OrderIndex order, each with its spot (null when the
@@ -286,6 +300,17 @@ CREATE TABLE IF NOT EXISTS Settings (Key PRIMARY KEY, Json);";
             Exec(c, "INSERT OR REPLACE INTO WatchedFolders (FolderPath, Mode, Priority) VALUES ($p, $mode, $prio)", ("$p", folderPath), ("$mode", mode), ("$prio", priority)));
 
         public Task RemoveWatchedFolderAsync(string folderPath) => RunAsync(c => Exec(c, "DELETE FROM WatchedFolders WHERE FolderPath = $p", ("$p", folderPath)));
+
+        public Task<List<FolderSeparationRule>> GetFolderSeparationRulesAsync() => RunAsync(c =>
+            Query<FolderSeparationRule>(Cmd(c, "SELECT * FROM FolderSeparationRules ORDER BY Id")));
+
+        public Task<FolderSeparationRule> SaveFolderSeparationRuleAsync(FolderSeparationRule rule) => RunAsync(c =>
+        {
+            rule.Id = Insert(c, "FolderSeparationRules", FolderRuleCols, rule.Id, rule);
+            return rule;
+        });
+
+        public Task DeleteFolderSeparationRuleAsync(long id) => RunAsync(c => Exec(c, "DELETE FROM FolderSeparationRules WHERE Id = $id", ("$id", id)));
 
         public Task SaveRotationRulesAsync(RotationRules rules) => RunAsync(c => SaveSetting(c, "RotationRules", rules));
 
