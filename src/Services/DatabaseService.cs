@@ -312,6 +312,8 @@ CREATE TABLE IF NOT EXISTS Settings (Key PRIMARY KEY, Json);";
 
         public Task DeleteFolderSeparationRuleAsync(long id) => RunAsync(c => Exec(c, "DELETE FROM FolderSeparationRules WHERE Id = $id", ("$id", id)));
 
+        public RotationRules? GetRotationRules() => Run(c => GetSetting<RotationRules>(c, "RotationRules"));
+
         public Task SaveRotationRulesAsync(RotationRules rules) => RunAsync(c => SaveSetting(c, "RotationRules", rules));
 
         // ---------------------------------------------------------------- streaming encoders
