@@ -31,6 +31,8 @@ namespace alreTia.Services
         // Random folders play each file once per round; sequential folders go on after the last file played.
         private readonly Dictionary<string, HashSet<string>> _folderRounds = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, string> _folderCursors = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        // Random (true) or sequential, by folder, for the folders a stored rule plays in its own mode.
+        private readonly Dictionary<string, bool> _ruleModes = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
         private string? _splitterKeywords;
         private Regex _artistSplitter = new Regex("(?!)");
 
@@ -45,6 +47,8 @@ namespace alreTia.Services
         {
             lock (_lock)
             {
+                // A folder rule's playback mode wins over the queued item's.
+                if (_ruleModes.TryGetValue(folderPath, out bool ruleRandom)) isRandom = ruleRandom;
                 if (!isRandom)
                 {
                     _folderCursors[folderPath] = trackPath;
@@ -68,20 +72,36 @@ namespace alreTia.Services
         }
 
         /// <summary>
-        /// The track the folder would play next under the global separation rules; nothing is
-        /// committed.
+        /// The track the folder would play next; nothing is committed. A rule stored for the
+        /// folder sets its playback mode and whether subfolders count, and its own separations
+        /// when it overrides the global ones; other folders follow the global separation rules.
         /// </summary>
-        public Task<TrackItem?> PeekNextTrackFromFolderAsync(string folderPath, bool shuffle) =>
-            PickFromFolderAsync(folderPath, shuffle, Rules.TrackSeparationMinutes, Rules.ArtistSeparationMinutes);
+        public async Task<TrackItem?> PeekNextTrackFromFolderAsync(string folderPath, bool shuffle)
+        {
+            string key = Path.TrimEndingDirectorySeparator(folderPath);
+            var rule = (await _db.GetFolderSeparationRulesAsync())
+                .LastOrDefault(r => string.Equals(Path.TrimEndingDirectorySeparator(r.FolderPath), key, StringComparison.OrdinalIgnoreCase));
+            if (rule == null)
+            {
+                lock (_lock) _ruleModes.Remove(folderPath);
+                return await PickFromFolderAsync(folderPath, shuffle, Rules.TrackSeparationMinutes, Rules.ArtistSeparationMinutes);
+            }
+            bool random = rule.PlaybackMode == DeckPlaybackMode.Random;
+            lock (_lock) _ruleModes[folderPath] = random;
+            return await PickFromFolderAsync(folderPath, random,
+                rule.OverrideGlobalRules ? rule.TrackSeparationMinutes : Rules.TrackSeparationMinutes,
+                rule.OverrideGlobalRules ? rule.ArtistSeparationMinutes : Rules.ArtistSeparationMinutes, rule.IncludeSubfolders);
+        }
 
         /// <summary>
-        /// Next track of a folder (subfolders included), not committed. Sequential folders go on
-        /// after the last file played; random ones pick among the files not yet played this round
-        /// that keep the given track and artist separation (a folder's own rule may pass its own).
+        /// Next track of a folder (subfolders included unless told otherwise), not committed.
+        /// Sequential folders go on after the last file played; random ones pick among the files
+        /// not yet played this round that keep the given track and artist separation (a folder's
+        /// own rule may pass its own).
         /// </summary>
-        public async Task<TrackItem?> PickFromFolderAsync(string folderPath, bool shuffle, int trackSeparationMinutes, int artistSeparationMinutes)
+        public async Task<TrackItem?> PickFromFolderAsync(string folderPath, bool shuffle, int trackSeparationMinutes, int artistSeparationMinutes, bool includeSubfolders = true)
         {
-            var files = GetAudioFiles(folderPath);
+            var files = GetAudioFiles(folderPath, includeSubfolders);
             if (files.Count == 0) return null;
             var library = await _db.GetTracksMapByFolderAsync(folderPath);
 
@@ -144,10 +164,10 @@ namespace alreTia.Services
             return true;
         }
 
-        internal static List<string> GetAudioFiles(string folderPath)
+        internal static List<string> GetAudioFiles(string folderPath, bool includeSubfolders = true)
         {
             if (string.IsNullOrWhiteSpace(folderPath) || !Directory.Exists(folderPath)) return new List<string>();
-            return Directory.EnumerateFiles(folderPath, "*", new EnumerationOptions { RecurseSubdirectories = true })
+            return Directory.EnumerateFiles(folderPath, "*", new EnumerationOptions { RecurseSubdirectories = includeSubfolders })
                 .Where(f => AudioExtensions.Contains(Path.GetExtension(f)))
                 .OrderBy(f => f, StringComparer.OrdinalIgnoreCase)
                 .ToList();
