@@ -55,6 +55,22 @@ namespace alreTia.Models
         public DateTime LastVerifiedAt { get; set; } = DateTime.UtcNow;
     }
 
+    /// <summary>
+    /// The licence server's answer to an activation (also what LicenseService.ActivateAsync returns):
+    /// Certificate is present only when the server confirmed the key.
+    /// </summary>
+    public class LicenseActivationResult
+    {
+        [JsonPropertyName("activated")]
+        public bool Activated { get; set; }
+
+        [JsonPropertyName("message")]
+        public string Message { get; set; } = string.Empty;
+
+        [JsonPropertyName("certificate")]
+        public LicenseCertificate? Certificate { get; set; }
+    }
+
     public class LicenseInfo
     {
         public LicenseTier Tier { get; set; }

@@ -1,0 +1,52 @@
+using System.Net;
+using System.Net.Sockets;
+using alreTia.Models;
+using alreTia.Services;
+using LicenseServer;
+
+namespace alreTia.Tests;
+
+public class LicenseTests
+{
+    [Fact]
+    public async Task Activation_refused_by_the_licence_server_keeps_the_free_edition_and_says_why()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var server = new LicenseServerStandIn(port, SecurityHelper.DefaultHmacSecret);
+        server.Start();
+        AppStationSettings.SetLicenseServerUrl($"http://127.0.0.1:{port}/license/activate");
+        LicenseInfo? changed = null;
+        LicenseService.Instance.OnLicenseChanged += l => changed = l;
+
+        var result = await LicenseService.Instance.ActivateAsync(" PRO-1234-ABCD ");
+
+        Assert.False(result.Activated);
+        Assert.Equal("La clave PRO-1234-ABCD no figura en el registro de licencias (servidor de prueba: no emite licencias).", result.Message);
+        Assert.False(LicenseService.Instance.IsPro);
+        Assert.Equal("FREE EDITION", LicenseService.Instance.CurrentLicense.StatusBadge);
+        Assert.Null(changed);
+    }
+}
+
+public class StationSettingsTests
+{
+    [Fact]
+    public void Branding_saved_from_settings_is_read_back_and_keeps_its_copied_logo()
+    {
+        string logo = Path.Combine(TestEnvironment.NewTempDir(), "logo.png");
+        File.WriteAllBytes(logo, new byte[] { 1, 2, 3, 4 });
+
+        StationBrandingService.Instance.UpdateBranding(" Radio Sur ", "", "99.1 FM", logo, false);
+        StationBrandingService.Instance.UpdateBranding("Radio Sur", "La del sur", "99.1 FM", "", null);
+
+        var saved = DatabaseService.Instance.GetStationBranding();
+        Assert.Equal("Radio Sur", saved.StationName);
+        Assert.Equal("La del sur", saved.StationSlogan);
+        Assert.False(saved.TimeFormat24H);
+        Assert.StartsWith(Path.Combine(TestEnvironment.DataHome, "alreTia", "branding"), saved.LogoPath);
+        Assert.Equal(new byte[] { 1, 2, 3, 4 }, File.ReadAllBytes(saved.LogoPath));
+    }
+}
