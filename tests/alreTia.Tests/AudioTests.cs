@@ -170,4 +170,45 @@ public class DspMasterProcessorTests
             AppStationSettings.SetDspTrialRemainingSeconds((int)TimeSpan.FromDays(3).TotalSeconds);
         }
     }
+
+    [Fact]
+    public async Task FreeTrialCountsDownWhileEnabledAndAtZeroSwitchesTheDspOffForGood()
+    {
+        var dsp = DspMasterProcessor.Instance;
+        Assert.False(LicenseService.Instance.IsPro);
+        var ticks = new List<int>();
+        var expired = new TaskCompletionSource();
+        Action<TimeSpan> onTick = t => { lock (ticks) ticks.Add((int)t.TotalSeconds); };
+        Action onExpired = () => expired.TrySetResult();
+        try
+        {
+            dsp.SetEnabled(false);
+            AppStationSettings.SetDspTrialRemainingSeconds(2);
+            dsp.OnTrialTick += onTick;
+            dsp.OnTrialExpired += onExpired;
+            dsp.SetEnabled(true);
+            Assert.True(dsp.IsTrialRunning);
+
+            await expired.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.Equal(new[] { 2, 1, 0 }, ticks);
+            Assert.False(dsp.IsEnabled);
+            Assert.False(dsp.IsTrialRunning);
+            Assert.False(AppStationSettings.GetDspMasterEnabled());
+            Assert.Equal(0, AppStationSettings.GetDspTrialRemainingSeconds());
+
+            // A balance written back into the settings file does not revive the spent trial.
+            AppStationSettings.SetDspTrialRemainingSeconds(1000);
+            dsp.SetEnabled(true);
+            Assert.False(dsp.IsEnabled);
+        }
+        finally
+        {
+            dsp.OnTrialTick -= onTick;
+            dsp.OnTrialExpired -= onExpired;
+            // The spent trial lasts for the process; the other tests here need a running one.
+            typeof(DspMasterProcessor).GetField("_trialRemaining", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+                .SetValue(dsp, TimeSpan.FromDays(3));
+            AppStationSettings.SetDspTrialRemainingSeconds((int)TimeSpan.FromDays(3).TotalSeconds);
+        }
+    }
 }
