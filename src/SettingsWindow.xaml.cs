@@ -21,6 +21,7 @@ namespace alreTia
         };
 
         private readonly Dictionary<RadioAudioCategory, TextBox> _folderBoxes = new();
+        private readonly MultiStreamingService _streaming = MultiStreamingService.Instance;
         private string _newLogoPath = string.Empty;
 
         public SettingsWindow(string? section = null)
@@ -58,9 +59,17 @@ namespace alreTia
             TxtTrackMatchApiUrl.Text = AppStationSettings.GetMiniShazamApiUrl();
             TxtTrackMatchSecret.Password = AppStationSettings.GetMiniShazamSecretKey();
 
+            ShowDevices(CmbMasterOutput, BassAudioEngine.GetOutputDevices(), AppStationSettings.GetMasterOutputDevice());
+            ShowDevices(CmbCueOutput, BassAudioEngine.GetOutputDevices(), AppStationSettings.GetCueOutputDevice());
+            ShowDevices(CmbWebRtcInput, BassAudioEngine.GetInputDevices(), AppStationSettings.GetWebRtcInputDevice());
+
             ChkStreamingAutoStart.IsChecked = AppStationSettings.GetStreamingAutoStart();
             SelectByTag(CmbMetadataRule, AppStationSettings.GetStreamingMetadataPautaRule());
             TxtMetadataStaticText.Text = AppStationSettings.GetStreamingMetadataStaticText();
+            DgEncoders.ItemsSource = _streaming.Encoders;
+            ShowEncoder(new StreamingEncoderItem());
+            _streaming.OnEncoderLog += HandleEncoderLog;
+            _streaming.OnActiveEncodersCountChanged += HandleActiveEncodersChanged;
 
             var branding = StationBrandingService.Instance.CurrentBranding;
             TxtStationName.Text = branding.StationName;
@@ -78,6 +87,19 @@ namespace alreTia
                     TabSections.SelectedItem = tab;
                 }
             }
+        }
+
+        protected override void OnClosed(EventArgs e)
+        {
+            _streaming.OnEncoderLog -= HandleEncoderLog;
+            _streaming.OnActiveEncodersCountChanged -= HandleActiveEncodersChanged;
+            base.OnClosed(e);
+        }
+
+        private static void ShowDevices(ComboBox combo, List<AudioDeviceInfo> devices, string? savedName)
+        {
+            combo.ItemsSource = devices;
+            combo.SelectedItem = devices.FirstOrDefault(d => d.Name.Equals(savedName, StringComparison.OrdinalIgnoreCase)) ?? devices.FirstOrDefault();
         }
 
         private static void SelectByTag(ComboBox combo, Enum value)
@@ -150,6 +172,10 @@ namespace alreTia
             AppStationSettings.SetMiniShazamApiUrl(TxtTrackMatchApiUrl.Text.Trim());
             AppStationSettings.SetMiniShazamSecretKey(TxtTrackMatchSecret.Password);
 
+            AppStationSettings.SetMasterOutputDevice((CmbMasterOutput.SelectedItem as AudioDeviceInfo)?.Name);
+            AppStationSettings.SetCueOutputDevice((CmbCueOutput.SelectedItem as AudioDeviceInfo)?.Name);
+            AppStationSettings.SetWebRtcInputDevice((CmbWebRtcInput.SelectedItem as AudioDeviceInfo)?.Name);
+
             AppStationSettings.SetStreamingAutoStart(ChkStreamingAutoStart.IsChecked == true);
             AppStationSettings.SetStreamingMetadataPautaRule(SelectedTag(CmbMetadataRule, MetadataPautaRule.FreezeLastSong));
             AppStationSettings.SetStreamingMetadataStaticText(TxtMetadataStaticText.Text);
@@ -158,6 +184,90 @@ namespace alreTia
             _newLogoPath = string.Empty;
 
             MessageBox.Show(this, "Configuración guardada.", "Configuración", MessageBoxButton.OK, MessageBoxImage.Information);
+        }
+
+        private void ShowEncoder(StreamingEncoderItem encoder)
+        {
+            TxtEncName.Text = encoder.Name;
+            TxtEncHost.Text = encoder.ServerHost;
+            TxtEncPort.Text = encoder.ServerPort.ToString();
+            TxtEncMount.Text = encoder.MountPoint;
+            TxtEncUser.Text = encoder.Username;
+            TxtEncPassword.Password = encoder.Password;
+            TxtEncGenre.Text = encoder.Genre;
+            TxtEncQuality.Text = encoder.Quality.ToString();
+            TxtEncDescription.Text = encoder.Description;
+            ChkEncEnabled.IsChecked = encoder.IsEnabled;
+            ChkEncPublic.IsChecked = encoder.IsPublic;
+        }
+
+        private void OnEncoderSelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (DgEncoders.SelectedItem is StreamingEncoderItem encoder) ShowEncoder(encoder);
+        }
+
+        private void OnNewEncoderClick(object sender, RoutedEventArgs e)
+        {
+            DgEncoders.SelectedItem = null;
+            ShowEncoder(new StreamingEncoderItem());
+        }
+
+        private void OnSaveEncoderClick(object sender, RoutedEventArgs e)
+        {
+            var encoder = new StreamingEncoderItem
+            {
+                Name = TxtEncName.Text.Trim(),
+                ServerHost = TxtEncHost.Text.Trim(),
+                MountPoint = TxtEncMount.Text.Trim(),
+                Username = TxtEncUser.Text.Trim(),
+                Password = TxtEncPassword.Password,
+                Genre = TxtEncGenre.Text.Trim(),
+                Description = TxtEncDescription.Text.Trim(),
+                IsEnabled = ChkEncEnabled.IsChecked == true,
+                IsPublic = ChkEncPublic.IsChecked == true
+            };
+            if (int.TryParse(TxtEncPort.Text, out int port)) encoder.ServerPort = port;
+            if (float.TryParse(TxtEncQuality.Text, out float quality)) encoder.Quality = quality;
+            if (DgEncoders.SelectedItem is StreamingEncoderItem selected)
+            {
+                encoder.Id = selected.Id;
+                encoder.State = selected.State;
+            }
+            _streaming.AddOrUpdateEncoder(encoder);
+            DgEncoders.SelectedItem = encoder;
+        }
+
+        private void OnDeleteEncoderClick(object sender, RoutedEventArgs e)
+        {
+            if (DgEncoders.SelectedItem is not StreamingEncoderItem encoder) return;
+            if (MessageBox.Show(this, $"¿Eliminar el codificador «{encoder.Name}»?", "Streaming", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
+            _streaming.DeleteEncoder(encoder.Id);
+            ShowEncoder(new StreamingEncoderItem());
+        }
+
+        private void OnStartEncoderClick(object sender, RoutedEventArgs e)
+        {
+            if (DgEncoders.SelectedItem is StreamingEncoderItem encoder) _streaming.StartEncoder(encoder);
+        }
+
+        private void OnStopEncoderClick(object sender, RoutedEventArgs e)
+        {
+            if (DgEncoders.SelectedItem is StreamingEncoderItem encoder) _streaming.StopEncoder(encoder);
+            DgEncoders.Items.Refresh();
+        }
+
+        private void HandleEncoderLog(StreamingEncoderItem encoder, string message)
+        {
+            Dispatcher.BeginInvoke(() =>
+            {
+                TxtEncoderLog.Text = $"{encoder.Name}: {message}";
+                DgEncoders.Items.Refresh();
+            });
+        }
+
+        private void HandleActiveEncodersChanged(int count)
+        {
+            Dispatcher.BeginInvoke(() => DgEncoders.Items.Refresh());
         }
 
         private void OnCloseClick(object sender, RoutedEventArgs e)
