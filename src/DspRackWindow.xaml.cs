@@ -45,7 +45,6 @@ namespace alreTia
 
             _dsp.OnDspStateChanged += HandleDspStateChanged;
             _dsp.OnTrialTick += HandleTrialTick;
-            _dsp.OnTrialExpired += HandleTrialExpired;
             _dsp.OnGainReductionsUpdated += HandleGainReductions;
         }
 
@@ -53,7 +52,6 @@ namespace alreTia
         {
             _dsp.OnDspStateChanged -= HandleDspStateChanged;
             _dsp.OnTrialTick -= HandleTrialTick;
-            _dsp.OnTrialExpired -= HandleTrialExpired;
             _dsp.OnGainReductionsUpdated -= HandleGainReductions;
             base.OnClosed(e);
         }
@@ -134,11 +132,6 @@ namespace alreTia
         private void HandleTrialTick(TimeSpan remaining)
         {
             Dispatcher.BeginInvoke(() => ShowTrial(remaining));
-        }
-
-        private void HandleTrialExpired()
-        {
-            Dispatcher.BeginInvoke(() => new DspTrialExpiredDialog { Owner = this }.ShowDialog());
         }
 
         private void HandleGainReductions(float master, float[] bands)
