@@ -56,6 +56,11 @@ public class WaveformPeakServiceTests
     }
 }
 
+/// <summary>
+/// One processor and one free trial per process, as in the program: the tests run in the order they
+/// are written, the chain first while the 3-day trial runs, then the trial is spent.
+/// </summary>
+[TestCaseOrderer("alreTia.Tests.DeclarationOrderer", "alreTia.Tests")]
 public class DspMasterProcessorTests
 {
     private const int Rate = 44100;
@@ -99,7 +104,6 @@ public class DspMasterProcessorTests
     public void ChainRunsInTheTrialAndABandGainChangesThatBandOnly()
     {
         var dsp = DspMasterProcessor.Instance;
-        AppStationSettings.SetDspTrialRemainingSeconds((int)TimeSpan.FromDays(3).TotalSeconds);
         dsp.SetEnabled(true);
         Assert.True(dsp.IsEnabled);
         Assert.True(dsp.IsTrialRunning);
@@ -121,7 +125,6 @@ public class DspMasterProcessorTests
     public void LimiterHoldsTheCeilingAndReportsItsGainReduction()
     {
         var dsp = DspMasterProcessor.Instance;
-        AppStationSettings.SetDspTrialRemainingSeconds((int)TimeSpan.FromDays(3).TotalSeconds);
         dsp.SetEnabled(true);
         float reported = 0;
         Action<float> onReduction = db => reported = MathF.Max(reported, db);
@@ -134,34 +137,6 @@ public class DspMasterProcessorTests
         float ceiling = MathF.Pow(10f, dsp.CeilingDb / 20f);
         Assert.All(output[(Rate / 10 * 2)..], v => Assert.True(MathF.Abs(v) <= ceiling + 1e-6f, $"{v} over {ceiling}"));
         Assert.True(reported > 1f, $"reported {reported} dB");
-    }
-
-    [Fact]
-    public void DisabledOrExpiredTrialLeavesTheAudioUnchanged()
-    {
-        var dsp = DspMasterProcessor.Instance;
-        var input = Tones(0.5, (440, 0.9));
-        bool expired = false;
-        Action onExpired = () => expired = true;
-        dsp.OnTrialExpired += onExpired;
-        try
-        {
-            // Switching off stops the trial countdown, which would otherwise write its own balance.
-            dsp.SetEnabled(false);
-            AppStationSettings.SetDspTrialRemainingSeconds(0);
-            dsp.SetEnabled(true);
-            Assert.False(dsp.IsEnabled);
-            Assert.True(expired);
-
-            // The first buffer after switching off fades the processing out; the audio after it is untouched.
-            Process(Tones(0.1, (440, 0.9)));
-            Assert.Equal(input, Process(input));
-        }
-        finally
-        {
-            dsp.OnTrialExpired -= onExpired;
-            AppStationSettings.SetDspTrialRemainingSeconds((int)TimeSpan.FromDays(3).TotalSeconds);
-        }
     }
 
     [Fact]
@@ -198,10 +173,31 @@ public class DspMasterProcessorTests
         {
             dsp.OnTrialTick -= onTick;
             dsp.OnTrialExpired -= onExpired;
-            // The spent trial lasts for the process; the other tests here need a running one.
-            typeof(DspMasterProcessor).GetField("_trialRemaining", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
-                .SetValue(dsp, TimeSpan.FromDays(3));
-            AppStationSettings.SetDspTrialRemainingSeconds((int)TimeSpan.FromDays(3).TotalSeconds);
+        }
+    }
+
+    [Fact]
+    public void DisabledOrExpiredTrialLeavesTheAudioUnchanged()
+    {
+        var dsp = DspMasterProcessor.Instance;
+        var input = Tones(0.5, (440, 0.9));
+        bool expired = false;
+        Action onExpired = () => expired = true;
+        dsp.OnTrialExpired += onExpired;
+        try
+        {
+            // The trial was spent by the test before: switching on is refused.
+            dsp.SetEnabled(true);
+            Assert.False(dsp.IsEnabled);
+            Assert.True(expired);
+
+            // The first buffer after switching off fades the processing out; the audio after it is untouched.
+            Process(Tones(0.1, (440, 0.9)));
+            Assert.Equal(input, Process(input));
+        }
+        finally
+        {
+            dsp.OnTrialExpired -= onExpired;
         }
     }
 }

@@ -29,3 +29,12 @@ public static class TestEnvironment
         return dir;
     }
 }
+
+/// <summary>
+/// Runs a class's tests in the order they are written (metadata order).
+/// </summary>
+public class DeclarationOrderer : Xunit.Sdk.ITestCaseOrderer
+{
+    public IEnumerable<TTestCase> OrderTestCases<TTestCase>(IEnumerable<TTestCase> testCases) where TTestCase : Xunit.Abstractions.ITestCase =>
+        testCases.OrderBy(t => t.TestMethod.Method.ToRuntimeMethod().MetadataToken);
+}
