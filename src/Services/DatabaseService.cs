@@ -149,6 +149,12 @@ CREATE TABLE IF NOT EXISTS Settings (Key PRIMARY KEY, Json);";
         public Task<List<TrackItem>> GetStreamStationsAsync() => RunAsync(c =>
             Query<SavedStreamItem>(Cmd(c, "SELECT * FROM StreamStations ORDER BY Id")).Select(s => s.ToTrackItem()).ToList());
 
+        /// <summary>
+        /// Saves the station (a station with the same URL is replaced); sets Id.
+        /// </summary>
+        public Task SaveStreamStationAsync(SavedStreamItem station) => RunAsync(c =>
+            station.Id = Insert(c, "StreamStations", "Name, StreamUrl, Genre, DurationSec, ReadMetadata, CustomName, DateAddedUtc", station.Id, station));
+
         public Task DeleteStreamStationAsync(string streamUrl) => RunAsync(c => Exec(c, "DELETE FROM StreamStations WHERE StreamUrl = $u", ("$u", streamUrl)));
 
         // ---------------------------------------------------------------- station branding
