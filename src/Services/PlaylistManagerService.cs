@@ -110,6 +110,51 @@ namespace alreTia.Services
         }
 
         /// <summary>
+        /// Shuffles the items still to play among their own places; the items on air and played
+        /// stay where they are.
+        /// </summary>
+        public void ShuffleUpcoming()
+        {
+            RunOnUi(() =>
+            {
+                var slots = Enumerable.Range(0, Queue.Count).Where(i => Queue[i].PlayState is not (ItemPlayState.OnAir or ItemPlayState.Played)).ToList();
+                var items = slots.Select(i => Queue[i]).OrderBy(_ => Random.Shared.Next()).ToList();
+                for (int k = slots.Count - 1; k >= 0; k--) Queue.RemoveAt(slots[k]);
+                for (int k = 0; k < slots.Count; k++) Queue.Insert(slots[k], items[k]);
+            });
+        }
+
+        /// <summary>
+        /// Moves the item one place up (-1) or down (+1); false at either end of the queue.
+        /// </summary>
+        public bool MoveItem(PlaylistItem item, int offset)
+        {
+            bool moved = false;
+            RunOnUi(() =>
+            {
+                int from = Queue.IndexOf(item), to = from + offset;
+                if (from < 0 || to < 0 || to >= Queue.Count) return;
+                Queue.Move(from, to);
+                moved = true;
+            });
+            return moved;
+        }
+
+        /// <summary>
+        /// Removes the items from the queue, except the one on air; returns how many went.
+        /// </summary>
+        public int RemoveItems(IEnumerable<PlaylistItem> items)
+        {
+            int removed = 0;
+            RunOnUi(() =>
+            {
+                foreach (var item in items.Where(i => i.PlayState != ItemPlayState.OnAir).ToList())
+                    if (Queue.Remove(item)) removed++;
+            });
+            return removed;
+        }
+
+        /// <summary>
         /// Start times ("HH:mm:ss") of the items still to play, from now plus what remains of the
         /// current one. Items after a stop marker get none.
         /// </summary>
