@@ -146,15 +146,11 @@ namespace alreTia
             if (prompt.ShowDialog() != true) return;
 
             string url = txtUrl.Text.Trim();
-            if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps))
-            {
-                MessageBox.Show(this, "La URL del stream no es válida.", "Radio Streaming", MessageBoxButton.OK, MessageBoxImage.Warning);
-                return;
-            }
+            if (url.Length == 0 || url == "http://") return;
 
             var station = new SavedStreamItem
             {
-                Name = string.IsNullOrWhiteSpace(txtName.Text) ? uri.Host : txtName.Text.Trim(),
+                Name = string.IsNullOrWhiteSpace(txtName.Text) ? url : txtName.Text.Trim(),
                 StreamUrl = url,
                 ReadMetadata = chkMeta.IsChecked == true
             };
