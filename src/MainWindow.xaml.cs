@@ -126,6 +126,9 @@ namespace alreTia
                 ToggleAutoMix.IsChecked = _rotationEngine.Rules.AutoMixEnabled;
             }
 
+            ChkLoopPlaylist.IsChecked = _rotationEngine.Rules.LoopPlaylist;
+            ChkDeleteOnPlay.IsChecked = _rotationEngine.Rules.DeleteOnPlay;
+
             UpdateMenuExtrasUI(); // Actualizar estado visual al arrancar
             
             SetupWebRtcInterconnect();
