@@ -31,6 +31,7 @@ namespace alreTia.Services
             public bool MiniShazamAutoRenameDisk { get; set; }
             public string MiniShazamApiUrl { get; set; } = "http://127.0.0.1:5380/identify";
             public string MiniShazamSecretKey { get; set; } = string.Empty;
+            public string UpdateManifestUrl { get; set; } = "http://127.0.0.1:5381/descargas/version.json";
             public int AutoDjRefillDelaySeconds { get; set; } = 3;
             public string? MasterOutputDevice { get; set; }
             public string? CueOutputDevice { get; set; }
@@ -128,6 +129,10 @@ namespace alreTia.Services
         public static void SetMiniShazamApiUrl(string url) => Write(d => d.MiniShazamApiUrl = url);
         public static string GetMiniShazamSecretKey() => Read(d => d.MiniShazamSecretKey);
         public static void SetMiniShazamSecretKey(string key) => Write(d => d.MiniShazamSecretKey = key);
+
+        // Updates
+        public static string GetUpdateManifestUrl() => Read(d => d.UpdateManifestUrl);
+        public static void SetUpdateManifestUrl(string url) => Write(d => d.UpdateManifestUrl = url);
 
         // Auto DJ
         public static int AutoDjRefillDelaySeconds

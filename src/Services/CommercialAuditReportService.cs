@@ -186,7 +186,7 @@ namespace alreTia.Services
         // MÉTODOS DE UTILIDAD
         // =====================================================================
 
-        private static void CreateSimpleXlsx(string filePath, string sheetName, List<List<string>> rows)
+        internal static void CreateSimpleXlsx(string filePath, string sheetName, List<List<string>> rows)
         {
             // Create mode opens the file as a new file and fails if one already exists. Deleting
             // it first lets an export overwrite an earlier one.
@@ -296,7 +296,7 @@ namespace alreTia.Services
         /// 95000 ms gives "01:35". Otherwise it is hh:mm:ss, for example 3725000 ms gives
         /// "01:02:05". Fractions of a second are dropped.
         /// </summary>
-        private static string FormatMs(double ms)
+        internal static string FormatMs(double ms)
         {
             if (ms <= 0) return "00:00";
             var ts = TimeSpan.FromMilliseconds(ms);
@@ -330,7 +330,7 @@ namespace alreTia.Services
         /// Only doubles quotes, and the caller must supply the surrounding quotes. Null or empty
         /// text becomes an empty string.
         /// </summary>
-        private static string EscapeCsv(string text)
+        internal static string EscapeCsv(string text)
         {
             if (string.IsNullOrEmpty(text)) return string.Empty;
             return text.Replace("\"", "\"\"");
