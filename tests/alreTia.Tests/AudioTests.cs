@@ -7,9 +7,9 @@ public class WaveformPeakServiceTests
 {
     static WaveformPeakServiceTests()
     {
-        // The audio engine (joined with the playout issue) initialises BASS when the program starts;
-        // the peak service relies on that, so the tests initialise it the same way.
-        ManagedBass.Bass.Init(-1, 44100, ManagedBass.DeviceInitFlags.Default, IntPtr.Zero);
+        // The audio engine initialises BASS when the program starts; the peak service relies on
+        // that. Initialising BASS here instead would leave the engine without its device and meters.
+        _ = BassAudioEngine.Instance;
     }
 
     /// <summary>1 s of silence, 2 s of a 440 Hz tone at half scale, then silence.</summary>

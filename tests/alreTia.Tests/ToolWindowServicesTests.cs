@@ -161,3 +161,110 @@ public class SponsorEditorTests
         Assert.Equal("https://station-network.example", saved[^1].TargetUrl);
     }
 }
+
+/// <summary>Auto DJ setup, auxiliary player and duplicate finder: they share the playout singletons.</summary>
+[Collection("Playout")]
+public class ToolWindowPlayoutTests
+{
+    private readonly DatabaseService _db = DatabaseService.Instance;
+    private readonly BassAudioEngine _engine = BassAudioEngine.Instance;
+
+    [Fact]
+    public async Task A_watched_folder_feeds_the_auto_dj_until_removed_and_the_saved_rules_are_read_back()
+    {
+        string dir = TestEnvironment.NewTempDir();
+        string song = TestAudio.WriteWav(Path.Combine(dir, "AutoDj " + Guid.NewGuid().ToString("N")[..8] + " - Tema.wav"), 0.2);
+        var queue = PlaylistManagerService.Instance.Queue;
+        queue.Clear();
+
+        await _db.AddWatchedFolderAsync(dir, "Random", 1);
+        Assert.Contains(await _db.GetAllWatchedFoldersAsync(), f => f.FolderPath == dir && f.FolderName == Path.GetFileName(dir));
+        Assert.True(await RotationEngineService.Instance.GenerateAndInjectAutoDjTrackAsync());
+        Assert.Equal(song, Assert.Single(queue).TargetPath);
+        await _db.RemoveWatchedFolderAsync(dir);
+        Assert.DoesNotContain(await _db.GetAllWatchedFoldersAsync(), f => f.FolderPath == dir);
+        queue.Clear();
+
+        var rules = RotationEngineService.Instance.Rules;
+        rules.AutoDjMixPercent = rules.AutoDjQuickMixDurationSec = 50;
+        rules.AutoDjBpmTolerancePercent = 3.6;
+        rules.AutoDjHarmonicMixing = false;
+        await _db.SaveRotationRulesAsync(rules);
+        var stored = _db.GetRotationRules()!;
+        Assert.Equal((50, 50, 3.6, false), (stored.AutoDjMixPercent, stored.AutoDjQuickMixDurationSec, stored.AutoDjBpmTolerancePercent, stored.AutoDjHarmonicMixing));
+    }
+
+    [Fact]
+    public async Task The_aux_player_plays_pauses_seeks_and_reports_the_end_of_its_track()
+    {
+        string file = TestAudio.WriteWav(Path.Combine(TestEnvironment.NewTempDir(), "aux.wav"), 1.0);
+        var finished = new TaskCompletionSource();
+        double reportedTotal = 0;
+        Action onEnd = () => finished.TrySetResult();
+        Action<double, double> onProgress = (_, total) => reportedTotal = total;
+        _engine.OnAuxPlayerTrackFinished += onEnd;
+        _engine.OnAuxPlayerProgress += onProgress;
+        try
+        {
+            Assert.True(_engine.PlayAuxTrack(file));
+            Assert.True(_engine.IsAuxPlayerPlaying);
+            _engine.PauseAuxTrack();
+            Assert.True(_engine.IsAuxPlayerPaused);
+            double pausedAt = _engine.GetAuxPlayerPosition().CurrentMs;
+            await Task.Delay(200);
+            Assert.Equal(pausedAt, _engine.GetAuxPlayerPosition().CurrentMs);
+            _engine.SeekAuxTrack(0.6);
+            _engine.ResumeAuxTrack();
+            Assert.InRange(_engine.GetAuxPlayerPosition().CurrentMs, 590, 700);
+            Assert.Equal(1000, _engine.GetAuxPlayerPosition().TotalMs, 1);
+
+            Assert.Same(finished.Task, await Task.WhenAny(finished.Task, Task.Delay(3000)));
+            Assert.Equal(1000, reportedTotal, 1);
+        }
+        finally
+        {
+            _engine.OnAuxPlayerTrackFinished -= onEnd;
+            _engine.OnAuxPlayerProgress -= onProgress;
+            _engine.StopAuxTrack();
+        }
+        Assert.False(_engine.IsAuxPlayerPlaying || _engine.IsAuxPlayerPaused);
+    }
+
+    [Fact]
+    public async Task An_audition_plays_until_it_is_stopped()
+    {
+        string file = TestAudio.WriteWav(Path.Combine(TestEnvironment.NewTempDir(), "escucha.wav"), 2.0);
+
+        _engine.PlayAudition(file, 0.0, 0.0);
+        await Task.Delay(300);
+
+        Assert.True(_engine.IsAuditioning);
+        Assert.InRange(_engine.GetAuditionPositionMs(), 1, 1999);
+        _engine.StopAudition();
+        Assert.False(_engine.IsAuditioning);
+    }
+
+    [Fact]
+    public async Task Deleting_the_marked_duplicates_removes_their_files_and_library_rows_only()
+    {
+        string dir = TestEnvironment.NewTempDir();
+        string original = TestAudio.WriteWav(Path.Combine(dir, "Grupo - Repetida.wav"), 1);
+        string copy = Path.Combine(dir, "Grupo - Repetida (copia).wav");
+        File.Copy(original, copy);
+        foreach (var path in new[] { original, copy })
+            await _db.UpsertTrackAsync(new TrackItem { FilePath = path, FileName = Path.GetFileName(path), Artist = "Grupo", Title = "Repetida", DurationMs = 1000 });
+        var found = await DuplicateDetectorService.Instance.ScanFolderForDuplicatesAsync(dir, true, true, true, true, null, CancellationToken.None);
+        var marked = found.Where(d => d.IsSelectedForDeletion).ToList();
+        string kept = found.Single(d => !d.IsSelectedForDeletion).FilePath;
+        long size = new FileInfo(marked.Single().FilePath).Length;
+
+        var (deleted, freed, errors) = await DuplicateDetectorService.Instance.DeleteSelectedTracksAsync(marked);
+
+        Assert.Equal((1, size), (deleted, freed));
+        Assert.Empty(errors);
+        Assert.False(File.Exists(marked[0].FilePath));
+        Assert.Null(await _db.GetTrackByPathAsync(marked[0].FilePath));
+        Assert.True(File.Exists(kept));
+        Assert.NotNull(await _db.GetTrackByPathAsync(kept));
+    }
+}
