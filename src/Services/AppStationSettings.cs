@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
 using System.Text.Json;
 using alreTia.Models;
 
@@ -26,12 +28,14 @@ namespace alreTia.Services
             public string? StartupSpecificPlaylist { get; set; }
             public int StartupDelaySeconds { get; set; }
             public Dictionary<RadioAudioCategory, string> CategoryFolders { get; set; } = new Dictionary<RadioAudioCategory, string>();
+            public List<string> CommercialCategories { get; set; } = new List<string>();
             public int TrackMatchDemoProcessedCount { get; set; }
             public bool MiniShazamWriteTags { get; set; } = true;
             public bool MiniShazamAutoRenameDisk { get; set; }
             public string MiniShazamApiUrl { get; set; } = "http://127.0.0.1:5380/identify";
             public string MiniShazamSecretKey { get; set; } = string.Empty;
-            public string UpdateManifestUrl { get; set; } = "http://127.0.0.1:5381/descargas/version.json";
+            public string LicenseServerUrl { get; set; } = "http://127.0.0.1:5381/license/activate";
+            public string UpdateManifestUrl { get; set; } = "http://127.0.0.1:5382/descargas/version.json";
             public int AutoDjRefillDelaySeconds { get; set; } = 3;
             public string? MasterOutputDevice { get; set; }
             public string? CueOutputDevice { get; set; }
@@ -50,6 +54,13 @@ namespace alreTia.Services
             public MetadataPautaRule StreamingMetadataPautaRule { get; set; } = MetadataPautaRule.FreezeLastSong;
             public string StreamingMetadataStaticText { get; set; } = "Publicidad - Volvemos enseguida";
             public bool ChainAutoConnectImmediate { get; set; }
+            public string ChainEntryJinglePath { get; set; } = string.Empty;
+            public string ChainExitJinglePath { get; set; } = string.Empty;
+            public string? StationLinkId { get; set; }
+            public string? StationLinkPin { get; set; }
+            public List<AlliedStationItem> AlliedStations { get; set; } = new List<AlliedStationItem>();
+            public string InterconnectRelayUrl { get; set; } = "ws://127.0.0.1:5390/interconnect";
+            public string TitanBridgeUrl { get; set; } = "http://127.0.0.1:5391/titan/sync";
         }
 
         public static string GetSettingsDirectory()
@@ -118,6 +129,10 @@ namespace alreTia.Services
         public static bool HasConfiguredFolder(RadioAudioCategory category) => Directory.Exists(GetCategoryFolder(category));
         public static string GetMusicRootFolder() => GetCategoryFolder(RadioAudioCategory.Music);
 
+        // Commercial categories ("rubros") offered for spots
+        public static List<string> GetCommercialCategories() => Read(d => new List<string>(d.CommercialCategories));
+        public static void AddCommercialCategory(string name) => Write(d => { if (!d.CommercialCategories.Contains(name)) d.CommercialCategories.Add(name); });
+
         // TrackMatch
         public static bool CanUseTrackMatch() => Read(d => d.TrackMatchDemoProcessedCount < TrackMatchDemoLimit);
         public static void IncrementTrackMatchDemoProcessedCount(int count) => Write(d => d.TrackMatchDemoProcessedCount += count);
@@ -129,6 +144,10 @@ namespace alreTia.Services
         public static void SetMiniShazamApiUrl(string url) => Write(d => d.MiniShazamApiUrl = url);
         public static string GetMiniShazamSecretKey() => Read(d => d.MiniShazamSecretKey);
         public static void SetMiniShazamSecretKey(string key) => Write(d => d.MiniShazamSecretKey = key);
+
+        // Licence
+        public static string GetLicenseServerUrl() => Read(d => d.LicenseServerUrl);
+        public static void SetLicenseServerUrl(string url) => Write(d => d.LicenseServerUrl = url);
 
         // Updates
         public static string GetUpdateManifestUrl() => Read(d => d.UpdateManifestUrl);
@@ -183,8 +202,47 @@ namespace alreTia.Services
         public static string GetStreamingMetadataStaticText() => Read(d => d.StreamingMetadataStaticText);
         public static void SetStreamingMetadataStaticText(string text) => Write(d => d.StreamingMetadataStaticText = text);
 
+        // TITAN
+        public static string GetTitanBridgeUrl() => Read(d => d.TitanBridgeUrl);
+        public static void SetTitanBridgeUrl(string url) => Write(d => d.TitanBridgeUrl = url);
+
         // Interconnect
         public static bool GetChainAutoConnectImmediate() => Read(d => d.ChainAutoConnectImmediate);
         public static void SetChainAutoConnectImmediate(bool value) => Write(d => d.ChainAutoConnectImmediate = value);
+        public static string GetChainEntryJinglePath() => Read(d => d.ChainEntryJinglePath);
+        public static void SetChainEntryJinglePath(string path) => Write(d => d.ChainEntryJinglePath = path);
+        public static string GetChainExitJinglePath() => Read(d => d.ChainExitJinglePath);
+        public static void SetChainExitJinglePath(string path) => Write(d => d.ChainExitJinglePath = path);
+        public static List<AlliedStationItem> GetAlliedStations() => Read(d => d.AlliedStations.ToList());
+        public static void SetAlliedStations(IEnumerable<AlliedStationItem> stations) => Write(d => d.AlliedStations = stations.ToList());
+        public static string GetInterconnectRelayUrl() => Read(d => d.InterconnectRelayUrl);
+        public static void SetInterconnectRelayUrl(string url) => Write(d => d.InterconnectRelayUrl = url);
+
+        /// <summary>
+        /// The station's own link "ID:PIN" that allied stations paste; both parts are made on first use.
+        /// </summary>
+        public static string GetStationLinkId()
+        {
+            string? id = Read(d => d.StationLinkId);
+            if (string.IsNullOrEmpty(id))
+            {
+                id = $"EBOSS-{RandomNumberGenerator.GetInt32(1000, 9999)}";
+                Write(d => d.StationLinkId = id);
+            }
+            return id;
+        }
+
+        public static string GetStationLinkPin()
+        {
+            string? pin = Read(d => d.StationLinkPin);
+            if (string.IsNullOrEmpty(pin))
+            {
+                pin = RandomNumberGenerator.GetInt32(1000, 9999).ToString();
+                SetStationLinkPin(pin);
+            }
+            return pin;
+        }
+
+        public static void SetStationLinkPin(string pin) => Write(d => d.StationLinkPin = pin);
     }
 }

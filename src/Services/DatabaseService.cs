@@ -21,12 +21,14 @@ namespace alreTia.Services
         public static DatabaseService Instance { get; } = new DatabaseService();
 
         private const string TrackCols = "FilePath, FileName, FileHash, Artist, Title, Album, Genre, Year, DurationMs, Bitrate, SampleRate, Channels, DateAddedUtc, CoverArtUrl";
-        private const string CueCols = "CueInMs, IntroMs, NextMs, CueOutMs";
+        // Cue points and the leveller's playback gain.
+        private const string CueCols = "CueInMs, IntroMs, NextMs, CueOutMs, GainDb";
         private const string HistoryCols = "TrackId, PlayedAtUtc, Category, Artist, Title, FilePath, DurationMs, CoverPath";
         private const string SpotCols = "ClientName, CampaignTitle, CategoryRubro, FilePath, DurationMs, StartDateUtc, EndDateUtc, DaysMask, Priority, IsActive";
         private const string BlockCols = "Name, MinuteOffset, TriggerTime, DaysMask, IsActive, BlockType, Behavior, FadeOutMs, MaxDurationSeconds, TargetPlaylistPath, ReplaceCurrentPlaylist, MusicalClockDefinitionJson";
         private const string AssignmentCols = "BlockId, SpotId, OrderIndex, FixedPosition, ItemType, CustomTitle";
         private const string ProofCols = "SpotId, ClientName, CampaignTitle, CategoryRubro, FilePath, PlayedDate, PlayedTime, DurationMsExpected, DurationMsPlayed, Status, BlockName, OperatorUser";
+        private const string FolderRuleCols = "FolderPath, IncludeSubfolders, Priority, PlaybackMode, OverrideGlobalRules, TrackSeparationMinutes, ArtistSeparationMinutes";
 
         private const string Schema = $@"
 CREATE TABLE IF NOT EXISTS Tracks (Id INTEGER PRIMARY KEY, {TrackCols}, {CueCols}, WaveformPeaks, UNIQUE (FilePath));
@@ -40,6 +42,7 @@ CREATE TABLE IF NOT EXISTS CommercialBlocks (Id INTEGER PRIMARY KEY, {BlockCols}
 CREATE TABLE IF NOT EXISTS BlockAssignments (Id INTEGER PRIMARY KEY, {AssignmentCols});
 CREATE TABLE IF NOT EXISTS ProofOfPlay (Id INTEGER PRIMARY KEY, {ProofCols});
 CREATE TABLE IF NOT EXISTS WatchedFolders (FolderPath PRIMARY KEY, Mode, Priority);
+CREATE TABLE IF NOT EXISTS FolderSeparationRules (Id INTEGER PRIMARY KEY, {FolderRuleCols});
 CREATE TABLE IF NOT EXISTS StreamingEncoders (Id PRIMARY KEY, Json);
 CREATE TABLE IF NOT EXISTS Settings (Key PRIMARY KEY, Json);";
 
@@ -138,6 +141,15 @@ CREATE TABLE IF NOT EXISTS Settings (Key PRIMARY KEY, Json);";
             Exec(c, "UPDATE Tracks SET CueInMs = $in, IntroMs = $intro, NextMs = $next, CueOutMs = $out, WaveformPeaks = $peaks WHERE Id = $id OR FilePath = $p",
                 ("$in", cues.CueInMs), ("$intro", cues.IntroMs), ("$next", cues.NextMs), ("$out", cues.CueOutMs), ("$peaks", peaks), ("$id", trackId), ("$p", filePath)));
 
+        /// <summary>
+        /// Stores the playback gain of the library row with the id or path; false when there is none.
+        /// </summary>
+        public Task<bool> UpdateTrackGainAsync(long trackId, string filePath, double gainDb) => RunAsync(c =>
+        {
+            using var cmd = Cmd(c, "UPDATE Tracks SET GainDb = $gain WHERE Id = $id OR FilePath = $p", ("$gain", gainDb), ("$id", trackId), ("$p", filePath));
+            return cmd.ExecuteNonQuery() > 0;
+        });
+
         public Task<byte[]?> GetWaveformPeaksAsync(long trackId, string filePath) => RunAsync(c =>
         {
             using var cmd = Cmd(c, "SELECT WaveformPeaks FROM Tracks WHERE Id = $id OR FilePath = $p", ("$id", trackId), ("$p", filePath));
@@ -170,6 +182,12 @@ CREATE TABLE IF NOT EXISTS Settings (Key PRIMARY KEY, Json);";
             return block;
         });
 
+        /// <summary>
+        /// Deletes the block and its assignments.
+        /// </summary>
+        public Task DeleteCommercialBlockAsync(long id) => RunAsync(c =>
+            Exec(c, "DELETE FROM BlockAssignments WHERE BlockId = $id; DELETE FROM CommercialBlocks WHERE Id = $id", ("$id", id)));
+
         public Task<List<CommercialSpot>> GetAllCommercialSpotsAsync() => RunAsync(c => Query<CommercialSpot>(Cmd(c, "SELECT * FROM CommercialSpots ORDER BY Id")));
 
         public Task<CommercialSpot> UpsertCommercialSpotAsync(CommercialSpot spot) => RunAsync(c =>
@@ -177,6 +195,12 @@ CREATE TABLE IF NOT EXISTS Settings (Key PRIMARY KEY, Json);";
             spot.Id = Insert(c, "CommercialSpots", SpotCols, spot.Id, spot);
             return spot;
         });
+
+        /// <summary>
+        /// Deletes the spot and takes it out of every block.
+        /// </summary>
+        public Task DeleteCommercialSpotAsync(long id) => RunAsync(c =>
+            Exec(c, "DELETE FROM BlockAssignments WHERE SpotId = $id AND ItemType = 'Spot'; DELETE FROM CommercialSpots WHERE Id = $id", ("$id", id)));
 
         /// <summary>
         /// The block's assignments in OrderIndex order, each with its spot (null when the
@@ -287,6 +311,17 @@ CREATE TABLE IF NOT EXISTS Settings (Key PRIMARY KEY, Json);";
 
         public Task RemoveWatchedFolderAsync(string folderPath) => RunAsync(c => Exec(c, "DELETE FROM WatchedFolders WHERE FolderPath = $p", ("$p", folderPath)));
 
+        public Task<List<FolderSeparationRule>> GetFolderSeparationRulesAsync() => RunAsync(c =>
+            Query<FolderSeparationRule>(Cmd(c, "SELECT * FROM FolderSeparationRules ORDER BY Id")));
+
+        public Task<FolderSeparationRule> SaveFolderSeparationRuleAsync(FolderSeparationRule rule) => RunAsync(c =>
+        {
+            rule.Id = Insert(c, "FolderSeparationRules", FolderRuleCols, rule.Id, rule);
+            return rule;
+        });
+
+        public Task DeleteFolderSeparationRuleAsync(long id) => RunAsync(c => Exec(c, "DELETE FROM FolderSeparationRules WHERE Id = $id", ("$id", id)));
+
         public RotationRules? GetRotationRules() => Run(c => GetSetting<RotationRules>(c, "RotationRules"));
 
         public Task SaveRotationRulesAsync(RotationRules rules) => RunAsync(c => SaveSetting(c, "RotationRules", rules));
@@ -321,6 +356,9 @@ CREATE TABLE IF NOT EXISTS Settings (Key PRIMARY KEY, Json);";
                     var conn = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = Path.Combine(dir, "alreTia.db") }.ToString());
                     conn.Open();
                     Exec(conn, "PRAGMA journal_mode = WAL;" + Schema);
+                    // Databases made before the leveller stored its gain lack the column.
+                    using (var hasGain = Cmd(conn, "SELECT count(*) FROM pragma_table_info('Tracks') WHERE name = 'GainDb'"))
+                        if ((long)hasGain.ExecuteScalar()! == 0) Exec(conn, "ALTER TABLE Tracks ADD COLUMN GainDb");
                     _connection = conn;
                 }
                 return work(_connection);

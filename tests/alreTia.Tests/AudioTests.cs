@@ -5,13 +5,6 @@ namespace alreTia.Tests;
 
 public class WaveformPeakServiceTests
 {
-    static WaveformPeakServiceTests()
-    {
-        // The audio engine initialises BASS when the program starts; the peak service relies on
-        // that. Initialising BASS here instead would leave the engine without its device and meters.
-        _ = BassAudioEngine.Instance;
-    }
-
     /// <summary>1 s of silence, 2 s of a 440 Hz tone at half scale, then silence.</summary>
     private static string WriteTone(string name, double tailSeconds)
     {
@@ -167,6 +160,47 @@ public class DspMasterProcessorTests
         finally
         {
             dsp.OnTrialExpired -= onExpired;
+            AppStationSettings.SetDspTrialRemainingSeconds((int)TimeSpan.FromDays(3).TotalSeconds);
+        }
+    }
+
+    [Fact]
+    public async Task FreeTrialCountsDownWhileEnabledAndAtZeroSwitchesTheDspOffForGood()
+    {
+        var dsp = DspMasterProcessor.Instance;
+        Assert.False(LicenseService.Instance.IsPro);
+        var ticks = new List<int>();
+        var expired = new TaskCompletionSource();
+        Action<TimeSpan> onTick = t => { lock (ticks) ticks.Add((int)t.TotalSeconds); };
+        Action onExpired = () => expired.TrySetResult();
+        try
+        {
+            dsp.SetEnabled(false);
+            AppStationSettings.SetDspTrialRemainingSeconds(2);
+            dsp.OnTrialTick += onTick;
+            dsp.OnTrialExpired += onExpired;
+            dsp.SetEnabled(true);
+            Assert.True(dsp.IsTrialRunning);
+
+            await expired.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.Equal(new[] { 2, 1, 0 }, ticks);
+            Assert.False(dsp.IsEnabled);
+            Assert.False(dsp.IsTrialRunning);
+            Assert.False(AppStationSettings.GetDspMasterEnabled());
+            Assert.Equal(0, AppStationSettings.GetDspTrialRemainingSeconds());
+
+            // A balance written back into the settings file does not revive the spent trial.
+            AppStationSettings.SetDspTrialRemainingSeconds(1000);
+            dsp.SetEnabled(true);
+            Assert.False(dsp.IsEnabled);
+        }
+        finally
+        {
+            dsp.OnTrialTick -= onTick;
+            dsp.OnTrialExpired -= onExpired;
+            // The spent trial lasts for the process; the other tests here need a running one.
+            typeof(DspMasterProcessor).GetField("_trialRemaining", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+                .SetValue(dsp, TimeSpan.FromDays(3));
             AppStationSettings.SetDspTrialRemainingSeconds((int)TimeSpan.FromDays(3).TotalSeconds);
         }
     }
