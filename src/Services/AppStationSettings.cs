@@ -35,6 +35,7 @@ namespace alreTia.Services
             public string MiniShazamApiUrl { get; set; } = "http://127.0.0.1:5380/identify";
             public string MiniShazamSecretKey { get; set; } = string.Empty;
             public string LicenseServerUrl { get; set; } = "http://127.0.0.1:5381/license/activate";
+            public string UpdateManifestUrl { get; set; } = "http://127.0.0.1:5382/descargas/version.json";
             public int AutoDjRefillDelaySeconds { get; set; } = 3;
             public string? MasterOutputDevice { get; set; }
             public string? CueOutputDevice { get; set; }
@@ -147,6 +148,10 @@ namespace alreTia.Services
         // Licence
         public static string GetLicenseServerUrl() => Read(d => d.LicenseServerUrl);
         public static void SetLicenseServerUrl(string url) => Write(d => d.LicenseServerUrl = url);
+
+        // Updates
+        public static string GetUpdateManifestUrl() => Read(d => d.UpdateManifestUrl);
+        public static void SetUpdateManifestUrl(string url) => Write(d => d.UpdateManifestUrl = url);
 
         // Auto DJ
         public static int AutoDjRefillDelaySeconds

@@ -18,8 +18,9 @@ public static class TestEnvironment
         Directory.CreateDirectory(DataHome);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
         // The audio engine initialises BASS when the program starts; the decoding services rely on
-        // that, so the tests initialise it the same way before any of them runs.
-        ManagedBass.Bass.Init(-1, 44100, ManagedBass.DeviceInitFlags.Default, IntPtr.Zero);
+        // that, so the tests start the engine before any of them runs (a BASS device opened here
+        // instead would leave the engine without its own, and without its meter timer).
+        _ = alreTia.Services.BassAudioEngine.Instance;
     }
 
     public static string NewTempDir()
