@@ -9,30 +9,8 @@ namespace alreTia.Tests;
 /// they call. They share the playout singletons with PlayoutTests, so they run in its collection.
 /// </summary>
 [Collection("Playout")]
-public class DeskTests : IAsyncLifetime
+public class DeskTests : PlayoutTestBase
 {
-    private readonly PlaylistManagerService _playlist = PlaylistManagerService.Instance;
-    private readonly PlayoutController _playout = PlayoutController.Instance;
-    private readonly RotationEngineService _rotation = RotationEngineService.Instance;
-    private readonly string _dir = TestEnvironment.NewTempDir();
-
-    public async Task InitializeAsync()
-    {
-        await _playout.StopAsync();
-        _playlist.Queue.Clear();
-        _rotation.Rules.LoopPlaylist = false;
-        _rotation.Rules.AutoDjEnabled = false;
-        _rotation.Rules.DeleteOnPlay = false;
-        _rotation.Rules.FadeOutMs = 0;
-    }
-
-    public async Task DisposeAsync()
-    {
-        _playout.AutoStopAfterCurrent = false;
-        _playout.LoopCurrentTrack = false;
-        await _playout.StopAsync();
-    }
-
     /// <summary>A queued track; with seconds > 0 its file exists and plays.</summary>
     private PlaylistItem Track(string title, double seconds, double durationSeconds = 0)
     {
@@ -46,12 +24,6 @@ public class DeskTests : IAsyncLifetime
     {
         var span = TimeSpan.ParseExact(to.EstimatedAirTime, @"hh\:mm\:ss", CultureInfo.InvariantCulture) - TimeSpan.ParseExact(from.EstimatedAirTime, @"hh\:mm\:ss", CultureInfo.InvariantCulture);
         return (span.TotalSeconds + 86400) % 86400;
-    }
-
-    private static async Task Until(Func<bool> condition, int timeoutMs = 6000)
-    {
-        for (int waited = 0; !condition() && waited < timeoutMs; waited += 50) await Task.Delay(50);
-        Assert.True(condition(), "timed out");
     }
 
     [Fact]

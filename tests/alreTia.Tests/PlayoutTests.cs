@@ -8,37 +8,14 @@ namespace alreTia.Tests;
 /// so the audio is short). The playout services are singletons: these tests run one at a time.
 /// </summary>
 [Collection("Playout")]
-public class PlayoutTests : IAsyncLifetime
+public class PlayoutTests : PlayoutTestBase
 {
-    private readonly PlaylistManagerService _playlist = PlaylistManagerService.Instance;
-    private readonly PlayoutController _playout = PlayoutController.Instance;
-    private readonly RotationEngineService _rotation = RotationEngineService.Instance;
-    private readonly string _dir = TestEnvironment.NewTempDir();
-
-    public async Task InitializeAsync()
-    {
-        await _playout.StopAsync();
-        _playlist.Queue.Clear();
-        _rotation.Rules.LoopPlaylist = false;
-        _rotation.Rules.AutoDjEnabled = false;
-        _rotation.Rules.DeleteOnPlay = false;
-        _rotation.Rules.FadeOutMs = 0;
-    }
-
-    public Task DisposeAsync() => _playout.StopAsync();
-
     private PlaylistItem Track(string artist, string title, double seconds, double cueOutMs = 0)
     {
         string path = TestAudio.WriteWav(Path.Combine(_dir, $"{artist} - {title}.wav"), seconds);
         var item = new PlaylistItem { ItemType = PlaylistItemType.Track, TargetPath = path, Artist = artist, Title = title, DurationMs = seconds * 1000, CueOutMs = cueOutMs };
         _playlist.Queue.Add(item);
         return item;
-    }
-
-    private static async Task Until(Func<bool> condition, int timeoutMs = 6000)
-    {
-        for (int waited = 0; !condition() && waited < timeoutMs; waited += 50) await Task.Delay(50);
-        Assert.True(condition(), "timed out");
     }
 
     [Fact]
@@ -218,5 +195,40 @@ public class PlayoutTests : IAsyncLifetime
         var proof = Assert.Single(await db.GetProofOfPlayRecordsAsync(today, today, client));
         Assert.Equal(("Completed", block.Name), (proof.Status, proof.BlockName));
         Assert.InRange(proof.DurationMsPlayed, 900, 1500);
+    }
+}
+
+/// <summary>
+/// The playout singletons the on-air tests share: each test starts stopped, with an empty queue,
+/// no loop, Auto DJ, delete-on-play or fade, and ends stopped with auto-stop and track loop off.
+/// </summary>
+public abstract class PlayoutTestBase : IAsyncLifetime
+{
+    protected readonly PlaylistManagerService _playlist = PlaylistManagerService.Instance;
+    protected readonly PlayoutController _playout = PlayoutController.Instance;
+    protected readonly RotationEngineService _rotation = RotationEngineService.Instance;
+    protected readonly string _dir = TestEnvironment.NewTempDir();
+
+    public async Task InitializeAsync()
+    {
+        await _playout.StopAsync();
+        _playlist.Queue.Clear();
+        _rotation.Rules.LoopPlaylist = false;
+        _rotation.Rules.AutoDjEnabled = false;
+        _rotation.Rules.DeleteOnPlay = false;
+        _rotation.Rules.FadeOutMs = 0;
+    }
+
+    public async Task DisposeAsync()
+    {
+        _playout.AutoStopAfterCurrent = false;
+        _playout.LoopCurrentTrack = false;
+        await _playout.StopAsync();
+    }
+
+    protected static async Task Until(Func<bool> condition, int timeoutMs = 6000)
+    {
+        for (int waited = 0; !condition() && waited < timeoutMs; waited += 50) await Task.Delay(50);
+        Assert.True(condition(), "timed out");
     }
 }

@@ -8,23 +8,9 @@ namespace alreTia.Tests;
 /// rotation picks by. They share the playout singletons with PlayoutTests, so they run in turn.
 /// </summary>
 [Collection("Playout")]
-public class SchedulingTests : IAsyncLifetime
+public class SchedulingTests : PlayoutTestBase
 {
     private readonly DatabaseService _db = DatabaseService.Instance;
-    private readonly PlaylistManagerService _playlist = PlaylistManagerService.Instance;
-    private readonly PlayoutController _playout = PlayoutController.Instance;
-    private readonly RotationEngineService _rotation = RotationEngineService.Instance;
-    private readonly string _dir = TestEnvironment.NewTempDir();
-
-    public async Task InitializeAsync()
-    {
-        await _playout.StopAsync();
-        _playlist.Queue.Clear();
-        _rotation.Rules.LoopPlaylist = false;
-        _rotation.Rules.AutoDjEnabled = false;
-    }
-
-    public Task DisposeAsync() => _playout.StopAsync();
 
     [Fact]
     public async Task ABreakDueThisMinuteIsFoundAndItsResolvedSpotsGoOnAir()
