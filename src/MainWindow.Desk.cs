@@ -17,7 +17,10 @@ namespace alreTia
         #region Window chrome
         private void OnTitleBarMouseRightButtonUp(object sender, MouseButtonEventArgs e)
         {
-            SystemCommands.ShowSystemMenu(this, PointToScreen(e.GetPosition(this)));
+            // PointToScreen gives device pixels; the system menu takes logical screen coordinates.
+            var point = PointToScreen(e.GetPosition(this));
+            var dpi = System.Windows.Media.VisualTreeHelper.GetDpi(this);
+            SystemCommands.ShowSystemMenu(this, new Point(point.X / dpi.DpiScaleX, point.Y / dpi.DpiScaleY));
         }
 
         private void OnTitleMinimizeClick(object sender, RoutedEventArgs e)
