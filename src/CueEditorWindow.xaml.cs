@@ -75,12 +75,20 @@ namespace alreTia
                 return;
             }
 
-            var db = DatabaseService.Instance;
-            if (_track.Id == 0)
-                await db.UpsertTrackAsync(_track);
-            var cues = new CuePoints { CueInMs = cueIn, IntroMs = intro, NextMs = next, CueOutMs = cueOut };
-            // The stored waveform peaks are written back unchanged.
-            await db.UpdateTrackCuePointsAsync(_track.Id, _track.FilePath, cues, await db.GetWaveformPeaksAsync(_track.Id, _track.FilePath));
+            try
+            {
+                var db = DatabaseService.Instance;
+                if (_track.Id == 0)
+                    await db.UpsertTrackAsync(_track);
+                var cues = new CuePoints { CueInMs = cueIn, IntroMs = intro, NextMs = next, CueOutMs = cueOut };
+                // The stored waveform peaks are written back unchanged.
+                await db.UpdateTrackCuePointsAsync(_track.Id, _track.FilePath, cues, await db.GetWaveformPeaksAsync(_track.Id, _track.FilePath));
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(this, "No se pudieron guardar los puntos CUE: " + ex.Message, "Editor CUE", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
 
             _track.CueInMs = cueIn;
             _track.IntroMs = intro;

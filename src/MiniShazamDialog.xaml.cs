@@ -150,19 +150,28 @@ namespace alreTia
                 return;
             }
 
-            var db = DatabaseService.Instance;
-            var inDb = await db.GetTrackByPathAsync(oldPath);
-            if (inDb != null)
-                await db.UpdateTrackIdentificationAsync(inDb.Id, oldPath, newPath, artist, title, album, _coverUrl);
+            try
+            {
+                var db = DatabaseService.Instance;
+                var inDb = await db.GetTrackByPathAsync(oldPath);
+                if (inDb != null)
+                    await db.UpdateTrackIdentificationAsync(inDb.Id, oldPath, newPath, artist, title, album, _coverUrl);
 
-            _track.FilePath = newPath;
-            _track.FileName = Path.GetFileName(newPath);
-            _track.Artist = artist;
-            _track.Title = title;
-            _track.Album = album;
-            _track.CoverArtUrl = _coverUrl;
-            if (inDb == null)
-                await db.UpsertTrackAsync(_track);
+                _track.FilePath = newPath;
+                _track.FileName = Path.GetFileName(newPath);
+                _track.Artist = artist;
+                _track.Title = title;
+                _track.Album = album;
+                _track.CoverArtUrl = _coverUrl;
+                if (inDb == null)
+                    await db.UpsertTrackAsync(_track);
+            }
+            catch (Exception ex)
+            {
+                TxtStatus.Text = "No se pudo actualizar la fonoteca: " + ex.Message;
+                BtnApply.IsEnabled = true;
+                return;
+            }
 
             DialogResult = true;
         }
