@@ -507,7 +507,7 @@ namespace alreTia
 
         private void OnDailyScheduleClockClick(object sender, RoutedEventArgs e)
         {
-            new DailyScheduleWindow { Owner = this }.ShowDialog();
+            new DailyScheduleWindow { Owner = this }.Show();
         }
         #endregion
     }
