@@ -154,11 +154,7 @@ namespace alreTia.Services
         public static void SetUpdateManifestUrl(string url) => Write(d => d.UpdateManifestUrl = url);
 
         // Auto DJ
-        public static int AutoDjRefillDelaySeconds
-        {
-            get => Read(d => d.AutoDjRefillDelaySeconds);
-            set => Write(d => d.AutoDjRefillDelaySeconds = value);
-        }
+        public static int AutoDjRefillDelaySeconds => Read(d => d.AutoDjRefillDelaySeconds);
 
         // Devices
         public static string? GetMasterOutputDevice() => Read(d => d.MasterOutputDevice);

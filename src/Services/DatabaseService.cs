@@ -362,9 +362,6 @@ CREATE TABLE IF NOT EXISTS Settings (Key PRIMARY KEY, Json);";
                     var conn = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = Path.Combine(dir, "alreTia.db") }.ToString());
                     conn.Open();
                     Exec(conn, "PRAGMA journal_mode = WAL;" + Schema);
-                    // Databases made before the leveller stored its gain lack the column.
-                    using (var hasGain = Cmd(conn, "SELECT count(*) FROM pragma_table_info('Tracks') WHERE name = 'GainDb'"))
-                        if ((long)hasGain.ExecuteScalar()! == 0) Exec(conn, "ALTER TABLE Tracks ADD COLUMN GainDb");
                     _connection = conn;
                 }
                 return work(_connection);

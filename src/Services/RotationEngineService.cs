@@ -99,7 +99,7 @@ namespace alreTia.Services
         /// not yet played this round that keep the given track and artist separation (a folder's
         /// own rule may pass its own).
         /// </summary>
-        public async Task<TrackItem?> PickFromFolderAsync(string folderPath, bool shuffle, int trackSeparationMinutes, int artistSeparationMinutes, bool includeSubfolders = true)
+        private async Task<TrackItem?> PickFromFolderAsync(string folderPath, bool shuffle, int trackSeparationMinutes, int artistSeparationMinutes, bool includeSubfolders = true)
         {
             var files = GetAudioFiles(folderPath, includeSubfolders);
             if (files.Count == 0) return null;

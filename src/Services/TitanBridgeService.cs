@@ -8,9 +8,10 @@ using System.Threading.Tasks;
 namespace alreTia.Services
 {
     /// <summary>
-    /// Reports the station to TITAN (AppStationSettings.GetTitanBridgeUrl): its identity, what is on
-    /// air and the last day's play history, every five minutes and on demand. A report TITAN accepts
-    /// marks the bridge connected; a failed one, disconnected. The event comes from a worker thread.
+    /// Reports the station to TITAN (AppStationSettings.GetTitanBridgeUrl): its identity, the last
+    /// track played and the last day's play history, every five minutes and on demand. A report
+    /// TITAN accepts marks the bridge connected; a failed one, disconnected. The event comes from a
+    /// worker thread.
     /// </summary>
     public class TitanBridgeService : IDisposable
     {

@@ -56,7 +56,7 @@ namespace alreTia.Services
         public ObservableCollection<AlliedStationItem> AlliedStations { get; } = new ObservableCollection<AlliedStationItem>();
         public WebRtcConnectionStatus State { get; private set; } = WebRtcConnectionStatus.Disconnected;
         public WebRtcInterconnectRole Role { get; set; }
-        public string CircuitCode { get; private set; } = string.Empty;
+        private string CircuitCode { get; set; } = string.Empty;
         public bool IsChained { get; private set; }
         public double LatencyMs { get; private set; }
 

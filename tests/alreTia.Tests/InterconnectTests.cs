@@ -1,6 +1,4 @@
 using System.Collections.Concurrent;
-using System.Net;
-using System.Net.Sockets;
 using alreTia.Models;
 using alreTia.Services;
 using InterconnectRelay;
@@ -19,7 +17,7 @@ public class InterconnectTests : IDisposable
 
     public InterconnectTests()
     {
-        int port = FreePort();
+        int port = TestEnvironment.FreePort();
         _relay = new RelayServer(port);
         _relay.Start();
         AppStationSettings.SetInterconnectRelayUrl($"ws://127.0.0.1:{port}/interconnect");
@@ -30,15 +28,6 @@ public class InterconnectTests : IDisposable
         _master.Dispose();
         _repeater.Dispose();
         _relay.Dispose();
-    }
-
-    internal static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 
     internal static async Task WaitUntil(Func<bool> condition)
@@ -161,7 +150,7 @@ public class TitanBridgeTests
     [Fact]
     public async Task SyncReportsTheStationToTitanAndAFailedOneShowsItDisconnected()
     {
-        int port = InterconnectTests.FreePort();
+        int port = TestEnvironment.FreePort();
         var titan = new TitanStandIn(port);
         titan.Start();
         AppStationSettings.SetTitanBridgeUrl($"http://127.0.0.1:{port}/titan/sync");

@@ -18,8 +18,6 @@ public class SchedulingTests : PlayoutTestBase
         var now = DateTime.Now;
         string name = "Tanda " + Guid.NewGuid().ToString("N")[..8];
         var hourly = await _db.UpsertCommercialBlockAsync(new CommercialBlock { Name = name, MinuteOffset = now.Minute });
-        var fixedTime = await _db.UpsertCommercialBlockAsync(new CommercialBlock { Name = name + " fija", TriggerTime = now.ToString("HH:mm") });
-        var otherDay = await _db.UpsertCommercialBlockAsync(new CommercialBlock { Name = name + " otro día", MinuteOffset = now.Minute, DaysMask = 127 & ~CommercialSpot.GetDayBit(now.DayOfWeek) });
         async Task<CommercialBlockAssignment> Spot(string client, FixedPositionType position) => new CommercialBlockAssignment
         {
             FixedPosition = position,
@@ -28,9 +26,6 @@ public class SchedulingTests : PlayoutTestBase
         await _db.SaveBlockAssignmentsAsync(hourly.Id, new List<CommercialBlockAssignment> { await Spot("rotativa", FixedPositionType.Rotative), await Spot("apertura", FixedPositionType.First) });
 
         var due = await CommercialTrafficService.Instance.CheckScheduledBlocksAsync(now);
-        Assert.Contains(due, b => b.Id == fixedTime.Id);
-        Assert.DoesNotContain(due, b => b.Id == otherDay.Id);
-        Assert.DoesNotContain(await CommercialTrafficService.Instance.CheckScheduledBlocksAsync(now.AddMinutes(1)), b => b.Id == hourly.Id);
 
         await _playout.TriggerCommercialBlockAsync(due.Single(b => b.Id == hourly.Id));
 

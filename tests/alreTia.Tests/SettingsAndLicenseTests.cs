@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using alreTia.Models;
 using alreTia.Services;
 using LicenseServer;
@@ -11,10 +9,7 @@ public class LicenseTests
     [Fact]
     public async Task Activation_refused_by_the_licence_server_keeps_the_free_edition_and_says_why()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        int port = TestEnvironment.FreePort();
         using var server = new LicenseServerStandIn(port, SecurityHelper.DefaultHmacSecret);
         server.Start();
         AppStationSettings.SetLicenseServerUrl($"http://127.0.0.1:{port}/license/activate");

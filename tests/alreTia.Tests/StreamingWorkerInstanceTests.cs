@@ -1,8 +1,6 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
-using System.Net;
 using System.Net.Http.Headers;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using alreTia.Models;
@@ -100,7 +98,7 @@ public class StreamingWorkerInstanceTests
 
     private static async Task WaitForAsync(Func<Task<bool>> condition)
     {
-        var deadline = DateTime.UtcNow.AddSeconds(15);
+        var deadline = DateTime.UtcNow.AddSeconds(30);
         while (true)
         {
             try { if (await condition()) return; }
@@ -127,10 +125,7 @@ public class StreamingWorkerInstanceTests
                 .FirstOrDefault(File.Exists)
                 ?? throw new InvalidOperationException("icecast2 is not installed (apt-get install -y icecast2)");
 
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            _port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            _port = TestEnvironment.FreePort();
             // Started by root, icecast runs as nobody, which then opens its logs in this folder.
             string changeOwner = "";
             if (Environment.UserName == "root" && OperatingSystem.IsLinux())

@@ -1,11 +1,13 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 
 namespace alreTia.Tests;
 
 /// <summary>
 /// Points the program's data root (LocalApplicationData, which follows XDG_DATA_HOME on Linux) at a
-/// fresh temporary folder before any test runs, initialises the audio output, and gives tests
-/// their own scratch folders.
+/// fresh temporary folder before any test runs, keeps HTTP on this machine, initialises the audio
+/// output, and gives tests their own scratch folders and free loopback ports.
 /// </summary>
 public static class TestEnvironment
 {
@@ -17,9 +19,11 @@ public static class TestEnvironment
         DataHome = Path.Combine(Path.GetTempPath(), "alreTia-tests-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(DataHome);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
+        // Loopback goes direct; the internet hosts the program falls back to (AcoustID, iTunes,
+        // Deezer) go to a closed local port, so no test leaves this machine.
+        HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:9", BypassOnLocal: true);
         // The audio engine initialises BASS when the program starts; the decoding services rely on
-        // that, so the tests start the engine before any of them runs (a BASS device opened here
-        // instead would leave the engine without its own, and without its meter timer).
+        // that, so the tests start the engine before any of them runs.
         _ = alreTia.Services.BassAudioEngine.Instance;
     }
 
@@ -28,6 +32,15 @@ public static class TestEnvironment
         string dir = Path.Combine(DataHome, "scratch", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
         return dir;
+    }
+
+    public static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
     }
 }
 

@@ -1,6 +1,5 @@
 using System.IO.Compression;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using alreTia.Models;
 using alreTia.Services;
@@ -9,19 +8,10 @@ namespace alreTia.Tests;
 
 public class UpdateCheckTests
 {
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
     /// <summary>Serves one manifest at /descargas/version.json on loopback and points the setting at it.</summary>
     private static async Task<UpdateCheckResult> CheckAgainstServedManifest(string json)
     {
-        int port = FreePort();
+        int port = TestEnvironment.FreePort();
         using var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/descargas/");
         listener.Start();
@@ -72,7 +62,7 @@ public class UpdateCheckTests
     [Fact]
     public async Task An_unreachable_server_reports_server_unavailable()
     {
-        AppStationSettings.SetUpdateManifestUrl($"http://127.0.0.1:{FreePort()}/descargas/version.json");
+        AppStationSettings.SetUpdateManifestUrl($"http://127.0.0.1:{TestEnvironment.FreePort()}/descargas/version.json");
 
         var result = await UpdateService.Instance.CheckForUpdatesAsync();
 

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using alreTia.Models;
 using alreTia.Services;
@@ -25,10 +23,7 @@ public class TrackMatchTests
         string song2 = WriteMelody(Path.Combine(dir, "desconocido.wav"), seed: 2, leadSeconds: 0.3);
         string unknown = WriteMelody(Path.Combine(dir, "otra.wav"), seed: 3);
 
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        int port = TestEnvironment.FreePort();
         using var server = new TrackMatch.TrackMatchServer(catalogue, "clave-de-prueba", $"http://127.0.0.1:{port}/");
         server.Start();
         AppStationSettings.SetMiniShazamApiUrl($"http://127.0.0.1:{port}/identify");
@@ -81,7 +76,7 @@ public class TrackMatchTests
     {
         var rng = new Random(seed);
         var notes = Enumerable.Range(0, 32).Select(_ => 220 * Math.Pow(2, rng.Next(25) / 12.0)).ToArray();
-        return TrackSignals.Write(path, leadSeconds + 8, t =>
+        return TestAudio.Write(path, leadSeconds + 8, t =>
         {
             if (t < leadSeconds) return 0;
             double f = notes[Math.Min(31, (int)((t - leadSeconds) * 4))], u = (t - leadSeconds) % 0.25;
@@ -97,7 +92,7 @@ public class AutoCueTests
     {
         // 0.5-1.5 s hum at -52 dB, 1.5-4.5 s bass tone, 4.5-8.5 s a 1 kHz tone swelling five times a
         // second like syllables, then silence.
-        string path = TrackSignals.Write(Path.Combine(TestEnvironment.NewTempDir(), "tema.wav"), 9.5, t =>
+        string path = TestAudio.Write(Path.Combine(TestEnvironment.NewTempDir(), "tema.wav"), 9.5, t =>
             t < 0.5 ? 0
             : t < 1.5 ? 0.0025 * Math.Sin(2 * Math.PI * 50 * t)
             : t < 4.5 ? 0.5 * Math.Sin(2 * Math.PI * 110 * (t - 1.5))
@@ -160,22 +155,5 @@ public class AudioNormalizerTests
         Assert.InRange(after!.CurrentRmsDb, -16.2, -15.8);
         Assert.Equal(0.0, after.SuggestedGainDb);
         Assert.InRange((await AudioNormalizerService.Instance.AnalyzeTrackAsync(path + ".bak", -16.0, 0, CancellationToken.None))!.CurrentRmsDb, -23.1, -22.9);
-    }
-}
-
-/// <summary>
-/// Writes a mono 16-bit WAV of the given length from a signal of time in seconds.
-/// </summary>
-internal static class TrackSignals
-{
-    public static string Write(string path, double seconds, Func<double, double> signal, int rate = 22050)
-    {
-        int n = (int)Math.Round(seconds * rate);
-        using var w = new BinaryWriter(File.Create(path));
-        w.Write("RIFF"u8); w.Write(36 + n * 2); w.Write("WAVE"u8);
-        w.Write("fmt "u8); w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(rate); w.Write(rate * 2); w.Write((short)2); w.Write((short)16);
-        w.Write("data"u8); w.Write(n * 2);
-        for (int i = 0; i < n; i++) w.Write((short)(signal((double)i / rate) * short.MaxValue));
-        return path;
     }
 }
