@@ -294,9 +294,10 @@ namespace alreTia.Services
         {
             var oldDeck = _engine.CurrentOnAirDeck;
             var deck = oldDeck == ActiveDeck.DeckA ? ActiveDeck.DeckB : ActiveDeck.DeckA;
+            var startedUtc = DateTime.UtcNow;
             if (!_engine.LoadAndPlayDeck(deck, track, 0, Rules.CrossfadeEnabled ? Rules.FadeInMs : 0)) return false;
             _engine.FadeOutAndStopDeck(oldDeck, fadeOutMs, SmartMix && Rules.AutoDjBassCutoffEnabled);
-            await SetOnAirAsync(item, track);
+            await SetOnAirAsync(item, track, startedUtc);
             return true;
         }
 
@@ -315,7 +316,11 @@ namespace alreTia.Services
             });
         }
 
-        private async Task<int> SetOnAirAsync(PlaylistItem? item, TrackItem track)
+        /// <summary>
+        /// startedUtc: when the deck began to play (the on-air time of a spot's proof of play counts
+        /// from there); now when not given.
+        /// </summary>
+        private async Task<int> SetOnAirAsync(PlaylistItem? item, TrackItem track, DateTime? startedUtc = null)
         {
             int session;
             lock (_sync)
@@ -325,7 +330,7 @@ namespace alreTia.Services
                 _currentItem = item;
                 CurrentTrack = track;
                 CurrentTrackRemainingMs = track.DurationMs;
-                _startedUtc = DateTime.UtcNow;
+                _startedUtc = startedUtc ?? DateTime.UtcNow;
                 IsPlaying = true;
             }
             if (item != null)

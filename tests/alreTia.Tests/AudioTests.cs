@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using alreTia.Services;
 
 namespace alreTia.Tests;
@@ -12,10 +13,22 @@ public class WaveformPeakServiceTests
         return wav;
     }
 
-    [Fact]
-    public async Task PeaksFollowTheSilenceAndTheTone()
+    private static string ToMp3(string wav)
+    {
+        string mp3 = Path.ChangeExtension(wav, ".mp3");
+        var ffmpeg = Process.Start(new ProcessStartInfo("ffmpeg", $"-v error -y -i \"{wav}\" -c:a libmp3lame -b:a 128k \"{mp3}\"") { UseShellExecute = false })!;
+        ffmpeg.WaitForExit();
+        Assert.Equal(0, ffmpeg.ExitCode);
+        return mp3;
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task PeaksFollowTheSilenceAndTheTone(bool mp3)
     {
         string file = WriteTone("peaks", 1.0);
+        if (mp3) file = ToMp3(file);
 
         byte[] peaks = await WaveformPeakService.Instance.GetOrCreatePeaksAsync(file);
 
@@ -26,17 +39,20 @@ public class WaveformPeakServiceTests
         Assert.All(peaks[1140..], p => Assert.True(p <= 2, $"tail {p}"));
     }
 
-    [Fact]
-    public void SilenceThresholdsAreFoundWhereTheFileHasThem()
+    [Theory]
+    [InlineData(false, 1)]
+    [InlineData(true, 30)]
+    public void SilenceThresholdsAreFoundWhereTheFileHasThem(bool mp3, double toleranceMs)
     {
         string file = WriteTone("trim", 1.5);
+        if (mp3) file = ToMp3(file);
 
         var (inMs, outMs, durationMs) = WaveformPeakService.Instance.AutoDetectSilenceThresholds(file);
 
         // The out point is the last sound plus 120 ms of tail.
-        Assert.InRange(inMs, 999, 1001);
-        Assert.InRange(outMs, 3119, 3121);
-        Assert.InRange(durationMs, 4499, 4501);
+        Assert.InRange(inMs, 1000 - toleranceMs, 1000 + toleranceMs);
+        Assert.InRange(outMs, 3120 - toleranceMs, 3120 + toleranceMs);
+        Assert.InRange(durationMs, 4500 - toleranceMs, 4500 + toleranceMs);
     }
 }
 
