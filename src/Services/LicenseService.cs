@@ -8,8 +8,8 @@ using alreTia.Models;
 namespace alreTia.Services
 {
     /// <summary>
-    /// Holds the licence state. A licence counts as Pro only once the licence server confirmed it;
-    /// until then the program runs as the free edition.
+    /// Holds the licence state. No reply of the licence server can be verified here, so the program
+    /// runs as the free edition.
     /// </summary>
     public class LicenseService
     {
@@ -28,8 +28,8 @@ namespace alreTia.Services
         }
 
         /// <summary>
-        /// Sends the key and this machine's ID, signed, to the licence server. The licence changes
-        /// only when the server confirms it with a certificate; otherwise the server's reason comes back.
+        /// Sends the key and this machine's ID, signed, to the licence server. No key is held to verify
+        /// a certificate, so no reply changes the licence: a refusal brings back the server's reason.
         /// </summary>
         public async Task<LicenseActivationResult> ActivateAsync(string licenseKey)
         {
@@ -47,31 +47,15 @@ namespace alreTia.Services
                 string body = await response.Content.ReadAsStringAsync();
                 var reply = string.IsNullOrWhiteSpace(body) ? null : JsonSerializer.Deserialize<LicenseActivationResult>(body);
 
-                if (!response.IsSuccessStatusCode || reply == null || !reply.Activated || reply.Certificate == null)
-                {
-                    return new LicenseActivationResult
-                    {
-                        Message = string.IsNullOrWhiteSpace(reply?.Message)
-                            ? $"El servidor de licencias rechazó la activación (HTTP {(int)response.StatusCode})."
-                            : reply.Message
-                    };
-                }
+                if (response.IsSuccessStatusCode && reply != null && reply.Activated)
+                    return new LicenseActivationResult { Message = "El servidor de licencias dio la licencia por activada, pero su certificado no puede verificarse en este equipo: el programa sigue como edición gratuita." };
 
-                var cert = reply.Certificate.Payload;
-                CurrentLicense = new LicenseInfo
+                return new LicenseActivationResult
                 {
-                    Tier = Enum.TryParse(cert.Tier, true, out LicenseTier tier) ? tier : LicenseTier.ProCommercial,
-                    BillingModel = cert.BillingModel,
-                    LicenseKey = cert.LicenseKey,
-                    LicenseHolder = cert.CustomerName,
-                    CustomerEmail = cert.CustomerEmail,
-                    ExpirationDate = cert.ExpiresAt,
-                    UpdatesUntil = cert.UpdatesUntil,
-                    LastPingUtc = DateTime.UtcNow,
-                    DeviceFingerprint = machineId
+                    Message = string.IsNullOrWhiteSpace(reply?.Message)
+                        ? $"El servidor de licencias rechazó la activación (HTTP {(int)response.StatusCode})."
+                        : reply.Message
                 };
-                OnLicenseChanged?.Invoke(CurrentLicense);
-                return reply;
             }
             catch (Exception ex)
             {

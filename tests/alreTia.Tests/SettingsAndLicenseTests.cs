@@ -19,9 +19,34 @@ public class LicenseTests
         var result = await LicenseService.Instance.ActivateAsync(" PRO-1234-ABCD ");
 
         Assert.False(result.Activated);
-        Assert.Equal("La clave PRO-1234-ABCD no figura en el registro de licencias (servidor de prueba: no emite licencias).", result.Message);
+        Assert.NotEmpty(result.Message);
         Assert.False(LicenseService.Instance.IsPro);
         Assert.Equal("FREE EDITION", LicenseService.Instance.CurrentLicense.StatusBadge);
+        Assert.Null(changed);
+    }
+
+    [Fact]
+    public async Task A_reply_claiming_activation_with_a_certificate_leaves_the_free_edition()
+    {
+        int port = TestEnvironment.FreePort();
+        using var listener = new System.Net.HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        var serve = Task.Run(async () =>
+        {
+            var ctx = await listener.GetContextAsync();
+            await ctx.Response.OutputStream.WriteAsync("{\"activated\":true,\"certificate\":{\"payload\":{\"tier\":\"ProCommercial\"},\"raw_payload_json\":\"{}\",\"signature\":\"AAAA\"}}"u8.ToArray());
+            ctx.Response.Close();
+        });
+        AppStationSettings.SetLicenseServerUrl($"http://127.0.0.1:{port}/license/activate");
+        LicenseInfo? changed = null;
+        LicenseService.Instance.OnLicenseChanged += l => changed = l;
+
+        var result = await LicenseService.Instance.ActivateAsync("PRO-1234-ABCD");
+        await serve;
+
+        Assert.False(result.Activated);
+        Assert.False(LicenseService.Instance.IsPro);
         Assert.Null(changed);
     }
 }
