@@ -17,6 +17,7 @@ namespace alreTia
         private DispatcherTimer? _webRtcVuTimer;
         private bool _allStationsOnCue = false;
         private bool _chainPausedLocalPlayout = false;
+        private bool _chainStoppedLocalPlayout = false;
 
         #region TITAN
         private void SetupTitanBridgeEvents()
@@ -178,18 +179,27 @@ namespace alreTia
 
         private void StartChain(string command)
         {
-            if (command == WebRtcInterconnectService.ChainAfterCurrentTrack && _audioEngine.IsPlaying)
+            if (command == WebRtcInterconnectService.ChainAfterCurrentTrack && _playout.IsPlaying)
             {
-                Action<TrackItem>? onFinished = null;
-                onFinished = track =>
+                // The playout stops after the current track; it resumes when the chain is released.
+                bool autoStop = _playout.AutoStopAfterCurrent;
+                _playout.AutoStopAfterCurrent = true;
+                UpdateAutoStopUi();
+                Action<TrackItem?, TrackItem?>? onAirChanged = null;
+                onAirChanged = (track, next) =>
                 {
-                    _audioEngine.OnTrackFinished -= onFinished;
+                    if (track != null) return;
+                    _playout.OnAirStateChanged -= onAirChanged;
                     Dispatcher.BeginInvoke(() =>
                     {
-                        if (_interconnect.State == WebRtcConnectionStatus.Connected) _interconnect.EnterChain();
+                        _playout.AutoStopAfterCurrent = autoStop;
+                        UpdateAutoStopUi();
+                        if (_interconnect.State != WebRtcConnectionStatus.Connected) { _ = _playout.StartPlayoutAsync(); return; }
+                        _chainStoppedLocalPlayout = true;
+                        _interconnect.EnterChain();
                     });
                 };
-                _audioEngine.OnTrackFinished += onFinished;
+                _playout.OnAirStateChanged += onAirChanged;
                 TxtRepeaterChainStatus.Text = "⏳ Se encadenará al terminar el tema en curso";
                 return;
             }
@@ -197,8 +207,9 @@ namespace alreTia
         }
 
         /// <summary>
-        /// Entering: the local deck pauses, the entry jingle plays, then the matrix goes on air.
-        /// Leaving: the matrix goes to CUE, the exit jingle plays, then the local deck resumes.
+        /// Entering: the local deck pauses (or the playout has stopped after its track), the entry
+        /// jingle plays, then the matrix goes on air. Leaving: the matrix goes to CUE, the exit
+        /// jingle plays, then the local playout resumes.
         /// </summary>
         private void OnChainStateChanged(bool chained)
         {
@@ -214,7 +225,8 @@ namespace alreTia
                 _audioEngine.PlayChainJingle(AppStationSettings.GetChainExitJinglePath(), () => Dispatcher.BeginInvoke(() =>
                 {
                     if (_chainPausedLocalPlayout && !_audioEngine.IsPlaying) _audioEngine.Pause();
-                    _chainPausedLocalPlayout = false;
+                    if (_chainStoppedLocalPlayout) _ = _playout.StartPlayoutAsync();
+                    _chainPausedLocalPlayout = _chainStoppedLocalPlayout = false;
                 }));
             }
             UpdateChainStatusTexts();

@@ -227,7 +227,7 @@ namespace alreTia
                 IsPublic = ChkEncPublic.IsChecked == true
             };
             if (int.TryParse(TxtEncPort.Text, out int port)) encoder.ServerPort = port;
-            if (float.TryParse(TxtEncQuality.Text, out float quality)) encoder.Quality = quality;
+            if (float.TryParse(TxtEncQuality.Text.Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float quality)) encoder.Quality = quality;
             if (DgEncoders.SelectedItem is StreamingEncoderItem selected)
             {
                 encoder.Id = selected.Id;

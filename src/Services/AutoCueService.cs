@@ -107,10 +107,11 @@ namespace alreTia.Services
         {
             var peaks = new byte[PeakCount];
             if (frames.Count == 0) return peaks;
-            for (int i = 0; i < frames.Count; i++)
+            for (int p = 0; p < PeakCount; p++)
             {
-                int p = (int)((long)i * PeakCount / frames.Count);
-                peaks[p] = Math.Max(peaks[p], (byte)Math.Clamp((int)(frames[i].Peak * 255f), 0, 255));
+                int from = (int)((long)p * frames.Count / PeakCount);
+                int to = Math.Max(from + 1, (int)((long)(p + 1) * frames.Count / PeakCount));
+                for (int i = from; i < to; i++) peaks[p] = Math.Max(peaks[p], (byte)Math.Clamp((int)(frames[i].Peak * 255f), 0, 255));
             }
             return peaks;
         }

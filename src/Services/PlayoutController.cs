@@ -105,13 +105,14 @@ namespace alreTia.Services
         }
 
         /// <summary>
-        /// Stops the decks; the item on air counts as played.
+        /// Stops the decks; the item on air counts as played and goes to the play history.
         /// </summary>
         public async Task StopAsync()
         {
             await _gate.WaitAsync();
             try
             {
+                await LogPlayedAsync(_currentItem, CurrentTrack);
                 _engine.Stop();
                 if (_currentItem != null) _currentItem.PlayState = ItemPlayState.Played;
                 await StopCoreAsync(0);

@@ -183,12 +183,16 @@ namespace alreTia.Services
             if (files.Count == 0) return null;
             var queuedTracks = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             var queuedArtists = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            // Where each path was last queued: the fallback takes the one queued least recently.
+            var queuedAt = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+            int position = 0;
             foreach (var item in PlaylistManagerService.Instance.Snapshot().Where(i => i.PlayState != ItemPlayState.Played))
             {
                 var folderTrack = PlaylistManagerService.IsFolder(item) ? item.PreparedNextTrack ?? item.CurrentTrack : null;
                 string path = folderTrack?.FilePath ?? item.TargetPath, artist = folderTrack?.Artist ?? item.Artist, title = folderTrack?.Title ?? item.Title;
                 queuedTracks.UnionWith(TrackKeys(path, artist, title));
                 queuedArtists.UnionWith(SplitArtists(artist));
+                queuedAt[path] = position++;
             }
 
             DateTime now = DateTime.UtcNow;
@@ -204,14 +208,15 @@ namespace alreTia.Services
 
             var candidates = files.Select(f =>
             {
-                var row = library.TryGetValue(f, out var t) && !string.IsNullOrWhiteSpace(t.Artist) ? (t.Artist, t.Title) : TagCleanerService.ParseArtistTitleFromFileName(Path.GetFileNameWithoutExtension(f));
+                var row = library.TryGetValue(f, out var t) && !string.IsNullOrWhiteSpace(t.Artist) ? (t.Artist, t.Title, t.DurationMs) : AudioMetadataHelper.ReadAudioMetadata(f);
                 return (Path: f, Keys: TrackKeys(f, row.Item1, row.Item2), Artists: SplitArtists(row.Item1));
             }).ToList();
             var allowed = candidates.Where(c => !c.Keys.Any(heardTracks.Contains) && !c.Artists.Any(heardArtists.Contains)).ToList();
             if (allowed.Count > 0) return allowed[Random.Shared.Next(allowed.Count)].Path;
             if (!Rules.EnableContingencyFallback) return null;
 
-            return candidates.OrderBy(c => c.Keys.Any(queuedTracks.Contains)).ThenBy(c => lastPlays[c.Path]).First().Path;
+            return candidates.OrderBy(c => c.Keys.Any(queuedTracks.Contains)).ThenBy(c => lastPlays[c.Path])
+                .ThenBy(c => queuedAt.GetValueOrDefault(c.Path, -1)).First().Path;
         }
 
         private static TrackItem LoadTrack(string path, Dictionary<string, TrackItem> library)

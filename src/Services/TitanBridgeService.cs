@@ -8,8 +8,8 @@ using System.Threading.Tasks;
 namespace alreTia.Services
 {
     /// <summary>
-    /// Reports the station to TITAN (AppStationSettings.GetTitanBridgeUrl): its identity, the last
-    /// track played and the last day's play history, every five minutes and on demand. A report
+    /// Reports the station to TITAN (AppStationSettings.GetTitanBridgeUrl): its identity, the track
+    /// on air and the last day's play history, every five minutes and on demand. A report
     /// TITAN accepts marks the bridge connected; a failed one, disconnected. The event comes from a
     /// worker thread.
     /// </summary>
@@ -43,7 +43,7 @@ namespace alreTia.Services
                     stationName = branding.StationName,
                     frequency = branding.Frequency,
                     sentAtUtc = DateTime.UtcNow,
-                    nowPlaying = history.Select(h => new { h.Artist, h.Title }).FirstOrDefault(),
+                    nowPlaying = PlayoutController.Instance.CurrentTrack is { } onAir ? new { onAir.Artist, onAir.Title } : null,
                     history = history.Select(h => new { h.PlayedAtUtc, h.Category, h.Artist, h.Title, h.DurationMs })
                 };
                 using var response = await _http.PostAsJsonAsync(AppStationSettings.GetTitanBridgeUrl(), report);

@@ -91,10 +91,11 @@ public class DeskTests : PlayoutTestBase
     }
 
     [Fact]
-    public async Task AutoStopStopsThePlayoutWhenTheCurrentTrackEnds()
+    public async Task AutoStopStopsThePlayoutWhenTheCurrentTrackEndsAndStopLogsTheTrackItCuts()
     {
         var first = Track("Antes del auto-stop", 0.5);
-        var second = Track("Tras el auto-stop", 0.5);
+        string title = "Tras el auto-stop " + Guid.NewGuid().ToString("N")[..8];
+        var second = Track(title, 2);
         _playout.AutoStopAfterCurrent = true;
 
         await _playout.StartPlayoutAsync();
@@ -102,6 +103,11 @@ public class DeskTests : PlayoutTestBase
 
         Assert.Null(_playout.CurrentTrack);
         Assert.Equal((ItemPlayState.Played, ItemPlayState.Next), (first.PlayState, second.PlayState));
+
+        await _playout.StartPlayoutAsync();
+        await _playout.StopAsync();
+        var history = await DatabaseService.Instance.GetMusicPlayHistoryRangeAsync(DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow.AddMinutes(1), title, 10);
+        Assert.Equal(second.TargetPath, Assert.Single(history).FilePath);
     }
 
     [Fact]

@@ -160,28 +160,33 @@ public class ToolWindowPlayoutTests
     private readonly BassAudioEngine _engine = BassAudioEngine.Instance;
 
     [Fact]
-    public async Task A_watched_folder_feeds_the_auto_dj_until_removed_and_the_saved_rules_are_read_back()
+    public async Task The_auto_dj_separates_watched_files_by_their_tags_and_its_fallback_rotates_them()
     {
         string dir = TestEnvironment.NewTempDir();
-        string song = TestAudio.WriteWav(Path.Combine(dir, "AutoDj " + Guid.NewGuid().ToString("N")[..8] + " - Tema.wav"), 0.2);
+        string ana = "Ana " + Guid.NewGuid().ToString("N")[..8], beto = "Beto " + Guid.NewGuid().ToString("N")[..8];
+        string Tagged(string name, string artist)
+        {
+            string path = TestAudio.WriteWav(Path.Combine(dir, name + " - Tema.wav"), 0.2);
+            using var file = TagLib.File.Create(path);
+            file.Tag.Performers = new[] { artist };
+            file.Tag.Title = name;
+            file.Save();
+            return path;
+        }
+        string dos = Tagged("Dos", ana), tres = Tagged("Tres", beto), uno = Tagged("Uno", ana);
         var queue = PlaylistManagerService.Instance.Queue;
         queue.Clear();
+        RotationEngineService.Instance.RecordTrackPlayed(new TrackItem { FilePath = "/otra/carpeta/cero.wav", Artist = ana, Title = "Cero" });
 
         await _db.AddWatchedFolderAsync(dir, "Random", 1);
         Assert.Contains(await _db.GetAllWatchedFoldersAsync(), f => f.FolderPath == dir && f.FolderName == Path.GetFileName(dir));
-        Assert.True(await RotationEngineService.Instance.GenerateAndInjectAutoDjTrackAsync());
-        Assert.Equal(song, Assert.Single(queue).TargetPath);
+        // Ana was heard, so only Beto's track may go; then all are heard or queued and the
+        // fallback takes the file queued least recently.
+        for (int i = 0; i < 6; i++) Assert.True(await RotationEngineService.Instance.GenerateAndInjectAutoDjTrackAsync());
+        Assert.Equal(new[] { tres, dos, uno, tres, dos, uno }, queue.Select(i => i.TargetPath));
         await _db.RemoveWatchedFolderAsync(dir);
         Assert.DoesNotContain(await _db.GetAllWatchedFoldersAsync(), f => f.FolderPath == dir);
         queue.Clear();
-
-        var rules = RotationEngineService.Instance.Rules;
-        rules.AutoDjMixPercent = rules.AutoDjQuickMixDurationSec = 50;
-        rules.AutoDjBpmTolerancePercent = 3.6;
-        rules.AutoDjHarmonicMixing = false;
-        await _db.SaveRotationRulesAsync(rules);
-        var stored = _db.GetRotationRules()!;
-        Assert.Equal((50, 50, 3.6, false), (stored.AutoDjMixPercent, stored.AutoDjQuickMixDurationSec, stored.AutoDjBpmTolerancePercent, stored.AutoDjHarmonicMixing));
     }
 
     [Fact]

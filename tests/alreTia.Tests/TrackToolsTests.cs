@@ -109,6 +109,8 @@ public class AutoCueTests
         Assert.InRange(strict.CuePoints.NextMs, 7690, 7710);
         Assert.InRange(strict.DurationMs, 9499, 9501);
         Assert.Equal(1500, strict.WaveformPeaks.Length);
+        // 950 frames over 1500 points: every point of the tones holds a peak.
+        Assert.DoesNotContain((byte)0, strict.WaveformPeaks[240..1340]);
 
         // The lenient -60 dB threshold keeps the hum; without voice detection there is no intro.
         var lenient = await AutoCueService.Instance.AnalyzeTrackAsync(path, -60.0, 800, false, CancellationToken.None);
