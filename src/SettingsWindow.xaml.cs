@@ -146,11 +146,6 @@ namespace alreTia
             }
         }
 
-        private void OnEditSponsorsClick(object sender, RoutedEventArgs e)
-        {
-            new SponsorsEditorDialog { Owner = this }.ShowDialog();
-        }
-
         private void OnSaveClick(object sender, RoutedEventArgs e)
         {
             AppStationSettings.SetStartupPlayoutMode(SelectedTag(CmbStartupMode, StartupPlayoutMode.LastSession));

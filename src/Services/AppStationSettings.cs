@@ -35,7 +35,7 @@ namespace alreTia.Services
             public string MiniShazamApiUrl { get; set; } = "http://127.0.0.1:5380/identify";
             public string MiniShazamSecretKey { get; set; } = string.Empty;
             public string LicenseServerUrl { get; set; } = "http://127.0.0.1:5381/license/activate";
-            public string UpdateManifestUrl { get; set; } = "http://127.0.0.1:5382/descargas/version.json";
+            public string UpdateManifestUrl { get; set; } = "https://publisher-software.example/descargas/version.json";
             public int AutoDjRefillDelaySeconds { get; set; } = 3;
             public string? MasterOutputDevice { get; set; }
             public string? CueOutputDevice { get; set; }

@@ -16,7 +16,8 @@ namespace alreTia.Services
     /// </summary>
     public class AudioNormalizerService
     {
-        public static AudioNormalizerService Instance { get; } = new AudioNormalizerService();
+        private static readonly Lazy<AudioNormalizerService> _instance = new Lazy<AudioNormalizerService>(() => new AudioNormalizerService());
+        public static AudioNormalizerService Instance => _instance.Value;
 
         private readonly DatabaseService _db = DatabaseService.Instance;
         private readonly object _previewLock = new object();

@@ -33,7 +33,8 @@ namespace alreTia.Services
     /// </summary>
     public class AutoCueService
     {
-        public static AutoCueService Instance { get; } = new AutoCueService();
+        private static readonly Lazy<AutoCueService> _instance = new Lazy<AutoCueService>(() => new AutoCueService());
+        public static AutoCueService Instance => _instance.Value;
 
         internal const int FrameMs = 10;
         private const int PeakCount = 1500;

@@ -18,7 +18,8 @@ namespace alreTia.Services
     /// </summary>
     public class DatabaseService
     {
-        public static DatabaseService Instance { get; } = new DatabaseService();
+        private static readonly Lazy<DatabaseService> _instance = new Lazy<DatabaseService>(() => new DatabaseService());
+        public static DatabaseService Instance => _instance.Value;
 
         private const string TrackCols = "FilePath, FileName, FileHash, Artist, Title, Album, Genre, Year, DurationMs, Bitrate, SampleRate, Channels, DateAddedUtc, CoverArtUrl";
         // Cue points and the leveller's playback gain.

@@ -13,7 +13,8 @@ namespace alreTia.Services
     /// </summary>
     public class LicenseService
     {
-        public static LicenseService Instance { get; } = new LicenseService();
+        private static readonly Lazy<LicenseService> _instance = new Lazy<LicenseService>(() => new LicenseService());
+        public static LicenseService Instance => _instance.Value;
 
         private static readonly HttpClient _http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
 

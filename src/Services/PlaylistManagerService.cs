@@ -19,7 +19,8 @@ namespace alreTia.Services
     /// </summary>
     public class PlaylistManagerService
     {
-        public static PlaylistManagerService Instance { get; } = new PlaylistManagerService();
+        private static readonly Lazy<PlaylistManagerService> _instance = new Lazy<PlaylistManagerService>(() => new PlaylistManagerService());
+        public static PlaylistManagerService Instance => _instance.Value;
 
         private readonly SynchronizationContext? _uiContext = SynchronizationContext.Current;
         private readonly int _uiThreadId = Environment.CurrentManagedThreadId;

@@ -15,7 +15,8 @@ namespace alreTia.Services
     /// </summary>
     public class PlayoutController
     {
-        public static PlayoutController Instance { get; } = new PlayoutController();
+        private static readonly Lazy<PlayoutController> _instance = new Lazy<PlayoutController>(() => new PlayoutController());
+        public static PlayoutController Instance => _instance.Value;
 
         private readonly BassAudioEngine _engine = BassAudioEngine.Instance;
         private readonly PlaylistManagerService _playlist = PlaylistManagerService.Instance;

@@ -21,7 +21,9 @@ namespace alreTia.Services
             ".mp3", ".wav", ".aac", ".m4a", ".flac", ".ogg", ".wma"
         };
 
-        public static RotationEngineService Instance { get; } = new RotationEngineService();
+        private static readonly Lazy<RotationEngineService> _instance = new Lazy<RotationEngineService>(() => new RotationEngineService());
+
+        public static RotationEngineService Instance => _instance.Value;
 
         private readonly DatabaseService _db = DatabaseService.Instance;
         private readonly object _lock = new object();

@@ -8,7 +8,8 @@ namespace alreTia.Services
     /// </summary>
     public class SweeperTriggerService
     {
-        public static SweeperTriggerService Instance { get; } = new SweeperTriggerService();
+        private static readonly Lazy<SweeperTriggerService> _instance = new Lazy<SweeperTriggerService>(() => new SweeperTriggerService());
+        public static SweeperTriggerService Instance => _instance.Value;
 
         private SweeperTriggerService() { }
 

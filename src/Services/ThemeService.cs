@@ -11,7 +11,8 @@ namespace alreTia.Services
     /// </summary>
     public class ThemeService
     {
-        public static ThemeService Instance { get; } = new ThemeService();
+        private static readonly Lazy<ThemeService> _instance = new Lazy<ThemeService>(() => new ThemeService());
+        public static ThemeService Instance => _instance.Value;
 
         public event Action<AppThemeMode>? OnThemeChanged;
 

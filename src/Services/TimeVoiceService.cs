@@ -11,7 +11,8 @@ namespace alreTia.Services
     /// </summary>
     public class TimeVoiceService
     {
-        public static TimeVoiceService Instance { get; } = new TimeVoiceService();
+        private static readonly Lazy<TimeVoiceService> _instance = new Lazy<TimeVoiceService>(() => new TimeVoiceService());
+        public static TimeVoiceService Instance => _instance.Value;
 
         private readonly string _wavPath = Path.Combine(Path.GetTempPath(), "alreTia_hora.wav");
 

@@ -15,7 +15,8 @@ namespace alreTia.Services
     /// </summary>
     public class TitanBridgeService : IDisposable
     {
-        public static TitanBridgeService Instance { get; } = new TitanBridgeService();
+        private static readonly Lazy<TitanBridgeService> _instance = new Lazy<TitanBridgeService>(() => new TitanBridgeService());
+        public static TitanBridgeService Instance => _instance.Value;
 
         private readonly HttpClient _http = new HttpClient { Timeout = TimeSpan.FromSeconds(8) };
         private readonly Timer _timer;

@@ -13,7 +13,8 @@ namespace alreTia.Services
     /// </summary>
     public class UpdateService
     {
-        public static UpdateService Instance { get; } = new UpdateService();
+        private static readonly Lazy<UpdateService> _instance = new Lazy<UpdateService>(() => new UpdateService());
+        public static UpdateService Instance => _instance.Value;
 
         private static readonly HttpClient _httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
 

@@ -36,7 +36,9 @@ namespace alreTia.Services
         /// </summary>
         private const int AudioChunkBytes = 3528;
 
-        public static WebRtcInterconnectService Instance { get; } = new WebRtcInterconnectService();
+        private static readonly Lazy<WebRtcInterconnectService> _instance = new Lazy<WebRtcInterconnectService>(() => new WebRtcInterconnectService());
+
+        public static WebRtcInterconnectService Instance => _instance.Value;
 
         private readonly object _lock = new object();
         private readonly SemaphoreSlim _sendLock = new SemaphoreSlim(1, 1);
