@@ -34,16 +34,8 @@ namespace alreTia
             Loaded += (s, e) => OnIdentifyClick(s, e);
         }
 
-        /// <summary>
-        /// Replaces the characters Windows forbids in file names with '_' and trims the spaces and
-        /// dots Windows drops from the end of a name.
-        /// </summary>
-        public static string SanitizeWindowsFileName(string name)
-        {
-            const string invalid = "<>:\"/\\|?*";
-            string clean = new string((name ?? "").Select(c => c < 32 || invalid.IndexOf(c) >= 0 ? '_' : c).ToArray()).Trim().TrimEnd('.', ' ');
-            return clean.Length > 0 ? clean : "_";
-        }
+        /// <summary>The file-name rule the batch window shares (MiniShazamApiService).</summary>
+        public static string SanitizeWindowsFileName(string name) => MiniShazamApiService.SanitizeWindowsFileName(name);
 
         private async void OnIdentifyClick(object sender, RoutedEventArgs e)
         {
@@ -110,38 +102,10 @@ namespace alreTia
             AppStationSettings.SetMiniShazamAutoRenameDisk(rename);
             BtnApply.IsEnabled = false;
 
-            string oldPath = _track.FilePath, newPath = oldPath;
+            string newPath;
             try
             {
-                if (writeTags)
-                {
-                    string? cover = File.Exists(_localCoverPath) ? _localCoverPath
-                        : await CoverArtService.Instance.GetCoverArtPathForTrackAsync(artist, title, oldPath, _coverUrl);
-                    new FileInfo(oldPath).IsReadOnly = false;
-                    TagLib.Id3v2.Tag.DefaultVersion = 3;
-                    TagLib.Id3v2.Tag.ForceDefaultVersion = true;
-                    using var tagFile = TagLib.File.Create(oldPath);
-                    tagFile.Tag.Title = title;
-                    tagFile.Tag.Performers = new[] { artist };
-                    tagFile.Tag.AlbumArtists = new[] { artist };
-                    tagFile.Tag.Album = album;
-                    if ((tagFile.Tag.Pictures == null || tagFile.Tag.Pictures.Length == 0) && File.Exists(cover))
-                        tagFile.Tag.Pictures = new TagLib.IPicture[] { new TagLib.Picture(cover) { Type = TagLib.PictureType.FrontCover, Description = "Cover" } };
-                    tagFile.Save();
-                }
-
-                if (rename)
-                {
-                    string dir = Path.GetDirectoryName(oldPath) ?? "", ext = Path.GetExtension(oldPath);
-                    string baseName = $"{SanitizeWindowsFileName(artist)} - {SanitizeWindowsFileName(title)}";
-                    newPath = Path.Combine(dir, baseName + ext);
-                    for (int n = 1; File.Exists(newPath) && !newPath.Equals(oldPath, StringComparison.OrdinalIgnoreCase); n++)
-                        newPath = Path.Combine(dir, $"{baseName} ({n}){ext}");
-                    if (!newPath.Equals(oldPath, StringComparison.OrdinalIgnoreCase))
-                        File.Move(oldPath, newPath);
-                    else
-                        newPath = oldPath;
-                }
+                newPath = await MiniShazamApiService.Instance.ApplyIdentificationToFileAsync(_track.FilePath, artist, title, album, _coverUrl, _localCoverPath, writeTags, rename);
             }
             catch (Exception ex)
             {
@@ -152,19 +116,7 @@ namespace alreTia
 
             try
             {
-                var db = DatabaseService.Instance;
-                var inDb = await db.GetTrackByPathAsync(oldPath);
-                if (inDb != null)
-                    await db.UpdateTrackIdentificationAsync(inDb.Id, oldPath, newPath, artist, title, album, _coverUrl);
-
-                _track.FilePath = newPath;
-                _track.FileName = Path.GetFileName(newPath);
-                _track.Artist = artist;
-                _track.Title = title;
-                _track.Album = album;
-                _track.CoverArtUrl = _coverUrl;
-                if (inDb == null)
-                    await db.UpsertTrackAsync(_track);
+                await MiniShazamApiService.Instance.ApplyIdentificationToLibraryAsync(_track, newPath, artist, title, album, _coverUrl);
             }
             catch (Exception ex)
             {

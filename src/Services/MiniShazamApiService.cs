@@ -860,5 +860,78 @@ namespace alreTia.Services
                 sb.Append(Array.IndexOf(invalid, c) >= 0 || c == '/' || c == '\\' ? '_' : c);
             return sb.ToString();
         }
+
+        /// <summary>
+        /// Replaces the characters Windows forbids in file names with '_' and trims the spaces and
+        /// dots Windows drops from the end of a name.
+        /// </summary>
+        public static string SanitizeWindowsFileName(string name)
+        {
+            const string invalid = "<>:\"/\\|?*";
+            string clean = new string((name ?? "").Select(c => c < 32 || invalid.IndexOf(c) >= 0 ? '_' : c).ToArray()).Trim().TrimEnd('.', ' ');
+            return clean.Length > 0 ? clean : "_";
+        }
+
+        /// <summary>
+        /// Applies an identification to one file (the single-file dialog): writes the tags, with the
+        /// cover when the file has none, and renames it "Artist - Title" (" (n)" when taken).
+        /// Returns the file's path afterwards.
+        /// </summary>
+        public async Task<string> ApplyIdentificationToFileAsync(string oldPath, string artist, string title, string album, string coverUrl, string localCoverPath, bool writeTags, bool rename)
+        {
+            string newPath = oldPath;
+            if (writeTags)
+            {
+                string? cover = File.Exists(localCoverPath) ? localCoverPath
+                    : await CoverArtService.Instance.GetCoverArtPathForTrackAsync(artist, title, oldPath, coverUrl);
+                new FileInfo(oldPath).IsReadOnly = false;
+                TagLib.Id3v2.Tag.DefaultVersion = 3;
+                TagLib.Id3v2.Tag.ForceDefaultVersion = true;
+                using var tagFile = TagLib.File.Create(oldPath);
+                tagFile.Tag.Title = title;
+                tagFile.Tag.Performers = new[] { artist };
+                tagFile.Tag.AlbumArtists = new[] { artist };
+                tagFile.Tag.Album = album;
+                if ((tagFile.Tag.Pictures == null || tagFile.Tag.Pictures.Length == 0) && File.Exists(cover))
+                    tagFile.Tag.Pictures = new TagLib.IPicture[] { new TagLib.Picture(cover) { Type = TagLib.PictureType.FrontCover, Description = "Cover" } };
+                tagFile.Save();
+            }
+
+            if (rename)
+            {
+                string dir = Path.GetDirectoryName(oldPath) ?? "", ext = Path.GetExtension(oldPath);
+                string baseName = $"{SanitizeWindowsFileName(artist)} - {SanitizeWindowsFileName(title)}";
+                newPath = Path.Combine(dir, baseName + ext);
+                for (int n = 1; File.Exists(newPath) && !newPath.Equals(oldPath, StringComparison.OrdinalIgnoreCase); n++)
+                    newPath = Path.Combine(dir, $"{baseName} ({n}){ext}");
+                if (!newPath.Equals(oldPath, StringComparison.OrdinalIgnoreCase))
+                    File.Move(oldPath, newPath);
+                else
+                    newPath = oldPath;
+            }
+            return newPath;
+        }
+
+        /// <summary>
+        /// The library row of an identified file: updated and moved to its new path, or created for
+        /// a file not in the library. The track passed in takes the new values.
+        /// </summary>
+        public async Task ApplyIdentificationToLibraryAsync(Models.TrackItem track, string newPath, string artist, string title, string album, string coverUrl)
+        {
+            var db = DatabaseService.Instance;
+            string oldPath = track.FilePath;
+            var inDb = await db.GetTrackByPathAsync(oldPath);
+            if (inDb != null)
+                await db.UpdateTrackIdentificationAsync(inDb.Id, oldPath, newPath, artist, title, album, coverUrl);
+
+            track.FilePath = newPath;
+            track.FileName = Path.GetFileName(newPath);
+            track.Artist = artist;
+            track.Title = title;
+            track.Album = album;
+            track.CoverArtUrl = coverUrl;
+            if (inDb == null)
+                await db.UpsertTrackAsync(track);
+        }
     }
 }

@@ -57,9 +57,9 @@ public class WaveformPeakServiceTests
 }
 
 /// <summary>
-/// One processor and one free trial per process, as in the program: the tests run in the order they
-/// are written, the chain first while the 3-day trial runs, then the trial is spent. The engine's
-/// decks play through the same processor, so these run in turn with the playout tests.
+/// One processor and one free trial per process, as in the program: a trial counted down to zero
+/// stays spent, so the chain tests, which need it running, go first (in the order written). The
+/// engine's decks play through the same processor, so these run in turn with the playout tests.
 /// </summary>
 [Collection("Playout")]
 [TestCaseOrderer("alreTia.Tests.DeclarationOrderer", "alreTia.Tests")]
@@ -188,7 +188,9 @@ public class DspMasterProcessorTests
         dsp.OnTrialExpired += onExpired;
         try
         {
-            // The trial was spent by the test before: switching on is refused.
+            // A spent trial: switching on is refused.
+            dsp.SetEnabled(false);
+            AppStationSettings.SetDspTrialRemainingSeconds(0);
             dsp.SetEnabled(true);
             Assert.False(dsp.IsEnabled);
             Assert.True(expired);

@@ -124,4 +124,20 @@ public class DatabaseServiceTests
         Assert.Contains($"<t>{client}</t>", xml);
         Assert.Contains("<c r=\"A3\" t=\"inlineStr\"><is><t>" + skipped + "</t>", xml);
     }
+
+    [Fact]
+    public async Task Media_plan_export_lists_each_spot_with_its_contract_status()
+    {
+        string client = "Plan " + Guid.NewGuid().ToString("N")[..8];
+        DateTime now = DateTime.UtcNow;
+        await _db.UpsertCommercialSpotAsync(new CommercialSpot { ClientName = client, CampaignTitle = "Vigente", DurationMs = 30000, StartDateUtc = now.AddDays(-1), EndDateUtc = now.AddDays(1) });
+        await _db.UpsertCommercialSpotAsync(new CommercialSpot { ClientName = client, CampaignTitle = "Vencida", DurationMs = 20000, StartDateUtc = now.AddDays(-9), EndDateUtc = now.AddDays(-2) });
+
+        string csv = await CommercialAuditReportService.Instance.ExportMediaPlanCsvAsync(Path.Combine(TestEnvironment.NewTempDir(), "plan.csv"));
+
+        var rows = File.ReadAllLines(csv).Where(l => l.Contains(client)).ToList();
+        Assert.Equal(2, rows.Count);
+        Assert.Contains(rows, r => r.Contains("\"Vigente\"") && r.EndsWith(";ACTIVA / AL AIRE"));
+        Assert.Contains(rows, r => r.Contains("\"Vencida\"") && r.EndsWith(";VENCIDA / CADUCADA"));
+    }
 }

@@ -139,18 +139,70 @@ public class PlayoutTests : PlayoutTestBase
     }
 
     [Fact]
-    public async Task ATimeAnnouncementIsSkippedWhereSpeechSynthesisIsMissing()
+    public async Task ATimeAnnouncementIsSpokenOrSkippedAndTheNextTrackFollows()
     {
-        // System.Speech throws PlatformNotSupportedException off Windows: the item is passed over.
+        // Where System.Speech speaks (Windows) the announcement airs first; elsewhere it throws and
+        // the item is passed over. Either way it ends played and the track after it goes on air.
         var time = new PlaylistItem { ItemType = PlaylistItemType.TimeAnnouncement, TargetPath = "[HORA]" };
         _playlist.Queue.Add(time);
         var track = Track("Artista", "Tras la hora", 1.0);
 
         await _playout.StartPlayoutAsync();
+        if (time.PlayState == ItemPlayState.OnAir) Assert.True(BassAudioEngine.Instance.IsTimeVoicePlaying());
+        else Assert.Equal(ItemPlayState.Played, time.PlayState);
 
+        await Until(() => track.PlayState == ItemPlayState.OnAir, 20000);
         Assert.Equal(ItemPlayState.Played, time.PlayState);
-        Assert.Equal(ItemPlayState.OnAir, track.PlayState);
         Assert.Equal(track.TargetPath, _playout.CurrentTrack!.FilePath);
+    }
+
+    [Fact]
+    public async Task WithLoopOnTheQueueAirsItsFirstItemAgainAtItsEnd()
+    {
+        // Loop off, the playout stops at the end (TwoTracksPlayInTurnAndTheFirstIsLoggedWhenItEnds).
+        _rotation.Rules.LoopPlaylist = true;
+        var first = Track("Artista", "Bucle uno", 0.5);
+        var second = Track("Artista", "Bucle dos", 0.5);
+
+        await _playout.StartPlayoutAsync();
+        await Until(() => second.PlayState == ItemPlayState.OnAir);
+        await Until(() => first.PlayState == ItemPlayState.OnAir);
+
+        Assert.True(_playout.IsPlaying);
+        Assert.Equal(ItemPlayState.Next, second.PlayState);
+    }
+
+    [Fact]
+    public async Task WithDeleteOnPlayAPlayedTrackLeavesTheQueue()
+    {
+        _rotation.Rules.DeleteOnPlay = true;
+        var first = Track("Artista", "Se borra", 0.3);
+        var second = Track("Artista", "Se queda", 1.0);
+
+        await _playout.StartPlayoutAsync();
+        await Until(() => second.PlayState == ItemPlayState.OnAir);
+
+        Assert.Equal(new[] { second }, _playlist.Queue);
+    }
+
+    [Fact]
+    public async Task WithAutoDjOnAWatchedFolderTrackGoesOnAirWhenTheQueueRunsOut()
+    {
+        string folder = TestEnvironment.NewTempDir();
+        string refill = TestAudio.WriteWav(Path.Combine(folder, "AutoDj " + Guid.NewGuid().ToString("N")[..8] + " - Relleno.wav"), 1.0);
+        await DatabaseService.Instance.AddWatchedFolderAsync(folder, "Random", 1);
+        _rotation.Rules.AutoDjEnabled = true;
+        Track("Artista", "Última de la lista", 0.3);
+        try
+        {
+            await _playout.StartPlayoutAsync();
+            await Until(() => _playout.CurrentTrack?.FilePath == refill);
+            Assert.True(_playlist.Queue.Last().IsAutoDjGenerated);
+        }
+        finally
+        {
+            await DatabaseService.Instance.RemoveWatchedFolderAsync(folder);
+        }
     }
 
     [Fact]

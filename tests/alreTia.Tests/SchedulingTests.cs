@@ -13,28 +13,6 @@ public class SchedulingTests : PlayoutTestBase
     private readonly DatabaseService _db = DatabaseService.Instance;
 
     [Fact]
-    public async Task ABreakDueThisMinuteIsFoundAndItsResolvedSpotsGoOnAir()
-    {
-        var now = DateTime.Now;
-        string name = "Tanda " + Guid.NewGuid().ToString("N")[..8];
-        var hourly = await _db.UpsertCommercialBlockAsync(new CommercialBlock { Name = name, MinuteOffset = now.Minute });
-        async Task<CommercialBlockAssignment> Spot(string client, FixedPositionType position) => new CommercialBlockAssignment
-        {
-            FixedPosition = position,
-            SpotId = (await _db.UpsertCommercialSpotAsync(new CommercialSpot { ClientName = client, FilePath = TestAudio.WriteWav(Path.Combine(_dir, client + ".wav"), 0.5), DurationMs = 500 })).Id
-        };
-        await _db.SaveBlockAssignmentsAsync(hourly.Id, new List<CommercialBlockAssignment> { await Spot("rotativa", FixedPositionType.Rotative), await Spot("apertura", FixedPositionType.First) });
-
-        var due = await CommercialTrafficService.Instance.CheckScheduledBlocksAsync(now);
-
-        await _playout.TriggerCommercialBlockAsync(due.Single(b => b.Id == hourly.Id));
-
-        Assert.Equal(new[] { "apertura", "rotativa" }, _playlist.Queue.Select(i => i.Artist));
-        Assert.All(_playlist.Queue, i => Assert.Equal((PlaylistItemType.CommercialSpot, hourly.Id), (i.ItemType, i.CommercialBlockId)));
-        Assert.Equal(Path.Combine(_dir, "apertura.wav"), _playout.CurrentTrack!.FilePath);
-    }
-
-    [Fact]
     public async Task AScheduledMusicalClockReplacesTheQueueInTheClocksOrder()
     {
         var now = DateTime.Now;

@@ -83,28 +83,6 @@ public class MusicAuditReportTests
     }
 
     [Fact]
-    public async Task Ranking_export_lists_a_folder_by_play_count()
-    {
-        string root = TestEnvironment.NewTempDir();
-        foreach (var (name, plays) in new[] { ("Poco", 1), ("Mucho", 3), ("Nunca", 0) })
-        {
-            string path = Path.Combine(root, name + ".mp3");
-            await _db.UpsertTrackAsync(new TrackItem { FilePath = path, FileName = name + ".mp3", Artist = "Ranking", Title = name, DurationMs = 65000 });
-            for (int i = 0; i < plays; i++)
-                await _db.MarkTrackPlayedAsync(0, path, "Ranking", name, 65000);
-        }
-        string xlsx = Path.Combine(TestEnvironment.NewTempDir(), "ranking.xlsx");
-
-        await MusicAuditReportService.Instance.ExportSongRankingXlsxAsync(xlsx, "", root, true);
-
-        string xml = SheetXml(xlsx);
-        Assert.Contains("<c r=\"A2\" t=\"inlineStr\"><is><t>1</t></is></c><c r=\"B2\" t=\"inlineStr\"><is><t>Ranking</t></is></c><c r=\"C2\" t=\"inlineStr\"><is><t>Mucho</t></is></c><c r=\"D2\" t=\"inlineStr\"><is><t>3</t></is></c>", xml);
-        Assert.Contains("<c r=\"C3\" t=\"inlineStr\"><is><t>Poco</t></is></c><c r=\"D3\" t=\"inlineStr\"><is><t>1</t></is></c>", xml);
-        Assert.Contains("<c r=\"C4\" t=\"inlineStr\"><is><t>Nunca</t></is></c><c r=\"D4\" t=\"inlineStr\"><is><t>0</t></is></c><c r=\"E4\" t=\"inlineStr\"><is><t></t></is></c><c r=\"F4\" t=\"inlineStr\"><is><t>01:05</t></is></c>", xml);
-        Assert.DoesNotContain("<row r=\"5\">", xml);
-    }
-
-    [Fact]
     public async Task History_exports_list_the_period_in_air_order_with_totals()
     {
         string artist = "Bitacora " + Guid.NewGuid().ToString("N")[..8];

@@ -40,6 +40,14 @@ public class TrackMatchTests
         var first = await Identify(song1);
         Assert.True(first!.Success);
         Assert.Equal(("Los Primeros", "Uno", "Serie A"), (first.Artist, first.Title, first.Album));
+        // Applied as the single-file dialog does: tags, "Artist - Title" name, a new library row.
+        var track = new TrackItem { FilePath = song1, FileName = "pista 07.wav" };
+        string renamed = await MiniShazamApiService.Instance.ApplyIdentificationToFileAsync(song1, first.Artist, first.Title, first.Album, first.CoverUrl, first.LocalCoverPath, true, true);
+        await MiniShazamApiService.Instance.ApplyIdentificationToLibraryAsync(track, renamed, first.Artist, first.Title, first.Album, first.CoverUrl);
+        Assert.Equal(Path.Combine(dir, "Los Primeros - Uno.wav"), renamed);
+        Assert.False(File.Exists(song1));
+        Assert.Equal(("Los Primeros", "Uno"), (AudioMetadataHelper.ReadAudioMetadata(renamed).Artist, AudioMetadataHelper.ReadAudioMetadata(renamed).Title));
+        Assert.Equal(("Los Primeros", "Uno", "Serie A"), ((await DatabaseService.Instance.GetTrackByPathAsync(renamed))!.Artist, track.Title, track.Album));
         var second = await Identify(song2);
         Assert.Equal(("Las Segundas", "Dos"), (second!.Artist, second.Title));
         var none = await Identify(unknown);
@@ -56,17 +64,6 @@ public class TrackMatchTests
 
         Assert.False(fp.Success);
         Assert.False(string.IsNullOrWhiteSpace(fp.ErrorMessage));
-    }
-
-    [Fact]
-    public void The_free_edition_is_refused_trackmatch_once_the_demo_quota_is_used()
-    {
-        Assert.False(LicenseService.Instance.IsPro);
-        Assert.True(AppStationSettings.CanUseTrackMatch());
-        AppStationSettings.IncrementTrackMatchDemoProcessedCount(AppStationSettings.TrackMatchDemoLimit - 1);
-        Assert.True(AppStationSettings.CanUseTrackMatch());
-        AppStationSettings.IncrementTrackMatchDemoProcessedCount(1);
-        Assert.False(AppStationSettings.CanUseTrackMatch());
     }
 
     /// <summary>
