@@ -34,6 +34,12 @@ namespace alreTia.Services
         private bool _endClaimed = true;
         private DateTime _startedUtc;
         private string _identity = string.Empty;
+        // The last session whose track AutoMix mixed into the next item: beat sync applies to that start.
+        private int _mixSession = -1;
+        // Worked out off the audio thread: the last sound of the track on air (silence detector) and
+        // the BPM of the files on air and next (beat sync).
+        private Task<double>? _soundEnd;
+        private Dictionary<string, Task<double>> _bpm = new Dictionary<string, Task<double>>();
 
         public TrackItem? CurrentTrack { get; private set; }
         public TrackItem? NextTrack { get; private set; }
@@ -173,20 +179,26 @@ namespace alreTia.Services
             // protected from mixing.
             if (endMs <= 0 || !Rules.AutoMixEnabled || (Rules.ProtectJingles && track.IsJingle)) return;
             int crossfadeMs = Rules.CrossfadeEnabled ? Rules.DefaultCrossfadeMs : 0;
+            // Without a Next cue the silence detector mixes the lead (and the crossfade) before the
+            // track's last sound.
+            double lastSoundMs = Rules.SilenceDetectorEnabled && _soundEnd is { IsCompletedSuccessfully: true } soundEnd ? Math.Min(endMs, soundEnd.Result) : 0;
             double quickMs = SmartMix && Rules.AutoDjQuickMixEnabled && _currentItem?.IsAutoDjGenerated == true ? Rules.AutoDjQuickMixDurationSec * 1000.0 : 0;
             bool quick = quickMs > 0 && quickMs < endMs - crossfadeMs;
-            double mixMs = quick ? quickMs : track.NextMs > 0 ? track.NextMs : crossfadeMs > 0 ? endMs - crossfadeMs : 0;
+            double mixMs = quick ? quickMs : track.NextMs > 0 ? track.NextMs : lastSoundMs > 0 ? lastSoundMs - Rules.SilenceLeadMs - crossfadeMs : crossfadeMs > 0 ? endMs - crossfadeMs : 0;
             if (mixMs <= 0 || posMs < mixMs || LoopCurrentTrack || AutoStopAfterCurrent || _nextItem?.ItemType == PlaylistItemType.StopMarker) return;
+            // Smart DJ mix waits while the outgoing track has voice; its end still ends it.
+            if (SmartMix && Rules.AutoDjVocalClashAvoidance && _engine.HasActiveVocalEnergy(deck)) return;
 
             int session;
             lock (_sync)
             {
                 if (track != CurrentTrack || _endClaimed) return;
                 _endClaimed = true;
-                session = _session;
+                session = _mixSession = _session;
             }
-            // From the Next cue the outgoing track fades over what is left of it.
-            int fadeMs = quick ? Math.Max(FadeOutMs, 1200) : track.NextMs > 0 ? (int)Math.Max(FadeOutMs, endMs - posMs) : FadeOutMs;
+            // From the Next cue, or the lead before its last sound, the outgoing track fades over what
+            // is left of it.
+            int fadeMs = quick ? Math.Max(FadeOutMs, 1200) : track.NextMs > 0 || lastSoundMs > 0 ? (int)Math.Max(FadeOutMs, endMs - posMs) : FadeOutMs;
             _ = Task.Run(() => AdvanceAsync(session, fadeMs, natural: true));
         }
 
@@ -295,11 +307,19 @@ namespace alreTia.Services
             var oldDeck = _engine.CurrentOnAirDeck;
             var deck = oldDeck == ActiveDeck.DeckA ? ActiveDeck.DeckB : ActiveDeck.DeckA;
             var startedUtc = DateTime.UtcNow;
-            if (!_engine.LoadAndPlayDeck(deck, track, 0, Rules.CrossfadeEnabled ? Rules.FadeInMs : 0)) return false;
+            // Beat sync: mixed into from the track on air, a track whose BPM is within the tolerance
+            // starts at the outgoing tempo and slides back to its own over 4 s once the mix is over.
+            double outBpm = Bpm(CurrentTrack), inBpm = Bpm(track);
+            double speed = _mixSession == _session && SmartMix && Rules.AutoDjBeatSyncEnabled && outBpm > 0 && inBpm > 0
+                && Math.Abs(outBpm / inBpm - 1) * 100 <= Rules.AutoDjBpmTolerancePercent ? outBpm / inBpm : 1.0;
+            if (!_engine.LoadAndPlayDeck(deck, track, 0, Rules.CrossfadeEnabled ? Rules.FadeInMs : 0, speed, 4000, fadeOutMs)) return false;
+            _soundEnd = Rules.SilenceDetectorEnabled ? Task.Run(() => WaveformPeakService.Instance.AutoDetectSilenceThresholds(track.FilePath, Rules.SilenceThresholdDb).outMs) : null;
             _engine.FadeOutAndStopDeck(oldDeck, fadeOutMs, SmartMix && Rules.AutoDjBassCutoffEnabled);
             await SetOnAirAsync(item, track, startedUtc);
             return true;
         }
+
+        private double Bpm(TrackItem? track) => track != null && _bpm.TryGetValue(track.FilePath, out var bpm) && bpm.IsCompletedSuccessfully ? bpm.Result : 0;
 
         /// <summary>
         /// A pause or a time announcement: on air (as a track without a file) until done() says
@@ -387,6 +407,10 @@ namespace alreTia.Services
                     ?? new TrackItem { Artist = next.Artist, Title = next.MainDisplayTitle, DurationMs = next.DurationMs };
             }
             NextTrack = nextTrack;
+            // Beat sync: the BPM of the tracks on air and next, each worked out once, as the next is prepared.
+            if (SmartMix && Rules.AutoDjBeatSyncEnabled)
+                _bpm = new[] { CurrentTrack, nextTrack }.OfType<TrackItem>().Select(t => t.FilePath).Distinct()
+                    .ToDictionary(p => p, p => _bpm.TryGetValue(p, out var bpm) ? bpm : Task.Run(() => BassAudioEngine.DetectBpmWithBassFx(p)));
             _playlist.RunOnUi(() => _playlist.RecalculateAirTimes(CurrentTrackRemainingMs));
             _playlist.NotifyQueueModified();
         }

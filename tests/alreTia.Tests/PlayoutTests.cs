@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using alreTia.Models;
 using alreTia.Services;
 
@@ -174,6 +175,8 @@ public class PlayoutTests : PlayoutTestBase
     [Fact]
     public async Task AFiredBreakFadesTheSongOutPlaysItsSpotsAndRecordsTheirProofOfPlay()
     {
+        // The spot plays to its end: the silence detector would mix this short one a third early.
+        _rotation.Rules.SilenceDetectorEnabled = false;
         var db = DatabaseService.Instance;
         string client = "Cliente " + Guid.NewGuid().ToString("N")[..8];
         string spotFile = TestAudio.WriteWav(Path.Combine(_dir, "cuña.wav"), 1.0);
@@ -196,11 +199,58 @@ public class PlayoutTests : PlayoutTestBase
         Assert.Equal(("Completed", block.Name), (proof.Status, proof.BlockName));
         Assert.InRange(proof.DurationMsPlayed, 900, 1500);
     }
+
+    // AutoMix as shipped: silence detector and Smart DJ mix on, no crossfade.
+
+    [Fact]
+    public async Task ATrackWithoutCuesMixesIntoTheNextTheLeadBeforeItsLastSound()
+    {
+        // 1 s of tone then 4 s of silence: the last sound counts to 1120 ms (with its 120 ms
+        // tail), so the next track starts 350 ms before, at 770 ms.
+        _playlist.Queue.Add(new PlaylistItem { ItemType = PlaylistItemType.Track, TargetPath = TestAudio.WriteWav(Path.Combine(_dir, "Con silencio.wav"), 1.0, tailSilenceSeconds: 4.0) });
+        var next = Track("Artista", "Tras el silencio", 1.0);
+
+        await _playout.StartPlayoutAsync();
+        var clock = Stopwatch.StartNew();
+        await Until(() => next.PlayState == ItemPlayState.OnAir);
+        Assert.InRange(clock.ElapsedMilliseconds, 700, 2000);
+    }
+
+    [Theory]
+    [InlineData(125, 0.96)]
+    [InlineData(140, 1.0)]
+    public async Task BeatSyncStartsTheNextTrackAtTheOutgoingTempoWithinTheTolerance(double bpm, double rate)
+    {
+        PlaylistItem Clicks(double perMinute)
+        {
+            string path = TestAudio.Write(Path.Combine(_dir, $"Clics {perMinute}.wav"), 4, t => t % (60 / perMinute) < 0.02 ? Math.Sin(2 * Math.PI * 1000 * t) : 0);
+            var item = new PlaylistItem { ItemType = PlaylistItemType.Track, TargetPath = path };
+            _playlist.Queue.Add(item);
+            return item;
+        }
+        // The mix lasts 3 s; the tempo is measured before it slides back.
+        (_rotation.Rules.FadeOutMs, _rotation.Rules.AutoDjBpmTolerancePercent) = (3000, 5);
+        Clicks(120);
+        var second = Clicks(bpm);
+        var clock = Stopwatch.StartNew();
+        var positions = new System.Collections.Concurrent.ConcurrentQueue<(double At, double Ms)>();
+        Action<ActiveDeck, double, double> note = (_, posMs, _) => positions.Enqueue((clock.Elapsed.TotalMilliseconds, posMs));
+
+        await _playout.RefreshNextTrackAsync();
+        await _playout.StartPlayoutAsync();
+        await Until(() => second.PlayState == ItemPlayState.OnAir);
+        BassAudioEngine.Instance.OnPlaybackProgress += note;
+        await Task.Delay(2000);
+        BassAudioEngine.Instance.OnPlaybackProgress -= note;
+        var p = positions.ToArray();
+        Assert.InRange((p[^1].Ms - p[0].Ms) / (p[^1].At - p[0].At), rate - 0.015, rate + 0.015);
+    }
 }
 
 /// <summary>
 /// The playout singletons the on-air tests share: each test starts stopped, with an empty queue,
-/// no loop, Auto DJ, delete-on-play or fade, and ends stopped with auto-stop and track loop off.
+/// no loop, Auto DJ, delete-on-play or fade, the silence detector on, and ends stopped with
+/// auto-stop and track loop off.
 /// </summary>
 public abstract class PlayoutTestBase : IAsyncLifetime
 {
@@ -217,6 +267,7 @@ public abstract class PlayoutTestBase : IAsyncLifetime
         _rotation.Rules.AutoDjEnabled = false;
         _rotation.Rules.DeleteOnPlay = false;
         _rotation.Rules.FadeOutMs = 0;
+        _rotation.Rules.SilenceDetectorEnabled = true;
     }
 
     public async Task DisposeAsync()
