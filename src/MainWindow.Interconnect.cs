@@ -215,7 +215,7 @@ namespace alreTia
         {
             if (chained)
             {
-                _chainPausedLocalPlayout = _audioEngine.IsPlaying;
+                _chainPausedLocalPlayout = !_chainStoppedLocalPlayout && _audioEngine.IsPlaying;
                 if (_chainPausedLocalPlayout) _audioEngine.Pause();
                 _audioEngine.PlayChainJingle(AppStationSettings.GetChainEntryJinglePath(), () => Dispatcher.BeginInvoke(ApplyWebRtcRouting));
             }
