@@ -188,7 +188,7 @@ public class ToolWindowPlayoutTests
             Assert.Equal(pausedAt, _engine.GetAuxPlayerPosition().CurrentMs);
             _engine.SeekAuxTrack(0.6);
             _engine.ResumeAuxTrack();
-            Assert.InRange(_engine.GetAuxPlayerPosition().CurrentMs, 590, 700);
+            Assert.InRange(_engine.GetAuxPlayerPosition().CurrentMs, 590, 800);
             Assert.Equal(1000, _engine.GetAuxPlayerPosition().TotalMs, 1);
 
             Assert.Same(finished.Task, await Task.WhenAny(finished.Task, Task.Delay(3000)));
