@@ -315,7 +315,7 @@ namespace alreTia.Services
             double speed = _mixSession == _session && SmartMix && Rules.AutoDjBeatSyncEnabled && outBpm > 0 && inBpm > 0
                 && Math.Abs(outBpm / inBpm - 1) * 100 <= Rules.AutoDjBpmTolerancePercent ? outBpm / inBpm : 1.0;
             if (!_engine.LoadAndPlayDeck(deck, track, 0, Rules.CrossfadeEnabled ? Rules.FadeInMs : 0, speed, 4000, fadeOutMs)) return false;
-            _soundEnd = Rules.SilenceDetectorEnabled ? Task.Run(() => WaveformPeakService.Instance.AutoDetectSilenceThresholds(track.FilePath, Rules.SilenceThresholdDb).outMs) : null;
+            _soundEnd = Rules.SilenceDetectorEnabled && track.NextMs <= 0 ? Task.Run(() => WaveformPeakService.Instance.AutoDetectSilenceThresholds(track.FilePath, Rules.SilenceThresholdDb).outMs) : null;
             _engine.FadeOutAndStopDeck(oldDeck, fadeOutMs, SmartMix && Rules.AutoDjBassCutoffEnabled);
             await SetOnAirAsync(item, track, startedUtc);
             return true;
