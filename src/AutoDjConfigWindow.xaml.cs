@@ -13,6 +13,7 @@ namespace alreTia
     {
         private readonly DatabaseService _db;
         private readonly System.Collections.ObjectModel.ObservableCollection<WatchedFolderInfo> _folders = new System.Collections.ObjectModel.ObservableCollection<WatchedFolderInfo>();
+        private bool _isApplyingStoredSettings;
 
         public AutoDjConfigWindow()
         {
@@ -54,7 +55,9 @@ namespace alreTia
                 // AutoDjMixPercent holds the quick-mix duration in seconds here, so values under
                 // 50 fall back to 80 s. Any stored value not among 50, 80 or 120 ends with the 80
                 // s item selected.
+                _isApplyingStoredSettings = true;
                 SelectQuickMixDurationCombo(rules.AutoDjMixPercent >= 50 ? rules.AutoDjMixPercent : 80);
+                _isApplyingStoredSettings = false;
                 
                 ChkVocalClash.IsChecked = rules.AutoDjVocalClashAvoidance;
                 // The slider only spans 1 to 10; clamping keeps an out-of-range stored value, e.g.
@@ -146,10 +149,10 @@ namespace alreTia
 
         private void OnQuickMixDurationSelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
         {
-            // Setting SelectedItem while the window loads raises this event; without the IsLoaded
-            // guard, loading would force Smart DJ Mix and quick mix on and override the stored
-            // mode.
-            if (!IsLoaded) return;
+            // Setting SelectedItem while the window loads raises this event, and IsLoaded is
+            // already true inside the Loaded handler; without the _isApplyingStoredSettings guard,
+            // loading would force Smart DJ Mix and quick mix on and override the stored mode.
+            if (!IsLoaded || _isApplyingStoredSettings) return;
             // Picking a duration implies the user wants quick mix, so both radio groups switch to
             // the choices that make the duration take effect.
             if (RbModeSmartDjMix != null && RbModeSmartDjMix.IsChecked != true)
