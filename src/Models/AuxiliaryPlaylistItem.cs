@@ -20,7 +20,8 @@ namespace alreTia.Models
         public int Order
         {
             get => _order;
-            set { if (_order != value) { _order = value; OnPropertyChanged(); } }
+            // An idle row's icon shows the order, so StatusIcon is refreshed with it.
+            set { if (_order != value) { _order = value; OnPropertyChanged(); OnPropertyChanged(nameof(StatusIcon)); } }
         }
 
         public string Title

@@ -204,6 +204,19 @@ public class ToolWindowPlayoutTests
     }
 
     [Fact]
+    public void An_idle_aux_row_renumbered_announces_its_new_number()
+    {
+        var row = new AuxiliaryPlaylistItem { Order = 3 };
+        var changed = new List<string?>();
+        row.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+
+        row.Order = 2;
+
+        Assert.Equal("02", row.StatusIcon);
+        Assert.Contains(nameof(AuxiliaryPlaylistItem.StatusIcon), changed);
+    }
+
+    [Fact]
     public async Task An_audition_plays_until_it_is_stopped()
     {
         string file = TestAudio.WriteWav(Path.Combine(TestEnvironment.NewTempDir(), "escucha.wav"), 2.0);
