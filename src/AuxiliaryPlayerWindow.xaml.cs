@@ -426,7 +426,7 @@ namespace alreTia
             }
         }
 
-        private void OnLoadListClick(object sender, RoutedEventArgs e)
+        private async void OnLoadListClick(object sender, RoutedEventArgs e)
         {
             var dialog = new OpenFileDialog
             {
@@ -444,6 +444,7 @@ namespace alreTia
                     // throws, the list is left empty.
                     StopPlayback();
                     Playlist.Clear();
+                    _currentTrackIndex = -1;
                     _markedNextIndex = -1;
 
                     string ext = Path.GetExtension(dialog.FileName).ToLowerInvariant();
@@ -542,7 +543,7 @@ namespace alreTia
                                     // Tags from #EXTINF win over the file's own metadata. The
                                     // metadata is still read for the duration.
                                     string title = !string.IsNullOrWhiteSpace(lastTitle) ? lastTitle : meta.Title;
-                                    string artist = !string.IsNullOrWhiteSpace(lastArtist) ? lastArtist : meta.Artist;
+                                    string artist = !string.IsNullOrWhiteSpace(lastArtist) ? lastArtist : (!string.IsNullOrWhiteSpace(meta.Artist) ? meta.Artist : "Música");
 
                                     Playlist.Add(new AuxiliaryPlaylistItem
                                     {
@@ -562,6 +563,27 @@ namespace alreTia
                                 lastArtist = null;
                                 lastTitle = null;
                             }
+                        }
+                    }
+                    else if (ext == ".lst")
+                    {
+                        // ZaraRadio lists are read with the migration's parser; entries that are
+                        // not existing audio files (markers, folders, linked lists) are skipped.
+                        var entries = await ZaraRadioMigrationService.Instance.ParseZaraPlaylistFileAsync(dialog.FileName);
+                        foreach (var entry in entries.Where(x => x.Exists && AudioExtensions.Contains(Path.GetExtension(x.RawPath))))
+                        {
+                            var meta = AudioMetadataHelper.ReadAudioMetadata(entry.RawPath);
+                            Playlist.Add(new AuxiliaryPlaylistItem
+                            {
+                                Order = Playlist.Count + 1,
+                                Title = !string.IsNullOrWhiteSpace(meta.Title) ? meta.Title : Path.GetFileNameWithoutExtension(entry.RawPath),
+                                Artist = !string.IsNullOrWhiteSpace(meta.Artist) ? meta.Artist : "Música",
+                                FilePath = entry.RawPath,
+                                DurationMs = meta.DurationMs > 0 ? meta.DurationMs : entry.DurationMs,
+                                IsPlaying = false,
+                                IsPaused = false,
+                                IsNext = false
+                            });
                         }
                     }
 
@@ -592,6 +614,7 @@ namespace alreTia
             if (idx == _currentTrackIndex)
             {
                 StopPlayback();
+                _currentTrackIndex = -1;
             }
             else if (idx < _currentTrackIndex)
             {
