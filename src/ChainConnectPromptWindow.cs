@@ -59,7 +59,7 @@ namespace alreTia
 
         private void AutoAccept()
         {
-            // A ticked box is saved on timeout too, not only on a click.
+            // A ticked box is saved on timeout too, not only on the accept click.
             SaveRememberSetting();
             Accepted = true;
             DialogResult = true;
@@ -78,7 +78,7 @@ namespace alreTia
         private void OnPostponeClick(object sender, RoutedEventArgs e)
         {
             _timer.Stop();
-            SaveRememberSetting();
+            // The box means "always connect at once", so postponing never saves it.
             Accepted = false;
             DialogResult = false;
             Close();
