@@ -261,7 +261,16 @@ namespace alreTia
 
             // The certificate runs its own query with the current filters and is independent of
             // what the grid shows.
-            var records = await _db.GetProofOfPlayRecordsAsync(from, to, client);
+            List<CommercialProofOfPlay> records;
+            try
+            {
+                records = await _db.GetProofOfPlayRecordsAsync(from, to, client);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(this, "Error consultando emisiones: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
             if (records.Count == 0)
             {
                 MessageBox.Show(this, "No hay emisiones registradas en el periodo seleccionado para generar un certificado.", "Sin Registros", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -311,7 +320,15 @@ namespace alreTia
             // The timestamp goes down to seconds, so certificates made a minute apart get separate
             // files. Two made in the same second share one name and the later one overwrites.
             string tempCertPath = Path.Combine(Path.GetTempPath(), $"Certificado_Emision_{DateTime.Now:yyyyMMdd_HHmmss}.txt");
-            await File.WriteAllTextAsync(tempCertPath, sb.ToString(), System.Text.Encoding.UTF8);
+            try
+            {
+                await File.WriteAllTextAsync(tempCertPath, sb.ToString(), System.Text.Encoding.UTF8);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(this, "Error guardando el certificado: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
             try
             {
                 // UseShellExecute is needed to open the .txt with its associated program. If

@@ -235,7 +235,9 @@ namespace alreTia
 
             // The records are fetched again here instead of reusing _recordsList, so the
             // certificate reflects the current filters even if no query has been run with them.
-            var records = await _db.GetProofOfPlayRecordsAsync(from, to, client);
+            List<CommercialProofOfPlay> records;
+            try { records = await _db.GetProofOfPlayRecordsAsync(from, to, client); }
+            catch (System.Exception ex) { MessageBox.Show(this, "Error consultando emisiones: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error); return; }
             if (records.Count == 0)
             {
                 MessageBox.Show(this, "No hay emisiones registradas en el periodo seleccionado para generar un certificado.", "Sin Registros", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -284,7 +286,8 @@ namespace alreTia
             // Seconds are included in the file name, so certificates issued in different seconds
             // do not overwrite each other in the temp folder.
             var tempCertPath = Path.Combine(Path.GetTempPath(), $"Certificado_Emision_{System.DateTime.Now:yyyyMMdd_HHmmss}.txt");
-            await File.WriteAllTextAsync(tempCertPath, sb.ToString(), System.Text.Encoding.UTF8);
+            try { await File.WriteAllTextAsync(tempCertPath, sb.ToString(), System.Text.Encoding.UTF8); }
+            catch (System.Exception ex) { MessageBox.Show(this, "Error guardando el certificado: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error); return; }
             
             // The file is opened through the shell with its associated .txt viewer. If that fails,
             // the same text is shown in a message box so the certificate is still visible.
