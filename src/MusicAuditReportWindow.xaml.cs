@@ -38,6 +38,8 @@ namespace alreTia
 
         // Control de modo 24 horas OTWAY
         private bool _is24HoursMode = true;
+        // Raised by each log query, so a slower earlier query does not overwrite a later one.
+        private int _historyLoadVersion;
 
         public MusicAuditReportWindow()
         {
@@ -646,6 +648,7 @@ namespace alreTia
         {
             try
             {
+                int loadVersion = ++_historyLoadVersion;
                 TxtStatusMsg.Text = "Consultando bitácora de transmisión 24/7 al aire...";
 
                 DateTime from, to;
@@ -678,6 +681,7 @@ namespace alreTia
                 // The on-screen log is capped at 3000 rows. The exports go through their own
                 // service calls and are not limited by this list.
                 var list = await _db.GetMusicPlayHistoryRangeAsync(from, to, filter, 3000);
+                if (loadVersion != _historyLoadVersion) return;
 
                 _historyList.Clear();
                 foreach (var h in list) _historyList.Add(h);
