@@ -368,8 +368,9 @@ namespace alreTia.Services
                     string ext = Path.GetExtension(sourceLogoFilePath);
                     // The tick-based name gives each upload its own file, so a logo shown
                     // elsewhere is never overwritten in place.
-                    finalLogoPath = Path.Combine(logosFolder, $"station_logo_{DateTime.UtcNow.Ticks}{ext}");
-                    File.Copy(sourceLogoFilePath, finalLogoPath, true);
+                    string destinationPath = Path.Combine(logosFolder, $"station_logo_{DateTime.UtcNow.Ticks}{ext}");
+                    File.Copy(sourceLogoFilePath, destinationPath, true);
+                    finalLogoPath = destinationPath;
                 }
                 catch { }
             }

@@ -43,8 +43,8 @@ public class StationBrandingService
                 string targetFileName = $"station_logo_{DateTime.UtcNow.Ticks}{ext}";
                 string destinationPath = Path.Combine(branding_dir, targetFileName);
 
-                savedLogoPath = destinationPath;
                 File.Copy(sourceLogoFilePath, destinationPath, true);
+                savedLogoPath = destinationPath;
             }
             catch
             {
