@@ -448,8 +448,9 @@ namespace alreTia.Services
 
                         foreach (var prop in root.EnumerateObject())
                         {
-                            // GetString throws on non-string values such as the marker properties
-                            // or numbers, which aborts the rest of the overlay.
+                            // GetString throws on non-string values such as numbers or booleans,
+                            // so those are skipped and the rest of the overlay still applies.
+                            if (prop.Value.ValueKind is not (JsonValueKind.String or JsonValueKind.Null)) continue;
                             string val = prop.Value.GetString() ?? string.Empty;
                             // Metadata keys such as LanguageCode are also copied in as ordinary
                             // string resources.
