@@ -129,7 +129,7 @@ namespace alreTia.Services
         {
             int processedCount = 0;
 
-            while (!_cts.Token.IsCancellationRequested)
+            while (!_cts.IsCancellationRequested)
             {
                 try
                 {

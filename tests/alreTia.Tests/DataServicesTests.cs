@@ -150,4 +150,23 @@ public class LibraryFolderTests
         Assert.InRange(track.DurationMs, 990, 1010);
         Assert.False(string.IsNullOrEmpty(track.FileHash));
     }
+
+    [Fact]
+    public void DisposingWhileAFileIsIndexedEndsTheWorkerQuietly()
+    {
+        string file = TestAudio.WriteWav(Path.Combine(TestEnvironment.NewTempDir(), "Banda - Al Cerrar.wav"), 1, frequency: 523);
+        var watcher = new FolderWatcherService();
+        using var indexing = new ManualResetEventSlim();
+        using var disposed = new ManualResetEventSlim();
+        Thread? worker = null;
+        watcher.OnTrackIndexed += _ => { worker = Thread.CurrentThread; indexing.Set(); disposed.Wait(5000); };
+
+        watcher.QueueFile(file);
+        Assert.True(indexing.Wait(10000));
+        watcher.Dispose();
+        disposed.Set();
+
+        // The worker leaves its loop after the file; the process goes on.
+        Assert.True(worker!.Join(5000));
+    }
 }
