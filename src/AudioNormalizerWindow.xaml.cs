@@ -193,9 +193,9 @@ namespace alreTia
                 {
                     TxtStatus.Text = "Buscando archivos de audio en la carpeta...";
                     bool includeSubs = ChkIncludeSubfolders.IsChecked == true;
-                    var searchOpt = includeSubs ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
+                    var searchOpt = new EnumerationOptions { RecurseSubdirectories = includeSubs, IgnoreInaccessible = true };
 
-                    // Folder enumeration runs off the UI thread, since AllDirectories can take a
+                    // Folder enumeration runs off the UI thread, since a recursive search can take a
                     // long time. The list is only read after the await, so it is not touched
                     // concurrently.
                     await Task.Run(() =>

@@ -622,10 +622,9 @@ namespace alreTia
                         };
                         
                         int count = 0;
-                        // The recursive enumeration is lazy, so an unreadable subfolder throws
-                        // part way through. The empty catch then ends the whole pass silently, and
-                        // tracks upserted before that point stay in the library.
-                        foreach (var file in Directory.EnumerateFiles(folderToIndex, "*.*", SearchOption.AllDirectories))
+                        // The recursive enumeration is lazy and skips unreadable subfolders, so
+                        // the rest of the tree is still indexed.
+                        foreach (var file in Directory.EnumerateFiles(folderToIndex, "*.*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true }))
                         {
                             string ext = Path.GetExtension(file);
                             if (extensions.Contains(ext))

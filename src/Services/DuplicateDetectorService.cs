@@ -126,7 +126,7 @@ namespace alreTia.Services
 
                 progress?.Report(new DuplicateScanProgress { StatusText = "Buscando archivos de audio en la carpeta seleccionada..." });
 
-                var searchOption = includeSubfolders ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
+                var searchOption = new EnumerationOptions { RecurseSubdirectories = includeSubfolders, IgnoreInaccessible = true };
                 var allFiles = Directory.EnumerateFiles(folderPath, "*.*", searchOption)
                     .Where(f => AudioExtensions.Contains(Path.GetExtension(f)))
                     .ToList();

@@ -106,7 +106,7 @@ namespace alreTia.Services
         {
             try
             {
-                var files = Directory.EnumerateFiles(path, "*.*", SearchOption.AllDirectories);
+                var files = Directory.EnumerateFiles(path, "*.*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true });
                 foreach (var file in files)
                 {
                     if (_cts.Token.IsCancellationRequested)
@@ -121,7 +121,7 @@ namespace alreTia.Services
             }
             catch
             {
-                // Ignore folder permission exceptions
+                // Unreadable subfolders are skipped above; other folder errors are ignored
             }
         }
 
