@@ -215,12 +215,12 @@ public partial class MainWindow : Window
         int delaySec = AppStationSettings.GetStartupDelaySeconds();
         if (delaySec > 0)
         {
-            // With a delay of N seconds, the engine fades over 500 ms and stops after N*1000 ms; 0
-            // or less skips this.
+            // With a delay of N seconds, playout starts on the UI thread after N*1000 ms unless it
+            // is already playing; 0 or less skips this.
             _ = Task.Run(async () => 
             {
                 await Task.Delay(delaySec * 1000);
-                await _audioEngine.FadeAndStopAsync(500);
+                await Dispatcher.InvokeAsync(async () => await _playout.StartPlayoutAsync());
             });
         }
 
