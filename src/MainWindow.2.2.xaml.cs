@@ -410,11 +410,15 @@ public partial class MainWindow : Window
     {
         UpdateSearchLibraryPlaceholder();
         string query = TxtSearchLibrary.Text.Trim();
+        // A search replaces the listing, so a folder scan still filling it stops here.
+        _folderScanCts?.Cancel();
 
         // Filtrado especial para Emisoras de Radio (Streaming)
         if (_activeAudioCategory == RadioAudioCategory.Stream)
         {
             var stations = await _db.GetStreamStationsAsync();
+            // A query the user has typed past while it ran is dropped.
+            if (query != TxtSearchLibrary.Text.Trim()) return;
             _libraryTracks.Clear();
             foreach (var st in stations)
             {
@@ -444,8 +448,9 @@ public partial class MainWindow : Window
 
         // Filtrado por consulta del buscador en la base de datos SQLite
         var tracks = await _db.SearchTracksAsync(query, 150);
-        // Results replace the grid contents only after the await. If searches overlap because of
-        // fast typing, whichever finishes last wins.
+        // Results replace the grid contents only after the await, and only while the box still
+        // holds this query, so a slower earlier search does not overwrite a newer one.
+        if (query != TxtSearchLibrary.Text.Trim()) return;
         _libraryTracks.Clear();
         foreach (var t in tracks)
         {

@@ -402,12 +402,16 @@ namespace alreTia
         {
             UpdateSearchLibraryPlaceholder();
             string q = TxtSearchLibrary.Text.Trim();
+            // A search replaces the listing, so a folder scan still filling it stops here.
+            _folderScanCts?.Cancel();
 
             // Stream stations are filtered in memory against title, URL and genre,
             // case-insensitively. Every keystroke reloads them from the database.
             if (_activeAudioCategory == RadioAudioCategory.Stream)
             {
                 var streams = await _db.GetStreamStationsAsync();
+                // A query the user has typed past while it ran is dropped.
+                if (q != TxtSearchLibrary.Text.Trim()) return;
                 _libraryTracks.Clear();
                 foreach (var track in streams)
                 {
@@ -439,6 +443,7 @@ namespace alreTia
                 }
 
                 var tracks = await _db.SearchTracksAsync(q, 150);
+                if (q != TxtSearchLibrary.Text.Trim()) return;
                 _libraryTracks.Clear();
                 foreach (var t in tracks) _libraryTracks.Add(t);
             }
