@@ -461,8 +461,8 @@ namespace alreTia
 
         private void OnLibraryAddToPlaylistClick(object sender, System.Windows.RoutedEventArgs e)
         {
-            // 1. Prioritat: si hi ha una carpeta seleccionada a l'arbre esquerre, afegeix la carpeta sencera
-            if (TreeMusicFolders.SelectedItem is System.Windows.Controls.TreeViewItem selectedItem && selectedItem.Tag is string path)
+            // 1. Sense temes seleccionats a la graella: si hi ha una carpeta seleccionada a l'arbre esquerre, afegeix la carpeta sencera
+            if ((DgLibrary == null || DgLibrary.SelectedItems.Count == 0) && TreeMusicFolders.SelectedItem is System.Windows.Controls.TreeViewItem selectedItem && selectedItem.Tag is string path)
             {
                 if (System.IO.Directory.Exists(path))
                 {
