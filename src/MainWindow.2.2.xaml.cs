@@ -552,8 +552,9 @@ public partial class MainWindow : Window
             }
         }
 
-        // Files are added here without an air time recalculation, unlike the folder and jingle
-        // paths above; only the next track is refreshed.
+        // Air times are recalculated as on the folder and jingle paths above, and the next track
+        // is refreshed.
+        _playlistManager.RecalculateAirTimes(_playout.CurrentTrackRemainingMs);
         _ = _playout.RefreshNextTrackAsync();
         UpdateDeleteOnPlayAvailability();
     }

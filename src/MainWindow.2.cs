@@ -173,11 +173,13 @@ namespace alreTia
 
             // ES: Sincroniza el buffer en segundo plano; tras el retardo, arranca si está parado.
             // EN: Syncs the buffer in the background; after the delay, starts if stopped.
-            _ = Task.Run(() => _playlistManager.EnsureAutoDjBufferAsync(10));
+            var refill = Task.Run(() => _playlistManager.EnsureAutoDjBufferAsync(10));
             _ = Task.Run(async () =>
             {
-                // The setting is in seconds, so a value of 3 waits 3000 ms.
+                // The setting is in seconds, so a value of 3 waits 3000 ms; a refill still running
+                // then is awaited.
                 await Task.Delay(delaySec * 1000);
+                await refill;
 
                 // The check and the start run on the UI thread. If the queue is still empty at
                 // this point, playout is not started and there is no second attempt.

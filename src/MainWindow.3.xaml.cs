@@ -574,7 +574,10 @@ namespace alreTia
                     _libraryTracks.Add(track);
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                MessageBox.Show(this, "No se pudieron cargar las emisoras de radio: " + ex.Message, "Radio Streaming", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         private void OnSelectMusicFolderClick(object sender, RoutedEventArgs e)

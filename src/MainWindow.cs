@@ -534,6 +534,7 @@ namespace alreTia
                 }
             }
 
+            _playlistManager.RecalculateAirTimes(_playout.CurrentTrackRemainingMs);
             _ = _playout.RefreshNextTrackAsync();
             UpdateDeleteOnPlayAvailability();
         }

@@ -37,6 +37,8 @@ namespace alreTia.Models
                     _durationMs = value;
                     OnPropertyChanged();
                     OnPropertyChanged(nameof(FormattedDuration));
+                    OnPropertyChanged(nameof(MainDisplayTitle));
+                    OnPropertyChanged(nameof(DisplayText));
                 }
             }
         }

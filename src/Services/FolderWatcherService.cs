@@ -54,6 +54,8 @@ namespace alreTia.Services
 
             // Escanear de forma asíncrona la carpeta y sus archivos
             _ = Task.Run(() => ScanDirectoryRecursive(folderPath), _cts.Token);
+            // A folder already watched gets no second watcher; the scan above still reindexes it.
+            if (_watchers.Any(w => string.Equals(w.Path, folderPath, StringComparison.OrdinalIgnoreCase))) return;
 
             try
             {
@@ -86,7 +88,7 @@ namespace alreTia.Services
         public async Task IndexFolderManualAsync(string folderPath)
         {
             // Nothing is awaited; the returned task completes before the scan has queued any
-            // files. Each call also adds another watcher for the folder.
+            // files. A folder already watched keeps its one watcher.
             WatchFolder(folderPath); // Esto ya dispara el escaneo asíncrono de forma integral
             await Task.CompletedTask;
         }
