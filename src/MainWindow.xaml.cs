@@ -254,7 +254,7 @@ namespace alreTia
                 }
             }
 
-            // A positive delay schedules one extra StartPlayoutAsync on the UI thread after that
+            // A positive delay schedules one extra TryPlayNextAsync on the UI thread after that
             // many seconds, so 3 gives a 3000 ms wait. With 0 or less, no delayed start is queued
             // here, and playback depends only on autoplay in the loads above.
             var startupDelaySec = AppStationSettings.GetStartupDelaySeconds();
@@ -265,11 +265,11 @@ namespace alreTia
                     await Task.Delay(startupDelaySec * 1000);
                     // InvokeAsync runs the lambda on the UI thread, but the task it hands back
                     // completes at the lambda's first await. The background task therefore doesn't
-                    // wait for playback to actually start, and errors from StartPlayoutAsync don't
-                    // surface here. Playback the operator already started is left on air.
+                    // wait for playback to actually start, and errors from TryPlayNextAsync don't
+                    // surface here.
                     await Dispatcher.InvokeAsync(async () => 
                     {
-                        await _playout.StartPlayoutAsync();
+                        await _playout.TryPlayNextAsync();
                     });
                 });
             }
