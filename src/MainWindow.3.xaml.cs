@@ -574,7 +574,10 @@ namespace alreTia
                     _libraryTracks.Add(track);
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                MessageBox.Show(this, "No se pudieron cargar las emisoras de radio: " + ex.Message, "Radio Streaming", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         private void OnSelectMusicFolderClick(object sender, RoutedEventArgs e)
@@ -622,10 +625,9 @@ namespace alreTia
                         };
                         
                         int count = 0;
-                        // The recursive enumeration is lazy, so an unreadable subfolder throws
-                        // part way through. The empty catch then ends the whole pass silently, and
-                        // tracks upserted before that point stay in the library.
-                        foreach (var file in Directory.EnumerateFiles(folderToIndex, "*.*", SearchOption.AllDirectories))
+                        // The recursive enumeration is lazy and skips unreadable subfolders, so
+                        // the rest of the tree is still indexed.
+                        foreach (var file in Directory.EnumerateFiles(folderToIndex, "*.*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true }))
                         {
                             string ext = Path.GetExtension(file);
                             if (extensions.Contains(ext))

@@ -291,7 +291,7 @@ namespace alreTia
                     if (files.Count == 0)
                     {
                         // Fall-back: escanejar tot l'arbre de forma recursiva si no hi ha res al màxim nivell
-                        files = System.IO.Directory.EnumerateFiles(folderPath, "*.*", System.IO.SearchOption.AllDirectories)
+                        files = System.IO.Directory.EnumerateFiles(folderPath, "*.*", new System.IO.EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true })
                                                    .Where(f => supported.Contains(System.IO.Path.GetExtension(f)))
                                                    .OrderBy(f => f, StringComparer.OrdinalIgnoreCase)
                                                    .ToList();
@@ -402,12 +402,16 @@ namespace alreTia
         {
             UpdateSearchLibraryPlaceholder();
             string q = TxtSearchLibrary.Text.Trim();
+            // A search replaces the listing, so a folder scan still filling it stops here.
+            _folderScanCts?.Cancel();
 
             // Stream stations are filtered in memory against title, URL and genre,
             // case-insensitively. Every keystroke reloads them from the database.
             if (_activeAudioCategory == RadioAudioCategory.Stream)
             {
                 var streams = await _db.GetStreamStationsAsync();
+                // A query the user has typed past while it ran is dropped.
+                if (q != TxtSearchLibrary.Text.Trim()) return;
                 _libraryTracks.Clear();
                 foreach (var track in streams)
                 {
@@ -439,6 +443,7 @@ namespace alreTia
                 }
 
                 var tracks = await _db.SearchTracksAsync(q, 150);
+                if (q != TxtSearchLibrary.Text.Trim()) return;
                 _libraryTracks.Clear();
                 foreach (var t in tracks) _libraryTracks.Add(t);
             }
@@ -456,8 +461,8 @@ namespace alreTia
 
         private void OnLibraryAddToPlaylistClick(object sender, System.Windows.RoutedEventArgs e)
         {
-            // 1. Prioritat: si hi ha una carpeta seleccionada a l'arbre esquerre, afegeix la carpeta sencera
-            if (TreeMusicFolders.SelectedItem is System.Windows.Controls.TreeViewItem selectedItem && selectedItem.Tag is string path)
+            // 1. Sense temes seleccionats a la graella: si hi ha una carpeta seleccionada a l'arbre esquerre, afegeix la carpeta sencera
+            if ((DgLibrary == null || DgLibrary.SelectedItems.Count == 0) && TreeMusicFolders.SelectedItem is System.Windows.Controls.TreeViewItem selectedItem && selectedItem.Tag is string path)
             {
                 if (System.IO.Directory.Exists(path))
                 {
@@ -529,6 +534,7 @@ namespace alreTia
                 }
             }
 
+            _playlistManager.RecalculateAirTimes(_playout.CurrentTrackRemainingMs);
             _ = _playout.RefreshNextTrackAsync();
             UpdateDeleteOnPlayAvailability();
         }

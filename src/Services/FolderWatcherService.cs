@@ -54,6 +54,8 @@ namespace alreTia.Services
 
             // Escanear de forma asíncrona la carpeta y sus archivos
             _ = Task.Run(() => ScanDirectoryRecursive(folderPath), _cts.Token);
+            // A folder already watched gets no second watcher; the scan above still reindexes it.
+            if (_watchers.Any(w => string.Equals(w.Path, folderPath, StringComparison.OrdinalIgnoreCase))) return;
 
             try
             {
@@ -86,7 +88,7 @@ namespace alreTia.Services
         public async Task IndexFolderManualAsync(string folderPath)
         {
             // Nothing is awaited; the returned task completes before the scan has queued any
-            // files. Each call also adds another watcher for the folder.
+            // files. A folder already watched keeps its one watcher.
             WatchFolder(folderPath); // Esto ya dispara el escaneo asíncrono de forma integral
             await Task.CompletedTask;
         }
@@ -106,7 +108,7 @@ namespace alreTia.Services
         {
             try
             {
-                var files = Directory.EnumerateFiles(path, "*.*", SearchOption.AllDirectories);
+                var files = Directory.EnumerateFiles(path, "*.*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true });
                 foreach (var file in files)
                 {
                     if (_cts.Token.IsCancellationRequested)
@@ -121,7 +123,7 @@ namespace alreTia.Services
             }
             catch
             {
-                // Ignore folder permission exceptions
+                // Unreadable subfolders are skipped above; other folder errors are ignored
             }
         }
 
@@ -129,7 +131,7 @@ namespace alreTia.Services
         {
             int processedCount = 0;
 
-            while (!_cts.Token.IsCancellationRequested)
+            while (!_cts.IsCancellationRequested)
             {
                 try
                 {
