@@ -19,6 +19,12 @@ namespace alreTia
         /// </summary>
         private List<ZaraEventItem> _loadedEvents = new List<ZaraEventItem>();
         private List<ZaraPlaylistItem> _loadedPlaylistItems = new List<ZaraPlaylistItem>();
+        /// <summary>
+        /// The prefixes the loaded events were parsed with; the import rewrites the entries of their
+        /// lists with the same pair.
+        /// </summary>
+        private string _loadedOriginalPrefix = string.Empty;
+        private string _loadedNewPrefix = string.Empty;
 
         public ZaraMigrationWindow()
         {
@@ -266,6 +272,8 @@ namespace alreTia
                 BtnImportEvt.IsEnabled = false;
 
                 _loadedEvents = await ZaraRadioMigrationService.Instance.ParseZaraEventsFileAsync(filePath, origPrefix, newPrefix);
+                _loadedOriginalPrefix = origPrefix;
+                _loadedNewPrefix = newPrefix;
 
                 // Intento de ubicación local automática en la carpeta de origen
                 string dir = Path.GetDirectoryName(filePath);
@@ -335,7 +343,7 @@ namespace alreTia
                 BtnImportEvt.IsEnabled = false;
                 TxtEvtSummary.Text = "Importando bloques comerciales a la base de datos...";
 
-                int imported = await ZaraRadioMigrationService.Instance.ImportEventsToCommercialBlocksAsync(_loadedEvents);
+                int imported = await ZaraRadioMigrationService.Instance.ImportEventsToCommercialBlocksAsync(_loadedEvents, _loadedOriginalPrefix, _loadedNewPrefix);
 
                 TxtEvtSummary.Text = $"¡Migración exitosa! Se importaron {imported} bloques comerciales.";
                 MessageBox.Show(this, $"¡La migración de eventos se completó exitosamente!\n\nSe importaron {imported} bloques comerciales con sus días, horarios y cuñas correspondientes.", "Migración Completada", MessageBoxButton.OK, MessageBoxImage.Information);

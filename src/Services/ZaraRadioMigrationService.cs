@@ -458,7 +458,7 @@ namespace alreTia.Services
         /// <summary>
         /// Traspase completo asíncrono de eventos parseados de ZaraRadio.evt a Tandas Comerciales de alreTia.Studio.
         /// </summary>
-        public async Task<int> ImportEventsToCommercialBlocksAsync(List<ZaraEventItem> events)
+        public async Task<int> ImportEventsToCommercialBlocksAsync(List<ZaraEventItem> events, string? pathPrefixReplacement = null, string? newPrefix = null)
         {
             // Counts events whose block was saved. An event that throws is skipped silently, but
             // spots already saved for it stay in the database.
@@ -493,7 +493,7 @@ namespace alreTia.Services
                     {
                         block.BlockType = ScheduleBlockType.CommercialSpots;
                         // Parsear la lista .lst para asignar automáticamente cuñas comerciales y locuciones de hora
-                        var lstItems = await ParseZaraPlaylistFileAsync(ev.TargetPath);
+                        var lstItems = await ParseZaraPlaylistFileAsync(ev.TargetPath, pathPrefixReplacement, newPrefix);
                         int order = 1;
                         foreach (var lst in lstItems)
                         {

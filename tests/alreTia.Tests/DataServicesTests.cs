@@ -64,6 +64,34 @@ public class ZaraRadioImportTests
         Assert.Equal(spot, assignments[0].Spot!.FilePath);
         Assert.Equal("TimeAnnouncement", assignments[1].ItemType);
     }
+
+    [Fact]
+    public async Task ListEntriesUnderTheOldNetworkPrefixBecomeSpotsOnImport()
+    {
+        const string oldPrefix = @"\\SERVIDOR\Zara\";
+        string dir = TestEnvironment.NewTempDir(), newPrefix = dir + Path.DirectorySeparatorChar;
+        string spot = TestAudio.WriteWav(Path.Combine(dir, "cuña-red.wav"), 0.5);
+        string lstName = "tanda-red-" + Guid.NewGuid().ToString("N")[..6] + ".lst";
+        File.WriteAllText(Path.Combine(dir, lstName), $"{oldPrefix}cuña-red.wav\r\n", Encoding.Latin1);
+        var evt = new MemoryStream();
+        evt.Write("EVT10"u8);
+        evt.Write(new byte[] { 1, 1, 1, 1, 1, 1, 1 });
+        foreach (var s in new[] { oldPrefix + lstName, "06-07-2020 07:00:00", "x" })
+        {
+            var b = Encoding.Latin1.GetBytes(s);
+            evt.Write(BitConverter.GetBytes(b.Length));
+            evt.Write(b);
+        }
+        string evtPath = Path.Combine(dir, "ZaraRadio.evt");
+        File.WriteAllBytes(evtPath, evt.ToArray());
+
+        var events = await ZaraRadioMigrationService.Instance.ParseZaraEventsFileAsync(evtPath, oldPrefix, newPrefix);
+        Assert.True(Assert.Single(events).FileExists);
+
+        Assert.Equal(1, await ZaraRadioMigrationService.Instance.ImportEventsToCommercialBlocksAsync(events, oldPrefix, newPrefix));
+        var block = (await DatabaseService.Instance.GetAllCommercialBlocksAsync()).Single(b => b.Name == Path.GetFileNameWithoutExtension(lstName));
+        Assert.Equal(spot, Assert.Single(await DatabaseService.Instance.GetBlockAssignmentsAsync(block.Id)).Spot!.FilePath);
+    }
 }
 
 public class CommercialBreakTests
