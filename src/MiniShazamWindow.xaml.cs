@@ -439,6 +439,7 @@ namespace alreTia
                         bool isLockedOrPlaying = _audioEngine.IsFilePlaying(currentPath) || IsFileLocked(currentPath);
 
                         // A. Escribir tags ID3
+                        string tagError = "";
                         if (writeTags && File.Exists(currentPath))
                         {
                             try
@@ -511,8 +512,9 @@ namespace alreTia
                                     tagFile.Save();
                                 }
                             }
-                            catch (Exception)
+                            catch (Exception tagEx)
                             {
+                                tagError = "Etiquetas no guardadas: " + tagEx.Message;
                             }
                         }
 
@@ -558,7 +560,7 @@ namespace alreTia
                                         File.Move(currentPath, finalizedPath);
                                         targetPath = finalizedPath;
                                         
-                                        displayItem.DetailMessage = "Renombrado físicamente en disco y tags ID3 guardados.";
+                                        displayItem.DetailMessage = writeTags && tagError.Length == 0 ? "Renombrado físicamente en disco y tags ID3 guardados." : "Renombrado físicamente en disco.";
                                     }
                                     catch (Exception renameEx)
                                     {
@@ -604,7 +606,8 @@ namespace alreTia
                         currentPath = targetPath;
                         displayItem.FullPath = targetPath;
                         displayItem.OriginalFileName = Path.GetFileName(targetPath);
-                        displayItem.StatusBadge = (isLockedOrPlaying) ? "🔒 Actualizada (Al aire)" : "✅ Identificada";
+                        displayItem.StatusBadge = tagError.Length > 0 ? "⚠️ Etiquetas no guardadas" : (isLockedOrPlaying) ? "🔒 Actualizada (Al aire)" : "✅ Identificada";
+                        if (tagError.Length > 0) displayItem.DetailMessage += " " + tagError;
                         // Only filled if no earlier step (rename success, rename skipped,
                         // postponed) already wrote a message; the identification text set above is
                         // not empty, so this default applies only when that text was cleared.
