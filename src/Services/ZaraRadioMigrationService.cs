@@ -96,10 +96,10 @@ namespace alreTia.Services
         {
             get
             {
-                // The "mm" format drops hours: 3,725,000 ms (1 h 2 min 5 s) shows as "02:05".
+                // An hour or more shows its hours: 3,725,000 ms (1 h 2 min 5 s) shows as "01:02:05".
                 if (DurationMs <= 0) return "--:--";
                 var time = TimeSpan.FromMilliseconds(DurationMs);
-                return time.ToString(@"mm\:ss");
+                return time.ToString(time.TotalHours >= 1 ? @"hh\:mm\:ss" : @"mm\:ss");
             }
         }
 
@@ -198,7 +198,7 @@ namespace alreTia.Services
                     if (localOffset + 4 > bytes.Length) break;
                     int timeLen = BitConverter.ToInt32(bytes, localOffset);
                     localOffset += 4;
-                    if (localOffset + timeLen > bytes.Length) break;
+                    if (timeLen < 0 || timeLen > bytes.Length - localOffset) break;
                     string timeRaw = Encoding.GetEncoding("iso-8859-1").GetString(bytes, localOffset, timeLen);
                     localOffset += timeLen;
 
@@ -206,7 +206,7 @@ namespace alreTia.Services
                     if (localOffset + 4 > bytes.Length) break;
                     int extLen = BitConverter.ToInt32(bytes, localOffset);
                     localOffset += 4;
-                    if (localOffset + extLen > bytes.Length) break;
+                    if (extLen < 0 || extLen > bytes.Length - localOffset) break;
                     string extraFlags = Encoding.GetEncoding("iso-8859-1").GetString(bytes, localOffset, extLen);
                     localOffset += extLen;
 
@@ -460,12 +460,14 @@ namespace alreTia.Services
         /// </summary>
         public async Task<int> ImportEventsToCommercialBlocksAsync(List<ZaraEventItem> events, string? pathPrefixReplacement = null, string? newPrefix = null)
         {
-            // Counts events whose block was saved. An event that throws is skipped silently, but
-            // spots already saved for it stay in the database.
+            // Counts events whose block was saved. An event that throws is skipped and what was
+            // already saved for it is removed again; the first error is then thrown with the count.
             int importedCount = 0;
+            Exception? firstError = null;
 
             foreach (var ev in events)
             {
+                CommercialBlock? block = null;
                 try
                 {
                     // 1. Crear Bloque equivalente
@@ -474,7 +476,7 @@ namespace alreTia.Services
                     // built from the trigger time.
                     if (string.IsNullOrWhiteSpace(blockName)) blockName = $"Pauta {ev.TimeString}";
 
-                    var block = new CommercialBlock
+                    block = new CommercialBlock
                     {
                         Name = blockName,
                         TriggerTime = ev.TimeString,
@@ -575,9 +577,19 @@ namespace alreTia.Services
 
                     importedCount++;
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    if (block != null)
+                    {
+                        foreach (var assignment in block.Assignments.Where(x => x.SpotId > 0)) await _db.DeleteCommercialSpotAsync(assignment.SpotId);
+                        if (block.Id > 0) await _db.DeleteCommercialBlockAsync(block.Id);
+                    }
+                    firstError ??= ex;
+                }
             }
 
+            if (firstError != null)
+                throw new InvalidOperationException($"Se importaron {importedCount} de {events.Count} eventos. {firstError.Message}", firstError);
             return importedCount;
         }
     }
