@@ -135,7 +135,7 @@ namespace alreTia
 
                     // 1. Reemplazo directo de prefijo
                     string directSub = Path.Combine(targetRoot, origFileName);
-                    if (File.Exists(directSub) || Directory.Exists(directSub))
+                    if (origFileName.Length > 0 && (File.Exists(directSub) || Directory.Exists(directSub)))
                     {
                         ev.TargetPath = directSub;
                         ev.FileExists = true;
@@ -208,8 +208,10 @@ namespace alreTia
                     {
                         // The event just located is already marked found, so it is excluded from
                         // this count. The same filter is reused below, so the count matches the
-                        // items offered for relocation.
-                        int othersInOldDir = _loadedEvents.Count(x => !x.FileExists && x.TargetPath.StartsWith(oldDir, System.StringComparison.OrdinalIgnoreCase));
+                        // items offered for relocation. The trailing separator keeps a sibling
+                        // folder that only shares its leading characters out.
+                        string oldDirPrefix = oldDir.EndsWith("\\") ? oldDir : oldDir + "\\";
+                        int othersInOldDir = _loadedEvents.Count(x => !x.FileExists && x.TargetPath.StartsWith(oldDirPrefix, System.StringComparison.OrdinalIgnoreCase));
                         if (othersInOldDir > 0)
                         {
                             var prompt = MessageBox.Show(
@@ -221,7 +223,7 @@ namespace alreTia
 
                             if (prompt == MessageBoxResult.Yes)
                             {
-                                foreach (var item in _loadedEvents.Where(x => !x.FileExists && x.TargetPath.StartsWith(oldDir, System.StringComparison.OrdinalIgnoreCase)))
+                                foreach (var item in _loadedEvents.Where(x => !x.FileExists && x.TargetPath.StartsWith(oldDirPrefix, System.StringComparison.OrdinalIgnoreCase)))
                                 {
                                     // Each remaining path keeps its part below oldDir and is moved
                                     // under newDir. A path is applied only if the target exists,
@@ -280,11 +282,11 @@ namespace alreTia
                 if (!string.IsNullOrEmpty(dir))
                 {
                     // Only the file name is tried, inside the folder that holds the .evt file.
-                    // Subfolders are not searched here.
+                    // Subfolders are not searched here, and a path with no file name is not tried.
                     foreach (var item in _loadedEvents.Where(e => !e.FileExists))
                     {
                         string fallbackPath = Path.Combine(dir, Path.GetFileName(item.TargetPath));
-                        if (File.Exists(fallbackPath) || Directory.Exists(fallbackPath))
+                        if (Path.GetFileName(item.TargetPath).Length > 0 && (File.Exists(fallbackPath) || Directory.Exists(fallbackPath)))
                         {
                             item.TargetPath = fallbackPath;
                             item.FileExists = true;
@@ -424,7 +426,7 @@ namespace alreTia
 
                     // 1. Reemplazo directo
                     string directSub = Path.Combine(musicRoot, origFileName);
-                    if (File.Exists(directSub) || Directory.Exists(directSub))
+                    if (origFileName.Length > 0 && (File.Exists(directSub) || Directory.Exists(directSub)))
                     {
                         item.RawPath = directSub;
                         item.Exists = true;
