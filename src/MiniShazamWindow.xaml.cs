@@ -103,7 +103,7 @@ namespace alreTia
                     var filesOnDisk = new List<string>();
                     // Enumerates every subfolder; the extension filter is case-insensitive, so
                     // ".MP3" is accepted too.
-                    foreach (var filePath in Directory.EnumerateFiles(folderPath, "*.*", SearchOption.AllDirectories))
+                    foreach (var filePath in Directory.EnumerateFiles(folderPath, "*.*", new EnumerationOptions { RecurseSubdirectories = true }))
                     {
                         if (token.IsCancellationRequested) break;
 
@@ -219,10 +219,9 @@ namespace alreTia
                         }
                     }
 
-                    // The summary line is only written after the last partial chunk; a folder
-                    // whose count is an exact multiple of 50 skips this branch and keeps the
-                    // scanning status text.
-                    if (chunk.Count > 0 && !token.IsCancellationRequested)
+                    // The summary line is written after the last chunk, which is empty when the
+                    // count is an exact multiple of 50.
+                    if (totalFiles > 0 && !token.IsCancellationRequested)
                     {
                         var finalChunk = chunk.ToList();
                         await Dispatcher.InvokeAsync(() =>
@@ -632,6 +631,10 @@ namespace alreTia
 
                         // Pequeño delay cortés anti-flood API y empático con el CPU (15ms)
                         await Task.Delay(15, token);
+                    }
+                    catch (OperationCanceledException) when (token.IsCancellationRequested)
+                    {
+                        break;
                     }
                     catch (Exception loopEx)
                     {

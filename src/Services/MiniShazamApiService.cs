@@ -151,12 +151,12 @@ namespace alreTia.Services
                                 {
                                     var root = doc.RootElement;
 
-                                    // Lectura de estatus de la API (acepta "success" o la presencia de un título)
+                                    // Lectura de estatus de la API (acepta "success" con artista o la presencia de un título)
                                     string status = root.TryGetProperty("status", out var st) ? (st.GetString() ?? "") : "";
-                                    // A reply counts as a match when its status is "success" (any
-                                    // case) or it carries a non-empty title. A success status with
-                                    // no title can therefore give empty Artist and Title.
-                                    if (status.Equals("success", StringComparison.OrdinalIgnoreCase) ||
+                                    // A reply counts as a match when it carries a non-empty title,
+                                    // or a non-empty artist with status "success" (any case). A
+                                    // reply with neither goes on to the fallbacks.
+                                    if ((status.Equals("success", StringComparison.OrdinalIgnoreCase) && root.TryGetProperty("artist", out var ta) && !string.IsNullOrEmpty(ta.GetString())) ||
                                         (root.TryGetProperty("title", out var tt) && !string.IsNullOrEmpty(tt.GetString())))
                                     {
                                         string resArtist = root.TryGetProperty("artist", out var a) ? (a.GetString() ?? "") : "";
@@ -185,6 +185,7 @@ namespace alreTia.Services
                     }
                 }
             }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
             catch
             {
                 // Red inaccesible, proxy mal configurado o servicio bloqueado: respaldo en AcoustID
@@ -501,6 +502,7 @@ namespace alreTia.Services
                     }
                 }
             }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
             catch
             {
                 // AcoustID inaccesible (firewall, TOR, sin red) -- se devuelve null y se aplica fallback iTunes
@@ -832,6 +834,7 @@ namespace alreTia.Services
                     }
                 }
             }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
             catch { }
 
             return new MiniShazamIdentifyResponse
