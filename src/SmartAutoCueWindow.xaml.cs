@@ -142,7 +142,7 @@ namespace alreTia
                     var files = new List<string>();
                     // Subfolders are scanned recursively, and any non-audio file is dropped by
                     // extension.
-                    foreach (var f in Directory.EnumerateFiles(folderPath, "*.*", SearchOption.AllDirectories))
+                    foreach (var f in Directory.EnumerateFiles(folderPath, "*.*", new EnumerationOptions { RecurseSubdirectories = true }))
                     {
                         if (token.IsCancellationRequested) return;
                         if (AudioExtensions.Contains(Path.GetExtension(f)))
@@ -191,7 +191,7 @@ namespace alreTia
                             FullPath = path,
                             Title = title,
                             Artist = artist,
-                            FormattedDuration = durationMs > 0 ? TimeSpan.FromMilliseconds(durationMs).ToString(@"mm\:ss") : "--:--",
+                            FormattedDuration = durationMs > 0 ? TimeSpan.FromMilliseconds(durationMs).ToString(durationMs >= 3600000 ? @"hh\:mm\:ss" : @"mm\:ss") : "--:--",
                             FormattedCueIn = fmtCueIn,
                             FormattedIntro = fmtIntro,
                             FormattedNext = fmtNext,
@@ -225,9 +225,9 @@ namespace alreTia
                         }
                     }
 
-                    // Flushes the remainder under 50. The ready-status text is written only inside
-                    // this flush.
-                    if (batch.Count > 0 && !token.IsCancellationRequested)
+                    // Flushes the remainder under 50, which may be none, and writes the ready-status
+                    // text and the count, also for a folder with no audio files.
+                    if (!token.IsCancellationRequested)
                     {
                         var chunk = batch.ToList();
                         await Dispatcher.InvokeAsync(() =>
@@ -291,7 +291,7 @@ namespace alreTia
                                 FullPath = track.FilePath,
                                 Title = track.Title,
                                 Artist = track.Artist,
-                                FormattedDuration = track.DurationMs > 0 ? TimeSpan.FromMilliseconds(track.DurationMs).ToString(@"mm\:ss") : "--:--",
+                                FormattedDuration = track.DurationMs > 0 ? TimeSpan.FromMilliseconds(track.DurationMs).ToString(track.DurationMs >= 3600000 ? @"hh\:mm\:ss" : @"mm\:ss") : "--:--",
                                 FormattedCueIn = fmtCueIn,
                                 FormattedIntro = fmtIntro,
                                 FormattedNext = fmtNext,
@@ -316,7 +316,7 @@ namespace alreTia
                         }
                     }
 
-                    if (batch.Count > 0 && !token.IsCancellationRequested)
+                    if (!token.IsCancellationRequested)
                     {
                         var chunk = batch.ToList();
                         await Dispatcher.InvokeAsync(() =>
@@ -505,6 +505,10 @@ namespace alreTia
 
                             // Throttle slightly to prevent CPU spikes and keep UI smooth
                             await Task.Delay(10, token);
+                        }
+                        catch (OperationCanceledException) when (token.IsCancellationRequested)
+                        {
+                            break;
                         }
                         catch (Exception ex)
                         {
