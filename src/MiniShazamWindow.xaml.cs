@@ -103,7 +103,7 @@ namespace alreTia
                     var filesOnDisk = new List<string>();
                     // Enumerates every subfolder; the extension filter is case-insensitive, so
                     // ".MP3" is accepted too.
-                    foreach (var filePath in Directory.EnumerateFiles(folderPath, "*.*", SearchOption.AllDirectories))
+                    foreach (var filePath in Directory.EnumerateFiles(folderPath, "*.*", new EnumerationOptions { RecurseSubdirectories = true }))
                     {
                         if (token.IsCancellationRequested) break;
 
@@ -219,10 +219,9 @@ namespace alreTia
                         }
                     }
 
-                    // The summary line is only written after the last partial chunk; a folder
-                    // whose count is an exact multiple of 50 skips this branch and keeps the
-                    // scanning status text.
-                    if (chunk.Count > 0 && !token.IsCancellationRequested)
+                    // The summary line is written after the last chunk, which is empty when the
+                    // count is an exact multiple of 50.
+                    if (totalFiles > 0 && !token.IsCancellationRequested)
                     {
                         var finalChunk = chunk.ToList();
                         await Dispatcher.InvokeAsync(() =>
@@ -439,6 +438,7 @@ namespace alreTia
                         bool isLockedOrPlaying = _audioEngine.IsFilePlaying(currentPath) || IsFileLocked(currentPath);
 
                         // A. Escribir tags ID3
+                        string tagError = "";
                         if (writeTags && File.Exists(currentPath))
                         {
                             try
@@ -511,8 +511,9 @@ namespace alreTia
                                     tagFile.Save();
                                 }
                             }
-                            catch (Exception)
+                            catch (Exception tagEx)
                             {
+                                tagError = "Etiquetas no guardadas: " + tagEx.Message;
                             }
                         }
 
@@ -558,7 +559,7 @@ namespace alreTia
                                         File.Move(currentPath, finalizedPath);
                                         targetPath = finalizedPath;
                                         
-                                        displayItem.DetailMessage = "Renombrado físicamente en disco y tags ID3 guardados.";
+                                        displayItem.DetailMessage = writeTags && tagError.Length == 0 ? "Renombrado físicamente en disco y tags ID3 guardados." : "Renombrado físicamente en disco.";
                                     }
                                     catch (Exception renameEx)
                                     {
@@ -604,7 +605,8 @@ namespace alreTia
                         currentPath = targetPath;
                         displayItem.FullPath = targetPath;
                         displayItem.OriginalFileName = Path.GetFileName(targetPath);
-                        displayItem.StatusBadge = (isLockedOrPlaying) ? "🔒 Actualizada (Al aire)" : "✅ Identificada";
+                        displayItem.StatusBadge = tagError.Length > 0 ? "⚠️ Etiquetas no guardadas" : (isLockedOrPlaying) ? "🔒 Actualizada (Al aire)" : "✅ Identificada";
+                        if (tagError.Length > 0) displayItem.DetailMessage += " " + tagError;
                         // Only filled if no earlier step (rename success, rename skipped,
                         // postponed) already wrote a message; the identification text set above is
                         // not empty, so this default applies only when that text was cleared.
@@ -629,6 +631,10 @@ namespace alreTia
 
                         // Pequeño delay cortés anti-flood API y empático con el CPU (15ms)
                         await Task.Delay(15, token);
+                    }
+                    catch (OperationCanceledException) when (token.IsCancellationRequested)
+                    {
+                        break;
                     }
                     catch (Exception loopEx)
                     {

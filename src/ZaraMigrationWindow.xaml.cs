@@ -19,6 +19,12 @@ namespace alreTia
         /// </summary>
         private List<ZaraEventItem> _loadedEvents = new List<ZaraEventItem>();
         private List<ZaraPlaylistItem> _loadedPlaylistItems = new List<ZaraPlaylistItem>();
+        /// <summary>
+        /// The prefixes the loaded events were parsed with; the import rewrites the entries of their
+        /// lists with the same pair.
+        /// </summary>
+        private string _loadedOriginalPrefix = string.Empty;
+        private string _loadedNewPrefix = string.Empty;
 
         public ZaraMigrationWindow()
         {
@@ -129,7 +135,7 @@ namespace alreTia
 
                     // 1. Reemplazo directo de prefijo
                     string directSub = Path.Combine(targetRoot, origFileName);
-                    if (File.Exists(directSub) || Directory.Exists(directSub))
+                    if (origFileName.Length > 0 && (File.Exists(directSub) || Directory.Exists(directSub)))
                     {
                         ev.TargetPath = directSub;
                         ev.FileExists = true;
@@ -202,8 +208,10 @@ namespace alreTia
                     {
                         // The event just located is already marked found, so it is excluded from
                         // this count. The same filter is reused below, so the count matches the
-                        // items offered for relocation.
-                        int othersInOldDir = _loadedEvents.Count(x => !x.FileExists && x.TargetPath.StartsWith(oldDir, System.StringComparison.OrdinalIgnoreCase));
+                        // items offered for relocation. The trailing separator keeps a sibling
+                        // folder that only shares its leading characters out.
+                        string oldDirPrefix = oldDir.EndsWith("\\") ? oldDir : oldDir + "\\";
+                        int othersInOldDir = _loadedEvents.Count(x => !x.FileExists && x.TargetPath.StartsWith(oldDirPrefix, System.StringComparison.OrdinalIgnoreCase));
                         if (othersInOldDir > 0)
                         {
                             var prompt = MessageBox.Show(
@@ -215,7 +223,7 @@ namespace alreTia
 
                             if (prompt == MessageBoxResult.Yes)
                             {
-                                foreach (var item in _loadedEvents.Where(x => !x.FileExists && x.TargetPath.StartsWith(oldDir, System.StringComparison.OrdinalIgnoreCase)))
+                                foreach (var item in _loadedEvents.Where(x => !x.FileExists && x.TargetPath.StartsWith(oldDirPrefix, System.StringComparison.OrdinalIgnoreCase)))
                                 {
                                     // Each remaining path keeps its part below oldDir and is moved
                                     // under newDir. A path is applied only if the target exists,
@@ -266,17 +274,19 @@ namespace alreTia
                 BtnImportEvt.IsEnabled = false;
 
                 _loadedEvents = await ZaraRadioMigrationService.Instance.ParseZaraEventsFileAsync(filePath, origPrefix, newPrefix);
+                _loadedOriginalPrefix = origPrefix;
+                _loadedNewPrefix = newPrefix;
 
                 // Intento de ubicación local automática en la carpeta de origen
                 string dir = Path.GetDirectoryName(filePath);
                 if (!string.IsNullOrEmpty(dir))
                 {
                     // Only the file name is tried, inside the folder that holds the .evt file.
-                    // Subfolders are not searched here.
+                    // Subfolders are not searched here, and a path with no file name is not tried.
                     foreach (var item in _loadedEvents.Where(e => !e.FileExists))
                     {
                         string fallbackPath = Path.Combine(dir, Path.GetFileName(item.TargetPath));
-                        if (File.Exists(fallbackPath) || Directory.Exists(fallbackPath))
+                        if (Path.GetFileName(item.TargetPath).Length > 0 && (File.Exists(fallbackPath) || Directory.Exists(fallbackPath)))
                         {
                             item.TargetPath = fallbackPath;
                             item.FileExists = true;
@@ -335,7 +345,7 @@ namespace alreTia
                 BtnImportEvt.IsEnabled = false;
                 TxtEvtSummary.Text = "Importando bloques comerciales a la base de datos...";
 
-                int imported = await ZaraRadioMigrationService.Instance.ImportEventsToCommercialBlocksAsync(_loadedEvents);
+                int imported = await ZaraRadioMigrationService.Instance.ImportEventsToCommercialBlocksAsync(_loadedEvents, _loadedOriginalPrefix, _loadedNewPrefix);
 
                 TxtEvtSummary.Text = $"¡Migración exitosa! Se importaron {imported} bloques comerciales.";
                 MessageBox.Show(this, $"¡La migración de eventos se completó exitosamente!\n\nSe importaron {imported} bloques comerciales con sus días, horarios y cuñas correspondientes.", "Migración Completada", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -416,7 +426,7 @@ namespace alreTia
 
                     // 1. Reemplazo directo
                     string directSub = Path.Combine(musicRoot, origFileName);
-                    if (File.Exists(directSub) || Directory.Exists(directSub))
+                    if (origFileName.Length > 0 && (File.Exists(directSub) || Directory.Exists(directSub)))
                     {
                         item.RawPath = directSub;
                         item.Exists = true;
