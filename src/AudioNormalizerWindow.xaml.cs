@@ -193,7 +193,7 @@ namespace alreTia
                 {
                     TxtStatus.Text = "Buscando archivos de audio en la carpeta...";
                     bool includeSubs = ChkIncludeSubfolders.IsChecked == true;
-                    var searchOpt = new EnumerationOptions { RecurseSubdirectories = includeSubs, IgnoreInaccessible = true };
+                    var searchOpt = new EnumerationOptions { RecurseSubdirectories = includeSubs, IgnoreInaccessible = true, AttributesToSkip = 0 };
 
                     // Folder enumeration runs off the UI thread, since a recursive search can take a
                     // long time. The list is only read after the await, so it is not touched

@@ -290,7 +290,7 @@ public partial class MainWindow : Window
                 // this way. A large tree can make this search slow.
                 if (files.Count == 0)
                 {
-                    files = Directory.EnumerateFiles(folderPath, "*.*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true })
+                    files = Directory.EnumerateFiles(folderPath, "*.*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 })
                         .Where(f => supported.Contains(Path.GetExtension(f)))
                         .OrderBy(f => f, StringComparer.OrdinalIgnoreCase)
                         .ToList();

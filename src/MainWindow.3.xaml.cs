@@ -627,7 +627,7 @@ namespace alreTia
                         int count = 0;
                         // The recursive enumeration is lazy and skips unreadable subfolders, so
                         // the rest of the tree is still indexed.
-                        foreach (var file in Directory.EnumerateFiles(folderToIndex, "*.*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true }))
+                        foreach (var file in Directory.EnumerateFiles(folderToIndex, "*.*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 }))
                         {
                             string ext = Path.GetExtension(file);
                             if (extensions.Contains(ext))

@@ -291,7 +291,7 @@ namespace alreTia
                     if (files.Count == 0)
                     {
                         // Fall-back: escanejar tot l'arbre de forma recursiva si no hi ha res al màxim nivell
-                        files = System.IO.Directory.EnumerateFiles(folderPath, "*.*", new System.IO.EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true })
+                        files = System.IO.Directory.EnumerateFiles(folderPath, "*.*", new System.IO.EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 })
                                                    .Where(f => supported.Contains(System.IO.Path.GetExtension(f)))
                                                    .OrderBy(f => f, StringComparer.OrdinalIgnoreCase)
                                                    .ToList();

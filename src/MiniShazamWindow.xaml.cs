@@ -103,7 +103,7 @@ namespace alreTia
                     var filesOnDisk = new List<string>();
                     // Enumerates every subfolder; the extension filter is case-insensitive, so
                     // ".MP3" is accepted too.
-                    foreach (var filePath in Directory.EnumerateFiles(folderPath, "*.*", new EnumerationOptions { RecurseSubdirectories = true }))
+                    foreach (var filePath in Directory.EnumerateFiles(folderPath, "*.*", new EnumerationOptions { RecurseSubdirectories = true, AttributesToSkip = 0 }))
                     {
                         if (token.IsCancellationRequested) break;
 

@@ -142,7 +142,7 @@ namespace alreTia
                     var files = new List<string>();
                     // Subfolders are scanned recursively, and any non-audio file is dropped by
                     // extension.
-                    foreach (var f in Directory.EnumerateFiles(folderPath, "*.*", new EnumerationOptions { RecurseSubdirectories = true }))
+                    foreach (var f in Directory.EnumerateFiles(folderPath, "*.*", new EnumerationOptions { RecurseSubdirectories = true, AttributesToSkip = 0 }))
                     {
                         if (token.IsCancellationRequested) return;
                         if (AudioExtensions.Contains(Path.GetExtension(f)))

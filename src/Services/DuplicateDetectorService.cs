@@ -126,7 +126,7 @@ namespace alreTia.Services
 
                 progress?.Report(new DuplicateScanProgress { StatusText = "Buscando archivos de audio en la carpeta seleccionada..." });
 
-                var searchOption = new EnumerationOptions { RecurseSubdirectories = includeSubfolders, IgnoreInaccessible = true };
+                var searchOption = new EnumerationOptions { RecurseSubdirectories = includeSubfolders, IgnoreInaccessible = true, AttributesToSkip = 0 };
                 var allFiles = Directory.EnumerateFiles(folderPath, "*.*", searchOption)
                     .Where(f => AudioExtensions.Contains(Path.GetExtension(f)))
                     .ToList();

@@ -108,7 +108,7 @@ namespace alreTia.Services
         {
             try
             {
-                var files = Directory.EnumerateFiles(path, "*.*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true });
+                var files = Directory.EnumerateFiles(path, "*.*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 });
                 foreach (var file in files)
                 {
                     if (_cts.Token.IsCancellationRequested)
