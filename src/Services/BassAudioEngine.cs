@@ -568,12 +568,12 @@ public class BassAudioEngine : IDisposable
                     int levelVal = Bass.ChannelGetLevel(streamHandle);
                     // ChannelGetLevel packs the left peak in the low 16 bits and the right peak in
                     // the high 16 bits. A full-scale 32768 cast to short becomes −32768, and
-                    // Math.Abs brings it back to 1.0.
+                    // Math.Abs, taken on it widened to int, brings it back to 1.0.
                     int leftPeak = levelVal & 0xFFFF;
                     int rightPeak = (levelVal >> 16) & 0xFFFF;
 
-                    float vuL = Math.Clamp(Math.Abs((short)leftPeak) / 32768.0f, 0f, 1f);
-                    float vuR = Math.Clamp(Math.Abs((short)rightPeak) / 32768.0f, 0f, 1f);
+                    float vuL = Math.Clamp(Math.Abs((int)(short)leftPeak) / 32768.0f, 0f, 1f);
+                    float vuR = Math.Clamp(Math.Abs((int)(short)rightPeak) / 32768.0f, 0f, 1f);
                     OnMasterVuLevels?.Invoke(vuL, vuR);
 
                     // Playback progress
@@ -618,8 +618,8 @@ public class BassAudioEngine : IDisposable
                     {
                         int leftPeak = levelVal & 0xFFFF;
                         int rightPeak = (levelVal >> 16) & 0xFFFF;
-                        float vuL = Math.Clamp(Math.Abs((short)leftPeak) / 32768.0f, 0f, 1f);
-                        float vuR = Math.Clamp(Math.Abs((short)rightPeak) / 32768.0f, 0f, 1f);
+                        float vuL = Math.Clamp(Math.Abs((int)(short)leftPeak) / 32768.0f, 0f, 1f);
+                        float vuR = Math.Clamp(Math.Abs((int)(short)rightPeak) / 32768.0f, 0f, 1f);
                         OnMasterVuLevels?.Invoke(vuL, vuR);
                     }
                 }
@@ -642,8 +642,8 @@ public class BassAudioEngine : IDisposable
                 {
                     int leftPeak = levelVal & 0xFFFF;
                     int rightPeak = (levelVal >> 16) & 0xFFFF;
-                    float vuL = Math.Clamp(Math.Abs((short)leftPeak) / 32768.0f, 0f, 1f);
-                    float vuR = Math.Clamp(Math.Abs((short)rightPeak) / 32768.0f, 0f, 1f);
+                    float vuL = Math.Clamp(Math.Abs((int)(short)leftPeak) / 32768.0f, 0f, 1f);
+                    float vuR = Math.Clamp(Math.Abs((int)(short)rightPeak) / 32768.0f, 0f, 1f);
                     OnMasterVuLevels?.Invoke(vuL, vuR);
                 }
             }
@@ -670,8 +670,8 @@ public class BassAudioEngine : IDisposable
                 {
                     int leftPeak = levelVal & 0xFFFF;
                     int rightPeak = (levelVal >> 16) & 0xFFFF;
-                    float vuL = Math.Clamp(Math.Abs((short)leftPeak) / 32768.0f, 0f, 1f);
-                    float vuR = Math.Clamp(Math.Abs((short)rightPeak) / 32768.0f, 0f, 1f);
+                    float vuL = Math.Clamp(Math.Abs((int)(short)leftPeak) / 32768.0f, 0f, 1f);
+                    float vuR = Math.Clamp(Math.Abs((int)(short)rightPeak) / 32768.0f, 0f, 1f);
                     OnAuxPlayerVuLevels?.Invoke(vuL, vuR);
                 }
             }
@@ -2247,8 +2247,8 @@ public class BassAudioEngine : IDisposable
                 int leftPeak = levelVal & 0xFFFF;
                 int rightPeak = (levelVal >> 16) & 0xFFFF;
 
-                left = Math.Clamp(Math.Abs((short)leftPeak) / 32768.0f, 0f, 1f);
-                right = Math.Clamp(Math.Abs((short)rightPeak) / 32768.0f, 0f, 1f);
+                left = Math.Clamp(Math.Abs((int)(short)leftPeak) / 32768.0f, 0f, 1f);
+                right = Math.Clamp(Math.Abs((int)(short)rightPeak) / 32768.0f, 0f, 1f);
             }
         }
     }
@@ -2268,8 +2268,8 @@ public class BassAudioEngine : IDisposable
                 int leftPeak = levelVal & 0xFFFF;
                 int rightPeak = (levelVal >> 16) & 0xFFFF;
 
-                left = Math.Clamp(Math.Abs((short)leftPeak) / 32768.0f, 0f, 1f);
-                right = Math.Clamp(Math.Abs((short)rightPeak) / 32768.0f, 0f, 1f);
+                left = Math.Clamp(Math.Abs((int)(short)leftPeak) / 32768.0f, 0f, 1f);
+                right = Math.Clamp(Math.Abs((int)(short)rightPeak) / 32768.0f, 0f, 1f);
             }
         }
     }

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using alreTia.Models;
 using alreTia.Services;
 
 namespace alreTia.Tests;
@@ -202,6 +203,56 @@ public class DspMasterProcessorTests
         finally
         {
             dsp.OnTrialExpired -= onExpired;
+        }
+    }
+}
+
+/// <summary>
+/// The engine's decks, meters and guest lane, called directly. They share the decks with the
+/// playout, so they run in its collection with the playout stopped.
+/// </summary>
+[Collection("Playout")]
+public class BassAudioEngineTests : PlayoutTestBase
+{
+    private readonly BassAudioEngine _engine = BassAudioEngine.Instance;
+
+    [Fact]
+    public async Task TheMeterShowsAFullScalePeakAsFullLevel()
+    {
+        // A tone clipped at full scale: its negative peaks reach -32768.
+        string loud = TestAudio.Write(Path.Combine(_dir, "saturada.wav"), 2, t => Math.Clamp(2 * Math.Sin(2 * Math.PI * 440 * t), -32768.0 / short.MaxValue, 1.0), 44100, 2);
+        float highest = 0;
+        Action<float, float> onLevels = (left, right) => highest = Math.Max(highest, Math.Max(left, right));
+        _engine.OnMasterVuLevels += onLevels;
+        try
+        {
+            Assert.True(_engine.LoadAndPlayDeck(ActiveDeck.DeckA, new TrackItem { FilePath = loud }));
+            await Until(() => highest >= 1f, 1500);
+        }
+        finally
+        {
+            _engine.OnMasterVuLevels -= onLevels;
+            _engine.Stop();
+        }
+    }
+
+    [Fact]
+    public async Task AGuestAtFullScaleReadsAsFullLevel()
+    {
+        // 200 ms of the lowest 16-bit sample, more than the lane buffers before it plays.
+        var pcm = new byte[35280];
+        for (int i = 1; i < pcm.Length; i += 2) pcm[i] = 0x80;
+        try
+        {
+            Assert.True(_engine.FeedWebRtcAudioData(pcm, pcm.Length));
+            await Until(() => _engine.IsWebRtcStreamPlaying());
+            await Task.Delay(100);
+            _engine.GetWebRtcVuLevels(out float left, out float right);
+            Assert.Equal((1f, 1f), (left, right));
+        }
+        finally
+        {
+            _engine.StopWebRtcStream();
         }
     }
 }
