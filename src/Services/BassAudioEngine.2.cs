@@ -1566,6 +1566,11 @@ namespace alreTia.Services
         {
             private readonly object _lock = new object();
             /// <summary>
+            /// True for a stream opened without BassFlags.Float, whose DSP blocks hold 16-bit
+            /// samples.
+            /// </summary>
+            public bool Int16Samples { get; init; }
+            /// <summary>
             /// Holds 88200 floats, which is one second of interleaved stereo at 44100 Hz. When
             /// full, each new sample drops the oldest one, so a stalled reader loses the earliest
             /// audio instead of blocking the DSP callback that writes.
@@ -1636,7 +1641,10 @@ namespace alreTia.Services
                 if (dspHandle != 0)
                 {
                     _activeDsps[stream] = dspHandle;
-                    _streamBuffers[stream] = new StreamSampleBuffer();
+                    // A stream opened without BassFlags.Float takes 2 bytes a sample, so one
+                    // second of it is rate × channels × 2 bytes.
+                    var info = Bass.ChannelGetInfo(stream);
+                    _streamBuffers[stream] = new StreamSampleBuffer { Int16Samples = Bass.ChannelSeconds2Bytes(stream, 1.0) == (long)info.Frequency * info.Channels * 2 };
                 }
             }
         }
@@ -1659,7 +1667,7 @@ namespace alreTia.Services
 
         /// <summary>
         /// Runs on BASS's playback thread for every attached stream. It reads the buffer as 32-bit
-        /// floats, so it relies on the attached streams being created with BassFlags.Float. The
+        /// floats, or as 16-bit samples for a stream created without BassFlags.Float. The
         /// processed samples are written back in place, which makes the processing audible on the
         /// device, and a copy is queued for the encoder mix.
         /// </summary>
@@ -1673,14 +1681,28 @@ namespace alreTia.Services
             // through without processing or mixing.
             if (_streamBuffers.TryGetValue(channel, out var sampleBuffer))
             {
+                // A 16-bit stream's block holds 2 bytes a sample: it is read as shorts, processed
+                // as floats and written back as shorts.
+                short[]? pcm = sampleBuffer.Int16Samples ? new short[length / 2] : null;
+                if (pcm != null) samples = pcm.Length;
                 var floatBuffer = new float[samples];
-                Marshal.Copy(buffer, floatBuffer, 0, samples);
+                if (pcm == null) Marshal.Copy(buffer, floatBuffer, 0, samples);
+                else
+                {
+                    Marshal.Copy(buffer, pcm, 0, samples);
+                    for (int i = 0; i < samples; i++) floatBuffer[i] = pcm[i] / 32768f;
+                }
 
                 // Aplicar procesamiento en tiempo real de DspMasterProcessor
                 DspMasterProcessor.Instance.ProcessInterleavedStereo(floatBuffer, 0, samples);
 
                 // Escribir samples procesados de vuelta al buffer DSP de BASS (modificar samples in-place)
-                Marshal.Copy(floatBuffer, 0, buffer, samples);
+                if (pcm == null) Marshal.Copy(floatBuffer, 0, buffer, samples);
+                else
+                {
+                    for (int i = 0; i < samples; i++) pcm[i] = (short)Math.Clamp((int)(floatBuffer[i] * 32768f), short.MinValue, short.MaxValue);
+                    Marshal.Copy(pcm, 0, buffer, samples);
+                }
 
                 // Copiar a cola circular para el mezclador simultáneo
                 sampleBuffer.Write(floatBuffer, 0, samples);

@@ -155,7 +155,10 @@ public class BassAudioEngine : IDisposable
             if (dspHandle != 0)
             {
                 _activeDsps[stream] = dspHandle;
-                _streamBuffers[stream] = new StreamSampleBuffer();
+                // A stream opened without BassFlags.Float takes 2 bytes a sample, so one second of
+                // it is rate × channels × 2 bytes.
+                var info = Bass.ChannelGetInfo(stream);
+                _streamBuffers[stream] = new StreamSampleBuffer { Int16Samples = Bass.ChannelSeconds2Bytes(stream, 1.0) == (long)info.Frequency * info.Channels * 2 };
             }
         }
     }
@@ -182,7 +185,8 @@ public class BassAudioEngine : IDisposable
     {
         if (length <= 0) return;
         // The DSP buffer length is in bytes and is read as 32-bit floats, so 4 bytes make one
-        // sample. A 4096-byte block gives 1024 floats, or 512 stereo frames.
+        // sample (2 for a 16-bit stream, below). A 4096-byte block gives 1024 floats, or 512
+        // stereo frames.
         int floatCount = length / 4; // Float32 samples count
         if (floatCount <= 0) return;
 
@@ -190,16 +194,30 @@ public class BassAudioEngine : IDisposable
         // DetachMasterDsp finds no entry and leaves the audio untouched.
         if (_streamBuffers.TryGetValue(channel, out var sampleBuffer))
         {
+            // A 16-bit stream's block holds 2 bytes a sample: it is read as shorts, processed as
+            // floats and written back as shorts.
+            short[]? pcm = sampleBuffer.Int16Samples ? new short[length / 2] : null;
+            if (pcm != null) floatCount = pcm.Length;
             float[] samples = new float[floatCount];
             // The samples are processed in place and copied back, so the speakers and the master
             // streaming mix both carry the same processed audio.
-            Marshal.Copy(buffer, samples, 0, floatCount);
+            if (pcm == null) Marshal.Copy(buffer, samples, 0, floatCount);
+            else
+            {
+                Marshal.Copy(buffer, pcm, 0, floatCount);
+                for (int i = 0; i < floatCount; i++) samples[i] = pcm[i] / 32768f;
+            }
 
             // Process the frames through the master DSP processor
             DspMasterProcessor.Instance.ProcessInterleavedStereo(samples, 0, floatCount);
 
             // Write processed back into BASS DSP buffer
-            Marshal.Copy(samples, 0, buffer, floatCount);
+            if (pcm == null) Marshal.Copy(samples, 0, buffer, floatCount);
+            else
+            {
+                for (int i = 0; i < floatCount; i++) pcm[i] = (short)Math.Clamp((int)(samples[i] * 32768f), short.MinValue, short.MaxValue);
+                Marshal.Copy(pcm, 0, buffer, floatCount);
+            }
 
             // Write processed samples into sample buffer (mixing 2 decks)
             sampleBuffer.Write(samples, 0, floatCount);
@@ -338,6 +356,10 @@ public class BassAudioEngine : IDisposable
     private class StreamSampleBuffer
     {
         private readonly object _lock = new object();
+        /// <summary>
+        /// True for a stream opened without BassFlags.Float, whose DSP blocks hold 16-bit samples.
+        /// </summary>
+        public bool Int16Samples { get; init; }
         /// <summary>
         /// 88200 floats hold one second of 44.1 kHz stereo.
         /// </summary>

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Net;
 using alreTia.Models;
 using alreTia.Services;
 
@@ -216,6 +217,29 @@ public class BassAudioEngineTests : PlayoutTestBase
 {
     private readonly BassAudioEngine _engine = BassAudioEngine.Instance;
 
+    /// <summary>Serves the file as a station on loopback at /radio: the first connections it is told
+    /// to refuse get 503, and every answer waits the given time.</summary>
+    private static HttpListener Station(string file, int refusals = 0, int answerAfterMs = 0)
+    {
+        var listener = new HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{TestEnvironment.FreePort()}/");
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            for (int n = 0; ; n++)
+            {
+                var ctx = await listener.GetContextAsync();
+                await Task.Delay(answerAfterMs);
+                if (n < refusals) ctx.Response.StatusCode = 503;
+                else await ctx.Response.OutputStream.WriteAsync(await File.ReadAllBytesAsync(file));
+                ctx.Response.Close();
+            }
+        });
+        return listener;
+    }
+
+    private static string Url(HttpListener station) => station.Prefixes.First() + "radio";
+
     [Fact]
     public async Task TheMeterShowsAFullScalePeakAsFullLevel()
     {
@@ -253,6 +277,36 @@ public class BassAudioEngineTests : PlayoutTestBase
         finally
         {
             _engine.StopWebRtcStream();
+        }
+    }
+
+    [Fact]
+    public async Task AStationOpenedWithoutFloatSamplesReachesTheStreamingMixAsItSounds()
+    {
+        // The station turns the first connection away, so the engine's last try opens it without
+        // float samples. With the processor off, a half-scale tone goes out at half scale.
+        using var station = Station(TestAudio.WriteWav(Path.Combine(_dir, "emisora.wav"), 3.0), refusals: 1);
+        DspMasterProcessor.Instance.SetEnabled(false);
+        int highest = 0;
+        bool listening = false;
+        Action<byte[], int> onChunk = (pcm, length) =>
+        {
+            if (!listening) return;
+            for (int i = 0; i + 1 < length; i += 2) highest = Math.Max(highest, Math.Abs((int)BitConverter.ToInt16(pcm, i)));
+        };
+        _engine.OnMasterPcmChunk += onChunk;
+        try
+        {
+            Assert.True(_engine.LoadAndPlayDeck(ActiveDeck.DeckA, new TrackItem { FilePath = Url(station), IsInternetStream = true, ReadStreamMetadata = false }));
+            await Task.Delay(500);
+            listening = true;
+            await Task.Delay(1000);
+            Assert.InRange(highest, 15500, 17000);
+        }
+        finally
+        {
+            _engine.OnMasterPcmChunk -= onChunk;
+            _engine.Stop();
         }
     }
 }
