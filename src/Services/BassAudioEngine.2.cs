@@ -217,101 +217,103 @@ namespace alreTia.Services
 
         public bool LoadAndPlayDeck(ActiveDeck deck, TrackItem track, double startOffsetMs = 0, int fadeInMs = 0, double speedRatio = 1.0, int normalizeSlideMs = 0, int slideDelayMs = 0)
         {
+            // Opening a station may wait seconds on the network, so the stream is opened before
+            // the audio lock is taken.
+            bool isStream = track.IsInternetStream || (!string.IsNullOrEmpty(track.FilePath) && (track.FilePath.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || track.FilePath.StartsWith("https://", StringComparison.OrdinalIgnoreCase)));
+            if (!isStream && !File.Exists(track.FilePath)) return false;
+
+            int newStream = 0;
+
+            // Carga con cambio de tempo sin alterar el tono (BASS_FX Tempo) para archivos locales
+            if (!isStream && speedRatio > 0.85 && speedRatio < 1.15 && Math.Abs(speedRatio - 1.0) > 0.005)
+            {
+                // The decode stream is only the source. TempoCreate's FxFreeSource flag frees
+                // it together with the tempo stream.
+                int tempoStream = Bass.CreateStream(track.FilePath, 0, 0, BassFlags.Float | BassFlags.Decode);
+                if (tempoStream == 0)
+                    tempoStream = Bass.CreateStream(track.FilePath, 0, 0, BassFlags.Decode);
+
+                if (tempoStream != 0)
+                {
+                    newStream = BassFx.TempoCreate(tempoStream, BassFlags.AutoFree | BassFlags.FxFreeSource);
+                    if (newStream != 0)
+                    {
+                        // BASS_FX expects a percentage, for example 1.05 → +5 %. TempoPitch 0
+                        // keeps the original pitch.
+                        float tempoPercentage = (float)((speedRatio - 1.0) * 100.0);
+                        Bass.ChannelSetAttribute(newStream, ChannelAttribute.Tempo, tempoPercentage);
+                        Bass.ChannelSetAttribute(newStream, ChannelAttribute.TempoPitch, 0f);
+
+                        // Normalización suave del tempo de vuelta al original tras el retardo indicado
+                        if (normalizeSlideMs > 500)
+                        {
+                            // The slide back to normal tempo starts after slideDelayMs, or
+                            // after fadeInMs + 1000 when no delay is given. It is skipped if
+                            // the deck has been loaded with another stream in the meantime.
+                            Task.Delay(slideDelayMs > 0 ? slideDelayMs : (fadeInMs + 1000)).ContinueWith(_ =>
+                            {
+                                lock (_audioLock)
+                                {
+                                    if ((deck == ActiveDeck.DeckA && _streamDeckA == newStream) ||
+                                        (deck == ActiveDeck.DeckB && _streamDeckB == newStream))
+                                    {
+                                        Bass.ChannelSlideAttribute(newStream, ChannelAttribute.Tempo, 0f, normalizeSlideMs, false);
+                                    }
+                                }
+                            });
+                        }
+                    }
+                }
+            }
+
+            // Fallback estándar o carga normal si porcentaje es 1.0 o falla la cadena de TempoCreate
+            if (newStream == 0)
+            {
+                if (isStream)
+                {
+                    // BassFlags.Float eleva a 32-bits de punto flotante la salida del decodificador del stream,
+                    // evitando saturaciones y distorsiones.
+                    string streamUrl = track.FilePath;
+                    newStream = Bass.CreateStream(streamUrl, 0, BassFlags.Float | BassFlags.AutoFree, null, IntPtr.Zero);
+
+                    // If the URL fails, one retry is made with the other scheme. On success
+                    // the track's FilePath is rewritten, so later loads and comparisons use
+                    // the URL that worked.
+                    if (newStream == 0 && streamUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
+                    {
+                        var httpUrl = "http://" + streamUrl.Substring(8);
+                        newStream = Bass.CreateStream(httpUrl, 0, BassFlags.Float | BassFlags.AutoFree, null, IntPtr.Zero);
+                        if (newStream != 0) track.FilePath = httpUrl;
+                    }
+                    else if (newStream == 0 && streamUrl.StartsWith("http://", StringComparison.OrdinalIgnoreCase))
+                    {
+                        var httpsUrl = "https://" + streamUrl.Substring(7);
+                        newStream = Bass.CreateStream(httpsUrl, 0, BassFlags.Float | BassFlags.AutoFree, null, IntPtr.Zero);
+                        if (newStream != 0) track.FilePath = httpsUrl;
+                    }
+
+                    // Último fallback básico sin salida en punto flotante
+                    if (newStream == 0)
+                        newStream = Bass.CreateStream(track.FilePath, 0, BassFlags.AutoFree, null, IntPtr.Zero);
+
+                    if (newStream != 0)
+                    {
+                        // Metadata is read once right away because the current title may
+                        // already be in the headers before any change sync fires.
+                        RegisterStreamMetadataSync(newStream, track);
+                        ReadAndDispatchStreamMetadata(newStream, track);
+                    }
+                }
+                else
+                {
+                    newStream = Bass.CreateStream(track.FilePath, 0, 0, BassFlags.Float | BassFlags.AutoFree);
+                }
+            }
+
+            if (newStream == 0) return false;
+
             lock (_audioLock)
             {
-                bool isStream = track.IsInternetStream || (!string.IsNullOrEmpty(track.FilePath) && (track.FilePath.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || track.FilePath.StartsWith("https://", StringComparison.OrdinalIgnoreCase)));
-                if (!isStream && !File.Exists(track.FilePath)) return false;
-
-                int newStream = 0;
-
-                // Carga con cambio de tempo sin alterar el tono (BASS_FX Tempo) para archivos locales
-                if (!isStream && speedRatio > 0.85 && speedRatio < 1.15 && Math.Abs(speedRatio - 1.0) > 0.005)
-                {
-                    // The decode stream is only the source. TempoCreate's FxFreeSource flag frees
-                    // it together with the tempo stream.
-                    int tempoStream = Bass.CreateStream(track.FilePath, 0, 0, BassFlags.Float | BassFlags.Decode);
-                    if (tempoStream == 0)
-                        tempoStream = Bass.CreateStream(track.FilePath, 0, 0, BassFlags.Decode);
-
-                    if (tempoStream != 0)
-                    {
-                        newStream = BassFx.TempoCreate(tempoStream, BassFlags.AutoFree | BassFlags.FxFreeSource);
-                        if (newStream != 0)
-                        {
-                            // BASS_FX expects a percentage, for example 1.05 → +5 %. TempoPitch 0
-                            // keeps the original pitch.
-                            float tempoPercentage = (float)((speedRatio - 1.0) * 100.0);
-                            Bass.ChannelSetAttribute(newStream, ChannelAttribute.Tempo, tempoPercentage);
-                            Bass.ChannelSetAttribute(newStream, ChannelAttribute.TempoPitch, 0f);
-
-                            // Normalización suave del tempo de vuelta al original tras el retardo indicado
-                            if (normalizeSlideMs > 500)
-                            {
-                                // The slide back to normal tempo starts after slideDelayMs, or
-                                // after fadeInMs + 1000 when no delay is given. It is skipped if
-                                // the deck has been loaded with another stream in the meantime.
-                                Task.Delay(slideDelayMs > 0 ? slideDelayMs : (fadeInMs + 1000)).ContinueWith(_ =>
-                                {
-                                    lock (_audioLock)
-                                    {
-                                        if ((deck == ActiveDeck.DeckA && _streamDeckA == newStream) ||
-                                            (deck == ActiveDeck.DeckB && _streamDeckB == newStream))
-                                        {
-                                            Bass.ChannelSlideAttribute(newStream, ChannelAttribute.Tempo, 0f, normalizeSlideMs, false);
-                                        }
-                                    }
-                                });
-                            }
-                        }
-                    }
-                }
-
-                // Fallback estándar o carga normal si porcentaje es 1.0 o falla la cadena de TempoCreate
-                if (newStream == 0)
-                {
-                    if (isStream)
-                    {
-                        // BassFlags.Float eleva a 32-bits de punto flotante la salida del decodificador del stream,
-                        // evitando saturaciones y distorsiones.
-                        string streamUrl = track.FilePath;
-                        newStream = Bass.CreateStream(streamUrl, 0, BassFlags.Float | BassFlags.AutoFree, null, IntPtr.Zero);
-
-                        // If the URL fails, one retry is made with the other scheme. On success
-                        // the track's FilePath is rewritten, so later loads and comparisons use
-                        // the URL that worked.
-                        if (newStream == 0 && streamUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
-                        {
-                            var httpUrl = "http://" + streamUrl.Substring(8);
-                            newStream = Bass.CreateStream(httpUrl, 0, BassFlags.Float | BassFlags.AutoFree, null, IntPtr.Zero);
-                            if (newStream != 0) track.FilePath = httpUrl;
-                        }
-                        else if (newStream == 0 && streamUrl.StartsWith("http://", StringComparison.OrdinalIgnoreCase))
-                        {
-                            var httpsUrl = "https://" + streamUrl.Substring(7);
-                            newStream = Bass.CreateStream(httpsUrl, 0, BassFlags.Float | BassFlags.AutoFree, null, IntPtr.Zero);
-                            if (newStream != 0) track.FilePath = httpsUrl;
-                        }
-
-                        // Último fallback básico sin salida en punto flotante
-                        if (newStream == 0)
-                            newStream = Bass.CreateStream(track.FilePath, 0, BassFlags.AutoFree, null, IntPtr.Zero);
-
-                        if (newStream != 0)
-                        {
-                            // Metadata is read once right away because the current title may
-                            // already be in the headers before any change sync fires.
-                            RegisterStreamMetadataSync(newStream, track);
-                            ReadAndDispatchStreamMetadata(newStream, track);
-                        }
-                    }
-                    else
-                    {
-                        newStream = Bass.CreateStream(track.FilePath, 0, 0, BassFlags.Float | BassFlags.AutoFree);
-                    }
-                }
-
-                if (newStream == 0) return false;
-
                 // The previous stream on the target deck is detached and freed before the new one
                 // takes its place, so a deck never owns two streams.
                 if (deck == ActiveDeck.DeckA)

@@ -703,106 +703,108 @@ public class BassAudioEngine : IDisposable
 
     public bool LoadAndPlayDeck(ActiveDeck deck, TrackItem track, double startOffsetMs = 0, int fadeInMs = 0, double speedRatio = 1.0, int normalizeSlideMs = 0, int slideDelayMs = 0)
     {
+        // Opening a station may wait seconds on the network, so the stream is opened before the
+        // audio lock is taken.
+        bool isStream = track.IsInternetStream || (!string.IsNullOrEmpty(track.FilePath) && 
+            (track.FilePath.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || 
+             track.FilePath.StartsWith("https://", StringComparison.OrdinalIgnoreCase)));
+
+        if (!isStream && !File.Exists(track.FilePath)) return false;
+
+        int stream = 0;
+
+        // Normalize-Tempo: ajuste de velocidad sin alterar el tono, solo para archivos locales
+        if (!isStream && speedRatio > 0.85 && speedRatio < 1.15 && Math.Abs(speedRatio - 1.0) > 0.005)
+        {
+            int decodeStream = Bass.CreateStream(track.FilePath, 0, 0, BassFlags.Decode | BassFlags.Float);
+            if (decodeStream == 0)
+            {
+                // Some decoders refuse float output, so the decoder is opened again with
+                // default sample format.
+                decodeStream = Bass.CreateStream(track.FilePath, 0, 0, BassFlags.Decode);
+            }
+            if (decodeStream != 0)
+            {
+                // FxFreeSource ties the decoder's lifetime to the tempo stream, so freeing the
+                // deck handle also frees the decoder.
+                stream = BassFx.TempoCreate(decodeStream, BassFlags.FxFreeSource | BassFlags.AutoFree);
+                if (stream != 0)
+                {
+                    float tempoAdjustment = (float)((speedRatio - 1.0) * 100.0);
+                    Bass.ChannelSetAttribute(stream, ChannelAttribute.Tempo, tempoAdjustment);
+                    Bass.ChannelSetAttribute(stream, ChannelAttribute.Pitch, 0f);
+
+                    if (normalizeSlideMs > 500)
+                    {
+                        // Without an explicit delay the tempo starts returning to normal one
+                        // second after the fade-in ends. Example: a 2000 ms fade-in slides
+                        // from 3000 ms.
+                        int delay = slideDelayMs > 0 ? slideDelayMs : fadeInMs + 1000;
+                        Task.Delay(delay).ContinueWith(_ =>
+                        {
+                            lock (_audioLock)
+                            {
+                                // The deck may have been reloaded during the delay, so the
+                                // slide only applies if this exact stream is still on the
+                                // deck.
+                                if ((deck == ActiveDeck.DeckA && _streamDeckA == stream) ||
+                                    (deck == ActiveDeck.DeckB && _streamDeckB == stream))
+                                {
+                                    Bass.ChannelSlideAttribute(stream, ChannelAttribute.Tempo, 0f, normalizeSlideMs);
+                                }
+                            }
+                        });
+                    }
+                }
+            }
+        }
+
+        if (stream == 0)
+        {
+            if (isStream)
+            {
+                string url = track.FilePath;
+                stream = Bass.CreateStream(url, 0, BassFlags.AutoFree | BassFlags.Float, (DownloadProcedure?)null);
+                
+                if (stream == 0 && url.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
+                {
+                    // If the scheme fails, the other scheme is tried. On success the track's
+                    // FilePath is rewritten, so later checks and reloads use the working URL.
+                    string altUrl = "http://" + url.Substring(8);
+                    stream = Bass.CreateStream(altUrl, 0, BassFlags.AutoFree | BassFlags.Float, (DownloadProcedure?)null);
+                    if (stream != 0) track.FilePath = altUrl;
+                }
+                else if (stream == 0 && url.StartsWith("http://", StringComparison.OrdinalIgnoreCase))
+                {
+                    string altUrl = "https://" + url.Substring(7);
+                    stream = Bass.CreateStream(altUrl, 0, BassFlags.AutoFree | BassFlags.Float, (DownloadProcedure?)null);
+                    if (stream != 0) track.FilePath = altUrl;
+                }
+
+                if (stream == 0)
+                {
+                    // Fallback simple stream sin muestras flotantes
+                    stream = Bass.CreateStream(track.FilePath, 0, BassFlags.AutoFree, (DownloadProcedure?)null);
+                }
+
+                // Registrar sincronizadores de metadatos para emisoras de internet en vivo (Zeno.fm ICY, etc.)
+                if (stream != 0)
+                {
+                    RegisterStreamMetadataSync(stream, track);
+                    // Chequeo de metadatos inicial inmediato
+                    ReadAndDispatchStreamMetadata(stream, track);
+                }
+            }
+            else
+            {
+                stream = Bass.CreateStream(track.FilePath, 0, 0, BassFlags.AutoFree | BassFlags.Float);
+            }
+        }
+
+        if (stream == 0) return false;
+
         lock (_audioLock)
         {
-            bool isStream = track.IsInternetStream || (!string.IsNullOrEmpty(track.FilePath) && 
-                (track.FilePath.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || 
-                 track.FilePath.StartsWith("https://", StringComparison.OrdinalIgnoreCase)));
-
-            if (!isStream && !File.Exists(track.FilePath)) return false;
-
-            int stream = 0;
-
-            // Normalize-Tempo: ajuste de velocidad sin alterar el tono, solo para archivos locales
-            if (!isStream && speedRatio > 0.85 && speedRatio < 1.15 && Math.Abs(speedRatio - 1.0) > 0.005)
-            {
-                int decodeStream = Bass.CreateStream(track.FilePath, 0, 0, BassFlags.Decode | BassFlags.Float);
-                if (decodeStream == 0)
-                {
-                    // Some decoders refuse float output, so the decoder is opened again with
-                    // default sample format.
-                    decodeStream = Bass.CreateStream(track.FilePath, 0, 0, BassFlags.Decode);
-                }
-                if (decodeStream != 0)
-                {
-                    // FxFreeSource ties the decoder's lifetime to the tempo stream, so freeing the
-                    // deck handle also frees the decoder.
-                    stream = BassFx.TempoCreate(decodeStream, BassFlags.FxFreeSource | BassFlags.AutoFree);
-                    if (stream != 0)
-                    {
-                        float tempoAdjustment = (float)((speedRatio - 1.0) * 100.0);
-                        Bass.ChannelSetAttribute(stream, ChannelAttribute.Tempo, tempoAdjustment);
-                        Bass.ChannelSetAttribute(stream, ChannelAttribute.Pitch, 0f);
-
-                        if (normalizeSlideMs > 500)
-                        {
-                            // Without an explicit delay the tempo starts returning to normal one
-                            // second after the fade-in ends. Example: a 2000 ms fade-in slides
-                            // from 3000 ms.
-                            int delay = slideDelayMs > 0 ? slideDelayMs : fadeInMs + 1000;
-                            Task.Delay(delay).ContinueWith(_ =>
-                            {
-                                lock (_audioLock)
-                                {
-                                    // The deck may have been reloaded during the delay, so the
-                                    // slide only applies if this exact stream is still on the
-                                    // deck.
-                                    if ((deck == ActiveDeck.DeckA && _streamDeckA == stream) ||
-                                        (deck == ActiveDeck.DeckB && _streamDeckB == stream))
-                                    {
-                                        Bass.ChannelSlideAttribute(stream, ChannelAttribute.Tempo, 0f, normalizeSlideMs);
-                                    }
-                                }
-                            });
-                        }
-                    }
-                }
-            }
-
-            if (stream == 0)
-            {
-                if (isStream)
-                {
-                    string url = track.FilePath;
-                    stream = Bass.CreateStream(url, 0, BassFlags.AutoFree | BassFlags.Float, (DownloadProcedure?)null);
-                    
-                    if (stream == 0 && url.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
-                    {
-                        // If the scheme fails, the other scheme is tried. On success the track's
-                        // FilePath is rewritten, so later checks and reloads use the working URL.
-                        string altUrl = "http://" + url.Substring(8);
-                        stream = Bass.CreateStream(altUrl, 0, BassFlags.AutoFree | BassFlags.Float, (DownloadProcedure?)null);
-                        if (stream != 0) track.FilePath = altUrl;
-                    }
-                    else if (stream == 0 && url.StartsWith("http://", StringComparison.OrdinalIgnoreCase))
-                    {
-                        string altUrl = "https://" + url.Substring(7);
-                        stream = Bass.CreateStream(altUrl, 0, BassFlags.AutoFree | BassFlags.Float, (DownloadProcedure?)null);
-                        if (stream != 0) track.FilePath = altUrl;
-                    }
-
-                    if (stream == 0)
-                    {
-                        // Fallback simple stream sin muestras flotantes
-                        stream = Bass.CreateStream(track.FilePath, 0, BassFlags.AutoFree, (DownloadProcedure?)null);
-                    }
-
-                    // Registrar sincronizadores de metadatos para emisoras de internet en vivo (Zeno.fm ICY, etc.)
-                    if (stream != 0)
-                    {
-                        RegisterStreamMetadataSync(stream, track);
-                        // Chequeo de metadatos inicial inmediato
-                        ReadAndDispatchStreamMetadata(stream, track);
-                    }
-                }
-                else
-                {
-                    stream = Bass.CreateStream(track.FilePath, 0, 0, BassFlags.AutoFree | BassFlags.Float);
-                }
-            }
-
-            if (stream == 0) return false;
-
             if (deck == ActiveDeck.DeckA)
             {
                 if (_streamDeckA != 0)

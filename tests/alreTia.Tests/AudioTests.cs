@@ -309,4 +309,24 @@ public class BassAudioEngineTests : PlayoutTestBase
             _engine.Stop();
         }
     }
+
+    [Fact]
+    public async Task OpeningASlowStationDoesNotHoldUpTheOtherEngineCalls()
+    {
+        using var station = Station(TestAudio.WriteWav(Path.Combine(_dir, "lenta.wav"), 1.0), answerAfterMs: 2000);
+        var track = new TrackItem { FilePath = Url(station), IsInternetStream = true, ReadStreamMetadata = false };
+        try
+        {
+            var load = Task.Run(() => _engine.LoadAndPlayDeck(ActiveDeck.DeckA, track));
+            await Task.Delay(300);
+            var clock = Stopwatch.StartNew();
+            _engine.IsFilePlaying(track.FilePath);
+            Assert.InRange(clock.ElapsedMilliseconds, 0, 500);
+            Assert.True(await load);
+        }
+        finally
+        {
+            _engine.Stop();
+        }
+    }
 }
