@@ -47,6 +47,7 @@ namespace alreTia.Services
         private SyncProcedure? _streamMetaSync;
         private System.Timers.Timer? _meterTimer;
         private bool _idleVuZeroSent = false;
+        private int _durationEndRaisedStream = 0;
 
         // Ducking y Balance gestionados en BassAudioEngine
         private float _masterVolume = 1.0f;
@@ -192,9 +193,10 @@ namespace alreTia.Services
                         if (activeTrack.DurationMs > 0)
                         {
                             lenMs = activeTrack.DurationMs;
-                            // Al superar la duración conocida del stream se da la pista por terminada
-                            if (posMs >= activeTrack.DurationMs)
+                            // Al superar la duración conocida del stream se da la pista por terminada (una vez por stream)
+                            if (posMs >= activeTrack.DurationMs && _durationEndRaisedStream != streamToMeter)
                             {
+                                _durationEndRaisedStream = streamToMeter;
                                 OnTrackFinished?.Invoke(activeTrack);
                             }
                         }

@@ -69,6 +69,7 @@ public class BassAudioEngine : IDisposable
 
     private System.Timers.Timer? _meterTimer;
     private bool _idleVuZeroSent = false;
+    private int _durationEndRaisedStream = 0;
 
     public event Action<ActiveDeck, double, double>? OnPlaybackProgress;
     public event Action<float, float>? OnMasterVuLevels;
@@ -610,7 +611,7 @@ public class BassAudioEngine : IDisposable
                     {
                         // For internet streams the length comes from the track's DurationMs, or 0
                         // when that is unknown. Once the position passes it, OnTrackFinished is
-                        // raised on every tick until the deck changes.
+                        // raised once for that stream.
                         if (currentTrack.IsInternetStream || (currentTrack.FilePath != null && 
                             (currentTrack.FilePath.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || 
                              currentTrack.FilePath.StartsWith("https://", StringComparison.OrdinalIgnoreCase))))
@@ -618,8 +619,9 @@ public class BassAudioEngine : IDisposable
                             if (currentTrack.DurationMs > 0)
                             {
                                 lenMs = currentTrack.DurationMs;
-                                if (posMs >= currentTrack.DurationMs)
+                                if (posMs >= currentTrack.DurationMs && _durationEndRaisedStream != streamHandle)
                                 {
+                                    _durationEndRaisedStream = streamHandle;
                                     OnTrackFinished?.Invoke(currentTrack);
                                 }
                             }

@@ -329,4 +329,26 @@ public class BassAudioEngineTests : PlayoutTestBase
             _engine.Stop();
         }
     }
+
+    [Fact]
+    public async Task AStationPlayingPastItsKnownDurationIsReportedFinishedOnce()
+    {
+        using var station = Station(TestAudio.WriteWav(Path.Combine(_dir, "programa.wav"), 3.0));
+        var track = new TrackItem { FilePath = Url(station), IsInternetStream = true, ReadStreamMetadata = false, DurationMs = 300 };
+        int finished = 0;
+        Action<TrackItem> onFinished = t => { if (t == track) Interlocked.Increment(ref finished); };
+        _engine.OnTrackFinished += onFinished;
+        try
+        {
+            Assert.True(_engine.LoadAndPlayDeck(ActiveDeck.DeckA, track));
+            await Until(() => finished > 0);
+            await Task.Delay(1000);
+            Assert.Equal(1, finished);
+        }
+        finally
+        {
+            _engine.OnTrackFinished -= onFinished;
+            _engine.Stop();
+        }
+    }
 }
