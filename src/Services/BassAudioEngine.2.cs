@@ -904,6 +904,12 @@ namespace alreTia.Services
 
         public void RestoreDucking(int fadeUpMs = 450)
         {
+            // While manual ducking is on, the music goes back to the manual level, not to full.
+            if (_isManualDucking)
+            {
+                ApplyDucking(_manualDuckingFraction, fadeUpMs);
+                return;
+            }
             // Resetting to 1.0 means the target is master × gain alone.
             _duckingVolume = 1.0f;
             int activeStream = _currentOnAirDeck == ActiveDeck.DeckA ? _streamDeckA : _streamDeckB;

@@ -1448,6 +1448,12 @@ public class BassAudioEngine : IDisposable
 
     public void RestoreDucking(int fadeUpMs = 450)
     {
+        // While manual ducking is on, the music goes back to the manual level, not to full.
+        if (_isManualDucking)
+        {
+            ApplyDucking(_manualDuckingFraction, fadeUpMs);
+            return;
+        }
         _duckingVolume = 1.0f;
         int stream = _currentOnAirDeck == ActiveDeck.DeckA ? _streamDeckA : _streamDeckB;
         if (stream != 0)
