@@ -995,6 +995,7 @@ namespace alreTia.Services
                 Bass.ChannelSetSync(_streamTimeVoice, SyncFlags.End, 0, (_, _, _, _) =>
                 {
                     lock (_audioLock) { DetachMasterDsp(voiceStream); }
+                    if (ducking) RestoreDucking(450);
                 });
 
                 Bass.ChannelPlay(_streamTimeVoice);

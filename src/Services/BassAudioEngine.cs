@@ -1534,14 +1534,15 @@ public class BassAudioEngine : IDisposable
 
             // Detach the master DSP when finished
             int timeVoiceStream = _streamTimeVoice;
-            // The stream is freed by AutoFree at its end; this sync only takes it out of the
-            // master mix.
+            // The stream is freed by AutoFree at its end; this sync takes it out of the master
+            // mix and restores the ducking it asked for.
             PinChannelSync(_streamTimeVoice, SyncFlags.End, 0, (h, c, d, u) =>
             {
                 lock (_audioLock)
                 {
                     DetachMasterDsp(timeVoiceStream);
                 }
+                if (ducking) RestoreDucking(450);
             });
 
             Bass.ChannelPlay(_streamTimeVoice);
