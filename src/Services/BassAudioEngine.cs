@@ -1311,6 +1311,11 @@ public class BassAudioEngine : IDisposable
         }
     }
 
+    /// <summary>
+    /// The completion of the last effect started; it runs at most once.
+    /// </summary>
+    private Action? _completeEffect;
+
     public void PlayInstantSoundEffect(string filePath, float volume = 1.0f, bool ducking = true, Action? onFinished = null)
     {
         if (!File.Exists(filePath))
@@ -1327,6 +1332,9 @@ public class BassAudioEngine : IDisposable
         {
             lock (_audioLock)
             {
+                // An effect still playing ends here, so its restore and onFinished run now and not
+                // when its fallback timer fires during the new effect.
+                _completeEffect?.Invoke();
                 if (_streamEffects != 0)
                 {
                     DetachMasterDsp(_streamEffects);
@@ -1377,6 +1385,7 @@ public class BassAudioEngine : IDisposable
                     }
                     catch { }
                 }
+                _completeEffect = Complete;
 
                 long length = Bass.ChannelGetLength(effectStream, PositionFlags.Bytes);
                 double lengthSeconds = Bass.ChannelBytes2Seconds(effectStream, length);
