@@ -1299,7 +1299,7 @@ namespace alreTia.Services
                         }
                         catch { }
 
-                        float initialVolCue = _webRtcRoutingMode == AudioRoutingMode.OnAir ? 1f : 0f;
+                        float initialVolCue = _webRtcRoutingMode == AudioRoutingMode.Cue ? 1f : 0f;
                         Bass.ChannelSetAttribute(_streamWebRtcCue, ChannelAttribute.Volume, initialVolCue);
                         Bass.ChannelPlay(_streamWebRtcCue);
                     }
