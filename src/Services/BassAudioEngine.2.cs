@@ -1293,8 +1293,12 @@ namespace alreTia.Services
                             {
                                 // The cue device is initialised before the lane is moved to it,
                                 // since a channel can only be assigned to an initialised device.
+                                // Init also makes it this thread's current device, so the one
+                                // before it is set back and later streams stay on the master.
+                                int currentDevice = Bass.CurrentDevice;
                                 Bass.Init(targetDev.Index, sampleRate, DeviceInitFlags.Default, IntPtr.Zero);
                                 Bass.ChannelSetDevice(_streamWebRtcCue, targetDev.Index);
+                                Bass.CurrentDevice = currentDevice;
                             }
                         }
                         catch { }
