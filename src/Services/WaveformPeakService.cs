@@ -121,8 +121,10 @@ namespace alreTia.Services
         {
             // 1. 音声ファイルのストリーム確保（float形式で読み込み）
             int stream = ManagedBass.Bass.CreateStream(filePath, 0, 0, ManagedBass.BassFlags.Decode | ManagedBass.BassFlags.Prescan | ManagedBass.BassFlags.Float);
-            // If the stream cannot be opened as float, it is reopened without the Float flag.
-            // Stream creation failing both times returns an empty array, which is not cached.
+            // If the stream cannot be opened as float, it is reopened without the Float flag and
+            // its samples are read as 16-bit. Stream creation failing both times returns an empty
+            // array, which is not cached.
+            bool int16 = stream == 0;
             if (stream == 0)
             {
                 // float指定なしで再試行
@@ -148,9 +150,10 @@ namespace alreTia.Services
 
                 const int bufferSize = 16384; // 16K サンプルのバッファ
                 var buffer = new float[bufferSize];
+                var pcm = System.Runtime.InteropServices.MemoryMarshal.Cast<float, short>(buffer.AsSpan());
 
                 // 1ポイントあたりのサンプル数を算出
-                long bytesPerPoint = Math.Max(desiredPoints * 10L, totalBytes / 4);
+                long bytesPerPoint = Math.Max(desiredPoints * 10L, totalBytes / (int16 ? sizeof(short) : sizeof(float)));
                 // Never below 1. When bytesPerPoint is small, the floor of desiredPoints * 10
                 // keeps each chunk at least 10 samples.
                 long chunkSize = Math.Max(1, bytesPerPoint / desiredPoints);
@@ -167,10 +170,10 @@ namespace alreTia.Services
                     int readBytes = ManagedBass.Bass.ChannelGetData(stream, buffer, bufferSize * sizeof(float));
                     if (readBytes <= 0) break; // ストリーム終了
 
-                    int floats = readBytes / sizeof(float);
+                    int floats = readBytes / (int16 ? sizeof(short) : sizeof(float));
                     for (int i = 0; i < floats; i++)
                     {
-                        float val = Math.Abs(buffer[i]);
+                        float val = Math.Abs(int16 ? pcm[i] / 32768f : buffer[i]);
                         if (val > chunkMax) chunkMax = val;
 
                         currentChunkBytes++;
