@@ -795,8 +795,8 @@ namespace alreTia.Services
         {
             lock (_audioLock)
             {
-                if (_streamDeckA != 0) { Bass.ChannelStop(_streamDeckA); Bass.StreamFree(_streamDeckA); _streamDeckA = 0; }
-                if (_streamDeckB != 0) { Bass.ChannelStop(_streamDeckB); Bass.StreamFree(_streamDeckB); _streamDeckB = 0; }
+                if (_streamDeckA != 0) { DetachMasterDsp(_streamDeckA); Bass.ChannelStop(_streamDeckA); Bass.StreamFree(_streamDeckA); _streamDeckA = 0; }
+                if (_streamDeckB != 0) { DetachMasterDsp(_streamDeckB); Bass.ChannelStop(_streamDeckB); Bass.StreamFree(_streamDeckB); _streamDeckB = 0; }
                 _isPlaying = false;
             }
         }

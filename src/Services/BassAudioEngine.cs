@@ -1273,12 +1273,14 @@ public class BassAudioEngine : IDisposable
         {
             if (_streamDeckA != 0)
             {
+                DetachMasterDsp(_streamDeckA);
                 Bass.ChannelStop(_streamDeckA);
                 Bass.StreamFree(_streamDeckA);
                 _streamDeckA = 0;
             }
             if (_streamDeckB != 0)
             {
+                DetachMasterDsp(_streamDeckB);
                 Bass.ChannelStop(_streamDeckB);
                 Bass.StreamFree(_streamDeckB);
                 _streamDeckB = 0;
