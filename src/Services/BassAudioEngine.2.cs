@@ -265,6 +265,11 @@ namespace alreTia.Services
                             });
                         }
                     }
+                    else
+                    {
+                        // With no tempo stream to free it, the decoder is freed here.
+                        Bass.StreamFree(tempoStream);
+                    }
                 }
             }
 

@@ -758,6 +758,11 @@ public class BassAudioEngine : IDisposable
                         });
                     }
                 }
+                else
+                {
+                    // With no tempo stream to free it, the decoder is freed here.
+                    Bass.StreamFree(decodeStream);
+                }
             }
         }
 
