@@ -1478,6 +1478,7 @@ namespace alreTia.Services
                         {
                             if (_streamWebRtc == stream)
                             {
+                                DetachMasterDsp(stream);
                                 Bass.ChannelStop(stream);
                                 Bass.StreamFree(stream);
                                 _streamWebRtc = 0;
