@@ -2222,7 +2222,7 @@ public class BassAudioEngine : IDisposable
             {
                 int stream = _streamWebRtc;
                 Bass.ChannelSlideAttribute(stream, ChannelAttribute.Volume, 0f, Math.Max(300, fadeOutMs));
-                Task.Delay(fadeOutMs + 50).ContinueWith(_ =>
+                Task.Delay(Math.Max(300, fadeOutMs) + 50).ContinueWith(_ =>
                 {
                     lock (_audioLock)
                     {
@@ -2241,7 +2241,7 @@ public class BassAudioEngine : IDisposable
             {
                 int streamCue = _streamWebRtcCue;
                 Bass.ChannelSlideAttribute(streamCue, ChannelAttribute.Volume, 0f, Math.Max(300, fadeOutMs));
-                Task.Delay(fadeOutMs + 50).ContinueWith(_ =>
+                Task.Delay(Math.Max(300, fadeOutMs) + 50).ContinueWith(_ =>
                 {
                     lock (_audioLock)
                     {
