@@ -156,10 +156,8 @@ public class BassAudioEngine : IDisposable
             if (dspHandle != 0)
             {
                 _activeDsps[stream] = dspHandle;
-                // A stream opened without BassFlags.Float takes 2 bytes a sample, so one second of
-                // it is rate × channels × 2 bytes.
-                var info = Bass.ChannelGetInfo(stream);
-                _streamBuffers[stream] = new StreamSampleBuffer { Int16Samples = Bass.ChannelSeconds2Bytes(stream, 1.0) == (long)info.Frequency * info.Channels * 2 };
+                // A stream opened without BassFlags.Float gives the DSP 16-bit samples.
+                _streamBuffers[stream] = new StreamSampleBuffer { Int16Samples = (Bass.ChannelGetInfo(stream).Flags & BassFlags.Float) == 0 };
             }
         }
     }

@@ -281,7 +281,7 @@ namespace ManagedBass
         public static ChannelInfo ChannelGetInfo(int Handle)
         {
             var ch = Get(Handle);
-            return ch == null ? default : new ChannelInfo { Frequency = ch.Freq, Channels = ch.Chans };
+            return ch == null ? default : new ChannelInfo { Frequency = ch.Freq, Channels = ch.Chans, Flags = ch.Flags };
         }
 
         /// <summary>Peak levels of the last 20 ms (taken from a decoding channel, heard on a playing

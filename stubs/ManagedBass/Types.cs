@@ -91,6 +91,7 @@ namespace ManagedBass
     {
         public int Frequency { get; internal set; }
         public int Channels { get; internal set; }
+        public BassFlags Flags { get; internal set; }
     }
 }
 
