@@ -47,6 +47,7 @@ namespace alreTia.Services
         private SyncProcedure? _streamMetaSync;
         private System.Timers.Timer? _meterTimer;
         private bool _idleVuZeroSent = false;
+        private int _durationEndRaisedStream = 0;
 
         // Ducking y Balance gestionados en BassAudioEngine
         private float _masterVolume = 1.0f;
@@ -192,9 +193,10 @@ namespace alreTia.Services
                         if (activeTrack.DurationMs > 0)
                         {
                             lenMs = activeTrack.DurationMs;
-                            // Al superar la duración conocida del stream se da la pista por terminada
-                            if (posMs >= activeTrack.DurationMs)
+                            // Al superar la duración conocida del stream se da la pista por terminada (una vez por stream)
+                            if (posMs >= activeTrack.DurationMs && _durationEndRaisedStream != streamToMeter)
                             {
+                                _durationEndRaisedStream = streamToMeter;
                                 OnTrackFinished?.Invoke(activeTrack);
                             }
                         }
@@ -217,101 +219,108 @@ namespace alreTia.Services
 
         public bool LoadAndPlayDeck(ActiveDeck deck, TrackItem track, double startOffsetMs = 0, int fadeInMs = 0, double speedRatio = 1.0, int normalizeSlideMs = 0, int slideDelayMs = 0)
         {
-            lock (_audioLock)
+            // Opening a station may wait seconds on the network, so the stream is opened before
+            // the audio lock is taken.
+            bool isStream = track.IsInternetStream || (!string.IsNullOrEmpty(track.FilePath) && (track.FilePath.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || track.FilePath.StartsWith("https://", StringComparison.OrdinalIgnoreCase)));
+            if (!isStream && !File.Exists(track.FilePath)) return false;
+
+            int newStream = 0;
+
+            // Carga con cambio de tempo sin alterar el tono (BASS_FX Tempo) para archivos locales
+            if (!isStream && speedRatio > 0.85 && speedRatio < 1.15 && Math.Abs(speedRatio - 1.0) > 0.005)
             {
-                bool isStream = track.IsInternetStream || (!string.IsNullOrEmpty(track.FilePath) && (track.FilePath.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || track.FilePath.StartsWith("https://", StringComparison.OrdinalIgnoreCase)));
-                if (!isStream && !File.Exists(track.FilePath)) return false;
+                // The decode stream is only the source. TempoCreate's FxFreeSource flag frees
+                // it together with the tempo stream.
+                int tempoStream = Bass.CreateStream(track.FilePath, 0, 0, BassFlags.Float | BassFlags.Decode);
+                if (tempoStream == 0)
+                    tempoStream = Bass.CreateStream(track.FilePath, 0, 0, BassFlags.Decode);
 
-                int newStream = 0;
-
-                // Carga con cambio de tempo sin alterar el tono (BASS_FX Tempo) para archivos locales
-                if (!isStream && speedRatio > 0.85 && speedRatio < 1.15 && Math.Abs(speedRatio - 1.0) > 0.005)
+                if (tempoStream != 0)
                 {
-                    // The decode stream is only the source. TempoCreate's FxFreeSource flag frees
-                    // it together with the tempo stream.
-                    int tempoStream = Bass.CreateStream(track.FilePath, 0, 0, BassFlags.Float | BassFlags.Decode);
-                    if (tempoStream == 0)
-                        tempoStream = Bass.CreateStream(track.FilePath, 0, 0, BassFlags.Decode);
-
-                    if (tempoStream != 0)
+                    newStream = BassFx.TempoCreate(tempoStream, BassFlags.AutoFree | BassFlags.FxFreeSource);
+                    if (newStream != 0)
                     {
-                        newStream = BassFx.TempoCreate(tempoStream, BassFlags.AutoFree | BassFlags.FxFreeSource);
-                        if (newStream != 0)
-                        {
-                            // BASS_FX expects a percentage, for example 1.05 → +5 %. TempoPitch 0
-                            // keeps the original pitch.
-                            float tempoPercentage = (float)((speedRatio - 1.0) * 100.0);
-                            Bass.ChannelSetAttribute(newStream, ChannelAttribute.Tempo, tempoPercentage);
-                            Bass.ChannelSetAttribute(newStream, ChannelAttribute.TempoPitch, 0f);
+                        // BASS_FX expects a percentage, for example 1.05 → +5 %. TempoPitch 0
+                        // keeps the original pitch.
+                        float tempoPercentage = (float)((speedRatio - 1.0) * 100.0);
+                        Bass.ChannelSetAttribute(newStream, ChannelAttribute.Tempo, tempoPercentage);
+                        Bass.ChannelSetAttribute(newStream, ChannelAttribute.TempoPitch, 0f);
 
-                            // Normalización suave del tempo de vuelta al original tras el retardo indicado
-                            if (normalizeSlideMs > 500)
+                        // Normalización suave del tempo de vuelta al original tras el retardo indicado
+                        if (normalizeSlideMs > 500)
+                        {
+                            // The slide back to normal tempo starts after slideDelayMs, or
+                            // after fadeInMs + 1000 when no delay is given. It is skipped if
+                            // the deck has been loaded with another stream in the meantime.
+                            Task.Delay(slideDelayMs > 0 ? slideDelayMs : (fadeInMs + 1000)).ContinueWith(_ =>
                             {
-                                // The slide back to normal tempo starts after slideDelayMs, or
-                                // after fadeInMs + 1000 when no delay is given. It is skipped if
-                                // the deck has been loaded with another stream in the meantime.
-                                Task.Delay(slideDelayMs > 0 ? slideDelayMs : (fadeInMs + 1000)).ContinueWith(_ =>
+                                lock (_audioLock)
                                 {
-                                    lock (_audioLock)
+                                    if ((deck == ActiveDeck.DeckA && _streamDeckA == newStream) ||
+                                        (deck == ActiveDeck.DeckB && _streamDeckB == newStream))
                                     {
-                                        if ((deck == ActiveDeck.DeckA && _streamDeckA == newStream) ||
-                                            (deck == ActiveDeck.DeckB && _streamDeckB == newStream))
-                                        {
-                                            Bass.ChannelSlideAttribute(newStream, ChannelAttribute.Tempo, 0f, normalizeSlideMs, false);
-                                        }
+                                        Bass.ChannelSlideAttribute(newStream, ChannelAttribute.Tempo, 0f, normalizeSlideMs, false);
                                     }
-                                });
-                            }
-                        }
-                    }
-                }
-
-                // Fallback estándar o carga normal si porcentaje es 1.0 o falla la cadena de TempoCreate
-                if (newStream == 0)
-                {
-                    if (isStream)
-                    {
-                        // BassFlags.Float eleva a 32-bits de punto flotante la salida del decodificador del stream,
-                        // evitando saturaciones y distorsiones.
-                        string streamUrl = track.FilePath;
-                        newStream = Bass.CreateStream(streamUrl, 0, BassFlags.Float | BassFlags.AutoFree, null, IntPtr.Zero);
-
-                        // If the URL fails, one retry is made with the other scheme. On success
-                        // the track's FilePath is rewritten, so later loads and comparisons use
-                        // the URL that worked.
-                        if (newStream == 0 && streamUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
-                        {
-                            var httpUrl = "http://" + streamUrl.Substring(8);
-                            newStream = Bass.CreateStream(httpUrl, 0, BassFlags.Float | BassFlags.AutoFree, null, IntPtr.Zero);
-                            if (newStream != 0) track.FilePath = httpUrl;
-                        }
-                        else if (newStream == 0 && streamUrl.StartsWith("http://", StringComparison.OrdinalIgnoreCase))
-                        {
-                            var httpsUrl = "https://" + streamUrl.Substring(7);
-                            newStream = Bass.CreateStream(httpsUrl, 0, BassFlags.Float | BassFlags.AutoFree, null, IntPtr.Zero);
-                            if (newStream != 0) track.FilePath = httpsUrl;
-                        }
-
-                        // Último fallback básico sin salida en punto flotante
-                        if (newStream == 0)
-                            newStream = Bass.CreateStream(track.FilePath, 0, BassFlags.AutoFree, null, IntPtr.Zero);
-
-                        if (newStream != 0)
-                        {
-                            // Metadata is read once right away because the current title may
-                            // already be in the headers before any change sync fires.
-                            RegisterStreamMetadataSync(newStream, track);
-                            ReadAndDispatchStreamMetadata(newStream, track);
+                                }
+                            });
                         }
                     }
                     else
                     {
-                        newStream = Bass.CreateStream(track.FilePath, 0, 0, BassFlags.Float | BassFlags.AutoFree);
+                        // With no tempo stream to free it, the decoder is freed here.
+                        Bass.StreamFree(tempoStream);
                     }
                 }
+            }
 
-                if (newStream == 0) return false;
+            // Fallback estándar o carga normal si porcentaje es 1.0 o falla la cadena de TempoCreate
+            if (newStream == 0)
+            {
+                if (isStream)
+                {
+                    // BassFlags.Float eleva a 32-bits de punto flotante la salida del decodificador del stream,
+                    // evitando saturaciones y distorsiones.
+                    string streamUrl = track.FilePath;
+                    newStream = Bass.CreateStream(streamUrl, 0, BassFlags.Float | BassFlags.AutoFree, null, IntPtr.Zero);
 
+                    // If the URL fails, one retry is made with the other scheme. On success
+                    // the track's FilePath is rewritten, so later loads and comparisons use
+                    // the URL that worked.
+                    if (newStream == 0 && streamUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
+                    {
+                        var httpUrl = "http://" + streamUrl.Substring(8);
+                        newStream = Bass.CreateStream(httpUrl, 0, BassFlags.Float | BassFlags.AutoFree, null, IntPtr.Zero);
+                        if (newStream != 0) track.FilePath = httpUrl;
+                    }
+                    else if (newStream == 0 && streamUrl.StartsWith("http://", StringComparison.OrdinalIgnoreCase))
+                    {
+                        var httpsUrl = "https://" + streamUrl.Substring(7);
+                        newStream = Bass.CreateStream(httpsUrl, 0, BassFlags.Float | BassFlags.AutoFree, null, IntPtr.Zero);
+                        if (newStream != 0) track.FilePath = httpsUrl;
+                    }
+
+                    // Último fallback básico sin salida en punto flotante
+                    if (newStream == 0)
+                        newStream = Bass.CreateStream(track.FilePath, 0, BassFlags.AutoFree, null, IntPtr.Zero);
+
+                    if (newStream != 0)
+                    {
+                        // Metadata is read once right away because the current title may
+                        // already be in the headers before any change sync fires.
+                        RegisterStreamMetadataSync(newStream, track);
+                        ReadAndDispatchStreamMetadata(newStream, track);
+                    }
+                }
+                else
+                {
+                    newStream = Bass.CreateStream(track.FilePath, 0, 0, BassFlags.Float | BassFlags.AutoFree);
+                }
+            }
+
+            if (newStream == 0) return false;
+
+            lock (_audioLock)
+            {
                 // The previous stream on the target deck is detached and freed before the new one
                 // takes its place, so a deck never owns two streams.
                 if (deck == ActiveDeck.DeckA)
@@ -791,8 +800,8 @@ namespace alreTia.Services
         {
             lock (_audioLock)
             {
-                if (_streamDeckA != 0) { Bass.ChannelStop(_streamDeckA); Bass.StreamFree(_streamDeckA); _streamDeckA = 0; }
-                if (_streamDeckB != 0) { Bass.ChannelStop(_streamDeckB); Bass.StreamFree(_streamDeckB); _streamDeckB = 0; }
+                if (_streamDeckA != 0) { DetachMasterDsp(_streamDeckA); Bass.ChannelStop(_streamDeckA); Bass.StreamFree(_streamDeckA); _streamDeckA = 0; }
+                if (_streamDeckB != 0) { DetachMasterDsp(_streamDeckB); Bass.ChannelStop(_streamDeckB); Bass.StreamFree(_streamDeckB); _streamDeckB = 0; }
                 _isPlaying = false;
             }
         }
@@ -900,6 +909,12 @@ namespace alreTia.Services
 
         public void RestoreDucking(int fadeUpMs = 450)
         {
+            // While manual ducking is on, the music goes back to the manual level, not to full.
+            if (_isManualDucking)
+            {
+                ApplyDucking(_manualDuckingFraction, fadeUpMs);
+                return;
+            }
             // Resetting to 1.0 means the target is master × gain alone.
             _duckingVolume = 1.0f;
             int activeStream = _currentOnAirDeck == ActiveDeck.DeckA ? _streamDeckA : _streamDeckB;
@@ -985,6 +1000,7 @@ namespace alreTia.Services
                 Bass.ChannelSetSync(_streamTimeVoice, SyncFlags.End, 0, (_, _, _, _) =>
                 {
                     lock (_audioLock) { DetachMasterDsp(voiceStream); }
+                    if (ducking) RestoreDucking(450);
                 });
 
                 Bass.ChannelPlay(_streamTimeVoice);
@@ -1282,13 +1298,17 @@ namespace alreTia.Services
                             {
                                 // The cue device is initialised before the lane is moved to it,
                                 // since a channel can only be assigned to an initialised device.
+                                // Init also makes it this thread's current device, so the one
+                                // before it is set back and later streams stay on the master.
+                                int currentDevice = Bass.CurrentDevice;
                                 Bass.Init(targetDev.Index, sampleRate, DeviceInitFlags.Default, IntPtr.Zero);
                                 Bass.ChannelSetDevice(_streamWebRtcCue, targetDev.Index);
+                                Bass.CurrentDevice = currentDevice;
                             }
                         }
                         catch { }
 
-                        float initialVolCue = _webRtcRoutingMode == AudioRoutingMode.OnAir ? 1f : 0f;
+                        float initialVolCue = _webRtcRoutingMode == AudioRoutingMode.Cue ? 1f : 0f;
                         Bass.ChannelSetAttribute(_streamWebRtcCue, ChannelAttribute.Volume, initialVolCue);
                         Bass.ChannelPlay(_streamWebRtcCue);
                     }
@@ -1458,6 +1478,7 @@ namespace alreTia.Services
                         {
                             if (_streamWebRtc == stream)
                             {
+                                DetachMasterDsp(stream);
                                 Bass.ChannelStop(stream);
                                 Bass.StreamFree(stream);
                                 _streamWebRtc = 0;
@@ -1566,6 +1587,11 @@ namespace alreTia.Services
         {
             private readonly object _lock = new object();
             /// <summary>
+            /// True for a stream opened without BassFlags.Float, whose DSP blocks hold 16-bit
+            /// samples.
+            /// </summary>
+            public bool Int16Samples { get; init; }
+            /// <summary>
             /// Holds 88200 floats, which is one second of interleaved stereo at 44100 Hz. When
             /// full, each new sample drops the oldest one, so a stalled reader loses the earliest
             /// audio instead of blocking the DSP callback that writes.
@@ -1636,7 +1662,8 @@ namespace alreTia.Services
                 if (dspHandle != 0)
                 {
                     _activeDsps[stream] = dspHandle;
-                    _streamBuffers[stream] = new StreamSampleBuffer();
+                    // A stream opened without BassFlags.Float gives the DSP 16-bit samples.
+                    _streamBuffers[stream] = new StreamSampleBuffer { Int16Samples = (Bass.ChannelGetInfo(stream).Flags & BassFlags.Float) == 0 };
                 }
             }
         }
@@ -1659,7 +1686,7 @@ namespace alreTia.Services
 
         /// <summary>
         /// Runs on BASS's playback thread for every attached stream. It reads the buffer as 32-bit
-        /// floats, so it relies on the attached streams being created with BassFlags.Float. The
+        /// floats, or as 16-bit samples for a stream created without BassFlags.Float. The
         /// processed samples are written back in place, which makes the processing audible on the
         /// device, and a copy is queued for the encoder mix.
         /// </summary>
@@ -1673,14 +1700,28 @@ namespace alreTia.Services
             // through without processing or mixing.
             if (_streamBuffers.TryGetValue(channel, out var sampleBuffer))
             {
+                // A 16-bit stream's block holds 2 bytes a sample: it is read as shorts, processed
+                // as floats and written back as shorts.
+                short[]? pcm = sampleBuffer.Int16Samples ? new short[length / 2] : null;
+                if (pcm != null) samples = pcm.Length;
                 var floatBuffer = new float[samples];
-                Marshal.Copy(buffer, floatBuffer, 0, samples);
+                if (pcm == null) Marshal.Copy(buffer, floatBuffer, 0, samples);
+                else
+                {
+                    Marshal.Copy(buffer, pcm, 0, samples);
+                    for (int i = 0; i < samples; i++) floatBuffer[i] = pcm[i] / 32768f;
+                }
 
                 // Aplicar procesamiento en tiempo real de DspMasterProcessor
                 DspMasterProcessor.Instance.ProcessInterleavedStereo(floatBuffer, 0, samples);
 
                 // Escribir samples procesados de vuelta al buffer DSP de BASS (modificar samples in-place)
-                Marshal.Copy(floatBuffer, 0, buffer, samples);
+                if (pcm == null) Marshal.Copy(floatBuffer, 0, buffer, samples);
+                else
+                {
+                    for (int i = 0; i < samples; i++) pcm[i] = (short)Math.Clamp((int)(floatBuffer[i] * 32768f), short.MinValue, short.MaxValue);
+                    Marshal.Copy(pcm, 0, buffer, samples);
+                }
 
                 // Copiar a cola circular para el mezclador simultáneo
                 sampleBuffer.Write(floatBuffer, 0, samples);

@@ -69,6 +69,7 @@ public class BassAudioEngine : IDisposable
 
     private System.Timers.Timer? _meterTimer;
     private bool _idleVuZeroSent = false;
+    private int _durationEndRaisedStream = 0;
 
     public event Action<ActiveDeck, double, double>? OnPlaybackProgress;
     public event Action<float, float>? OnMasterVuLevels;
@@ -155,7 +156,8 @@ public class BassAudioEngine : IDisposable
             if (dspHandle != 0)
             {
                 _activeDsps[stream] = dspHandle;
-                _streamBuffers[stream] = new StreamSampleBuffer();
+                // A stream opened without BassFlags.Float gives the DSP 16-bit samples.
+                _streamBuffers[stream] = new StreamSampleBuffer { Int16Samples = (Bass.ChannelGetInfo(stream).Flags & BassFlags.Float) == 0 };
             }
         }
     }
@@ -182,7 +184,8 @@ public class BassAudioEngine : IDisposable
     {
         if (length <= 0) return;
         // The DSP buffer length is in bytes and is read as 32-bit floats, so 4 bytes make one
-        // sample. A 4096-byte block gives 1024 floats, or 512 stereo frames.
+        // sample (2 for a 16-bit stream, below). A 4096-byte block gives 1024 floats, or 512
+        // stereo frames.
         int floatCount = length / 4; // Float32 samples count
         if (floatCount <= 0) return;
 
@@ -190,16 +193,30 @@ public class BassAudioEngine : IDisposable
         // DetachMasterDsp finds no entry and leaves the audio untouched.
         if (_streamBuffers.TryGetValue(channel, out var sampleBuffer))
         {
+            // A 16-bit stream's block holds 2 bytes a sample: it is read as shorts, processed as
+            // floats and written back as shorts.
+            short[]? pcm = sampleBuffer.Int16Samples ? new short[length / 2] : null;
+            if (pcm != null) floatCount = pcm.Length;
             float[] samples = new float[floatCount];
             // The samples are processed in place and copied back, so the speakers and the master
             // streaming mix both carry the same processed audio.
-            Marshal.Copy(buffer, samples, 0, floatCount);
+            if (pcm == null) Marshal.Copy(buffer, samples, 0, floatCount);
+            else
+            {
+                Marshal.Copy(buffer, pcm, 0, floatCount);
+                for (int i = 0; i < floatCount; i++) samples[i] = pcm[i] / 32768f;
+            }
 
             // Process the frames through the master DSP processor
             DspMasterProcessor.Instance.ProcessInterleavedStereo(samples, 0, floatCount);
 
             // Write processed back into BASS DSP buffer
-            Marshal.Copy(samples, 0, buffer, floatCount);
+            if (pcm == null) Marshal.Copy(samples, 0, buffer, floatCount);
+            else
+            {
+                for (int i = 0; i < floatCount; i++) pcm[i] = (short)Math.Clamp((int)(samples[i] * 32768f), short.MinValue, short.MaxValue);
+                Marshal.Copy(pcm, 0, buffer, floatCount);
+            }
 
             // Write processed samples into sample buffer (mixing 2 decks)
             sampleBuffer.Write(samples, 0, floatCount);
@@ -338,6 +355,10 @@ public class BassAudioEngine : IDisposable
     private class StreamSampleBuffer
     {
         private readonly object _lock = new object();
+        /// <summary>
+        /// True for a stream opened without BassFlags.Float, whose DSP blocks hold 16-bit samples.
+        /// </summary>
+        public bool Int16Samples { get; init; }
         /// <summary>
         /// 88200 floats hold one second of 44.1 kHz stereo.
         /// </summary>
@@ -568,12 +589,12 @@ public class BassAudioEngine : IDisposable
                     int levelVal = Bass.ChannelGetLevel(streamHandle);
                     // ChannelGetLevel packs the left peak in the low 16 bits and the right peak in
                     // the high 16 bits. A full-scale 32768 cast to short becomes −32768, and
-                    // Math.Abs brings it back to 1.0.
+                    // Math.Abs, taken on it widened to int, brings it back to 1.0.
                     int leftPeak = levelVal & 0xFFFF;
                     int rightPeak = (levelVal >> 16) & 0xFFFF;
 
-                    float vuL = Math.Clamp(Math.Abs((short)leftPeak) / 32768.0f, 0f, 1f);
-                    float vuR = Math.Clamp(Math.Abs((short)rightPeak) / 32768.0f, 0f, 1f);
+                    float vuL = Math.Clamp(Math.Abs((int)(short)leftPeak) / 32768.0f, 0f, 1f);
+                    float vuR = Math.Clamp(Math.Abs((int)(short)rightPeak) / 32768.0f, 0f, 1f);
                     OnMasterVuLevels?.Invoke(vuL, vuR);
 
                     // Playback progress
@@ -588,7 +609,7 @@ public class BassAudioEngine : IDisposable
                     {
                         // For internet streams the length comes from the track's DurationMs, or 0
                         // when that is unknown. Once the position passes it, OnTrackFinished is
-                        // raised on every tick until the deck changes.
+                        // raised once for that stream.
                         if (currentTrack.IsInternetStream || (currentTrack.FilePath != null && 
                             (currentTrack.FilePath.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || 
                              currentTrack.FilePath.StartsWith("https://", StringComparison.OrdinalIgnoreCase))))
@@ -596,8 +617,9 @@ public class BassAudioEngine : IDisposable
                             if (currentTrack.DurationMs > 0)
                             {
                                 lenMs = currentTrack.DurationMs;
-                                if (posMs >= currentTrack.DurationMs)
+                                if (posMs >= currentTrack.DurationMs && _durationEndRaisedStream != streamHandle)
                                 {
+                                    _durationEndRaisedStream = streamHandle;
                                     OnTrackFinished?.Invoke(currentTrack);
                                 }
                             }
@@ -618,8 +640,8 @@ public class BassAudioEngine : IDisposable
                     {
                         int leftPeak = levelVal & 0xFFFF;
                         int rightPeak = (levelVal >> 16) & 0xFFFF;
-                        float vuL = Math.Clamp(Math.Abs((short)leftPeak) / 32768.0f, 0f, 1f);
-                        float vuR = Math.Clamp(Math.Abs((short)rightPeak) / 32768.0f, 0f, 1f);
+                        float vuL = Math.Clamp(Math.Abs((int)(short)leftPeak) / 32768.0f, 0f, 1f);
+                        float vuR = Math.Clamp(Math.Abs((int)(short)rightPeak) / 32768.0f, 0f, 1f);
                         OnMasterVuLevels?.Invoke(vuL, vuR);
                     }
                 }
@@ -642,8 +664,8 @@ public class BassAudioEngine : IDisposable
                 {
                     int leftPeak = levelVal & 0xFFFF;
                     int rightPeak = (levelVal >> 16) & 0xFFFF;
-                    float vuL = Math.Clamp(Math.Abs((short)leftPeak) / 32768.0f, 0f, 1f);
-                    float vuR = Math.Clamp(Math.Abs((short)rightPeak) / 32768.0f, 0f, 1f);
+                    float vuL = Math.Clamp(Math.Abs((int)(short)leftPeak) / 32768.0f, 0f, 1f);
+                    float vuR = Math.Clamp(Math.Abs((int)(short)rightPeak) / 32768.0f, 0f, 1f);
                     OnMasterVuLevels?.Invoke(vuL, vuR);
                 }
             }
@@ -670,8 +692,8 @@ public class BassAudioEngine : IDisposable
                 {
                     int leftPeak = levelVal & 0xFFFF;
                     int rightPeak = (levelVal >> 16) & 0xFFFF;
-                    float vuL = Math.Clamp(Math.Abs((short)leftPeak) / 32768.0f, 0f, 1f);
-                    float vuR = Math.Clamp(Math.Abs((short)rightPeak) / 32768.0f, 0f, 1f);
+                    float vuL = Math.Clamp(Math.Abs((int)(short)leftPeak) / 32768.0f, 0f, 1f);
+                    float vuR = Math.Clamp(Math.Abs((int)(short)rightPeak) / 32768.0f, 0f, 1f);
                     OnAuxPlayerVuLevels?.Invoke(vuL, vuR);
                 }
             }
@@ -681,106 +703,113 @@ public class BassAudioEngine : IDisposable
 
     public bool LoadAndPlayDeck(ActiveDeck deck, TrackItem track, double startOffsetMs = 0, int fadeInMs = 0, double speedRatio = 1.0, int normalizeSlideMs = 0, int slideDelayMs = 0)
     {
-        lock (_audioLock)
+        // Opening a station may wait seconds on the network, so the stream is opened before the
+        // audio lock is taken.
+        bool isStream = track.IsInternetStream || (!string.IsNullOrEmpty(track.FilePath) && 
+            (track.FilePath.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || 
+             track.FilePath.StartsWith("https://", StringComparison.OrdinalIgnoreCase)));
+
+        if (!isStream && !File.Exists(track.FilePath)) return false;
+
+        int stream = 0;
+
+        // Normalize-Tempo: ajuste de velocidad sin alterar el tono, solo para archivos locales
+        if (!isStream && speedRatio > 0.85 && speedRatio < 1.15 && Math.Abs(speedRatio - 1.0) > 0.005)
         {
-            bool isStream = track.IsInternetStream || (!string.IsNullOrEmpty(track.FilePath) && 
-                (track.FilePath.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || 
-                 track.FilePath.StartsWith("https://", StringComparison.OrdinalIgnoreCase)));
-
-            if (!isStream && !File.Exists(track.FilePath)) return false;
-
-            int stream = 0;
-
-            // Normalize-Tempo: ajuste de velocidad sin alterar el tono, solo para archivos locales
-            if (!isStream && speedRatio > 0.85 && speedRatio < 1.15 && Math.Abs(speedRatio - 1.0) > 0.005)
+            int decodeStream = Bass.CreateStream(track.FilePath, 0, 0, BassFlags.Decode | BassFlags.Float);
+            if (decodeStream == 0)
             {
-                int decodeStream = Bass.CreateStream(track.FilePath, 0, 0, BassFlags.Decode | BassFlags.Float);
-                if (decodeStream == 0)
-                {
-                    // Some decoders refuse float output, so the decoder is opened again with
-                    // default sample format.
-                    decodeStream = Bass.CreateStream(track.FilePath, 0, 0, BassFlags.Decode);
-                }
-                if (decodeStream != 0)
-                {
-                    // FxFreeSource ties the decoder's lifetime to the tempo stream, so freeing the
-                    // deck handle also frees the decoder.
-                    stream = BassFx.TempoCreate(decodeStream, BassFlags.FxFreeSource | BassFlags.AutoFree);
-                    if (stream != 0)
-                    {
-                        float tempoAdjustment = (float)((speedRatio - 1.0) * 100.0);
-                        Bass.ChannelSetAttribute(stream, ChannelAttribute.Tempo, tempoAdjustment);
-                        Bass.ChannelSetAttribute(stream, ChannelAttribute.Pitch, 0f);
-
-                        if (normalizeSlideMs > 500)
-                        {
-                            // Without an explicit delay the tempo starts returning to normal one
-                            // second after the fade-in ends. Example: a 2000 ms fade-in slides
-                            // from 3000 ms.
-                            int delay = slideDelayMs > 0 ? slideDelayMs : fadeInMs + 1000;
-                            Task.Delay(delay).ContinueWith(_ =>
-                            {
-                                lock (_audioLock)
-                                {
-                                    // The deck may have been reloaded during the delay, so the
-                                    // slide only applies if this exact stream is still on the
-                                    // deck.
-                                    if ((deck == ActiveDeck.DeckA && _streamDeckA == stream) ||
-                                        (deck == ActiveDeck.DeckB && _streamDeckB == stream))
-                                    {
-                                        Bass.ChannelSlideAttribute(stream, ChannelAttribute.Tempo, 0f, normalizeSlideMs);
-                                    }
-                                }
-                            });
-                        }
-                    }
-                }
+                // Some decoders refuse float output, so the decoder is opened again with
+                // default sample format.
+                decodeStream = Bass.CreateStream(track.FilePath, 0, 0, BassFlags.Decode);
             }
-
-            if (stream == 0)
+            if (decodeStream != 0)
             {
-                if (isStream)
+                // FxFreeSource ties the decoder's lifetime to the tempo stream, so freeing the
+                // deck handle also frees the decoder.
+                stream = BassFx.TempoCreate(decodeStream, BassFlags.FxFreeSource | BassFlags.AutoFree);
+                if (stream != 0)
                 {
-                    string url = track.FilePath;
-                    stream = Bass.CreateStream(url, 0, BassFlags.AutoFree | BassFlags.Float, (DownloadProcedure?)null);
-                    
-                    if (stream == 0 && url.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
-                    {
-                        // If the scheme fails, the other scheme is tried. On success the track's
-                        // FilePath is rewritten, so later checks and reloads use the working URL.
-                        string altUrl = "http://" + url.Substring(8);
-                        stream = Bass.CreateStream(altUrl, 0, BassFlags.AutoFree | BassFlags.Float, (DownloadProcedure?)null);
-                        if (stream != 0) track.FilePath = altUrl;
-                    }
-                    else if (stream == 0 && url.StartsWith("http://", StringComparison.OrdinalIgnoreCase))
-                    {
-                        string altUrl = "https://" + url.Substring(7);
-                        stream = Bass.CreateStream(altUrl, 0, BassFlags.AutoFree | BassFlags.Float, (DownloadProcedure?)null);
-                        if (stream != 0) track.FilePath = altUrl;
-                    }
+                    float tempoAdjustment = (float)((speedRatio - 1.0) * 100.0);
+                    Bass.ChannelSetAttribute(stream, ChannelAttribute.Tempo, tempoAdjustment);
+                    Bass.ChannelSetAttribute(stream, ChannelAttribute.Pitch, 0f);
 
-                    if (stream == 0)
+                    if (normalizeSlideMs > 500)
                     {
-                        // Fallback simple stream sin muestras flotantes
-                        stream = Bass.CreateStream(track.FilePath, 0, BassFlags.AutoFree, (DownloadProcedure?)null);
-                    }
-
-                    // Registrar sincronizadores de metadatos para emisoras de internet en vivo (Zeno.fm ICY, etc.)
-                    if (stream != 0)
-                    {
-                        RegisterStreamMetadataSync(stream, track);
-                        // Chequeo de metadatos inicial inmediato
-                        ReadAndDispatchStreamMetadata(stream, track);
+                        // Without an explicit delay the tempo starts returning to normal one
+                        // second after the fade-in ends. Example: a 2000 ms fade-in slides
+                        // from 3000 ms.
+                        int delay = slideDelayMs > 0 ? slideDelayMs : fadeInMs + 1000;
+                        Task.Delay(delay).ContinueWith(_ =>
+                        {
+                            lock (_audioLock)
+                            {
+                                // The deck may have been reloaded during the delay, so the
+                                // slide only applies if this exact stream is still on the
+                                // deck.
+                                if ((deck == ActiveDeck.DeckA && _streamDeckA == stream) ||
+                                    (deck == ActiveDeck.DeckB && _streamDeckB == stream))
+                                {
+                                    Bass.ChannelSlideAttribute(stream, ChannelAttribute.Tempo, 0f, normalizeSlideMs);
+                                }
+                            }
+                        });
                     }
                 }
                 else
                 {
-                    stream = Bass.CreateStream(track.FilePath, 0, 0, BassFlags.AutoFree | BassFlags.Float);
+                    // With no tempo stream to free it, the decoder is freed here.
+                    Bass.StreamFree(decodeStream);
                 }
             }
+        }
 
-            if (stream == 0) return false;
+        if (stream == 0)
+        {
+            if (isStream)
+            {
+                string url = track.FilePath;
+                stream = Bass.CreateStream(url, 0, BassFlags.AutoFree | BassFlags.Float, (DownloadProcedure?)null);
+                
+                if (stream == 0 && url.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
+                {
+                    // If the scheme fails, the other scheme is tried. On success the track's
+                    // FilePath is rewritten, so later checks and reloads use the working URL.
+                    string altUrl = "http://" + url.Substring(8);
+                    stream = Bass.CreateStream(altUrl, 0, BassFlags.AutoFree | BassFlags.Float, (DownloadProcedure?)null);
+                    if (stream != 0) track.FilePath = altUrl;
+                }
+                else if (stream == 0 && url.StartsWith("http://", StringComparison.OrdinalIgnoreCase))
+                {
+                    string altUrl = "https://" + url.Substring(7);
+                    stream = Bass.CreateStream(altUrl, 0, BassFlags.AutoFree | BassFlags.Float, (DownloadProcedure?)null);
+                    if (stream != 0) track.FilePath = altUrl;
+                }
 
+                if (stream == 0)
+                {
+                    // Fallback simple stream sin muestras flotantes
+                    stream = Bass.CreateStream(track.FilePath, 0, BassFlags.AutoFree, (DownloadProcedure?)null);
+                }
+
+                // Registrar sincronizadores de metadatos para emisoras de internet en vivo (Zeno.fm ICY, etc.)
+                if (stream != 0)
+                {
+                    RegisterStreamMetadataSync(stream, track);
+                    // Chequeo de metadatos inicial inmediato
+                    ReadAndDispatchStreamMetadata(stream, track);
+                }
+            }
+            else
+            {
+                stream = Bass.CreateStream(track.FilePath, 0, 0, BassFlags.AutoFree | BassFlags.Float);
+            }
+        }
+
+        if (stream == 0) return false;
+
+        lock (_audioLock)
+        {
             if (deck == ActiveDeck.DeckA)
             {
                 if (_streamDeckA != 0)
@@ -1247,12 +1276,14 @@ public class BassAudioEngine : IDisposable
         {
             if (_streamDeckA != 0)
             {
+                DetachMasterDsp(_streamDeckA);
                 Bass.ChannelStop(_streamDeckA);
                 Bass.StreamFree(_streamDeckA);
                 _streamDeckA = 0;
             }
             if (_streamDeckB != 0)
             {
+                DetachMasterDsp(_streamDeckB);
                 Bass.ChannelStop(_streamDeckB);
                 Bass.StreamFree(_streamDeckB);
                 _streamDeckB = 0;
@@ -1285,6 +1316,11 @@ public class BassAudioEngine : IDisposable
         }
     }
 
+    /// <summary>
+    /// The completion of the last effect started; it runs at most once.
+    /// </summary>
+    private Action? _completeEffect;
+
     public void PlayInstantSoundEffect(string filePath, float volume = 1.0f, bool ducking = true, Action? onFinished = null)
     {
         if (!File.Exists(filePath))
@@ -1301,6 +1337,9 @@ public class BassAudioEngine : IDisposable
         {
             lock (_audioLock)
             {
+                // An effect still playing ends here, so its restore and onFinished run now and not
+                // when its fallback timer fires during the new effect.
+                _completeEffect?.Invoke();
                 if (_streamEffects != 0)
                 {
                     DetachMasterDsp(_streamEffects);
@@ -1351,6 +1390,7 @@ public class BassAudioEngine : IDisposable
                     }
                     catch { }
                 }
+                _completeEffect = Complete;
 
                 long length = Bass.ChannelGetLength(effectStream, PositionFlags.Bytes);
                 double lengthSeconds = Bass.ChannelBytes2Seconds(effectStream, length);
@@ -1422,6 +1462,12 @@ public class BassAudioEngine : IDisposable
 
     public void RestoreDucking(int fadeUpMs = 450)
     {
+        // While manual ducking is on, the music goes back to the manual level, not to full.
+        if (_isManualDucking)
+        {
+            ApplyDucking(_manualDuckingFraction, fadeUpMs);
+            return;
+        }
         _duckingVolume = 1.0f;
         int stream = _currentOnAirDeck == ActiveDeck.DeckA ? _streamDeckA : _streamDeckB;
         if (stream != 0)
@@ -1502,14 +1548,15 @@ public class BassAudioEngine : IDisposable
 
             // Detach the master DSP when finished
             int timeVoiceStream = _streamTimeVoice;
-            // The stream is freed by AutoFree at its end; this sync only takes it out of the
-            // master mix.
+            // The stream is freed by AutoFree at its end; this sync takes it out of the master
+            // mix and restores the ducking it asked for.
             PinChannelSync(_streamTimeVoice, SyncFlags.End, 0, (h, c, d, u) =>
             {
                 lock (_audioLock)
                 {
                     DetachMasterDsp(timeVoiceStream);
                 }
+                if (ducking) RestoreDucking(450);
             });
 
             Bass.ChannelPlay(_streamTimeVoice);
@@ -2173,7 +2220,7 @@ public class BassAudioEngine : IDisposable
             {
                 int stream = _streamWebRtc;
                 Bass.ChannelSlideAttribute(stream, ChannelAttribute.Volume, 0f, Math.Max(300, fadeOutMs));
-                Task.Delay(fadeOutMs + 50).ContinueWith(_ =>
+                Task.Delay(Math.Max(300, fadeOutMs) + 50).ContinueWith(_ =>
                 {
                     lock (_audioLock)
                     {
@@ -2192,7 +2239,7 @@ public class BassAudioEngine : IDisposable
             {
                 int streamCue = _streamWebRtcCue;
                 Bass.ChannelSlideAttribute(streamCue, ChannelAttribute.Volume, 0f, Math.Max(300, fadeOutMs));
-                Task.Delay(fadeOutMs + 50).ContinueWith(_ =>
+                Task.Delay(Math.Max(300, fadeOutMs) + 50).ContinueWith(_ =>
                 {
                     lock (_audioLock)
                     {
@@ -2247,8 +2294,8 @@ public class BassAudioEngine : IDisposable
                 int leftPeak = levelVal & 0xFFFF;
                 int rightPeak = (levelVal >> 16) & 0xFFFF;
 
-                left = Math.Clamp(Math.Abs((short)leftPeak) / 32768.0f, 0f, 1f);
-                right = Math.Clamp(Math.Abs((short)rightPeak) / 32768.0f, 0f, 1f);
+                left = Math.Clamp(Math.Abs((int)(short)leftPeak) / 32768.0f, 0f, 1f);
+                right = Math.Clamp(Math.Abs((int)(short)rightPeak) / 32768.0f, 0f, 1f);
             }
         }
     }
@@ -2268,8 +2315,8 @@ public class BassAudioEngine : IDisposable
                 int leftPeak = levelVal & 0xFFFF;
                 int rightPeak = (levelVal >> 16) & 0xFFFF;
 
-                left = Math.Clamp(Math.Abs((short)leftPeak) / 32768.0f, 0f, 1f);
-                right = Math.Clamp(Math.Abs((short)rightPeak) / 32768.0f, 0f, 1f);
+                left = Math.Clamp(Math.Abs((int)(short)leftPeak) / 32768.0f, 0f, 1f);
+                right = Math.Clamp(Math.Abs((int)(short)rightPeak) / 32768.0f, 0f, 1f);
             }
         }
     }

@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Net;
+using alreTia.Models;
 using alreTia.Services;
 
 namespace alreTia.Tests;
@@ -202,6 +204,151 @@ public class DspMasterProcessorTests
         finally
         {
             dsp.OnTrialExpired -= onExpired;
+        }
+    }
+}
+
+/// <summary>
+/// The engine's decks, meters and guest lane, called directly. They share the decks with the
+/// playout, so they run in its collection with the playout stopped.
+/// </summary>
+[Collection("Playout")]
+public class BassAudioEngineTests : PlayoutTestBase
+{
+    private readonly BassAudioEngine _engine = BassAudioEngine.Instance;
+
+    /// <summary>Serves the file as a station on loopback at /radio: the first connections it is told
+    /// to refuse get 503, and every answer waits the given time.</summary>
+    private static HttpListener Station(string file, int refusals = 0, int answerAfterMs = 0)
+    {
+        var listener = new HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{TestEnvironment.FreePort()}/");
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            for (int n = 0; ; n++)
+            {
+                var ctx = await listener.GetContextAsync();
+                await Task.Delay(answerAfterMs);
+                if (n < refusals) ctx.Response.StatusCode = 503;
+                else await ctx.Response.OutputStream.WriteAsync(await File.ReadAllBytesAsync(file));
+                ctx.Response.Close();
+            }
+        });
+        return listener;
+    }
+
+    private static string Url(HttpListener station) => station.Prefixes.First() + "radio";
+
+    [Fact]
+    public async Task TheMeterShowsAFullScalePeakAsFullLevel()
+    {
+        // A tone clipped at full scale: its negative peaks reach -32768.
+        string loud = TestAudio.Write(Path.Combine(_dir, "saturada.wav"), 2, t => Math.Clamp(2 * Math.Sin(2 * Math.PI * 440 * t), -32768.0 / short.MaxValue, 1.0), 44100, 2);
+        float highest = 0;
+        Action<float, float> onLevels = (left, right) => highest = Math.Max(highest, Math.Max(left, right));
+        _engine.OnMasterVuLevels += onLevels;
+        try
+        {
+            Assert.True(_engine.LoadAndPlayDeck(ActiveDeck.DeckA, new TrackItem { FilePath = loud }));
+            await Until(() => highest >= 1f, 1500);
+        }
+        finally
+        {
+            _engine.OnMasterVuLevels -= onLevels;
+            _engine.Stop();
+        }
+    }
+
+    [Fact]
+    public async Task AGuestAtFullScaleReadsAsFullLevel()
+    {
+        // 200 ms of the lowest 16-bit sample, more than the lane buffers before it plays.
+        var pcm = new byte[35280];
+        for (int i = 1; i < pcm.Length; i += 2) pcm[i] = 0x80;
+        try
+        {
+            Assert.True(_engine.FeedWebRtcAudioData(pcm, pcm.Length));
+            await Until(() => _engine.IsWebRtcStreamPlaying());
+            await Task.Delay(100);
+            _engine.GetWebRtcVuLevels(out float left, out float right);
+            Assert.Equal((1f, 1f), (left, right));
+        }
+        finally
+        {
+            _engine.StopWebRtcStream();
+        }
+    }
+
+    [Fact]
+    public async Task AStationOpenedWithoutFloatSamplesReachesTheStreamingMixAsItSounds()
+    {
+        // The station turns the first connection away, so the engine's last try opens it without
+        // float samples. With the processor off, a half-scale tone goes out at half scale.
+        using var station = Station(TestAudio.WriteWav(Path.Combine(_dir, "emisora.wav"), 3.0), refusals: 1);
+        DspMasterProcessor.Instance.SetEnabled(false);
+        int highest = 0;
+        bool listening = false;
+        Action<byte[], int> onChunk = (pcm, length) =>
+        {
+            if (!listening) return;
+            for (int i = 0; i + 1 < length; i += 2) highest = Math.Max(highest, Math.Abs((int)BitConverter.ToInt16(pcm, i)));
+        };
+        _engine.OnMasterPcmChunk += onChunk;
+        try
+        {
+            Assert.True(_engine.LoadAndPlayDeck(ActiveDeck.DeckA, new TrackItem { FilePath = Url(station), IsInternetStream = true, ReadStreamMetadata = false }));
+            await Task.Delay(500);
+            listening = true;
+            await Task.Delay(1000);
+            Assert.InRange(highest, 15500, 17000);
+        }
+        finally
+        {
+            _engine.OnMasterPcmChunk -= onChunk;
+            _engine.Stop();
+        }
+    }
+
+    [Fact]
+    public async Task OpeningASlowStationDoesNotHoldUpTheOtherEngineCalls()
+    {
+        using var station = Station(TestAudio.WriteWav(Path.Combine(_dir, "lenta.wav"), 1.0), answerAfterMs: 2000);
+        var track = new TrackItem { FilePath = Url(station), IsInternetStream = true, ReadStreamMetadata = false };
+        try
+        {
+            var load = Task.Run(() => _engine.LoadAndPlayDeck(ActiveDeck.DeckA, track));
+            await Task.Delay(300);
+            var clock = Stopwatch.StartNew();
+            _engine.IsFilePlaying(track.FilePath);
+            Assert.InRange(clock.ElapsedMilliseconds, 0, 500);
+            Assert.True(await load);
+        }
+        finally
+        {
+            _engine.Stop();
+        }
+    }
+
+    [Fact]
+    public async Task AStationPlayingPastItsKnownDurationIsReportedFinishedOnce()
+    {
+        using var station = Station(TestAudio.WriteWav(Path.Combine(_dir, "programa.wav"), 3.0));
+        var track = new TrackItem { FilePath = Url(station), IsInternetStream = true, ReadStreamMetadata = false, DurationMs = 300 };
+        int finished = 0;
+        Action<TrackItem> onFinished = t => { if (t == track) Interlocked.Increment(ref finished); };
+        _engine.OnTrackFinished += onFinished;
+        try
+        {
+            Assert.True(_engine.LoadAndPlayDeck(ActiveDeck.DeckA, track));
+            await Until(() => finished > 0);
+            await Task.Delay(1000);
+            Assert.Equal(1, finished);
+        }
+        finally
+        {
+            _engine.OnTrackFinished -= onFinished;
+            _engine.Stop();
         }
     }
 }
