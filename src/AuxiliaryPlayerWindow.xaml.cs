@@ -245,9 +245,9 @@ namespace alreTia
                 try
                 {
                     var rnd = new Random();
-                    // The search is recursive. An unreadable subfolder throws before anything is
-                    // added, so the whole folder is rejected and reported.
-                    var audioFiles = Directory.GetFiles(dialog.FolderName, "*.*", SearchOption.AllDirectories)
+                    // The search is recursive and skips unreadable subfolders, so the rest of the
+                    // folder is still added.
+                    var audioFiles = Directory.GetFiles(dialog.FolderName, "*.*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 })
                                               .Where(f => AudioExtensions.Contains(Path.GetExtension(f)))
                                               .ToList();
 
