@@ -6,6 +6,27 @@ namespace alreTia.Tests;
 
 public class ZaraRadioImportTests
 {
+    /// <summary>
+    /// Writes a ZaraRadio.evt with one record: days Sunday..Saturday, target path, date-time,
+    /// extra flags, then the control bytes.
+    /// </summary>
+    private static string WriteEventFile(string dir, byte[] days, string target, string dateTime, byte[]? control = null)
+    {
+        var evt = new MemoryStream();
+        evt.Write("EVT10"u8);
+        evt.Write(days);
+        foreach (var s in new[] { target, dateTime, "x" })
+        {
+            var b = Encoding.Latin1.GetBytes(s);
+            evt.Write(BitConverter.GetBytes(b.Length));
+            evt.Write(b);
+        }
+        if (control != null) evt.Write(control);
+        string evtPath = Path.Combine(dir, "ZaraRadio.evt");
+        File.WriteAllBytes(evtPath, evt.ToArray());
+        return evtPath;
+    }
+
     [Fact]
     public async Task ListFileBecomesPlaylistItemsWithMarkersAndDurations()
     {
@@ -32,21 +53,11 @@ public class ZaraRadioImportTests
         string lst = Path.Combine(dir, "tanda-zara-" + Guid.NewGuid().ToString("N")[..6] + ".lst");
         File.WriteAllText(lst, $"{spot}\r\n.time\r\n", Encoding.Latin1);
 
-        // One record: days Sunday..Saturday, path, date-time, extra flags, then 14 control bytes
-        // (Immediate at +4, wait seconds at +5).
-        var evt = new MemoryStream();
-        evt.Write("EVT10"u8);
-        evt.Write(new byte[] { 0, 1, 1, 1, 1, 1, 0 });
-        void Str(string s) { var b = Encoding.Latin1.GetBytes(s); evt.Write(BitConverter.GetBytes(b.Length)); evt.Write(b); }
-        Str(lst);
-        Str("06-07-2020 06:35:00");
-        Str("x");
+        // Control bytes: Immediate at +4, wait seconds at +5.
         var control = new byte[14];
         control[4] = 1;
         BitConverter.GetBytes(30).CopyTo(control, 5);
-        evt.Write(control);
-        string evtPath = Path.Combine(dir, "ZaraRadio.evt");
-        File.WriteAllBytes(evtPath, evt.ToArray());
+        string evtPath = WriteEventFile(dir, new byte[] { 0, 1, 1, 1, 1, 1, 0 }, lst, "06-07-2020 06:35:00", control);
 
         var events = await ZaraRadioMigrationService.Instance.ParseZaraEventsFileAsync(evtPath);
         var ev = Assert.Single(events);
@@ -73,17 +84,7 @@ public class ZaraRadioImportTests
         string spot = TestAudio.WriteWav(Path.Combine(dir, "cuña-red.wav"), 0.5);
         string lstName = "tanda-red-" + Guid.NewGuid().ToString("N")[..6] + ".lst";
         File.WriteAllText(Path.Combine(dir, lstName), $"{oldPrefix}cuña-red.wav\r\n", Encoding.Latin1);
-        var evt = new MemoryStream();
-        evt.Write("EVT10"u8);
-        evt.Write(new byte[] { 1, 1, 1, 1, 1, 1, 1 });
-        foreach (var s in new[] { oldPrefix + lstName, "06-07-2020 07:00:00", "x" })
-        {
-            var b = Encoding.Latin1.GetBytes(s);
-            evt.Write(BitConverter.GetBytes(b.Length));
-            evt.Write(b);
-        }
-        string evtPath = Path.Combine(dir, "ZaraRadio.evt");
-        File.WriteAllBytes(evtPath, evt.ToArray());
+        string evtPath = WriteEventFile(dir, new byte[] { 1, 1, 1, 1, 1, 1, 1 }, oldPrefix + lstName, "06-07-2020 07:00:00");
 
         var events = await ZaraRadioMigrationService.Instance.ParseZaraEventsFileAsync(evtPath, oldPrefix, newPrefix);
         Assert.True(Assert.Single(events).FileExists);
