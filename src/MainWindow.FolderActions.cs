@@ -132,8 +132,8 @@ namespace alreTia
                 {
                     if (!AppStationSettings.CanUseTrackMatch())
                     {
-                        var busyModal = new MiniShazamProModal { Owner = this };
-                        busyModal.ShowDialog();
+                        var proModal = new MiniShazamProModal { Owner = this };
+                        proModal.ShowDialog();
                         return;
                     }
                 }

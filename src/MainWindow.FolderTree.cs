@@ -30,7 +30,7 @@ namespace alreTia
                 HorizontalContentAlignment = HorizontalAlignment.Stretch
             };
 
-            var headerPanel = new TextBlock
+            var headerText = new TextBlock
             {
                 Text = fileName,
                 FontSize = 11.5,
@@ -40,9 +40,9 @@ namespace alreTia
                 Margin = new Thickness(0, 1, 4, 1)
             };
             // A resource reference lets the text follow theme changes to "TextPrimary".
-            headerPanel.SetResourceReference(TextBlock.ForegroundProperty, "TextPrimary");
+            headerText.SetResourceReference(TextBlock.ForegroundProperty, "TextPrimary");
 
-            item.Header = headerPanel;
+            item.Header = headerText;
 
             var ctxMenu = new ContextMenu();
 

@@ -40,8 +40,8 @@ namespace alreTia
                     FontSize = 12
                 };
 
-                object flag = GetFlagIcon(lang.Code, lang.FlagEmoji, lang.FlagImagePath);
-                if (flag != null) menuItem.Icon = flag;
+                object flagIcon = GetFlagIcon(lang.Code, lang.FlagEmoji, lang.FlagImagePath);
+                if (flagIcon != null) menuItem.Icon = flagIcon;
 
                 // The code is read back from Tag on the clicked item rather than captured from the
                 // loop, so each item always sets its own language. The choice is persisted.
