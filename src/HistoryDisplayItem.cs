@@ -1,12 +1,3 @@
-using System.ComponentModel;
-using System.Dynamic;
-using System.Runtime.CompilerServices;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Shell;
-using System.Windows.Threading;
-using alreTia.Services;
-
 namespace alreTia
 {
     /// <summary>
