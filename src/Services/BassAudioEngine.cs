@@ -907,7 +907,7 @@ public class BassAudioEngine : IDisposable
         };
 
         // Registro de callback para detectar actualizaciones de metadatos en vivo (Zeno.fm FLAC/ICY)
-        Bass.ChannelSetSync(stream, SyncFlags.Meta, 0, _streamMetaSync);
+        Bass.ChannelSetSync(stream, SyncFlags.MetadataReceived, 0, _streamMetaSync);
         Bass.ChannelSetSync(stream, SyncFlags.OggChange, 0, _streamMetaSync);
     }
 

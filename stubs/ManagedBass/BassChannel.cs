@@ -108,7 +108,7 @@ namespace ManagedBass
             _tags.Add(p);
             MetaTag = p;
             foreach (var s in Syncs)
-                if (s.Type == SyncFlags.Meta) Output.Queue(s, Handle, s.Mixtime);
+                if (s.Type == SyncFlags.MetadataReceived) Output.Queue(s, Handle, s.Mixtime);
         }
 
         public void Free()

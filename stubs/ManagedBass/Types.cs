@@ -34,7 +34,7 @@ namespace ManagedBass
     {
         Position = 0,
         End = 2,
-        Meta = 4,
+        MetadataReceived = 4,
         OggChange = 12,
         Mixtime = 0x40000000,
     }
