@@ -683,7 +683,7 @@ namespace alreTia.Services
         {
             try
             {
-                int fxHandle = Bass.ChannelSetFX(stream, EffectType.ParamEQ, 0);
+                int fxHandle = Bass.ChannelSetFX(stream, EffectType.DXParamEQ, 0);
                 if (fxHandle != 0)
                 {
                     var parameters = new ManagedBass.DirectX8.DXParamEQParameters

@@ -1160,7 +1160,7 @@ public class BassAudioEngine : IDisposable
         try
         {
             // The EQ effect stays on the stream until it is freed at the end of the fade.
-            int fx = Bass.ChannelSetFX(stream, EffectType.ParamEQ, 0);
+            int fx = Bass.ChannelSetFX(stream, EffectType.DXParamEQ, 0);
             if (fx != 0)
             {
                 var eq = new DXParamEQParameters

@@ -381,7 +381,7 @@ namespace ManagedBass
         public static int ChannelSetFX(int Handle, EffectType Type, int Priority)
         {
             var ch = Get(Handle);
-            if (ch == null || Type != EffectType.ParamEQ) return 0;
+            if (ch == null || Type != EffectType.DXParamEQ) return 0;
             var fx = new DspHook(NewHandle(), null, IntPtr.Zero, new ParamEq(ch.Chans, ch.Freq));
             lock (ch) ch.Dsps.Add(fx);
             return fx.Handle;

@@ -57,7 +57,7 @@ namespace ManagedBass
 
     public enum EffectType
     {
-        ParamEQ = 7,
+        DXParamEQ = 7,
     }
 
     [Flags]
