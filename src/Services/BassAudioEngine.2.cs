@@ -240,11 +240,11 @@ namespace alreTia.Services
                     newStream = BassFx.TempoCreate(tempoStream, BassFlags.AutoFree | BassFlags.FxFreeSource);
                     if (newStream != 0)
                     {
-                        // BASS_FX expects a percentage, for example 1.05 → +5 %. TempoPitch 0
+                        // BASS_FX expects a percentage, for example 1.05 → +5 %. Pitch 0
                         // keeps the original pitch.
                         float tempoPercentage = (float)((speedRatio - 1.0) * 100.0);
                         Bass.ChannelSetAttribute(newStream, ChannelAttribute.Tempo, tempoPercentage);
-                        Bass.ChannelSetAttribute(newStream, ChannelAttribute.TempoPitch, 0f);
+                        Bass.ChannelSetAttribute(newStream, ChannelAttribute.Pitch, 0f);
 
                         // Normalización suave del tempo de vuelta al original tras el retardo indicado
                         if (normalizeSlideMs > 500)
