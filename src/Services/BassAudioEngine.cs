@@ -1847,7 +1847,7 @@ public class BassAudioEngine : IDisposable
     }
 
     // ==========================================
-    // Hardware Device Enumeration & Routing (Tier 1)
+    // Hardware Device Enumeration & Routing
     // ==========================================
     public static List<AudioDeviceInfo> GetOutputDevices()
     {
@@ -1909,7 +1909,7 @@ public class BassAudioEngine : IDisposable
     }
 
     // ==========================================
-    // WebRTC Low-Latency Routing (Tier 1)
+    // WebRTC Low-Latency Routing
     // ==========================================
     public AudioRoutingMode WebRtcRoutingMode => _webRtcRoutingMode;
     public int WebRtcStreamHandle => _streamWebRtc;
