@@ -66,8 +66,8 @@ namespace alreTia.Services
             }
 
             double cueIn = first * FrameMs, cueOut = Math.Min(durationMs, (last + 1) * FrameMs);
-            double averageMs = frames.Skip(first).Take(last - first + 1).Average(f => f.MeanSquare);
-            int ending = frames.FindLastIndex(last, last - first + 1, f => f.MeanSquare >= averageMs * 0.1);
+            double averageMeanSquare = frames.Skip(first).Take(last - first + 1).Average(f => f.MeanSquare);
+            int ending = frames.FindLastIndex(last, last - first + 1, f => f.MeanSquare >= averageMeanSquare * 0.1);
             double next = Math.Clamp(Math.Min((ending + 1) * FrameMs, cueOut - nextLeadMs), cueIn, cueOut);
 
             double intro = 0;

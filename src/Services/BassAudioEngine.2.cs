@@ -760,9 +760,9 @@ namespace alreTia.Services
                     }
 
                     // Fundido lineal con una duración mínima de 1200 ms
-                    int fadeAudit = Math.Max(1200, fadeMs);
-                    Bass.ChannelSlideAttribute(stream, ChannelAttribute.Volume, 0f, fadeAudit);
-                    Task.Delay(fadeAudit + 80).ContinueWith(_ =>
+                    int immediateFadeMs = Math.Max(1200, fadeMs);
+                    Bass.ChannelSlideAttribute(stream, ChannelAttribute.Volume, 0f, immediateFadeMs);
+                    Task.Delay(immediateFadeMs + 80).ContinueWith(_ =>
                     {
                         lock (_audioLock)
                         {
@@ -1125,7 +1125,7 @@ namespace alreTia.Services
             try
             {
                 // Rango de detección: 60 (palabra baja) a 180 BPM (palabra alta)
-                int detectionFlags = 60 | (180 << 16);
+                int minMaxBpm = 60 | (180 << 16);
 
                 double totalLength = Bass.ChannelBytes2Seconds(decStream, Bass.ChannelGetLength(decStream));
                 // Skips the first 5 s when the file is longer than 10 s, and analyses at most up
@@ -1133,7 +1133,7 @@ namespace alreTia.Services
                 double startSec = totalLength > 10.0 ? 5.0 : 0.0;
                 double endSec = totalLength > 65.0 ? 65.0 : totalLength;
 
-                double bpm = BassFx.BPMDecodeGet(decStream, startSec, endSec, detectionFlags, BassFlags.Default, null, IntPtr.Zero);
+                double bpm = BassFx.BPMDecodeGet(decStream, startSec, endSec, minMaxBpm, BassFlags.Default, null, IntPtr.Zero);
 
                 if (bpm > 0)
                 {

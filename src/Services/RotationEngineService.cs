@@ -211,7 +211,7 @@ namespace alreTia.Services
             var candidates = files.Select(f =>
             {
                 var row = library.TryGetValue(f, out var t) && !string.IsNullOrWhiteSpace(t.Artist) ? (t.Artist, t.Title, t.DurationMs) : AudioMetadataHelper.ReadAudioMetadata(f);
-                return (Path: f, Keys: TrackKeys(f, row.Item1, row.Item2), Artists: SplitArtists(row.Item1));
+                return (Path: f, Keys: TrackKeys(f, row.Artist, row.Title), Artists: SplitArtists(row.Artist));
             }).ToList();
             var allowed = candidates.Where(c => !c.Keys.Any(heardTracks.Contains) && !c.Artists.Any(heardArtists.Contains)).ToList();
             if (allowed.Count > 0) return allowed[Random.Shared.Next(allowed.Count)].Path;

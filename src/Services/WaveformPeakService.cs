@@ -153,12 +153,12 @@ namespace alreTia.Services
                 var pcm = System.Runtime.InteropServices.MemoryMarshal.Cast<float, short>(buffer.AsSpan());
 
                 // 1ポイントあたりのサンプル数を算出
-                long bytesPerPoint = Math.Max(desiredPoints * 10L, totalBytes / (int16 ? sizeof(short) : sizeof(float)));
-                // Never below 1. When bytesPerPoint is small, the floor of desiredPoints * 10
+                long totalSamples = Math.Max(desiredPoints * 10L, totalBytes / (int16 ? sizeof(short) : sizeof(float)));
+                // Never below 1. When totalSamples is small, the floor of desiredPoints * 10
                 // keeps each chunk at least 10 samples.
-                long chunkSize = Math.Max(1, bytesPerPoint / desiredPoints);
+                long chunkSize = Math.Max(1, totalSamples / desiredPoints);
 
-                long currentChunkBytes = 0;
+                long currentChunkSamples = 0;
                 float chunkMax = 0;
                 int pointIndex = 0;
 
@@ -176,15 +176,15 @@ namespace alreTia.Services
                         float val = Math.Abs(int16 ? pcm[i] / 32768f : buffer[i]);
                         if (val > chunkMax) chunkMax = val;
 
-                        currentChunkBytes++;
-                        if (currentChunkBytes >= chunkSize)
+                        currentChunkSamples++;
+                        if (currentChunkSamples >= chunkSize)
                         {
                             // ポイント確定
                             byte byteVal = (byte)Math.Clamp((int)(chunkMax * 255f), 0, 255);
                             peaks[pointIndex++] = byteVal;
 
                             chunkMax = 0;
-                            currentChunkBytes = 0;
+                            currentChunkSamples = 0;
 
                             if (pointIndex >= desiredPoints) break;
                         }
