@@ -362,7 +362,7 @@ namespace alreTia.Services
                 float baseGainLinear = Math.Abs(track.GainDb) > 0.01 ? Math.Clamp(MathF.Pow(10f, (float)track.GainDb / 20f), 0.1f, 3.5f) : 1f;
                 // Example: master 1.0 × ducking 0.35 × gain 2.0 gives 0.7. The product is capped
                 // at 2.0.
-                float targetVol = Math.Clamp((float)(_masterVolume * _duckingVolume * baseGainLinear), 0f, 2.0f);
+                float targetVol = Math.Clamp(_masterVolume * _duckingVolume * baseGainLinear, 0f, 2.0f);
 
                 // Disparador de fin de pista
                 Bass.ChannelSetSync(newStream, SyncFlags.End, 0,
@@ -902,7 +902,7 @@ namespace alreTia.Services
                 float gainLinear = activeTrack != null && Math.Abs(activeTrack.GainDb) > 0.01
                     ? Math.Clamp(MathF.Pow(10f, (float)activeTrack.GainDb / 20f), 0.1f, 3.5f) : 1f;
                     
-                float finalTarget = Math.Clamp((float)(_masterVolume * _duckingVolume * gainLinear), 0f, 2.0f);
+                float finalTarget = Math.Clamp(_masterVolume * _duckingVolume * gainLinear, 0f, 2.0f);
                 Bass.ChannelSlideAttribute(activeStream, ChannelAttribute.Volume, finalTarget, Math.Max(50, fadeDownMs));
             }
         }
@@ -924,7 +924,7 @@ namespace alreTia.Services
                 float gainLinear = activeTrack != null && Math.Abs(activeTrack.GainDb) > 0.01
                     ? Math.Clamp(MathF.Pow(10f, (float)activeTrack.GainDb / 20f), 0.1f, 3.5f) : 1f;
                     
-                float finalTarget = Math.Clamp((float)(_masterVolume * gainLinear), 0f, 2.0f);
+                float finalTarget = Math.Clamp(_masterVolume * gainLinear, 0f, 2.0f);
                 Bass.ChannelSlideAttribute(activeStream, ChannelAttribute.Volume, finalTarget, Math.Max(50, fadeUpMs));
             }
         }

@@ -851,7 +851,7 @@ public class BassAudioEngine : IDisposable
 
             // Gain adjustment
             float gainMultiplier = Math.Abs(track.GainDb) > 0.01 ? (float)Math.Clamp(Math.Pow(10, track.GainDb / 20.0), 0.1, 3.5) : 1.0f;
-            float targetVol = Math.Clamp((float)(_masterVolume * _duckingVolume * gainMultiplier), 0f, 2f);
+            float targetVol = Math.Clamp(_masterVolume * _duckingVolume * gainMultiplier, 0f, 2f);
 
             // Sync tracking (Bass syncs dispatched with pinned delegates to prevent GC collection)
             PinChannelSync(stream, SyncFlags.End, 0, (h, c, d, u) =>
@@ -1115,7 +1115,7 @@ public class BassAudioEngine : IDisposable
             // A peak of 0 or 1 counts as silence. Worked example: a peak of 16384 gives
             // 20·log10(0.5) ≈ −6.0 dB; the result always stays within −90 to 0.
             if (peakMax <= 1) return -90.0;
-            double val = (double)peakMax / 32768.0;
+            double val = peakMax / 32768.0;
             double db = 20.0 * Math.Log10(val);
             return Math.Clamp(db, -90.0, 0.0);
         }
@@ -1455,7 +1455,7 @@ public class BassAudioEngine : IDisposable
             // The track gain is applied the same way as in LoadAndPlayDeck so ducking does not
             // jump the level. Slides are never shorter than 50 ms.
             float gainMultiplier = track != null && Math.Abs(track.GainDb) > 0.01 ? (float)Math.Clamp(Math.Pow(10, track.GainDb / 20.0), 0.1, 3.5) : 1.0f;
-            float targetVol = Math.Clamp((float)(_masterVolume * _duckingVolume * gainMultiplier), 0f, 2f);
+            float targetVol = Math.Clamp(_masterVolume * _duckingVolume * gainMultiplier, 0f, 2f);
             Bass.ChannelSlideAttribute(stream, ChannelAttribute.Volume, targetVol, Math.Max(50, fadeDownMs));
         }
     }
@@ -1475,7 +1475,7 @@ public class BassAudioEngine : IDisposable
             var track = _currentOnAirDeck == ActiveDeck.DeckA ? _trackDeckA : _trackDeckB;
             float gainMultiplier = track != null && Math.Abs(track.GainDb) > 0.01 ? (float)Math.Clamp(Math.Pow(10, track.GainDb / 20.0), 0.1, 3.5) : 1.0f;
             // Restoring leaves out the ducking factor and goes back to master × gain.
-            float targetVol = Math.Clamp((float)(_masterVolume * gainMultiplier), 0f, 2f);
+            float targetVol = Math.Clamp(_masterVolume * gainMultiplier, 0f, 2f);
             Bass.ChannelSlideAttribute(stream, ChannelAttribute.Volume, targetVol, Math.Max(50, fadeUpMs));
         }
     }

@@ -49,8 +49,7 @@ namespace alreTia.Services
             _playout.OnAirStateChanged += HandleOnAirTrackChanged;
 
             // Auto-start encoders if stream_auto_start setting is enabled
-            bool autoStart = AppStationSettings.GetStreamingAutoStart();
-            if (autoStart)
+            if (AppStationSettings.GetStreamingAutoStart())
             {
                 // Starting is deferred by 2.5 seconds on a thread-pool continuation, so the
                 // constructor returns before any worker exists. StartAll then runs off the UI

@@ -180,8 +180,7 @@ namespace alreTia.Services
                         if (currentChunkSamples >= chunkSize)
                         {
                             // ポイント確定
-                            byte byteVal = (byte)Math.Clamp((int)(chunkMax * 255f), 0, 255);
-                            peaks[pointIndex++] = byteVal;
+                            peaks[pointIndex++] = (byte)Math.Clamp((int)(chunkMax * 255f), 0, 255);
 
                             chunkMax = 0;
                             currentChunkSamples = 0;
