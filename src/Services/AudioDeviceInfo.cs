@@ -1,12 +1,3 @@
-using System;
-using ManagedBass;
-using Microsoft.Win32;
-using alreTia;
-using alreTia.Models;
-using System.Text.Json;
-using System.Security.Cryptography;
-using alreTia.Services;
-
 namespace alreTia.Services
 {
     public class AudioDeviceInfo
