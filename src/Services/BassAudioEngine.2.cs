@@ -1825,8 +1825,8 @@ namespace alreTia.Services
                         // Example: a mixed value of 0.5 becomes 16383 and is written low byte
                         // first (little endian). Anything beyond ±1.0 is clamped before scaling so
                         // the short cannot wrap.
-                        float val = Math.Clamp(master[i], -1f, 1f);
-                        short s16 = (short)Math.Clamp((int)(val * 32767f), short.MinValue, short.MaxValue);
+                        float clamped = Math.Clamp(master[i], -1f, 1f);
+                        short s16 = (short)Math.Clamp((int)(clamped * 32767f), short.MinValue, short.MaxValue);
                         pcmBytes[i * 2] = (byte)(s16 & 0xFF);
                         pcmBytes[i * 2 + 1] = (byte)((s16 >> 8) & 0xFF);
                     }

@@ -1115,8 +1115,8 @@ public class BassAudioEngine : IDisposable
             // A peak of 0 or 1 counts as silence. Worked example: a peak of 16384 gives
             // 20·log10(0.5) ≈ −6.0 dB; the result always stays within −90 to 0.
             if (peakMax <= 1) return -90.0;
-            double val = peakMax / 32768.0;
-            double db = 20.0 * Math.Log10(val);
+            double linear = peakMax / 32768.0;
+            double db = 20.0 * Math.Log10(linear);
             return Math.Clamp(db, -90.0, 0.0);
         }
     }

@@ -173,8 +173,8 @@ namespace alreTia.Services
                     int floats = readBytes / (int16 ? sizeof(short) : sizeof(float));
                     for (int i = 0; i < floats; i++)
                     {
-                        float val = Math.Abs(int16 ? pcm[i] / 32768f : buffer[i]);
-                        if (val > chunkMax) chunkMax = val;
+                        float level = Math.Abs(int16 ? pcm[i] / 32768f : buffer[i]);
+                        if (level > chunkMax) chunkMax = level;
 
                         currentChunkSamples++;
                         if (currentChunkSamples >= chunkSize)
@@ -281,8 +281,8 @@ namespace alreTia.Services
                     int floats = read / sizeof(float);
                     for (int i = 0; i < floats; i++)
                     {
-                        float val = Math.Abs(buffer[i]);
-                        if (val >= thresholdLinear)
+                        float level = Math.Abs(buffer[i]);
+                        if (level >= thresholdLinear)
                         {
                             if (firstAbovePos < 0) firstAbovePos = currentSample;
                             lastAbovePos = currentSample;
