@@ -240,11 +240,11 @@ namespace alreTia.Services
                     newStream = BassFx.TempoCreate(tempoStream, BassFlags.AutoFree | BassFlags.FxFreeSource);
                     if (newStream != 0)
                     {
-                        // BASS_FX expects a percentage, for example 1.05 → +5 %. TempoPitch 0
+                        // BASS_FX expects a percentage, for example 1.05 → +5 %. Pitch 0
                         // keeps the original pitch.
                         float tempoPercentage = (float)((speedRatio - 1.0) * 100.0);
                         Bass.ChannelSetAttribute(newStream, ChannelAttribute.Tempo, tempoPercentage);
-                        Bass.ChannelSetAttribute(newStream, ChannelAttribute.TempoPitch, 0f);
+                        Bass.ChannelSetAttribute(newStream, ChannelAttribute.Pitch, 0f);
 
                         // Normalización suave del tempo de vuelta al original tras el retardo indicado
                         if (normalizeSlideMs > 500)
@@ -362,7 +362,7 @@ namespace alreTia.Services
                 float baseGainLinear = Math.Abs(track.GainDb) > 0.01 ? Math.Clamp(MathF.Pow(10f, (float)track.GainDb / 20f), 0.1f, 3.5f) : 1f;
                 // Example: master 1.0 × ducking 0.35 × gain 2.0 gives 0.7. The product is capped
                 // at 2.0.
-                float targetVol = Math.Clamp((float)(_masterVolume * _duckingVolume * baseGainLinear), 0f, 2.0f);
+                float targetVol = Math.Clamp(_masterVolume * _duckingVolume * baseGainLinear, 0f, 2.0f);
 
                 // Disparador de fin de pista
                 Bass.ChannelSetSync(newStream, SyncFlags.End, 0,
@@ -683,7 +683,7 @@ namespace alreTia.Services
         {
             try
             {
-                int fxHandle = Bass.ChannelSetFX(stream, EffectType.ParamEQ, 0);
+                int fxHandle = Bass.ChannelSetFX(stream, EffectType.DXParamEQ, 0);
                 if (fxHandle != 0)
                 {
                     var parameters = new ManagedBass.DirectX8.DXParamEQParameters
@@ -760,9 +760,9 @@ namespace alreTia.Services
                     }
 
                     // Fundido lineal con una duración mínima de 1200 ms
-                    int fadeAudit = Math.Max(1200, fadeMs);
-                    Bass.ChannelSlideAttribute(stream, ChannelAttribute.Volume, 0f, fadeAudit);
-                    Task.Delay(fadeAudit + 80).ContinueWith(_ =>
+                    int immediateFadeMs = Math.Max(1200, fadeMs);
+                    Bass.ChannelSlideAttribute(stream, ChannelAttribute.Volume, 0f, immediateFadeMs);
+                    Task.Delay(immediateFadeMs + 80).ContinueWith(_ =>
                     {
                         lock (_audioLock)
                         {
@@ -902,7 +902,7 @@ namespace alreTia.Services
                 float gainLinear = activeTrack != null && Math.Abs(activeTrack.GainDb) > 0.01
                     ? Math.Clamp(MathF.Pow(10f, (float)activeTrack.GainDb / 20f), 0.1f, 3.5f) : 1f;
                     
-                float finalTarget = Math.Clamp((float)(_masterVolume * _duckingVolume * gainLinear), 0f, 2.0f);
+                float finalTarget = Math.Clamp(_masterVolume * _duckingVolume * gainLinear, 0f, 2.0f);
                 Bass.ChannelSlideAttribute(activeStream, ChannelAttribute.Volume, finalTarget, Math.Max(50, fadeDownMs));
             }
         }
@@ -924,7 +924,7 @@ namespace alreTia.Services
                 float gainLinear = activeTrack != null && Math.Abs(activeTrack.GainDb) > 0.01
                     ? Math.Clamp(MathF.Pow(10f, (float)activeTrack.GainDb / 20f), 0.1f, 3.5f) : 1f;
                     
-                float finalTarget = Math.Clamp((float)(_masterVolume * gainLinear), 0f, 2.0f);
+                float finalTarget = Math.Clamp(_masterVolume * gainLinear, 0f, 2.0f);
                 Bass.ChannelSlideAttribute(activeStream, ChannelAttribute.Volume, finalTarget, Math.Max(50, fadeUpMs));
             }
         }
@@ -1125,7 +1125,7 @@ namespace alreTia.Services
             try
             {
                 // Rango de detección: 60 (palabra baja) a 180 BPM (palabra alta)
-                int detectionFlags = 60 | (180 << 16);
+                int minMaxBpm = 60 | (180 << 16);
 
                 double totalLength = Bass.ChannelBytes2Seconds(decStream, Bass.ChannelGetLength(decStream));
                 // Skips the first 5 s when the file is longer than 10 s, and analyses at most up
@@ -1133,7 +1133,7 @@ namespace alreTia.Services
                 double startSec = totalLength > 10.0 ? 5.0 : 0.0;
                 double endSec = totalLength > 65.0 ? 65.0 : totalLength;
 
-                double bpm = BassFx.BPMDecodeGet(decStream, startSec, endSec, detectionFlags, BassFlags.Default, null, IntPtr.Zero);
+                double bpm = BassFx.BPMDecodeGet(decStream, startSec, endSec, minMaxBpm, BassFlags.Default, null, IntPtr.Zero);
 
                 if (bpm > 0)
                 {
@@ -1825,8 +1825,8 @@ namespace alreTia.Services
                         // Example: a mixed value of 0.5 becomes 16383 and is written low byte
                         // first (little endian). Anything beyond ±1.0 is clamped before scaling so
                         // the short cannot wrap.
-                        float val = Math.Clamp(master[i], -1f, 1f);
-                        short s16 = (short)Math.Clamp((int)(val * 32767f), short.MinValue, short.MaxValue);
+                        float clamped = Math.Clamp(master[i], -1f, 1f);
+                        short s16 = (short)Math.Clamp((int)(clamped * 32767f), short.MinValue, short.MaxValue);
                         pcmBytes[i * 2] = (byte)(s16 & 0xFF);
                         pcmBytes[i * 2 + 1] = (byte)((s16 >> 8) & 0xFF);
                     }

@@ -34,7 +34,7 @@ namespace ManagedBass
     {
         Position = 0,
         End = 2,
-        Meta = 4,
+        MetadataReceived = 4,
         OggChange = 12,
         Mixtime = 0x40000000,
     }
@@ -57,7 +57,7 @@ namespace ManagedBass
 
     public enum EffectType
     {
-        ParamEQ = 7,
+        DXParamEQ = 7,
     }
 
     [Flags]
