@@ -204,7 +204,7 @@ namespace alreTia.Services
                 // Without a hint, artist and title are joined as "artist - title". Trim removes
                 // stray spaces and dashes when one side is blank.
                 string searchHint = !string.IsNullOrWhiteSpace(hint) ? hint! : (artist + " - " + title).Trim(' ', '-');
-                return await FallbackLocalRecognitionAsync(searchHint, durationSeconds, artist, title, ct);
+                return await FallbackCatalogRecognitionAsync(searchHint, durationSeconds, artist, title, ct);
             }
             return new MiniShazamIdentifyResponse { Success = false, ErrorMessage = "Pista no identificada en el banco acústico de TITAN TrackMatch." };
         }
@@ -415,13 +415,13 @@ namespace alreTia.Services
                                     // then gains bonuses or penalties. Example: raw 0.80, duration
                                     // off by 3 s (+20), artist match (+35), Album release (+10)
                                     // gives 80 + 20 + 35 + 10 = 145.
-                                    double score2 = score * 100.0;
+                                    double rankScore = score * 100.0;
                                     if (durationSeconds > 0 && candDurationSec > 0)
                                     {
                                         int diff = Math.Abs(candDurationSec - durationSeconds);
-                                        if (diff <= 4) score2 += 20.0;
-                                        else if (diff <= 8) score2 += 10.0;
-                                        else score2 -= 10.0;
+                                        if (diff <= 4) rankScore += 20.0;
+                                        else if (diff <= 8) rankScore += 10.0;
+                                        else rankScore -= 10.0;
                                     }
 
                                     string cleanTitleLower = rTitle.ToLowerInvariant();
@@ -433,15 +433,15 @@ namespace alreTia.Services
                                         // The 60-point penalty for karaoke, instrumental, tribute,
                                         // cover or backing-track titles, or a karaoke album, stops
                                         // such versions from beating the original recording.
-                                        score2 -= 60.0;
+                                        rankScore -= 60.0;
                                     }
 
                                     if (hasValidExpectedArtist)
                                     {
                                         if (AreArtistsMatching(parsedArtist, rArtist))
-                                            score2 += 35.0;
+                                            rankScore += 35.0;
                                         else
-                                            score2 -= 50.0;
+                                            rankScore -= 50.0;
                                     }
 
                                     if (!string.IsNullOrEmpty(parsedTitle) && parsedTitle.Length > 2)
@@ -449,19 +449,19 @@ namespace alreTia.Services
                                         string expClean = NormalizeForTextMatch(parsedTitle);
                                         string candClean = NormalizeForTextMatch(rTitle);
                                         if (!string.IsNullOrEmpty(expClean) && candClean.Contains(expClean))
-                                            score2 += 15.0;
+                                            rankScore += 15.0;
                                     }
 
                                     if (rReleaseType.Equals("Album", StringComparison.OrdinalIgnoreCase))
-                                        score2 += 10.0;
+                                        rankScore += 10.0;
                                     else if (rReleaseType.Equals("Single", StringComparison.OrdinalIgnoreCase))
-                                        score2 += 5.0;
+                                        rankScore += 5.0;
 
                                     // On equal ranked scores the candidate seen first is kept,
                                     // because the comparison is strictly greater-than.
-                                    if (score2 > bestRankScore)
+                                    if (rankScore > bestRankScore)
                                     {
-                                        bestRankScore = score2;
+                                        bestRankScore = rankScore;
                                         bestRealScore = score;
                                         bestArtist = rArtist;
                                         bestTitle = rTitle;
@@ -562,22 +562,22 @@ namespace alreTia.Services
                             using (var docSvc = JsonDocument.Parse(jsonSvc))
                             {
                                 var rootSvc = docSvc.RootElement;
-                                string artw = "";
+                                string artwork = "";
                                 if (rootSvc.TryGetProperty("artwork", out var ax) && !string.IsNullOrWhiteSpace(ax.GetString()))
-                                    artw = ax.GetString()!;
+                                    artwork = ax.GetString()!;
                                 else if (rootSvc.TryGetProperty("cover", out var cx) && !string.IsNullOrWhiteSpace(cx.GetString()))
-                                    artw = cx.GetString()!;
+                                    artwork = cx.GetString()!;
                                 else if (rootSvc.TryGetProperty("thumbnail", out var tx) && !string.IsNullOrWhiteSpace(tx.GetString()))
-                                    artw = tx.GetString()!;
+                                    artwork = tx.GetString()!;
 
                                 // URLs that look like placeholder art are rejected, so the iTunes
                                 // lookup gets a chance to find real art.
-                                if (!string.IsNullOrEmpty(artw) &&
-                                    !artw.Contains("default-cover", StringComparison.OrdinalIgnoreCase) &&
-                                    !artw.Contains("radio-default", StringComparison.OrdinalIgnoreCase) &&
-                                    !artw.Contains("nocover", StringComparison.OrdinalIgnoreCase))
+                                if (!string.IsNullOrEmpty(artwork) &&
+                                    !artwork.Contains("default-cover", StringComparison.OrdinalIgnoreCase) &&
+                                    !artwork.Contains("radio-default", StringComparison.OrdinalIgnoreCase) &&
+                                    !artwork.Contains("nocover", StringComparison.OrdinalIgnoreCase))
                                 {
-                                    return EnsureHttpsUrl(artw);
+                                    return EnsureHttpsUrl(artwork);
                                 }
                             }
                         }
@@ -689,7 +689,7 @@ namespace alreTia.Services
         /// <summary>
         /// Respaldo por catálogo (iTunes) que exige coincidencia de artista y una diferencia de duración de hasta 12 s.
         /// </summary>
-        private async Task<MiniShazamIdentifyResponse> FallbackLocalRecognitionAsync(string hint, int durationSeconds, string? artist, string? title, CancellationToken ct)
+        private async Task<MiniShazamIdentifyResponse> FallbackCatalogRecognitionAsync(string hint, int durationSeconds, string? artist, string? title, CancellationToken ct)
         {
             if (string.IsNullOrWhiteSpace(hint) && string.IsNullOrWhiteSpace(title))
             {
@@ -740,8 +740,8 @@ namespace alreTia.Services
                 string term = Uri.EscapeDataString((parsedArtist + " " + searchTitle).Trim());
                 // Ten results are fetched when a duration is known, so the duration filter has
                 // options. Three are fetched otherwise.
-                int mustFetch = durationSeconds > 0 ? 10 : 3;
-                string iTunesUrl = $"https://itunes.apple.com/search?term={term}&entity=song&limit={mustFetch}";
+                int resultLimit = durationSeconds > 0 ? 10 : 3;
+                string iTunesUrl = $"https://itunes.apple.com/search?term={term}&entity=song&limit={resultLimit}";
 
                 using (var resp = await _http.GetAsync(iTunesUrl, ct))
                 {
@@ -759,14 +759,14 @@ namespace alreTia.Services
 
                                 double expectedMs = durationSeconds * 1000.0;
 
-                                double termThreshold = 12000.0;
+                                double maxDurationDiffMs = 12000.0;
 
                                 foreach (var item in results.EnumerateArray())
                                 {
-                                    string art = item.TryGetProperty("artistName", out var a) ? (a.GetString() ?? "") : "";
+                                    string resultArtist = item.TryGetProperty("artistName", out var a) ? (a.GetString() ?? "") : "";
 
                                     // Validar similitud con el artista suministrado o extraído
-                                    if (!AreArtistsMatching(parsedArtist, art))
+                                    if (!AreArtistsMatching(parsedArtist, resultArtist))
                                         continue;
 
                                     double diff = 0;
@@ -777,7 +777,7 @@ namespace alreTia.Services
                                     {
                                         diff = Math.Abs(tm.GetDouble() - expectedMs);
                                         // Si la duración existe, filtramos estrictamente la diferencia
-                                        if (diff > termThreshold) continue;
+                                        if (diff > maxDurationDiffMs) continue;
                                     }
 
                                     if (diff < bestDurationDiffMs)
@@ -790,13 +790,13 @@ namespace alreTia.Services
                                 if (bestItem != null)
                                 {
                                     var bestResult = bestItem.Value;
-                                    string art = bestResult.TryGetProperty("artistName", out var a) ? (a.GetString() ?? "") : "";
-                                    string tit = bestResult.TryGetProperty("trackName", out var t) ? (t.GetString() ?? "") : "";
-                                    string alb = bestResult.TryGetProperty("collectionName", out var al) ? (al.GetString() ?? "") : "";
+                                    string resultArtist = bestResult.TryGetProperty("artistName", out var a) ? (a.GetString() ?? "") : "";
+                                    string resultTitle = bestResult.TryGetProperty("trackName", out var t) ? (t.GetString() ?? "") : "";
+                                    string resultAlbum = bestResult.TryGetProperty("collectionName", out var al) ? (al.GetString() ?? "") : "";
 
                                     // The own cover service is tried before the result's own
                                     // iTunes artwork.
-                                    string cover = await FetchOfficialCoverUrlAsync(art, tit, ct);
+                                    string cover = await FetchOfficialCoverUrlAsync(resultArtist, resultTitle, ct);
                                     if (string.IsNullOrEmpty(cover))
                                     {
                                         string art100 = bestResult.TryGetProperty("artworkUrl100", out var ar) ? (ar.GetString() ?? "") : "";
@@ -807,11 +807,11 @@ namespace alreTia.Services
                                         }
                                     }
 
-                                    string localCover = await CacheCoverArtLocallyAsync(art, tit, cover, ct);
+                                    string localCover = await CacheCoverArtLocallyAsync(resultArtist, resultTitle, cover, ct);
 
-                                    string cleanArtist = CleanString(art);
-                                    string cleanTitle = CleanString(tit);
-                                    string cleanAlbum = CleanString(alb);
+                                    string cleanArtist = CleanString(resultArtist);
+                                    string cleanTitle = CleanString(resultTitle);
+                                    string cleanAlbum = CleanString(resultAlbum);
 
                                     // A match whose artist or title is empty after cleaning is not
                                     // returned, and the failure result below is used instead.
