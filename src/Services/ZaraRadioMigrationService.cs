@@ -246,43 +246,43 @@ namespace alreTia.Services
                     }
 
                     // Construir máscara unificada (Lunes=1...Domingo=64)
-                    int sunSatMask = 0;
-                    if (sunSat[1]) sunSatMask |= 1;   // Monday
-                    if (sunSat[2]) sunSatMask |= 2;   // Tuesday
-                    if (sunSat[3]) sunSatMask |= 4;   // Wednesday
-                    if (sunSat[4]) sunSatMask |= 8;   // Thursday
-                    if (sunSat[5]) sunSatMask |= 16;  // Friday
-                    if (sunSat[6]) sunSatMask |= 32;  // Saturday
-                    if (sunSat[0]) sunSatMask |= 64;  // Sunday
+                    int daysMask = 0;
+                    if (sunSat[1]) daysMask |= 1;   // Monday
+                    if (sunSat[2]) daysMask |= 2;   // Tuesday
+                    if (sunSat[3]) daysMask |= 4;   // Wednesday
+                    if (sunSat[4]) daysMask |= 8;   // Thursday
+                    if (sunSat[5]) daysMask |= 16;  // Friday
+                    if (sunSat[6]) daysMask |= 32;  // Saturday
+                    if (sunSat[0]) daysMask |= 64;  // Sunday
 
                     string daysDisplay = "";
-                    if (sunSatMask == 127) daysDisplay = "Todos los días";
-                    else if (sunSatMask == 31) daysDisplay = "Lunes a Viernes";
-                    else if (sunSatMask == 32) daysDisplay = "Solo Sábados";
-                    else if (sunSatMask == 64) daysDisplay = "Solo Domingos";
-                    else if (sunSatMask == 96) daysDisplay = "Sábados y Domingos";
+                    if (daysMask == 127) daysDisplay = "Todos los días";
+                    else if (daysMask == 31) daysDisplay = "Lunes a Viernes";
+                    else if (daysMask == 32) daysDisplay = "Solo Sábados";
+                    else if (daysMask == 64) daysDisplay = "Solo Domingos";
+                    else if (daysMask == 96) daysDisplay = "Sábados y Domingos";
                     else
                     {
-                        var selList = new List<string>();
-                        if (sunSat[1]) selList.Add("Lun");
-                        if (sunSat[2]) selList.Add("Mar");
-                        if (sunSat[3]) selList.Add("Mié");
-                        if (sunSat[4]) selList.Add("Jue");
-                        if (sunSat[5]) selList.Add("Vie");
-                        if (sunSat[6]) selList.Add("Sáb");
-                        if (sunSat[0]) selList.Add("Dom");
+                        var dayNames = new List<string>();
+                        if (sunSat[1]) dayNames.Add("Lun");
+                        if (sunSat[2]) dayNames.Add("Mar");
+                        if (sunSat[3]) dayNames.Add("Mié");
+                        if (sunSat[4]) dayNames.Add("Jue");
+                        if (sunSat[5]) dayNames.Add("Vie");
+                        if (sunSat[6]) dayNames.Add("Sáb");
+                        if (sunSat[0]) dayNames.Add("Dom");
                         // A record with no days set ends up with an empty display text.
-                        daysDisplay = string.Join(", ", selList);
+                        daysDisplay = string.Join(", ", dayNames);
                     }
 
                     // The check is made once, on the rewritten path, and accepts either a file or
                     // a folder.
                     bool fileExists = File.Exists(targetPath) || Directory.Exists(targetPath);
 
-                    string evType = "Tanda Comercial";
-                    if (targetPath.EndsWith(".lst", StringComparison.OrdinalIgnoreCase)) evType = "Tanda Comercial (.lst)";
-                    else if (targetPath.EndsWith(".dir", StringComparison.OrdinalIgnoreCase)) evType = "Rotación Carpeta (.dir)";
-                    else evType = "Audio / Programa Directo";
+                    string eventType = "Tanda Comercial";
+                    if (targetPath.EndsWith(".lst", StringComparison.OrdinalIgnoreCase)) eventType = "Tanda Comercial (.lst)";
+                    else if (targetPath.EndsWith(".dir", StringComparison.OrdinalIgnoreCase)) eventType = "Rotación Carpeta (.dir)";
+                    else eventType = "Audio / Programa Directo";
 
                     // The next scan starts where this record ended.
                     offset = localOffset;
@@ -292,12 +292,12 @@ namespace alreTia.Services
                         TargetPath = targetPath,
                         TimeString = timeStr,
                         Days = sunSat,
-                        DaysMask = sunSatMask,
+                        DaysMask = daysMask,
                         Immediate = immediate,
                         WaitSeconds = waitSec,
                         FileExists = fileExists,
                         DaysDisplay = daysDisplay,
-                        EventTypeDisplay = evType
+                        EventTypeDisplay = eventType
                     });
                 }
 
@@ -443,10 +443,10 @@ namespace alreTia.Services
                 {
                     try
                     {
-                        using var tfile = TagLib.File.Create(item.TargetPath);
-                        item.DurationMs = tfile.Properties.Duration.TotalMilliseconds;
-                        if (!string.IsNullOrWhiteSpace(tfile.Tag.Title)) item.Title = tfile.Tag.Title;
-                        if (!string.IsNullOrWhiteSpace(tfile.Tag.FirstPerformer)) item.Artist = tfile.Tag.FirstPerformer;
+                        using var tagFile = TagLib.File.Create(item.TargetPath);
+                        item.DurationMs = tagFile.Properties.Duration.TotalMilliseconds;
+                        if (!string.IsNullOrWhiteSpace(tagFile.Tag.Title)) item.Title = tagFile.Tag.Title;
+                        if (!string.IsNullOrWhiteSpace(tagFile.Tag.FirstPerformer)) item.Artist = tagFile.Tag.FirstPerformer;
                     }
                     catch { }
                 }
@@ -497,18 +497,18 @@ namespace alreTia.Services
                         // Parsear la lista .lst para asignar automáticamente cuñas comerciales y locuciones de hora
                         var lstItems = await ParseZaraPlaylistFileAsync(ev.TargetPath, pathPrefixReplacement, newPrefix);
                         int order = 1;
-                        foreach (var lst in lstItems)
+                        foreach (var entry in lstItems)
                         {
                             // Only existing track files become spots, and time markers become hour
                             // announcements. Stops, folders and missing files are dropped, and
                             // order advances only for kept entries: 1, 2, 3 with no gaps.
-                            if (lst.ItemType == PlaylistItemType.Track && File.Exists(lst.RawPath))
+                            if (entry.ItemType == PlaylistItemType.Track && File.Exists(entry.RawPath))
                             {
                                 var spot = new CommercialSpot
                                 {
-                                    CampaignTitle = Path.GetFileNameWithoutExtension(lst.RawPath),
+                                    CampaignTitle = Path.GetFileNameWithoutExtension(entry.RawPath),
                                     ClientName = "Anunciante ZaraRadio",
-                                    FilePath = lst.RawPath,
+                                    FilePath = entry.RawPath,
                                     DaysMask = ev.DaysMask,
                                     StartDateUtc = DateTime.UtcNow.AddDays(-1),
                                     EndDateUtc = DateTime.UtcNow.AddYears(1),
@@ -525,7 +525,7 @@ namespace alreTia.Services
                                     FixedPosition = FixedPositionType.Rotative
                                 });
                             }
-                            else if (lst.ItemType == PlaylistItemType.TimeAnnouncement)
+                            else if (entry.ItemType == PlaylistItemType.TimeAnnouncement)
                             {
                                 block.Assignments.Add(new CommercialBlockAssignment
                                 {
