@@ -59,30 +59,30 @@ namespace alreTia.Services
                 for (int i = 0; i < tracks.Count; i++)
                 {
                     ct.ThrowIfCancellationRequested();
-                    var tr = tracks[i];
+                    var track = tracks[i];
                     
                     // A missing or unreadable file keeps size 0, which leaves it out of size
                     // matching and ranks it lowest on size.
                     long size = 0;
                     try
                     {
-                        if (File.Exists(tr.FilePath))
+                        if (File.Exists(track.FilePath))
                         {
-                            size = new FileInfo(tr.FilePath).Length;
+                            size = new FileInfo(track.FilePath).Length;
                         }
                     }
                     catch { }
 
                     var item = new DuplicateTrackItem
                     {
-                        Id = tr.Id,
-                        FilePath = tr.FilePath,
-                        Artist = tr.Artist,
-                        Title = tr.Title,
-                        DurationMs = tr.DurationMs,
-                        Bitrate = tr.Bitrate,
+                        Id = track.Id,
+                        FilePath = track.FilePath,
+                        Artist = track.Artist,
+                        Title = track.Title,
+                        DurationMs = track.DurationMs,
+                        Bitrate = track.Bitrate,
                         FileSizeBytes = size,
-                        DateAddedUtc = tr.DateAddedUtc
+                        DateAddedUtc = track.DateAddedUtc
                     };
                     rawItems.Add(item);
 
@@ -94,7 +94,7 @@ namespace alreTia.Services
                         {
                             ProcessedFiles = i + 1,
                             TotalFiles = total,
-                            CurrentFile = tr.FileName,
+                            CurrentFile = track.FileName,
                             StatusText = $"Indexando metadatos ({i + 1}/{total})..."
                         });
                     }
@@ -143,8 +143,7 @@ namespace alreTia.Services
                     int bitrate = 0;
                     try
                     {
-                        var fi = new FileInfo(path);
-                        size = fi.Length;
+                        size = new FileInfo(path).Length;
                     }
                     catch { }
 
@@ -248,14 +247,14 @@ namespace alreTia.Services
                 // A) Artista + Título
                 if (matchArtistTitle)
                 {
-                    string normText = RotationEngineService.NormalizeSongSignature(item.Artist, item.Title, item.FilePath);
+                    string songSignature = RotationEngineService.NormalizeSongSignature(item.Artist, item.Title, item.FilePath);
                     // Ignorar claves vacías o demasiado cortas
-                    if (!string.IsNullOrEmpty(normText) && normText.Length > 3)
+                    if (!string.IsNullOrEmpty(songSignature) && songSignature.Length > 3)
                     {
-                        if (!byArtistTitle.TryGetValue(normText, out var list))
+                        if (!byArtistTitle.TryGetValue(songSignature, out var list))
                         {
                             list = new List<DuplicateTrackItem>();
-                            byArtistTitle[normText] = list;
+                            byArtistTitle[songSignature] = list;
                         }
                         list.Add(item);
                     }
@@ -271,17 +270,17 @@ namespace alreTia.Services
                     int durBucket = (int)Math.Round(item.DurationMs / 3000.0);
                     // The key joins the cleaned name and the bucket, so "intro" at 60 and "intro"
                     // at 61 never meet in this rule.
-                    string fdKey = $"{cleanFileBase}|{durBucket}";
+                    string nameDurationKey = $"{cleanFileBase}|{durBucket}";
                     
                     // The key is built first but only used when the cleaned base has at least
                     // three characters. This keeps one- or two-letter names from grouping
                     // unrelated files.
                     if (!string.IsNullOrEmpty(cleanFileBase) && cleanFileBase.Length > 2)
                     {
-                        if (!byFileNameDuration.TryGetValue(fdKey, out var list))
+                        if (!byFileNameDuration.TryGetValue(nameDurationKey, out var list))
                         {
                             list = new List<DuplicateTrackItem>();
-                            byFileNameDuration[fdKey] = list;
+                            byFileNameDuration[nameDurationKey] = list;
                         }
                         list.Add(item);
                     }
@@ -300,7 +299,7 @@ namespace alreTia.Services
             }
 
             // 2. Consolidar Uniones mediante estructura Disjoint-Set (Union-Find)
-            var uf = new DisjointSet<string>(StringComparer.OrdinalIgnoreCase);
+            var unionFind = new DisjointSet<string>(StringComparer.OrdinalIgnoreCase);
 
             // Every item in a bucket is joined to the bucket's first path. After this, all of them
             // share one root, whatever order the buckets are merged in.
@@ -315,7 +314,7 @@ namespace alreTia.Services
                     }
                     else
                     {
-                        uf.Union(firstKey, item.FilePath);
+                        unionFind.Union(firstKey, item.FilePath);
                     }
                 }
             }
@@ -352,7 +351,7 @@ namespace alreTia.Services
             foreach (var kvp in rawItems.ToDictionary(x => x.FilePath, x => x, StringComparer.OrdinalIgnoreCase))
             {
                 string filePath = kvp.Key;
-                string root = uf.Find(filePath);
+                string root = unionFind.Find(filePath);
                 
                 if (!groupsDict.TryGetValue(root, out var list))
                 {
@@ -363,7 +362,7 @@ namespace alreTia.Services
             }
 
             var finalDuplicates = new List<DuplicateTrackItem>();
-            int grpIdx = 1;
+            int groupNumber = 1;
 
             // Groups of one are not duplicates and are left out of the result.
             foreach (var group in groupsDict.Values.Where(g => g.Count >= 2))
@@ -393,8 +392,8 @@ namespace alreTia.Services
 
                 // The four-digit counter keeps keys unique and sortable even when two groups share
                 // a label, for example GRP_0001 and GRP_0002.
-                string groupKey = $"GRP_{grpIdx:D4}: {groupName}";
-                grpIdx++;
+                string groupKey = $"GRP_{groupNumber:D4}: {groupName}";
+                groupNumber++;
 
                 for (int i = 0; i < sortedGroup.Count; i++)
                 {
@@ -421,7 +420,7 @@ namespace alreTia.Services
             progress?.Report(new DuplicateScanProgress
             {
                 DuplicatesFound = finalDuplicates.Count,
-                StatusText = $"Análisis completado. Encontrados {finalDuplicates.Count} archivos repetidos en {grpIdx - 1} grupos."
+                StatusText = $"Análisis completado. Encontrados {finalDuplicates.Count} archivos repetidos en {groupNumber - 1} grupos."
             });
 
             return finalDuplicates;
