@@ -221,16 +221,14 @@ namespace alreTia.Services
                 // When tags are empty, the artist and title are derived from the file name without
                 // its extension.
                 var resolved = TagCleanerService.CleanSongMetadata(artist, title, fileNameBase);
-                string resArtist = resolved.Artist;
-                string resTitle = resolved.Title;
 
                 var track = new TrackItem
                 {
                     FilePath = filePath,
                     FileHash = hash,
                     FileName = fileInfo.Name,
-                    Artist = resArtist,
-                    Title = resTitle,
+                    Artist = resolved.Artist,
+                    Title = resolved.Title,
                     Album = album,
                     Genre = genre,
                     Year = year,
