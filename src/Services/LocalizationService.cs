@@ -339,7 +339,7 @@ namespace alreTia.Services
             _currentLanguage = normalized;
 
             // Create Culture for System.Threading.Thread and tools (DateTime.ToString, etc.)
-            CultureInfo ci;
+            CultureInfo culture;
             try
             {
                 // Two-letter codes are widened to full cultures so dates and numbers follow a
@@ -356,19 +356,19 @@ namespace alreTia.Services
                 };
                 // A code that .NET rejects throws here, and the invariant culture is used while
                 // _currentLanguage keeps the raw code.
-                ci = new CultureInfo(netCultureCode);
+                culture = new CultureInfo(netCultureCode);
             }
             catch
             {
-                ci = CultureInfo.InvariantCulture;
+                culture = CultureInfo.InvariantCulture;
             }
 
             // The current thread is set directly because the defaults below apply only to threads
             // that have not set their own culture.
-            Thread.CurrentThread.CurrentCulture = ci;
-            Thread.CurrentThread.CurrentUICulture = ci;
-            CultureInfo.DefaultThreadCurrentCulture = ci;
-            CultureInfo.DefaultThreadCurrentUICulture = ci;
+            Thread.CurrentThread.CurrentCulture = culture;
+            Thread.CurrentThread.CurrentUICulture = culture;
+            CultureInfo.DefaultThreadCurrentCulture = culture;
+            CultureInfo.DefaultThreadCurrentUICulture = culture;
 
             // Update WPF XAML Resources
             if (Application.Current != null)
@@ -451,11 +451,11 @@ namespace alreTia.Services
                             // GetString throws on non-string values such as numbers or booleans,
                             // so those are skipped and the rest of the overlay still applies.
                             if (prop.Value.ValueKind is not (JsonValueKind.String or JsonValueKind.Null)) continue;
-                            string val = prop.Value.GetString() ?? string.Empty;
+                            string text = prop.Value.GetString() ?? string.Empty;
                             // Metadata keys such as LanguageCode are also copied in as ordinary
                             // string resources.
-                            langDict[prop.Name] = val;
-                            globalResources[prop.Name] = val;
+                            langDict[prop.Name] = text;
+                            globalResources[prop.Name] = text;
                         }
                     }
                     catch { }
@@ -525,9 +525,9 @@ namespace alreTia.Services
             // Contains searches merged dictionaries too, so keys loaded by SetLanguage are found.
             if (Application.Current != null && Application.Current.Resources.Contains(key))
             {
-                var val = Application.Current.Resources[key] as string;
-                if (!string.IsNullOrEmpty(val))
-                    return val;
+                var text = Application.Current.Resources[key] as string;
+                if (!string.IsNullOrEmpty(text))
+                    return text;
             }
             // An empty string counts as missing, so a blank overlay value shows the fallback or
             // the raw key.
