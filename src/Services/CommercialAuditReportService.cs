@@ -131,13 +131,13 @@ namespace alreTia.Services
             DateTime now = DateTime.UtcNow;
             foreach (var s in spots)
             {
-                string dmStr = FormatDaysMask(s.DaysMask);
+                string activeDays = FormatDaysMask(s.DaysMask);
                 // The contract window is checked before IsActive. A paused spot outside its dates
                 // reports as scheduled or expired, and "PAUSADA" appears only inside the window.
                 // Start and end are compared with UtcNow, so they must be stored in UTC.
                 string status = now < s.StartDateUtc ? "PROGRAMADA" : (now > s.EndDateUtc ? "VENCIDA / CADUCADA" : (s.IsActive ? "ACTIVA / AL AIRE" : "PAUSADA"));
 
-                sb.AppendLine($"{s.Id};\"{EscapeCsv(s.ClientName)}\";\"{EscapeCsv(s.CampaignTitle)}\";\"{EscapeCsv(s.CategoryRubro)}\";{s.FormattedDuration};{s.StartDateUtc:yyyy-MM-dd HH:mm};{s.EndDateUtc:yyyy-MM-dd HH:mm};\"{dmStr}\";{s.Priority};{status}");
+                sb.AppendLine($"{s.Id};\"{EscapeCsv(s.ClientName)}\";\"{EscapeCsv(s.CampaignTitle)}\";\"{EscapeCsv(s.CategoryRubro)}\";{s.FormattedDuration};{s.StartDateUtc:yyyy-MM-dd HH:mm};{s.EndDateUtc:yyyy-MM-dd HH:mm};\"{activeDays}\";{s.Priority};{status}");
             }
 
             await File.WriteAllTextAsync(filePath, sb.ToString(), new UTF8Encoding(true));
@@ -159,7 +159,7 @@ namespace alreTia.Services
             DateTime now = DateTime.UtcNow;
             foreach (var s in spots)
             {
-                string dmStr = FormatDaysMask(s.DaysMask);
+                string activeDays = FormatDaysMask(s.DaysMask);
                 // Same precedence as the CSV media plan: window first, then the IsActive flag.
                 string status = now < s.StartDateUtc ? "PROGRAMADA" : (now > s.EndDateUtc ? "VENCIDA / CADUCADA" : (s.IsActive ? "ACTIVA / AL AIRE" : "PAUSADA"));
 
@@ -172,7 +172,7 @@ namespace alreTia.Services
                     s.FormattedDuration,
                     s.StartDateUtc.ToString("yyyy-MM-dd HH:mm"),
                     s.EndDateUtc.ToString("yyyy-MM-dd HH:mm"),
-                    dmStr,
+                    activeDays,
                     s.Priority.ToString(),
                     status
                 });

@@ -32,16 +32,16 @@ public class StationBrandingService
         {
             try
             {
-                string branding_dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "alreTia", "branding");
-                if (!Directory.Exists(branding_dir))
+                string brandingDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "alreTia", "branding");
+                if (!Directory.Exists(brandingDir))
                 {
-                    Directory.CreateDirectory(branding_dir);
+                    Directory.CreateDirectory(brandingDir);
                 }
 
                 string ext = Path.GetExtension(sourceLogoFilePath);
                 // Ticks make every upload a distinct file name. Earlier copies stay in the folder.
                 string targetFileName = $"station_logo_{DateTime.UtcNow.Ticks}{ext}";
-                string destinationPath = Path.Combine(branding_dir, targetFileName);
+                string destinationPath = Path.Combine(brandingDir, targetFileName);
 
                 File.Copy(sourceLogoFilePath, destinationPath, true);
                 savedLogoPath = destinationPath;
