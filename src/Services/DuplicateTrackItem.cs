@@ -36,7 +36,7 @@ namespace alreTia.Services
         /// <summary>
         /// Uses binary megabytes. For example, 5,242,880 bytes shows as "5.00 MB".
         /// </summary>
-        public string FormattedFileSize => $"{((double)FileSizeBytes / (1024.0 * 1024.0)):F2} MB";
+        public string FormattedFileSize => $"{(FileSizeBytes / (1024.0 * 1024.0)):F2} MB";
 
         public DateTime? DateAddedUtc { get; set; }
 
