@@ -48,8 +48,8 @@ public partial class AboutWindow : Window
         {
             // UseShellExecute must be true for a URL to open in the default browser on .NET 8. Any
             // failure to launch is swallowed, so the click then does nothing.
-            var psi = new Process { StartInfo = new ProcessStartInfo("https://publisher-network.example") { UseShellExecute = true } };
-            psi.Start();
+            var process = new Process { StartInfo = new ProcessStartInfo("https://publisher-network.example") { UseShellExecute = true } };
+            process.Start();
         }
         catch { }
     }
@@ -58,8 +58,8 @@ public partial class AboutWindow : Window
     {
         try
         {
-            var psi = new Process { StartInfo = new ProcessStartInfo("https://publisher-software.example/descargas") { UseShellExecute = true } };
-            psi.Start();
+            var process = new Process { StartInfo = new ProcessStartInfo("https://publisher-software.example/descargas") { UseShellExecute = true } };
+            process.Start();
         }
         catch { }
     }
@@ -68,8 +68,8 @@ public partial class AboutWindow : Window
     {
         try
         {
-            var psi = new Process { StartInfo = new ProcessStartInfo("https://manual.publisher-software.example") { UseShellExecute = true } };
-            psi.Start();
+            var process = new Process { StartInfo = new ProcessStartInfo("https://manual.publisher-software.example") { UseShellExecute = true } };
+            process.Start();
         }
         catch { }
     }
