@@ -129,7 +129,7 @@ public partial class AddAlliedStationDialog : Window
         var circuitCode = TxtCircuitCode?.Text?.Trim() ?? string.Empty;
         var name = TxtStationName?.Text?.Trim() ?? string.Empty;
         var city = TxtCityFrequency?.Text?.Trim() ?? string.Empty;
-        var rid = TxtStationId?.Text?.Trim() ?? string.Empty;
+        var stationId = TxtStationId?.Text?.Trim() ?? string.Empty;
         var token = TxtAuthToken?.Text?.Trim() ?? string.Empty;
         var stream = SanitizeHttpsUrl(TxtStreamUrl?.Text?.Trim() ?? string.Empty);
 
@@ -145,11 +145,11 @@ public partial class AddAlliedStationDialog : Window
             name = !string.IsNullOrWhiteSpace(token) ? $"Emisora Aliada ({token})" : "Emisora Aliada";
         }
 
-        if (string.IsNullOrWhiteSpace(rid))
+        if (string.IsNullOrWhiteSpace(stationId))
         {
             // Ticks % 1000 is 0 to 999, padded to three digits, e.g. "ST-042". Two stations can
             // get the same ID.
-            rid = string.IsNullOrWhiteSpace(token) ? $"ST-{DateTime.UtcNow.Ticks % 1000:D3}" : $"ST-{token}";
+            stationId = string.IsNullOrWhiteSpace(token) ? $"ST-{DateTime.UtcNow.Ticks % 1000:D3}" : $"ST-{token}";
         }
 
         if (string.IsNullOrWhiteSpace(token))
@@ -162,7 +162,7 @@ public partial class AddAlliedStationDialog : Window
         // A new station starts as WaitingRemote, with zero latency and zero VU levels.
         ResultStation = new AlliedStationItem
         {
-            Id = rid,
+            Id = stationId,
             StationName = name,
             CityFrequency = string.IsNullOrWhiteSpace(city) ? "ONLINE / FM" : city,
             AuthToken = token,
@@ -205,7 +205,7 @@ public partial class AddAlliedStationDialog : Window
 
         if (Uri.TryCreate(url, UriKind.Absolute, out var uri))
         {
-            if ((uri.Scheme == Uri.UriSchemeHttps || uri.Scheme == "wss"))
+            if (uri.Scheme == Uri.UriSchemeHttps || uri.Scheme == "wss")
             {
                 return uri.ToString();
             }
