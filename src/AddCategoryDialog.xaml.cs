@@ -25,17 +25,17 @@ namespace alreTia
 
         private void OnAcceptClick(object sender, RoutedEventArgs e)
         {
-            string text = TxtCategoryName.Text?.Trim() ?? string.Empty;
+            string name = TxtCategoryName.Text?.Trim() ?? string.Empty;
 
             // Whitespace-only input is rejected, and the dialog stays open.
-            if (string.IsNullOrWhiteSpace(text))
+            if (string.IsNullOrWhiteSpace(name))
             {
                 MessageBox.Show(this, "Por favor escribe el nombre de la categoría o rubro.", "Campo Requerido", MessageBoxButton.OK, MessageBoxImage.Warning);
                 TxtCategoryName.Focus();
                 return;
             }
 
-            CategoryName = text;
+            CategoryName = name;
             DialogResult = true;
             Close();
         }
