@@ -82,8 +82,7 @@ namespace alreTia
             // This guard has the same purpose as the null check in OnScanSourceChanged: Checked
             // can fire before the checkbox has been created.
             if (ChkCreateBackup == null) return;
-            bool isPhysical = RbModePhysical.IsChecked == true;
-            ChkCreateBackup.IsEnabled = isPhysical;
+            ChkCreateBackup.IsEnabled = RbModePhysical.IsChecked == true;
         }
 
         private double GetSelectedTargetLoudness()
@@ -92,9 +91,9 @@ namespace alreTia
             {
                 // The tags hold invariant-culture numbers, so parsing must ignore the user's
                 // locale, where a comma may be the decimal separator.
-                if (double.TryParse(tagValue, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double val))
+                if (double.TryParse(tagValue, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double loudness))
                 {
-                    return val;
+                    return loudness;
                 }
             }
             // Used when nothing is selected or the tag does not parse. It matches the first combo

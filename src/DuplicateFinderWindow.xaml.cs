@@ -52,8 +52,7 @@ namespace alreTia
             // button, before PanelFolderSelector is assigned; the null check guards that first
             // call.
             if (PanelFolderSelector == null) return;
-            bool isFolderScan = RbScanFolder.IsChecked == true;
-            PanelFolderSelector.IsEnabled = isFolderScan;
+            PanelFolderSelector.IsEnabled = RbScanFolder.IsChecked == true;
         }
 
         private void OnBrowseFolderClick(object sender, RoutedEventArgs e)
