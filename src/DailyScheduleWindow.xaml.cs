@@ -97,8 +97,8 @@ public partial class DailyScheduleWindow : Window
                 {
                     timeDisplay = $":{block.MinuteOffset:D2} cada hora";
                     // When the offset has already passed this hour, the next run is next hour: at
-                    // 14:50 with offset 10, target is 15*60+10 = 910, five... wait 910-890 = 20
-                    // minutes from now, shown as "Próximo en 20m".
+                    // 14:50 with offset 10, target is 15*60+10 = 910, which is 910-890 = 20 minutes
+                    // from now, shown as "Próximo en 20m".
                     int targetMinutesToday = now.Minute <= block.MinuteOffset 
                         ? (now.Hour * 60 + block.MinuteOffset) 
                         : ((now.Hour + 1) * 60 + block.MinuteOffset);
