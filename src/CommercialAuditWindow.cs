@@ -296,7 +296,7 @@ namespace alreTia
             sb.AppendLine($"TIEMPO TOTAL DE AIRE TRANSMITIDO:    {totalSec:F1} segundos ({totalSec / 60.0:F1} minutos)");
             
             int completedCount = records.Count(r => r.Status == "Completed");
-            sb.AppendLine($"TASA DE CUMPLIMIENTO EFECTIVO:       {((records.Count > 0) ? ((double)completedCount * 100.0 / records.Count) : 100.0):F1}%");
+            sb.AppendLine($"TASA DE CUMPLIMIENTO EFECTIVO:       {((records.Count > 0) ? (completedCount * 100.0 / records.Count) : 100.0):F1}%");
             sb.AppendLine("--------------------------------------------------------------------------");
             sb.AppendLine();
             sb.AppendLine("DETALLE CRONOLÓGICO DE LAS PRIMERAS PASADAS:");
