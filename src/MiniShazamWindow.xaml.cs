@@ -370,10 +370,10 @@ namespace alreTia
                         // request never carries an empty search string.
                         if (string.IsNullOrWhiteSpace(searchStr)) searchStr = fileNameWithoutExt;
 
-                        string localTitleHint = (!string.IsNullOrWhiteSpace(displayItem.OfficialArtist) && displayItem.OfficialArtist != "-")
+                        string localArtistHint = (!string.IsNullOrWhiteSpace(displayItem.OfficialArtist) && displayItem.OfficialArtist != "-")
                             ? displayItem.OfficialArtist.Trim()
                             : "";
-                        string localArtistHint = (!string.IsNullOrWhiteSpace(displayItem.OfficialTitle) && displayItem.OfficialTitle != "-")
+                        string localTitleHint = (!string.IsNullOrWhiteSpace(displayItem.OfficialTitle) && displayItem.OfficialTitle != "-")
                             ? displayItem.OfficialTitle.Trim()
                             : "";
 
@@ -382,8 +382,8 @@ namespace alreTia
                             fpResult.Fingerprint,
                             fpResult.DurationSeconds,
                             searchStr,
-                            localTitleHint,
                             localArtistHint,
+                            localTitleHint,
                             token
                         );
 
