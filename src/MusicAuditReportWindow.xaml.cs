@@ -423,11 +423,11 @@ namespace alreTia
                             // IgnoreInaccessible keeps one protected subfolder from aborting the
                             // whole walk. Recursion follows the "Incluir subcarpetas" checkbox.
                             var opts = new EnumerationOptions { IgnoreInaccessible = true, RecurseSubdirectories = includeSubs };
-                            var disks = Directory.EnumerateFiles(folder, "*.*", opts)
+                            var diskFiles = Directory.EnumerateFiles(folder, "*.*", opts)
                                 .Where(f => supported.Contains(Path.GetExtension(f)));
 
                             int extraCount = 0;
-                            foreach (var path in disks)
+                            foreach (var path in diskFiles)
                             {
                                 if (ct.IsCancellationRequested) break;
                                 int maxExtra = limit > 0 ? limit : 50000;

@@ -22,8 +22,8 @@ public partial class UpdateWindow : Window
     {
         try
         {
-            var psi = new Process { StartInfo = new ProcessStartInfo(_manifest.DownloadUrl) { UseShellExecute = true } };
-            psi.Start();
+            var process = new Process { StartInfo = new ProcessStartInfo(_manifest.DownloadUrl) { UseShellExecute = true } };
+            process.Start();
         }
         catch { }
         Close();
