@@ -163,9 +163,8 @@ namespace alreTia
         {
             if (_isSyncingTime) return;
 
-            string val = TxtTrackMinutes.Text.Trim();
             // Text that is not a number, or is negative, leaves the time box unchanged.
-            if (int.TryParse(val, out int mins) && mins >= 0)
+            if (int.TryParse(TxtTrackMinutes.Text.Trim(), out int mins) && mins >= 0)
             {
                 _isSyncingTime = true;
                 try
@@ -187,10 +186,9 @@ namespace alreTia
         {
             if (_isSyncingTime) return;
 
-            string val = TxtTrackTime.Text.Trim();
             // TimeSpan.TryParse reads "1:30" as 90 minutes, but reads a bare "90" as 90 days
             // (129600 minutes).
-            if (TimeSpan.TryParse(val, out TimeSpan ts))
+            if (TimeSpan.TryParse(TxtTrackTime.Text.Trim(), out TimeSpan ts))
             {
                 _isSyncingTime = true;
                 try
@@ -218,8 +216,7 @@ namespace alreTia
         {
             if (_isSyncingTime) return;
 
-            string val = TxtArtistMinutes.Text.Trim();
-            if (int.TryParse(val, out int mins) && mins >= 0)
+            if (int.TryParse(TxtArtistMinutes.Text.Trim(), out int mins) && mins >= 0)
             {
                 _isSyncingTime = true;
                 try
@@ -238,8 +235,7 @@ namespace alreTia
         {
             if (_isSyncingTime) return;
 
-            string val = TxtArtistTime.Text.Trim();
-            if (TimeSpan.TryParse(val, out TimeSpan ts))
+            if (TimeSpan.TryParse(TxtArtistTime.Text.Trim(), out TimeSpan ts))
             {
                 _isSyncingTime = true;
                 try

@@ -256,8 +256,7 @@ namespace alreTia
                 {
                     // Export writes through the service, not from this dialog's list, so unsaved
                     // edits here may not be reflected in the exported file.
-                    bool success = SponsorService.Instance.ExportSponsorsToJson(dlg.FileName);
-                    if (success)
+                    if (SponsorService.Instance.ExportSponsorsToJson(dlg.FileName))
                     {
                         MessageBox.Show($"¡Hoja de sponsors exportada exitosamente en:\n{dlg.FileName}\n\nSúbala a su servidor en 'https://radio-studio.example/api/sponsors.json'.\nTodas las estaciones eBoss Studio Radio conectadas descargarán automáticamente estos anuncios.", 
                                         "Exportar Hoja de Sponsors", 

@@ -610,7 +610,7 @@ namespace alreTia
 
         #region Path Analyzer Helpers
 
-        private static string DetectCommonPrefix(System.Collections.Generic.IEnumerable<string> paths)
+        private static string DetectCommonPrefix(IEnumerable<string> paths)
         {
             // Blank and relative paths are left out. With none left the result is an empty string,
             // and callers then skip the relative-prefix step.
@@ -630,8 +630,7 @@ namespace alreTia
                 // C:\Zara\Cunas\a.mp3 and C:\Zara\Musica\b.mp3 the loop tries "C:\Zara\Cunas\",
                 // fails, then returns "C:\Zara\".
                 string checkDir = dir.EndsWith("\\") ? dir : dir + "\\";
-                bool allMatch = validPaths.All(p => p.StartsWith(checkDir, System.StringComparison.OrdinalIgnoreCase));
-                if (allMatch) return checkDir;
+                if (validPaths.All(p => p.StartsWith(checkDir, System.StringComparison.OrdinalIgnoreCase))) return checkDir;
                 
                 dir = Path.GetDirectoryName(dir);
             }
