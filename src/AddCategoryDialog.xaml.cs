@@ -1,65 +1,60 @@
 using System;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Input;
 
-namespace alreTia
+namespace alreTia;
+
+public partial class AddCategoryDialog : Window
 {
-    public partial class AddCategoryDialog : Window
+    public string CategoryName { get; private set; } = string.Empty;
+
+    public AddCategoryDialog()
     {
-        /// <summary>
-        /// This is set only when Accept succeeds, so it stays null after Cancel or Escape.
-        /// </summary>
-        public string CategoryName { get; private set; }
-
-        public AddCategoryDialog()
+        InitializeComponent();
+        // Focus and select-all run on Loaded, so typing immediately replaces any preset text.
+        Loaded += (s, e) =>
         {
-            InitializeComponent();
-            // Focus waits until the window has loaded. SelectAll lets typing replace any existing
-            // text.
-            Loaded += (s, e) =>
-            {
-                TxtCategoryName.Focus();
-                TxtCategoryName.SelectAll();
-            };
+            TxtCategoryName.Focus();
+            TxtCategoryName.SelectAll();
+        };
+    }
+
+    private void OnAcceptClick(object sender, RoutedEventArgs e)
+    {
+        // The trimmed name is what gets stored. The XAML MaxLength caps input at 25 characters.
+        var name = TxtCategoryName.Text?.Trim() ?? string.Empty;
+        if (string.IsNullOrWhiteSpace(name))
+        {
+            MessageBox.Show(this, "Por favor escribe el nombre de la categoría o rubro.", "Campo Requerido", MessageBoxButton.OK, MessageBoxImage.Warning);
+            TxtCategoryName.Focus();
+            return;
         }
 
-        private void OnAcceptClick(object sender, RoutedEventArgs e)
+        // CategoryName is assigned only after validation, so callers should read it only when
+        // DialogResult is true.
+        CategoryName = name;
+        DialogResult = true;
+        Close();
+    }
+
+    private void OnCancelClick(object sender, RoutedEventArgs e)
+    {
+        DialogResult = false;
+        Close();
+    }
+
+    private void OnTxtCategoryKeyDown(object sender, KeyEventArgs e)
+    {
+        if (e.Key == Key.Enter)
         {
-            string name = TxtCategoryName.Text?.Trim() ?? string.Empty;
-
-            // Whitespace-only input is rejected, and the dialog stays open.
-            if (string.IsNullOrWhiteSpace(name))
-            {
-                MessageBox.Show(this, "Por favor escribe el nombre de la categoría o rubro.", "Campo Requerido", MessageBoxButton.OK, MessageBoxImage.Warning);
-                TxtCategoryName.Focus();
-                return;
-            }
-
-            CategoryName = name;
-            DialogResult = true;
-            Close();
+            // Enter goes through the same validation as the accept button, and Escape through
+            // cancel.
+            OnAcceptClick(sender, e);
         }
-
-        private void OnCancelClick(object sender, RoutedEventArgs e)
+        else if (e.Key == Key.Escape)
         {
-            DialogResult = false;
-            Close();
-        }
-
-        /// <summary>
-        /// The buttons have no IsDefault or IsCancel, so Enter and Escape work only while the text
-        /// box has focus.
-        /// </summary>
-        private void OnTxtCategoryKeyDown(object sender, KeyEventArgs e)
-        {
-            if (e.Key == Key.Enter)
-            {
-                OnAcceptClick(sender, e);
-            }
-            else if (e.Key == Key.Escape)
-            {
-                OnCancelClick(sender, e);
-            }
+            OnCancelClick(sender, e);
         }
     }
 }

@@ -2,29 +2,34 @@ using System;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
-using alreTia.Models;
 using Microsoft.Win32;
+using alreTia.Models;
 
 namespace alreTia
 {
     public partial class FolderRuleDialog : Window
     {
         /// <summary>
-        /// Read by the caller after ShowDialog returns true. Never null after construction.
+        /// Setting one box's Text from code raises that box's handler. This flag makes those
+        /// handlers return early while the other box is being updated, so the two boxes don't keep
+        /// rewriting each other.
         /// </summary>
-        public FolderSeparationRule Rule { get; private set; }
         private bool _isSyncingTime = false;
 
-        public FolderRuleDialog(FolderSeparationRule? existingRule = null)
+        public FolderSeparationRule Rule { get; private set; }
+
+        public FolderRuleDialog(FolderSeparationRule existingRule = null)
         {
             InitializeComponent();
+
             if (existingRule == null)
             {
                 Rule = new FolderSeparationRule();
             }
             else
             {
-                // Clonar propiedades para evitar modificaciones accidentales en la regla original si se cancela
+                // Edits go to a copy. Cancel therefore leaves the caller's rule untouched, and
+                // Rule holds the edits only when the result is true.
                 Rule = new FolderSeparationRule
                 {
                     Id = existingRule.Id,
@@ -45,38 +50,37 @@ namespace alreTia
         {
             TxtFolderPath.Text = rule.FolderPath;
             ChkIncludeSubfolders.IsChecked = rule.IncludeSubfolders;
-            
-            // Seleccionar PlaybackMode
+
+            // Select PlaybackMode
             foreach (ComboBoxItem item in CmbPlaybackMode.Items)
             {
-                string? tag = item.Tag?.ToString();
-                // Matches the enum name against the XAML Tag. A value with no matching item leaves
-                // the combo box unselected.
-                if (tag != null && tag == rule.PlaybackMode.ToString())
+                // The Tag must equal the enum member's name. If no item matches, the selection is
+                // left as it was.
+                if (item.Tag?.ToString() == rule.PlaybackMode.ToString())
                 {
                     CmbPlaybackMode.SelectedItem = item;
                     break;
                 }
             }
 
-            // Seleccionar Folder Priority
+            // Select Priority
             foreach (ComboBoxItem item in CmbFolderPriority.Items)
             {
-                string? tag = item.Tag?.ToString();
-                if (tag != null && tag == rule.Priority.ToString())
+                if (item.Tag?.ToString() == rule.Priority.ToString())
                 {
                     CmbFolderPriority.SelectedItem = item;
                     break;
                 }
             }
 
-            // Estado de checkbox de control propio
+            // Custom rules overrides
             ChkOverrideGlobalRules.IsChecked = rule.OverrideGlobalRules;
-            // Called directly because setting IsChecked to false on a checkbox that is already
-            // unchecked raises no Unchecked event.
+            // Called directly because an unchecked box raises no Unchecked event when it is
+            // loaded. The border would otherwise stay enabled.
             UpdateOverrideControlsState();
 
-            // Valores de minutos y sincronizar relojes
+            // Zero or negative values fall back to 60 and 30. A stored 0 therefore shows as 60,
+            // and Accept saves 60.
             SetTrackMinutes(rule.TrackSeparationMinutes > 0 ? rule.TrackSeparationMinutes : 60);
             SetArtistMinutes(rule.ArtistSeparationMinutes > 0 ? rule.ArtistSeparationMinutes : 30);
         }
@@ -85,14 +89,13 @@ namespace alreTia
         {
             try
             {
-                var dialog = new OpenFolderDialog
+                OpenFolderDialog dialog = new OpenFolderDialog
                 {
                     Title = "Seleccione la Carpeta de Música",
                     Multiselect = false
                 };
 
-                // InitialDirectory is set only for an existing folder so the picker does not start
-                // from an invalid path.
+                // Only an existing directory is used as the starting folder.
                 if (!string.IsNullOrWhiteSpace(TxtFolderPath.Text) && Directory.Exists(TxtFolderPath.Text))
                 {
                     dialog.InitialDirectory = TxtFolderPath.Text;
@@ -116,28 +119,29 @@ namespace alreTia
 
         private void UpdateOverrideControlsState()
         {
-            // Checked can fire while InitializeComponent is still building the tree, before the
-            // border field is assigned.
+            // Returns early if this runs before the border field has been assigned.
             if (BdOverrideControls == null) return;
-            bool isChecked = ChkOverrideGlobalRules.IsChecked ?? false;
-            BdOverrideControls.IsEnabled = isChecked;
-            BdOverrideControls.Opacity = isChecked ? 1.0 : 0.45;
+
+            bool isOverride = ChkOverrideGlobalRules.IsChecked == true;
+            BdOverrideControls.IsEnabled = isOverride;
+            BdOverrideControls.Opacity = isOverride ? 1.0 : 0.45;
         }
 
         private void SetTrackMinutes(int minutes)
         {
-            // Set while writing both boxes so the TextChanged and LostFocus handlers return early
-            // instead of converting back and forth.
             _isSyncingTime = true;
             try
             {
                 TxtTrackMinutes.Text = minutes.ToString();
                 TimeSpan ts = TimeSpan.FromMinutes(minutes);
-                // TotalHours is cast rather than ts.Hours so durations past a day keep counting,
-                // e.g. 1500 minutes shows as "25:00:00", not "01:00:00".
+                // Whole hours are not wrapped into days. For example, 90 gives "01:30:00" and 1500
+                // gives "25:00:00". Seconds are always 00 here.
                 TxtTrackTime.Text = $"{(int)ts.TotalHours:D2}:{ts.Minutes:D2}:{ts.Seconds:D2}";
             }
-            finally { _isSyncingTime = false; }
+            finally
+            {
+                _isSyncingTime = false;
+            }
         }
 
         private void SetArtistMinutes(int minutes)
@@ -149,140 +153,154 @@ namespace alreTia
                 TimeSpan ts = TimeSpan.FromMinutes(minutes);
                 TxtArtistTime.Text = $"{(int)ts.TotalHours:D2}:{ts.Minutes:D2}:{ts.Seconds:D2}";
             }
-            finally { _isSyncingTime = false; }
+            finally
+            {
+                _isSyncingTime = false;
+            }
         }
 
         private void OnTrackMinutesChanged(object sender, TextChangedEventArgs e)
         {
             if (_isSyncingTime) return;
-            // Negative or non-numeric text leaves the hh:mm:ss box as it was; OnAcceptClick clamps
-            // negatives to 0 later.
-            if (int.TryParse(TxtTrackMinutes.Text.Trim(), out int minutes) && minutes >= 0)
+
+            // Text that is not a number, or is negative, leaves the time box unchanged.
+            if (int.TryParse(TxtTrackMinutes.Text.Trim(), out int mins) && mins >= 0)
             {
                 _isSyncingTime = true;
                 try
                 {
-                    TimeSpan ts = TimeSpan.FromMinutes(minutes);
+                    TimeSpan ts = TimeSpan.FromMinutes(mins);
                     TxtTrackTime.Text = $"{(int)ts.TotalHours:D2}:{ts.Minutes:D2}:{ts.Seconds:D2}";
                 }
-                finally { _isSyncingTime = false; }
+                finally
+                {
+                    _isSyncingTime = false;
+                }
             }
         }
 
+        /// <summary>
+        /// Parsed only when focus is lost, so a half-typed time is never reformatted.
+        /// </summary>
         private void OnTrackTimeLostFocus(object sender, RoutedEventArgs e)
         {
             if (_isSyncingTime) return;
+
+            // TimeSpan.TryParse reads "1:30" as 90 minutes, but reads a bare "90" as 90 days
+            // (129600 minutes).
             if (TimeSpan.TryParse(TxtTrackTime.Text.Trim(), out TimeSpan ts))
             {
                 _isSyncingTime = true;
                 try
                 {
-                    // Seconds are rounded to whole minutes, e.g. 01:30:29 becomes 90 and 01:30:30
-                    // becomes 91 (Math.Round uses banker's rounding at exactly .5).
-                    int totalMinutes = (int)Math.Round(ts.TotalMinutes);
-                    TxtTrackMinutes.Text = totalMinutes.ToString();
-                    // Re-renders the text from the parsed value so free-form input such as "1:5"
-                    // shows as "01:05:00". The guard set above stops the minutes TextChanged
-                    // handler from re-formatting this box.
+                    // Uses banker's rounding, so "00:01:30" gives 2 and "00:02:30" also gives 2.
+                    // The time box keeps the typed seconds.
+                    int totalMins = (int)Math.Round(ts.TotalMinutes);
+                    TxtTrackMinutes.Text = totalMins.ToString();
                     TxtTrackTime.Text = $"{(int)ts.TotalHours:D2}:{ts.Minutes:D2}:{ts.Seconds:D2}";
                 }
-                finally { _isSyncingTime = false; }
+                finally
+                {
+                    _isSyncingTime = false;
+                }
             }
             else
             {
-                // Restaurar desde minutos si es inválido
-                if (int.TryParse(TxtTrackMinutes.Text.Trim(), out int m))
-                    SetTrackMinutes(m);
+                // Revert formatting
+                if (int.TryParse(TxtTrackMinutes.Text.Trim(), out int mins))
+                    SetTrackMinutes(mins);
             }
         }
 
         private void OnArtistMinutesChanged(object sender, TextChangedEventArgs e)
         {
             if (_isSyncingTime) return;
-            if (int.TryParse(TxtArtistMinutes.Text.Trim(), out int minutes) && minutes >= 0)
+
+            if (int.TryParse(TxtArtistMinutes.Text.Trim(), out int mins) && mins >= 0)
             {
                 _isSyncingTime = true;
                 try
                 {
-                    TimeSpan ts = TimeSpan.FromMinutes(minutes);
+                    TimeSpan ts = TimeSpan.FromMinutes(mins);
                     TxtArtistTime.Text = $"{(int)ts.TotalHours:D2}:{ts.Minutes:D2}:{ts.Seconds:D2}";
                 }
-                finally { _isSyncingTime = false; }
+                finally
+                {
+                    _isSyncingTime = false;
+                }
             }
         }
 
         private void OnArtistTimeLostFocus(object sender, RoutedEventArgs e)
         {
             if (_isSyncingTime) return;
+
             if (TimeSpan.TryParse(TxtArtistTime.Text.Trim(), out TimeSpan ts))
             {
                 _isSyncingTime = true;
                 try
                 {
-                    int totalMinutes = (int)Math.Round(ts.TotalMinutes);
-                    TxtArtistMinutes.Text = totalMinutes.ToString();
+                    int totalMins = (int)Math.Round(ts.TotalMinutes);
+                    TxtArtistMinutes.Text = totalMins.ToString();
                     TxtArtistTime.Text = $"{(int)ts.TotalHours:D2}:{ts.Minutes:D2}:{ts.Seconds:D2}";
                 }
-                finally { _isSyncingTime = false; }
+                finally
+                {
+                    _isSyncingTime = false;
+                }
             }
             else
             {
-                // Invalid time text is restored from the minutes box; if that box is invalid too,
-                // the text is left as typed.
-                if (int.TryParse(TxtArtistMinutes.Text.Trim(), out int m))
-                    SetArtistMinutes(m);
+                // Revert formatting
+                if (int.TryParse(TxtArtistMinutes.Text.Trim(), out int mins))
+                    SetArtistMinutes(mins);
             }
         }
 
         private void OnAcceptClick(object sender, RoutedEventArgs e)
         {
-            string path = TxtFolderPath.Text.Trim();
-            // Only emptiness is checked; the path need not exist on disk.
-            if (string.IsNullOrWhiteSpace(path))
+            // Only emptiness is checked. The folder is not required to exist.
+            string folder = TxtFolderPath.Text.Trim();
+            if (string.IsNullOrWhiteSpace(folder))
             {
                 MessageBox.Show(this, "Debe seleccionar o escribir una ruta de carpeta válida.", "Validación de Carpeta", MessageBoxButton.OK, MessageBoxImage.Warning);
                 TxtFolderPath.Focus();
                 return;
             }
 
-            Rule.FolderPath = path;
-            Rule.IncludeSubfolders = ChkIncludeSubfolders.IsChecked ?? false;
+            Rule.FolderPath = folder;
+            Rule.IncludeSubfolders = ChkIncludeSubfolders.IsChecked == true;
 
-            // Playback Mode
-            if (CmbPlaybackMode.SelectedItem is ComboBoxItem selPlayback)
+            // With no selection or an unparsable Tag, the copied rule's value is kept.
+            if (CmbPlaybackMode.SelectedItem is ComboBoxItem pmItem)
             {
-                string? playbackVal = selPlayback.Tag?.ToString();
-                // Tags must equal the enum member names. An empty selection or an unknown tag
-                // keeps the rule's current value.
-                if (Enum.TryParse<DeckPlaybackMode>(playbackVal, out var playbackMode))
-                    Rule.PlaybackMode = playbackMode;
+                if (Enum.TryParse<DeckPlaybackMode>(pmItem.Tag?.ToString(), out var pm))
+                    Rule.PlaybackMode = pm;
             }
 
-            // Folder Priority
-            if (CmbFolderPriority.SelectedItem is ComboBoxItem selPrio)
+            if (CmbFolderPriority.SelectedItem is ComboBoxItem prItem)
             {
-                string? prioVal = selPrio.Tag?.ToString();
-                if (Enum.TryParse<FolderPriority>(prioVal, out var priority))
-                    Rule.Priority = priority;
+                if (Enum.TryParse<FolderPriority>(prItem.Tag?.ToString(), out var prio))
+                    Rule.Priority = prio;
             }
 
-            Rule.OverrideGlobalRules = ChkOverrideGlobalRules.IsChecked ?? false;
+            Rule.OverrideGlobalRules = ChkOverrideGlobalRules.IsChecked == true;
 
-            // Unparsable minutes keep the value loaded into the rule, so bad text does not
-            // overwrite it.
-            if (int.TryParse(TxtTrackMinutes.Text.Trim(), out int tMinutes))
-                Rule.TrackSeparationMinutes = Math.Max(0, tMinutes);
+            // Unparsable text keeps the previous value. Negative values, such as "-01:00" entered
+            // in the time box, are saved as 0.
+            if (int.TryParse(TxtTrackMinutes.Text.Trim(), out int tm))
+                Rule.TrackSeparationMinutes = Math.Max(0, tm);
 
-            if (int.TryParse(TxtArtistMinutes.Text.Trim(), out int aMinutes))
-                Rule.ArtistSeparationMinutes = Math.Max(0, aMinutes);
+            if (int.TryParse(TxtArtistMinutes.Text.Trim(), out int am))
+                Rule.ArtistSeparationMinutes = Math.Max(0, am);
 
-            // Setting DialogResult already closes a window opened with ShowDialog.
             DialogResult = true;
             Close();
         }
 
         private void OnCancelClick(object sender, RoutedEventArgs e)
         {
+            // The button has IsCancel set, so Esc also runs this handler.
             DialogResult = false;
             Close();
         }
